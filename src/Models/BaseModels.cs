@@ -1,0 +1,81 @@
+namespace DaltaZo.Models;
+
+/// <summary>
+/// Miter is 1 here but 0 in MegaBlockAngledJointMode. Converting between the two enums must
+/// therefore go by name, not by number.
+/// </summary>
+public enum AngledJointStrategy {
+	Standard90,
+	Miter,
+	Overlap
+}
+
+public enum AngularConstraint { None, Horizontal, Vertical }
+
+public enum BalconyRailingStyle {
+	MetalBalusters,
+	TemperedGlass,
+	HorizontalSlats
+}
+
+/// <summary>
+/// Auto has the value 0, so an unset field of this type reads as Auto.
+/// </summary>
+public enum BalconyRoofMode {
+	Auto,
+	WithRoof,
+	NoRoof
+}
+
+public enum BedJointRebarRule {
+	None,
+	StandardEvery3rd,
+	Every2ndCourse,
+	EveryCourseSeismic,
+	SillsAndFirstOnly
+}
+
+public enum BlockAlignment { Center, Exterior, Interior }
+
+public enum BlockLengthSupplyMode {
+	FixedLength,
+	SteppedRange
+}
+
+public enum BlockPricingMode {
+	PerCubicMeter,
+	PerPiece
+}
+
+public enum BlockRole {
+	Starter,
+	Wall,
+	UShapeBelt
+}
+
+public enum BlockShapeType {
+	Regular,
+	CornerLeft,
+	CornerRight
+}
+
+// ПРОЕМЫ И ОКНА
+public enum DoorKind {
+	Entrance,
+	Interior,
+	Balcony
+}
+
+public enum EdgeTopology { Tenon, Groove, FlatCut }
+
+public enum FloorSlabType {
+	WoodenBeams,
+	MonolithicConcrete,
+	HollowCoreSlabs,
+	LightSteelOrTruss
+}
+
+public enum MegaBlockAngledJointMode {
+	Miter,
+	Overlap
+}

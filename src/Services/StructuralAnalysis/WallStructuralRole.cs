@@ -1,0 +1,11 @@
+namespace DaltaZo.Services.StructuralAnalysis;
+
+/// <summary>
+/// The default value is ExteriorLoadBearing, so an unset role reads as ExteriorLoadBearing.
+/// </summary>
+public enum WallStructuralRole
+{
+    ExteriorLoadBearing,
+    LoadBearingPartition,
+    NonBearingPartition
+}

@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace DaltaZo.ViewModels;
+
+public partial class MainViewModel : ObservableObject
+{
+}
