@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 
 namespace d
 {
-	[StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
 	internal partial class uc
 	{
 		/// <summary>

@@ -1,0 +1,3 @@
+// Lc and LocalizationManager call the same accessors as the hidden string table d.uc: one table under three names.
+global using Lc = d.uc;
+global using LocalizationManager = d.uc;
