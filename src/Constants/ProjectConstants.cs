@@ -27,6 +27,14 @@ namespace DaltaZo.Constants
             ProjectConstants.Load();
         }
 
+        public const string CurrentVersion = "1.0";
+        public const string DefaultProjectName = "Новый проект";
+        public const string DefaultBaseFloorName = "Этаж 1";
+        public const string AppDataFolderName = "DaltaZo";
+        public const string AppDataCatalogFileName = "block_catalog.json";
+        public const string DefaultSeriesPrefix = "Серия ";
+        public const string UnnamedSeriesTag = "Без серии";
+
         public static double GridStep { get; set; } = 100;
         public static List<double> AvailableWallThicknesses { get; set; } = [100.0, 200.0, 300.0, 400.0];
         public static List<double> AvailableMegaBlockThicknesses { get; set; } = [300.0, 400.0];

@@ -87,19 +87,19 @@ public static class ArcGeometryHelper
         metrics = new ArcCircleMetrics(
             Start: start,
             End: end,
-            Mid: mid,
-            Through: through,
+            ChordMidpoint: mid,
+            Apex: through,
             Center: center,
             ChordLength: chord,
-            SagittaMm: sagittaMm,
+            Sagitta: sagittaMm,
             Radius: radius,
             StartAngleRad: startAngle,
             SweepAngleRad: sweepAngle,
             ArcLength: arcLength,
-            TangentX: tx,
-            TangentY: ty,
-            NormalX: nx,
-            NormalY: ny);
+            Ux: tx,
+            Uy: ty,
+            Px: nx,
+            Py: ny);
         return true;
     }
 

@@ -50,13 +50,17 @@ public enum BlockPricingMode {
 public enum BlockRole {
 	Starter,
 	Wall,
-	UShapeBelt
+	UShapeBelt,
+	// The starter course under the name the block marks use (its marks are the ПСБК ones).
+	Cantilever = Starter
 }
 
 public enum BlockShapeType {
 	Regular,
 	CornerLeft,
-	CornerRight
+	CornerRight,
+	// The plain rectangular block under the name the ordered-length rule uses.
+	StandardRectangular = Regular
 }
 
 // ПРОЕМЫ И ОКНА

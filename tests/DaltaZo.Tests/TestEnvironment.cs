@@ -1,0 +1,21 @@
+using System.Runtime.CompilerServices;
+
+namespace DaltaZo.Tests;
+
+/// <summary>
+/// Points the per-user folders (application data, local application data) at a fresh temporary
+/// folder before any test runs, so that no test reads or writes the real user profile.
+/// </summary>
+internal static class TestEnvironment
+{
+    public static string Root { get; private set; }
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Root = Path.Combine(Path.GetTempPath(), "daltazo-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Root);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+    }
+}
