@@ -21,7 +21,9 @@ public enum WallBlockSystem
 {
     MegaBlock,
     Ralmebex,
-    BalconyRailing
+    BalconyRailing,
+    // The large-format series under the name the contour inspector uses.
+    Series400 = MegaBlock
 }
 
 public enum MortarJointType
