@@ -9,6 +9,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using UpdateDialog = RALMEBEXCreator.UpdateAvailableWindow;
 
 namespace DaltaZo.Services;
 
@@ -17,9 +18,16 @@ namespace DaltaZo.Services;
 /// </summary>
 public static class UpdateCheckService
 {
-    public const string SiteBaseUrl = "https://updates.example";
-    public const string ReleasesJsonUrl = "https://updates.example/releases.json";
-    public const string ReleasesPageUrl = "https://updates.example/releases.html";
+    public const string DefaultSiteBaseUrl = "https://updates.example";
+
+    /// <summary>
+    /// The update site: the environment variable DALTAZO_UPDATE_SITE (for example
+    /// http://127.0.0.1:8765, the stand-in server in stubs/UpdateServer) when set, else the fixed site.
+    /// </summary>
+    public static string SiteBaseUrl
+        => Environment.GetEnvironmentVariable("DALTAZO_UPDATE_SITE")?.Trim().TrimEnd('/') is { Length: > 0 } site ? site : DefaultSiteBaseUrl;
+    public static string ReleasesJsonUrl => SiteBaseUrl + "/releases.json";
+    public static string ReleasesPageUrl => SiteBaseUrl + "/releases.html";
 
     /// <summary>
     /// A single shared client for all checks. Its headers and timeout are set once here.
