@@ -1,60 +1,58 @@
 namespace DaltaZo.Services;
 
 /// <summary>
-/// Строки и цвета заводского каталога блоков: марки, описания серий и цвета по умолчанию.
+/// Marks, descriptions and colours of the block catalog's factory presets.
 /// </summary>
 internal static class PctText
 {
-    // Марки крупноформатных блоков.
-    public const string SpecialMarkP = "П";
-    public const string SpecialMarkLeftCornerP = "ПЛ";
-    public const string SpecialMarkRightCornerP = "ПП";
-    public const string SpecialMarkReinforcedLintel = "ПК";
-    public const string SpecialMarkU = "У";
-    public const string SpecialMarkUReinforced = "УК";
-    public const string MegaBlockRegularMark = "С";
-    public const string MegaBlockLeftCornerMark = "СЛ";
-    public const string MegaBlockRightCornerMark = "СП";
-    public const string MegaBlockLeftCornerUMark = "УЛ";
-    public const string MegaBlockRightCornerUMark = "УП";
+    // Marks of the large-format block series.
+    public const string SpecialMarkP = "ПСБ";
+    public const string SpecialMarkU = "ПСББ";
+    public const string SpecialMarkReinforcedLintel = "ПСБА";
+    public const string SpecialMarkUReinforced = "ПСББА";
+    public const string SpecialMarkLeftCornerP = "ПСБУ";
+    public const string SpecialMarkRightCornerP = "ПСБП";
+    public const string MegaBlockRegularMark = "ПСБК";
+    public const string MegaBlockLeftCornerMark = "ПСБКУ";
+    public const string MegaBlockRightCornerMark = "ПСБКП";
+    public const string MegaBlockLeftCornerUMark = "ПСББУ";
+    public const string MegaBlockRightCornerUMark = "ПСББП";
 
-    // Серия тонких блоков: все её марки начинаются с названия серии.
-    public const string RalmebexSeries = "ТБ";
-    public const string RalmebexBlockMarkP = "ТБ-П";
-    public const string RalmebexBlockMarkU = "ТБ-У";
-    public const string RalmebexSpecialReinforced = "ТБ-ПК";
-
-    // Описания.
-    public const string MegaBlockStarterSeriesPrefix = "Стартовый блок первого ряда, поставка с шагом 100 мм";
-    public const string MegaBlockWallSeriesPrefix = "Стеновой блок, поставка с шагом 100 мм";
-    public const string MegaBlockUSeriesPrefix = "U-блок под армопояс, поставка с шагом 100 мм";
-    public const string MegaBlockLintelUDesc = "U-перемычка с продольным армированием";
+    public const string MegaBlockLeftCornerSeriesPrefix = "Блок ";
+    public const string MegaBlockLeftCornerSeriesBetween = ", толщина ";
+    public const string MegaBlockLeftCornerSeriesSuffix = " мм";
+    public const string MegaBlockStarterSeriesPrefix = "Стартовый блок (первый ряд)";
+    public const string MegaBlockWallSeriesPrefix = "Стеновой рядовой блок";
+    public const string MegaBlockUSeriesPrefix = "U-блок для армопояса";
+    public const string MegaBlockLintelUDesc = "U-блок армированный (перемычка)";
     public const string MegaBlockLeftCornerStandardDesc = "Стартовый угловой блок, левый";
     public const string MegaBlockRightCornerStandardDesc = "Стартовый угловой блок, правый";
     public const string MegaBlockLeftCornerUDesc = "Угловой U-блок, левый";
     public const string MegaBlockRightCornerUDesc = "Угловой U-блок, правый";
     public const string SpecialLintelLeftCornerDescWall = "Угловой стеновой блок, левый";
     public const string SpecialLintelRightCornerDescWall = "Угловой стеновой блок, правый";
-    public const string MegaBlockLeftCornerSeriesPrefix = "Блок ";
-    public const string MegaBlockLeftCornerSeriesBetween = " толщиной ";
-    public const string MegaBlockLeftCornerSeriesSuffix = " мм (восстановлен из проекта)";
-    public const string RalmebexSpecial100PadFloorDescription = "Тонкий блок 100 мм, укладка плашмя";
-    public const string RalmebexSpecialPadFloorDescription = "Тонкий блок, укладка плашмя";
-    public const string RalmebexStretcherSideLaidDescription = "Тонкий блок, укладка плашмя или на ребро";
-    public const string RalmebexSpecialReinforcedDescription = "Армированная перемычка из тонких блоков";
-    public const string RalmebexReinforcedLintelDescription = "Армированная перемычка 2000 мм из тонких блоков";
-    public const string RalmebexSpecialInsulatedDescription = "Тонкий U-блок с утеплением";
-    public const string RalmebexUChannelDescription = "Тонкий U-блок под армопояс";
 
-    // Цвета по умолчанию (#RRGGBB).
-    public const string BlockColorMegaBlockDefault = "#D9D4C7";
-    public const string BlockColorMegaBlockStarterCornerLeftStandard = "#1FA97A";
-    public const string BlockColorMegaBlockStarterCornerRightStandard = "#178A63";
-    public const string BlockColorSpecialLintelLeftCorner = "#C9B58A";
-    public const string BlockColorSpecialLintelRightCorner = "#B39D6E";
-    public const string BlockColorReinforcedLintel = "#C0392B";
-    public const string BlockColorInsulated = "#F2C94C";
-    public const string BlockColorInsulatedLeft = "#E0B53A";
-    public const string BlockColorInsulatedRight = "#CFA12B";
-    public const string BlockColorRalmebexStretcher = "#9DB7D5";
+    // The second block system: every mark starts with the series name.
+    public const string RalmebexSeries = "РМБ";
+    public const string RalmebexBlockMarkP = "РМБ-П";
+    public const string RalmebexBlockMarkU = "РМБ-У";
+    public const string RalmebexSpecialReinforced = "РМБ-А";
+    public const string RalmebexSpecialPadFloorDescription = "Рядовой блок";
+    public const string RalmebexSpecial100PadFloorDescription = "Рядовой блок 100 мм (перегородки)";
+    public const string RalmebexStretcherSideLaidDescription = "Рядовой блок, укладка на бок";
+    public const string RalmebexSpecialInsulatedDescription = "U-блок";
+    public const string RalmebexUChannelDescription = "U-блок для армопояса и перемычек";
+    public const string RalmebexSpecialReinforcedDescription = "Армированная перемычка";
+    public const string RalmebexReinforcedLintelDescription = "Армированная перемычка заводского изготовления";
+
+    public const string BlockColorMegaBlockDefault = "#B0BEC5";
+    public const string BlockColorMegaBlockStarterCornerLeftStandard = "#26A69A";
+    public const string BlockColorMegaBlockStarterCornerRightStandard = "#00897B";
+    public const string BlockColorSpecialLintelLeftCorner = "#7986CB";
+    public const string BlockColorSpecialLintelRightCorner = "#5C6BC0";
+    public const string BlockColorInsulated = "#FFB74D";
+    public const string BlockColorInsulatedLeft = "#FFA726";
+    public const string BlockColorInsulatedRight = "#FB8C00";
+    public const string BlockColorReinforcedLintel = "#E57373";
+    public const string BlockColorRalmebexStretcher = "#D7CCC8";
 }
