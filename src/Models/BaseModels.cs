@@ -59,6 +59,7 @@ public enum BlockShapeType {
 	Regular,
 	CornerLeft,
 	CornerRight,
+	LShapeSmall,
 	// The plain rectangular block under the name the ordered-length rule uses.
 	StandardRectangular = Regular
 }

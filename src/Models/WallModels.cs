@@ -20,6 +20,9 @@ public enum NodeType
 public enum WallBlockSystem
 {
     MegaBlock,
+    // MegaBlock under the name the support snapshot uses; kept next to it so the members after
+    // it keep their values.
+    Normal = MegaBlock,
     Ralmebex,
     BalconyRailing
 }
