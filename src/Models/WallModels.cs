@@ -24,7 +24,9 @@ public enum WallBlockSystem
     // it keep their values.
     Normal = MegaBlock,
     Ralmebex,
-    BalconyRailing
+    BalconyRailing,
+    // The large-format series under the name the contour inspector uses.
+    Series400 = MegaBlock
 }
 
 public enum MortarJointType
