@@ -1328,4 +1328,10 @@ public class LineModel : INotifyPropertyChanged
             ArcSagitta = 0;
         }
     }
+
+    /// <summary>
+    /// Auxiliary lines are construction lines; every other line is a wall.
+    /// </summary>
+    [JsonIgnore]
+    public LineType LineType => IsAuxiliary ? LineType.Construction : LineType.Wall;
 }
