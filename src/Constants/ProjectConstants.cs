@@ -34,6 +34,14 @@ namespace DaltaZo.Constants
         public const string AppDataCatalogFileName = "block_catalog.json";
         public const string DefaultSeriesPrefix = "Серия ";
         public const string UnnamedSeriesTag = "Без серии";
+        // Block marks of the insert panel: a corner mark is its wall mark plus the side letter
+        // (ПСБ + У = ПСБУ left, ПСБ + П = ПСБП right). Type2 is the second block system, which has
+        // no corner blocks; marks of it, or of reinforced (А) blocks, fall back to the ПСБ corners.
+        public const string LeftCorner = "У";
+        public const string RightCorner = "П";
+        public const string Ralmebex = "ПСБ";
+        public const string Type2 = "РМБ";
+        public const string Kes = "А";
 
         public static double GridStep { get; set; } = 100;
         public static List<double> AvailableWallThicknesses { get; set; } = [100.0, 200.0, 300.0, 400.0];

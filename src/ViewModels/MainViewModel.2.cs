@@ -28,6 +28,7 @@ namespace DaltaZo.ViewModels {
         private double _doorWidth = 1000;
 
         [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(Project), nameof(Planes), nameof(ProjectName))]
         private ProjectDocument currentProject = new();
 
         [ObservableProperty]
@@ -78,8 +79,8 @@ namespace DaltaZo.ViewModels {
         private readonly ObservableCollection<string> insertCatalogNames = new();
         private readonly ObservableCollection<int> insertCatalogLengths = new();
 
-        [ObservableProperty]
-        private int insertBlockLength = 400;
+        // insertBlockLength is declared once, as a double (cut lengths are fractional), in
+        // MainViewModel.Properties.cs with this initial value of 400.
 
         [ObservableProperty]
         private double lintelLength = 1200;
@@ -550,7 +551,7 @@ namespace DaltaZo.ViewModels {
         /// </summary>
         private static Rect3D GetBlockBounds(BlockModel b) {
             var size = CornerCutService.GetBlockLocalSizeXY(b);
-            double LL = size.LX, WW = size.LY;
+            double LL = size.SizeX, WW = size.SizeY;
             // A non-positive height falls back to the standard course height.
             double hh = b.Height > 0 ? b.Height : ProjectConstants.CourseHeight;
 

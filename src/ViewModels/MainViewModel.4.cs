@@ -747,8 +747,8 @@ namespace DaltaZo.ViewModels
             IsAutoRebuild = false; SaveStateForUndo(); block.IsLocked = true;
             if (!CurrentProject.CustomBlocks.Contains(block)) CurrentProject.CustomBlocks.Add(block);
             var dims = CornerCutService.GetBlockLocalSizeXY(block); 
-            double w = dims.Width; 
-            double l = dims.Length;
+            double w = dims.SizeX; 
+            double l = dims.SizeY;
             double angleRad = block.RotationZ * Math.PI / 180.0;
             double dx = (w / 2.0) * Math.Cos(angleRad) - (l / 2.0) * Math.Sin(angleRad);
             double dy = (w / 2.0) * Math.Sin(angleRad) + (l / 2.0) * Math.Cos(angleRad);

@@ -3,6 +3,7 @@ using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
+using DaltaZo.Constants;
 using DaltaZo.Models;
 using DaltaZo.Services;
 using System.Windows;
@@ -237,11 +238,11 @@ public partial class MainViewModel : ObservableObject
             _isSyncingInsertCorner = true;
             try
             {
-                if (value.EndsWith("", StringComparison.OrdinalIgnoreCase))
+                if (value.EndsWith(ProjectConstants.LeftCorner, StringComparison.OrdinalIgnoreCase))
                 {
                     InsertIsLeftCorner = true;
                 }
-                else if (value.EndsWith("", StringComparison.OrdinalIgnoreCase))
+                else if (value.EndsWith(ProjectConstants.RightCorner, StringComparison.OrdinalIgnoreCase))
                 {
                     InsertIsLeftCorner = false;
                 }

@@ -135,8 +135,9 @@ namespace DaltaZo.ViewModels
             StatusMessage = "Вернулись к редактору фундамента и плана.";
         }
 
-        private sealed record OpeningRebuildSnapshot(OpeningType Type, double Width, double Height, double Elevation);
+        // The saved parameters that "apply to selection" pastes into other openings and lines.
+        private sealed record OpeningInsertTemplate(OpeningType Type, double Width, double Height, double Elevation);
 
-        private sealed record BlockRebuildSnapshot(int BlockSystemIndex, double Thickness, int CourseCount, BlockAlignment Alignment);
+        private sealed record LineInsertTemplate(int BlockSystemIndex, double Thickness, int CourseCount, BlockAlignment Alignment);
     }
 }

@@ -90,21 +90,15 @@ public partial class MainViewModel
     [ObservableProperty] private bool _isAiAssistantVisible;
     [ObservableProperty] private bool _isNewArcToolActive;
 
-    [ObservableProperty] private ProjectDocument _currentProject;
+    // currentProject is declared once, with its initial value, in MainViewModel.2.cs.
 
     /// <summary>
     /// ProjectName depends on this flag and is re-raised with it.
     /// </summary>
     [ObservableProperty][NotifyPropertyChangedFor(nameof(ProjectName))] private bool _isModified;
 
-    /// <summary>
-    /// Toggling auto rebuild re-evaluates whether RebuildLayoutCommand can run.
-    /// </summary>
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(RebuildLayoutCommand))]
-    private bool _isAutoRebuild;
-
-    [ObservableProperty] private WarehouseViewModel _warehouseVM;
+    // isAutoRebuild (which re-evaluates whether RebuildLayoutCommand can run) and warehouseVM are
+    // declared once, with their initial values, in MainViewModel.2.cs.
 
     [ObservableProperty]
     private string _statusMessage;
@@ -122,11 +116,8 @@ public partial class MainViewModel
     [ObservableProperty]
     private bool _is3DMode;
 
-    [ObservableProperty]
-    private bool _isInspectorVisible;
-
-    [ObservableProperty]
-    private bool _isProjectTreeVisible;
+    // isInspectorVisible and isProjectTreeVisible are declared once, with their initial values,
+    // in MainViewModel.2.cs.
 
     [ObservableProperty]
     private object? _currentInspectorView;
@@ -134,7 +125,7 @@ public partial class MainViewModel
 
 
     [ObservableProperty] private bool _isRuler3DActive;
-    [ObservableProperty] private bool _isSelectToolActive;
+    // isSelectToolActive: declared once, with its initial value, in MainViewModel.2.cs.
     [ObservableProperty] private bool _isNewNodeToolActive;
     [ObservableProperty] private bool _isNewLineToolActive;
     [ObservableProperty] private bool _isNewRectToolActive;
@@ -173,7 +164,7 @@ public partial class MainViewModel
     private int _insertBlockWidth;
 
     [ObservableProperty]
-    private double _insertBlockLength;
+    private double _insertBlockLength = 400;
 
     [ObservableProperty]
     private double _insertMinBlockLength;
