@@ -11,16 +11,16 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using DaltaZo.Constants;
-using DaltaZo.Core.Commands;
-using DaltaZo.Core.Export;
+// using DaltaZo.Core.Commands; (namespace not in the sources; nothing of it is used)
+// using DaltaZo.Core.Export; (namespace not in the sources; nothing of it is used)
 using DaltaZo.Core.Models;
 using DaltaZo.Models;
 using DaltaZo.Services;
 using DaltaZo.Services.Persistence;
-using DaltaZo.Services.Warehouse;
+// using DaltaZo.Services.Warehouse; (namespace not in the sources; nothing of it is used)
 using DaltaZo.Views;
 using DaltaZo.Views.Inspector;
-using DrawingCommands = DaltaZo.Core.Commands;
+// using DrawingCommands = DaltaZo.Core.Commands; (namespace not in the sources; nothing of it is used)
 
 namespace DaltaZo.ViewModels {
     public partial class MainViewModel : ObservableObject {
