@@ -10,6 +10,8 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
+using DaltaZo.Forms;
+using DaltaZo.Services;
 using DaltaZo.ViewModels;
 using DaltaZo.Views;
 
@@ -68,6 +70,33 @@ namespace DaltaZo
         private async void OnWindowLoaded(object? sender, RoutedEventArgs e)
         {
             await AskOpenExistingProjectAtStartupAsync();
+            await UpdateCheckService.CheckAndPromptOnStartupAsync(this);
+        }
+
+        /// <summary>
+        /// Asks once, after the window is shown, whether to open an existing project; skipped when a
+        /// project was already opened from the command line.
+        /// </summary>
+        private async Task AskOpenExistingProjectAtStartupAsync()
+        {
+            if (DataContext is not MainViewModel viewModel || !string.IsNullOrEmpty(viewModel.CurrentFilePath))
+            {
+                return;
+            }
+
+            // Yielded first so the window is drawn before the question appears.
+            await Dispatcher.Yield(DispatcherPriority.ApplicationIdle);
+
+            MessageBoxResult answer = MessageBox.Show(
+                this,
+                "Открыть существующий проект? «Нет» — начать новый проект.",
+                "Начало работы",
+                MessageBoxButton.YesNo,
+                MessageBoxImage.Question);
+            if (answer == MessageBoxResult.Yes)
+            {
+                viewModel.OpenProjectCommand.Execute(null);
+            }
         }
 
         private void OnHelpIndexClicked(object? sender, RoutedEventArgs e)

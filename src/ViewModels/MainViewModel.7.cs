@@ -98,6 +98,8 @@ public partial class MainViewModel : ObservableObject
     public bool IsLayoutScrollSuppressed => CurrentView == plan2DView || CurrentView == view3DView || CurrentView == drawingStudioView;
 
     public ProjectDocument Project => CurrentProject;
+    /// <summary>The file the project was opened from or saved to; null for a new project.</summary>
+    public string CurrentFilePath => currentProjectFile;
     public ObservableCollection<PlaneModel> Planes => CurrentProject?.Planes;
 
     /// <summary>
