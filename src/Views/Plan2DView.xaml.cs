@@ -1,7 +1,6 @@
 using DaltaZo.Helpers;
 using DaltaZo.Models;
 using DaltaZo.Services;
-using DaltaZo.Services.Interfaces;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
