@@ -249,5 +249,25 @@ namespace DaltaZo.Views
             return activeCols;
         }
 
+        // Column ids: the keys of the saved column layout, each named after the property its column shows.
+        public const string ColBlockName = nameof(ProjectSpecificationItem.BlockName);
+        public const string ColQuantity = nameof(ProjectSpecificationItem.Quantity);
+        public const string ColVolume = nameof(ProjectSpecificationItem.Volume);
+        public const string ColPricePerM3 = nameof(ProjectSpecificationItem.UnitPrice);
+        public const string ColTotalCost = nameof(ProjectSpecificationItem.TotalCost);
+        public const string ColVatAmount = nameof(ProjectSpecificationItem.VatAmount);
+        public const string ColSpItemNote = nameof(ProjectSpecificationItem.Note);
+        public const string ColPlane = nameof(ViewModels.DynamicOffcutViewModel.PlaneText);
+        public const string ColSourceBlock = nameof(ViewModels.DynamicOffcutViewModel.SourceBlockName);
+        public const string ColSourceWallMark = nameof(ViewModels.DynamicOffcutViewModel.SourceWallMark);
+        public const string ColLengthMm = nameof(ViewModels.DynamicOffcutViewModel.Length);
+        public const string ColWidthMm = nameof(ViewModels.DynamicOffcutViewModel.Width);
+        public const string ColLeftEdge = nameof(ViewModels.DynamicOffcutViewModel.LeftEdgeText);
+        public const string ColRightEdge = nameof(ViewModels.DynamicOffcutViewModel.RightEdgeText);
+        public const string ColSourceRow = nameof(ViewModels.DynamicOffcutViewModel.SourceRow);
+        public const string ColDestRow = nameof(ViewModels.DynamicOffcutViewModel.DestinationRow);
+        public const string ColDestWallMark = nameof(ViewModels.DynamicOffcutViewModel.DestinationWallMark);
+        public const string ColSource = nameof(ViewModels.DynamicOffcutViewModel.SourceText);
+        public const string ColStatus = nameof(ViewModels.DynamicOffcutViewModel.StatusText);
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using ClosedXML.Excel;
 using DaltaZo.ViewModels;
 using DaltaZo.Views;
+using DaltaZo.Models;
 
 namespace DaltaZo.Services.Export
 {

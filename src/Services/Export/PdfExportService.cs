@@ -5,6 +5,7 @@ using MigraDoc.DocumentObjectModel;
 using MigraDoc.DocumentObjectModel.Tables;
 using MigraDoc.Rendering;
 using DaltaZo.Views;
+using DaltaZo.Models;
 
 namespace DaltaZo.Services.Export;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Xml.Linq;
 using DaltaZo.Views;
+using DaltaZo.Models;
 
 namespace DaltaZo.Services.Export;
 
