@@ -15,7 +15,9 @@ internal static class TestEnvironment
     {
         Root = Path.Combine(Path.GetTempPath(), "daltazo-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Root);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+        // The folders must exist: for a missing one GetFolderPath returns "", and files would land
+        // in the working directory instead.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Root, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
     }
 }
