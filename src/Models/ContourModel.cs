@@ -271,4 +271,6 @@ public partial class ContourModel : ObservableObject
             }
         }
     }
+
+    public bool ContainsLine(LineModel line) => line != null && Lines.Any(l => l != null && l.Id == line.Id);
 }

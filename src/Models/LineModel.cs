@@ -1334,4 +1334,22 @@ public class LineModel : INotifyPropertyChanged
     /// </summary>
     [JsonIgnore]
     public LineType LineType => IsAuxiliary ? LineType.Construction : LineType.Wall;
+
+    /// <summary>A wall of blocks: neither a construction line nor a railing.</summary>
+    [JsonIgnore]
+    public bool IsWall => !IsAuxiliary && IsMasonryWall;
+
+    /// <summary>A line without a body of blocks (a construction line).</summary>
+    [JsonIgnore]
+    public bool IsPhantomWall => IsAuxiliary;
+
+    /// <summary>Selected on the 2D plan.</summary>
+    [JsonIgnore]
+    public bool IsSelected { get; set; }
+
+    public IEnumerable<Guid> GetPathNodeIds()
+    {
+        yield return StartNodeId;
+        yield return EndNodeId;
+    }
 }

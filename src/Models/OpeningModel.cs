@@ -184,5 +184,12 @@ namespace DaltaZo.Models
             get => _distanceFromStart;
             set => SetProperty(ref _distanceFromStart, value);
         }
+
+        /// <summary>Centre of the opening along the wall.</summary>
+        [System.Text.Json.Serialization.JsonIgnore]
+        public double Position => DistanceFromStart + Width / 2.0;
+
+        /// <summary>Sideways reach of the drawn door leaf; its sign sets the side the door swings to.</summary>
+        public double DoorSwingMm { get; set; }
     }
 }

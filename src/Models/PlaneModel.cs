@@ -214,5 +214,9 @@ namespace DaltaZo.Models
                 return $"{Name} ({modeStr}{ElevationZ:F2}m)";
             }
         }
+
+        /// <summary>Level of the plane's bottom.</summary>
+        [JsonIgnore]
+        public double BottomLevelMm => ElevationZ;
     }
 }

@@ -320,4 +320,7 @@ public class ProjectDocument
     }
 
     private bool IsActivePlane(PlaneModel plane) => plane.Id == ActivePlaneId;
+
+    [System.Text.Json.Serialization.JsonIgnore]
+    public PlaneModel ActivePlane => GetActivePlane();
 }

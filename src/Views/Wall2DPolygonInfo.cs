@@ -35,10 +35,10 @@ namespace DaltaZo.Views
         public Point StartMinus { get; set; }
 
         /// <summary>Returns the corner point for the given axis node and side sign.</summary>
-        public Point GetCorner(bool isStartNode, int sideSign)
+        public Point GetCorner(bool isStartNodeSide, int sideSign)
         {
             // Any sideSign that is not negative, including zero, selects the plus-side corner.
-            if (isStartNode) return sideSign < 0 ? StartMinus : StartPlus;
+            if (isStartNodeSide) return sideSign < 0 ? StartMinus : StartPlus;
             return sideSign < 0 ? EndMinus : EndPlus;
         }
 

@@ -8,4 +8,7 @@ public enum DimensionAnchorKind {
 	NodeOrOpening = 0,
 	PhantomCorner = 1,
 	PhantomWallFace = 2,
+	// Older names of the node and corner anchors.
+	ClassicNode = NodeOrOpening,
+	ModelCorner = PhantomCorner,
 }
