@@ -7,7 +7,9 @@ namespace DaltaZo.Models;
 public enum AngledJointStrategy {
 	Standard90,
 	Miter,
-	Overlap
+	Overlap,
+	// A right-angle or straight joint: no angled strategy, the corner blocks take it.
+	None = Standard90
 }
 
 public enum AngularConstraint { None, Horizontal, Vertical }
@@ -15,7 +17,9 @@ public enum AngularConstraint { None, Horizontal, Vertical }
 public enum BalconyRailingStyle {
 	MetalBalusters,
 	TemperedGlass,
-	HorizontalSlats
+	HorizontalSlats,
+	// Balusters under the name the railing mesh uses.
+	Spindles = MetalBalusters
 }
 
 /// <summary>
@@ -52,7 +56,19 @@ public enum BlockRole {
 	Wall,
 	UShapeBelt,
 	// The starter course under the name the block marks use (its marks are the ПСБК ones).
-	Cantilever = Starter
+	Cantilever = Starter,
+	// The names the layout generators use for the same three course roles: the bottom course,
+	// the body of the wall (lintels included) and the top course.
+	Socle = Starter,
+	BaseCourse = Starter,
+	Default = Starter,
+	StructuralSee = Wall,
+	SolidBody = Wall,
+	Regular = Wall,
+	Standard = Wall,
+	Filling = Wall,
+	Lintel = Wall,
+	Corner = UShapeBelt
 }
 
 public enum BlockShapeType {
@@ -60,7 +76,13 @@ public enum BlockShapeType {
 	CornerLeft,
 	CornerRight,
 	// The plain rectangular block under the name the ordered-length rule uses.
-	StandardRectangular = Regular
+	StandardRectangular = Regular,
+	// The plain block under the names the generators use, and the U belt corner hands.
+	Closer = Regular,
+	Rectangle = Regular,
+	RalmebexStandardFlat = Regular,
+	UShapeLeft = CornerLeft,
+	UShapeRight = CornerRight
 }
 
 // ПРОЕМЫ И ОКНА

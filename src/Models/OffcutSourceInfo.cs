@@ -19,4 +19,8 @@ public class OffcutSourceInfo {
     public string Description {
         get; set;
     } = string.Empty;
+
+    public OffcutSourceInfo Clone() => this.Copy();
+
+    public static OffcutSourceInfo DeepClone(OffcutSourceInfo source) => source.Copy();
 }

@@ -21,7 +21,10 @@ public enum WallBlockSystem
 {
     MegaBlock,
     Ralmebex,
-    BalconyRailing
+    BalconyRailing,
+    // The standard (GOST) masonry block system under its older names.
+    Classic = MegaBlock,
+    Gost = MegaBlock
 }
 
 public enum MortarJointType
@@ -29,7 +32,8 @@ public enum MortarJointType
     CementSandMortar,
     ThinBedMineralGlue,
     PolyurethaneFoam,
-    CustomCompound
+    CustomCompound,
+    CementSand = CementSandMortar
 }
 
 public enum RebarMaterialKind

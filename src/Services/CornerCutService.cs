@@ -16,7 +16,7 @@ namespace DaltaZo.Services
     /// Sizes corner cuts on a 50 mm grid, attaches blocks to walls, floors and courses, and
     /// registers cutting offcuts in stock.
     /// </summary>
-    public static class CornerCutService
+    public static partial class CornerCutService
     {
         public const double CutStepMm = 50.0;
         /// <summary>
@@ -447,34 +447,6 @@ namespace DaltaZo.Services
                     block.WarehouseItemId = catItem.Id;
                 }
             }
-        }
-
-        public static void SyncWarehouseOffcutsNow(ProjectDocument project, WarehouseViewModel warehouseVm)
-        {
-            if (project?.Blocks == null || warehouseVm == null) return;
-
-            if (project.CustomBlocks != null)
-            {
-                foreach (var block in project.CustomBlocks)
-                {
-                    // Every custom block is re-attached, so moved blocks rebind. Regular blocks
-                    // are re-attached only when they have no wall.
-                    AttachBlockToNearestWallAndPlane(block, project);
-                }
-            }
-            foreach (var block in project.Blocks.Where(b => b.ParentLineId == Guid.Empty))
-            {
-                AttachBlockToNearestWallAndPlane(block, project);
-            }
-
-            // The view model state is copied into a fresh warehouse, offcuts are rebuilt from
-            // final blocks, then the result is pushed back.
-            var warehouse = new ProjectWarehouse();
-            warehouseVm.ExportToCoreWarehouse(warehouse);
-
-            warehouse.RebuildDynamicOffcutsFromFinalBlocks(project.Blocks, project);
-            warehouseVm.ImportFromCoreWarehouse(warehouse);
-            warehouseVm.LoadProjectSpecification(project);
         }
 
         private static List<LineModel> GetAllProjectLines(ProjectDocument project)

@@ -8,5 +8,9 @@ public enum JunctionType
     CornerL,
     TeeJunction,
     CrossX,
-    Straight
+    Straight,
+    // A two-wall corner, a three-wall tee and a junction of more walls under the generators' names.
+    RegularJoint = CornerL,
+    ReverseTee = TeeJunction,
+    Tee = CrossX
 }

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Media.Media3D;
 using DaltaZo.Constants;
-using DaltaZo.Extensions;
 using DaltaZo.Helpers;
 using DaltaZo.Models;
 using DaltaZo.Services;

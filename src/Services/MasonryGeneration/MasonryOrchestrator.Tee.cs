@@ -1,6 +1,5 @@
 using System.Windows;
 using DaltaZo.Constants;
-using DaltaZo.Extensions;
 using DaltaZo.Helpers;
 using DaltaZo.Models;
 using DaltaZo.Services;

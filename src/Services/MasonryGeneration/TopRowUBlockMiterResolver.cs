@@ -550,14 +550,14 @@ namespace DaltaZo.Services.MasonryGeneration
             const double minSpanMm = 50.0;
 
             AngledNodeCutInfo? startCut = null;
-            if (layoutController.TryGetAngledNodeCut(lineId, courseIndex, forceStartNode: true, out var startBest)
+            if (layoutController.TryGetAngledNodeCut(lineId, courseIndex, isStartNode: true, out var startBest)
                 && startBest.NeedsRowBlockBevel && startBest.IsUShapeBelt)
             {
                 startCut = startBest;
             }
 
             AngledNodeCutInfo? endCut = null;
-            if (layoutController.TryGetAngledNodeCut(lineId, courseIndex, forceStartNode: false, out var endBest)
+            if (layoutController.TryGetAngledNodeCut(lineId, courseIndex, isStartNode: false, out var endBest)
                 && endBest.NeedsRowBlockBevel && endBest.IsUShapeBelt)
             {
                 endCut = endBest;
@@ -720,7 +720,7 @@ namespace DaltaZo.Services.MasonryGeneration
             // An end counts only when the effective bound sits within 2 mm of the real line end
             // and that end carries a beveled U-belt cut.
             if (Math.Abs(effectiveStart - actualLineStart) <= beingAtLeftEpsilon &&
-                layoutController.TryGetAngledNodeCut(lineId, courseIndex, forceStartNode: true, out var leftInfo) &&
+                layoutController.TryGetAngledNodeCut(lineId, courseIndex, isStartNode: true, out var leftInfo) &&
                 leftInfo.NeedsRowBlockBevel && leftInfo.IsUShapeBelt)
             {
                 beingAtLeft = leftInfo;
@@ -728,7 +728,7 @@ namespace DaltaZo.Services.MasonryGeneration
 
             AngledNodeCutInfo? beingAtRight = null;
             if (Math.Abs(effectiveEnd - actualLineEnd) <= beingAtRightEpsilon &&
-                layoutController.TryGetAngledNodeCut(lineId, courseIndex, forceStartNode: false, out var rightInfo) &&
+                layoutController.TryGetAngledNodeCut(lineId, courseIndex, isStartNode: false, out var rightInfo) &&
                 rightInfo.NeedsRowBlockBevel && rightInfo.IsUShapeBelt)
             {
                 beingAtRight = rightInfo;
@@ -1036,8 +1036,7 @@ namespace DaltaZo.Services.MasonryGeneration
                     AngledJointStrategy.Overlap,
                     cut.CutAngleDeg,
                     needsRowBlockBevel: false,
-                    isUShapeBelt: isUShape,
-                    useProjectedBevelPlane: true);
+                    isUShapeBelt: isUShape);
             }
             else
             {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Media.Media3D;
 using DaltaZo.Constants;
-using DaltaZo.Localization;
 using DaltaZo.Models;
 using DaltaZo.Services;
 using DaltaZo.Services.Rendering3D;

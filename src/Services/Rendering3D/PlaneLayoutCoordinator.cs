@@ -247,8 +247,8 @@ namespace DaltaZo.Services.Rendering3D
                     thickness,
                     BlockRole.Wall,
                     BlockShapeType.Regular,
-                    allowLayOnSide: false,
-                    preferredHeight: std);
+                    isReinforcedLintel: false,
+                    preferredCourseHeight: std);
 
                 var label = item == null
                     ? $"Услада 7.7 ({ProjectConstants.RalmebexBlockLength:0.0}x{thickness:0.0}x{std:0.0})"

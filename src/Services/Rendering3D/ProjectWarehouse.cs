@@ -187,6 +187,11 @@ namespace DaltaZo.Services.Rendering3D
             return true;
         }
 
+        /// <summary>Может ли позиция склада с ролью a занять место блока с ролью b в этом ряду.</summary>
+        internal static bool IsCompatibleWithPlaceholder(BlockRole a, BlockRole b, int courseIndex = -1) => EffectiveInventoryRoleMatches(a, b, courseIndex);
+
+        internal static bool IsRoleMatch(BlockRole itemRole, BlockRole blockRole, int courseIndex = -1) => EffectiveInventoryRoleMatches(itemRole, blockRole, courseIndex);
+
         /// <summary>
         /// Counts usable MegaBlock offcuts with a flat left end and groove on the right against
         /// those with a tenon on the left and a flat right end. Returns true only when the first
@@ -292,7 +297,7 @@ namespace DaltaZo.Services.Rendering3D
         /// </summary>
         public WarehouseItem? TryTakeUserCatalogBlock(double requiredLength, double targetWidth, double targetHeight,
             WallBlockSystem blockSystem, BlockRole targetRole, BlockShapeType targetShape, bool isReinforced, int currentCourse, Guid targetLineId,
-            bool allowCutting = true)
+            bool allowOnSiteCutting = true)
         {
             double roundedLength = Math.Round(requiredLength);
             var candidates = _items.Where(item =>
@@ -320,7 +325,7 @@ namespace DaltaZo.Services.Rendering3D
                 return exact;
             }
 
-            if (allowCutting)
+            if (allowOnSiteCutting)
             {
                 var cuttable = candidates.Where(item => item.Length > roundedLength + 1.0)
                     .OrderBy(item => item.Length)
@@ -1321,7 +1326,7 @@ namespace DaltaZo.Services.Rendering3D
 
                 if (matched != null)
                 {
-                    if (matched.LengthMode != CatalogLengthMode.Fixed)
+                    if (matched.LengthMode != BlockLengthSupplyMode.FixedLength)
                         return Math.Round(matched.GetOrderableFactoryLength(b.FactoryLength >= actualLen ? b.FactoryLength : actualLen));
                     return Math.Round(matched.Length);
                 }
@@ -1350,7 +1355,7 @@ namespace DaltaZo.Services.Rendering3D
 
             if (matched != null)
             {
-                if (matched.LengthMode != CatalogLengthMode.Fixed)
+                if (matched.LengthMode != BlockLengthSupplyMode.FixedLength)
                     return Math.Round(matched.GetOrderableFactoryLength(b.FactoryLength >= actualLen ? b.FactoryLength : actualLen));
                 return Math.Round(matched.Length);
             }
@@ -1776,6 +1781,11 @@ namespace DaltaZo.Services.Rendering3D
         /// Otherwise the length is rounded up to the next 100 and clamped between MinCutLength and
         /// RegularBlockLength. Example: 437 becomes 500 before the clamp.
         /// </summary>
+        internal static double GetFallbackFactoryLength(BlockModel block, double actualLen, double width) => ResolveFallbackFactoryLength(block, actualLen, width);
+
+        /// <summary>Кромки и описание обрезка, остающегося от заводского блока при резке этого блока.</summary>
+        internal static (EdgeTopology LeftEdge, EdgeTopology RightEdge, string SourceDescription) GetOffcutEdges(BlockModel block) => ResolveDynamicClosing(block);
+
         internal static double ResolveFallbackFactoryLength(BlockModel block, double actualLen, double width)
         {
             var catalogItem = BlockCatalogService.Instance.ResolveCatalogItemForGenerator(WallBlockSystem.MegaBlock, width, block.Role, block.Shape, block.IsReinforced, 0);

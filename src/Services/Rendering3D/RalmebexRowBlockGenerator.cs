@@ -257,7 +257,7 @@ public static class RalmebexRowBlockGenerator
             // The block's left edge faces the start node only when the step runs from the line's
             // start node. The flattened edge and the removed corner therefore swap with direction.
             bool tStart = wallDirectionStartsAtLeftNode;
-            block.ApplyWorldBevelCut(sInfo.Cut.CutPointA, sInfo.Cut.CutPointB, removeTStartCorner: tStart);
+            block.ApplyWorldBevelCut(sInfo.Cut.CutPointA, sInfo.Cut.CutPointB, isStartEnd: tStart);
             if (tStart)
             {
                 block.LeftEdge = EdgeTopology.FlatCut;
@@ -277,7 +277,7 @@ public static class RalmebexRowBlockGenerator
             // The end-node case mirrors the start: here the left edge is the one facing the end
             // node only when the step runs backwards.
             bool tEnd = !wallDirectionStartsAtLeftNode;
-            block.ApplyWorldBevelCut(eInfo.Cut.CutPointA, eInfo.Cut.CutPointB, removeTStartCorner: tEnd);
+            block.ApplyWorldBevelCut(eInfo.Cut.CutPointA, eInfo.Cut.CutPointB, isStartEnd: tEnd);
             if (tEnd)
             {
                 block.LeftEdge = EdgeTopology.FlatCut;
@@ -548,7 +548,7 @@ public static class RalmebexRowBlockGenerator
                             WallBlockSystem.Ralmebex,
                             resolvedLintelRole,
                             BlockShapeType.Regular,
-                            prefersLintelOffcut: true,
+                            isReinforced: true,
                             courseIndex,
                             line.Id,
                             selected.AllowOnSiteCutting);
@@ -1035,7 +1035,7 @@ public static class RalmebexRowBlockGenerator
                         WallBlockSystem.Ralmebex,
                         resolvedRole,
                         BlockShapeType.Regular,
-                        prefersLintelOffcut: false,
+                        isReinforced: false,
                         courseIndex,
                         line.Id,
                         generatedCatalogItem?.AllowOnSiteCutting ?? true);

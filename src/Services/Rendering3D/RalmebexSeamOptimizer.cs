@@ -114,7 +114,7 @@ public static class RalmebexSeamOptimizer
 
             var catalogItem = BlockCatalogService.Instance.ResolveCatalogItemForGenerator(
                 WallBlockSystem.Ralmebex, line.Thickness, BlockRole.Wall, BlockShapeType.Regular);
-            double standardLength = i.ml.egz(line);
+            double standardLength = Helpers.WallGeometryHelpers.GetLocalWallLength(line);
             double minCutLength = catalogItem?.MinCutLength > 0
                 ? catalogItem.MinCutLength
                 : ProjectConstants.MinCutLength;
@@ -738,7 +738,7 @@ public static class RalmebexSeamOptimizer
             // list indices have changed.
             if (mergeLength <= 0 || mergeLength > parentLength) continue;
 
-            i.lw.edg(p2.Block, warehouse);
+            RalmebexBlockPlacementService.ReleaseWarehouseItem(p2.Block, warehouse);
             allBlocks.Remove(p2.Block);
 
             RebuildSegments(
@@ -1221,7 +1221,7 @@ public static class RalmebexSeamOptimizer
         while (blocks.Count > segments.Count)
         {
             var last = blocks[blocks.Count - 1];
-            i.lw.edg(last.Block, warehouse);
+            RalmebexBlockPlacementService.ReleaseWarehouseItem(last.Block, warehouse);
             allBlocks.Remove(last.Block);
             blocks.RemoveAt(blocks.Count - 1);
         }
@@ -1303,7 +1303,7 @@ public static class RalmebexSeamOptimizer
             // FactoryLength, notes and the offcut are handled here only when the block has an
             // angled cut or the call returns false. Otherwise this method leaves them as they are.
             if (b.HasAngledCut
-                || !global::i.ma.eeb(b, line, nextLength, factoryLength, nextStart, nextEnd, warehouse))
+                || !Optimization.WarehouseOffcutService.TryPlaceRalmebexOffcut(b, line, nextLength, factoryLength, nextStart, nextEnd, warehouse))
             {
                 b.FactoryLength = factoryLength;
                 // These flags are read before Note is replaced below, so manual and opening cut

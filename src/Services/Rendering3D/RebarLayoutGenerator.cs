@@ -124,7 +124,7 @@ namespace DaltaZo.Services.Rendering3D
                     else
                     {
                         // Арматура только в подоконном шве с выпуском за грани проема
-                        if (settings.HorizontalRebarRule == HorizontalRebarMortarRule.TightUnderSill && line.Openings != null)
+                        if (settings.HorizontalRebarRule == BedJointRebarRule.SillsAndFirstOnly && line.Openings != null)
                         {
                             foreach (var op in line.Openings)
                             {

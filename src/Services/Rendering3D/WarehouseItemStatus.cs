@@ -7,5 +7,8 @@ public enum WarehouseItemStatus
 {
     Available,
     Used,
-    Scrapped
+    Scrapped,
+    // A free item, in stock and not yet used.
+    InStock = Available,
+    Pending = Available
 }
