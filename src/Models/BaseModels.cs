@@ -75,6 +75,7 @@ public enum BlockShapeType {
 	Regular,
 	CornerLeft,
 	CornerRight,
+	LShapeSmall,
 	// The plain rectangular block under the name the ordered-length rule uses.
 	StandardRectangular = Regular,
 	// The plain block under the names the generators use, and the U belt corner hands.
