@@ -42,6 +42,40 @@ namespace DaltaZo.Constants
         public const string Ralmebex = "ПСБ";
         public const string Type2 = "РМБ";
         public const string Kes = "А";
+        // Block notes written and read back when a RALMEBEX or wall block is resized along its
+        // wall: parts are joined with SimpleStringSep (" + ") or RalmebexNoteSeparator (", ").
+        public const string SimpleStringSep = " + ";
+        public const string RalmebexNoteSeparator = ", ";
+        public const string WarehouseUnusedMark = "-";
+        public const string BlockPlanAlgorithmName = "Слияние с соседним блоком";
+        public const string BlockPlanAlgorithmAngled = "косой рез";
+        public const string CornerEastWestFlexibleBlock = "косой рез по углу";
+        public const string BlockPlanAlgorithmOpeningNote = "у проёма";
+        public const string CornerEastConvexIntersection = "торец у проёма";
+        public const string OpeningCutoutNote = "вырез под проём";
+        public const string BlockPlanAlgorithmOpenCutout = "вырез под проём";
+        public const string Thickness300Note = "стена 300";
+        public const string CornerEastWestTeevent = "Т-узел";
+        public const string CornerEastWestConvexTeevent = "Выпуклый Т-узел";
+        public const string CornerEastWestRegularBlock = "Угол";
+        public const string CornerAtLeast300 = "Перемычка: подрезка ";
+        public const string RalmebexTrimPrefix = "подрезка ";
+        public const string RalmebexTrimSuffix = " мм";
+        public const string CutTrimPrefix = "Рез из ";
+        public const string CutTrimSeparator = " мм, обрезок ";
+        public const string StartCutTrimSuffix = " мм в начале";
+        public const string EndCutTrimSuffix = " мм в конце";
+        public const string CornerEastWestAtLeast = "в начале";
+        public const string TrimStart = "рез в начале";
+        public const string TrimEnd = "рез в конце";
+        public const string LintelSideTrimPrefix = "Подрезка у проёма: из ";
+        public const string LintelSideTrimSeparator = " мм, обрезок ";
+        public const string LintelSideTrimSuffix = " мм";
+        public const string CornerProductFnvAtLeastCorrection = "Коррекция угла: подрезка ";
+        public const string BlockPlanAlgorithmCornerMaster = "угловой блок";
+        // The correction part written with the two texts above, and any part that starts it.
+        public const string AlgorithmCorrectionProduct = @"Коррекция угла: подрезка \d+ \([^)]*\)";
+        public const string AlgorithmCorrectionCalc = @"^Коррекция угла";
 
         public static double GridStep { get; set; } = 100;
         public static List<double> AvailableWallThicknesses { get; set; } = [100.0, 200.0, 300.0, 400.0];
