@@ -506,8 +506,8 @@ namespace DaltaZo.ViewModels {
                 }
 
                 Refresh3DScene();
-                if (sceneMutated || (WarehouseVM.SpecRows?.Count ?? 0) == 0) {
-                    WarehouseVM.RefreshSpecification(CurrentProject);
+                if (sceneMutated || (WarehouseVM.ProjectSpecification?.Count ?? 0) == 0) {
+                    WarehouseVM.LoadProjectSpecification(CurrentProject);
                 }
             });
         }
