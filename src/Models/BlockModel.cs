@@ -421,4 +421,8 @@ public class BlockModel : ObservableObject {
             return !string.IsNullOrEmpty(Note) ? $"{spec} ({Note})" : spec;
         }
     }
+
+    /// <summary>Type name of the block, its role's name (see <c>CatalogConstants.UBlockTypeName</c>).</summary>
+    [JsonIgnore]
+    public string BlockType => Role.ToString();
 }

@@ -271,4 +271,44 @@ public partial class ContourModel : ObservableObject
             }
         }
     }
+
+    // Contour types: 1 outer walls, 2 inner load-bearing walls, 3 and above non-bearing
+    // partitions (ranked so by the masonry generator too).
+    [JsonIgnore]
+    public bool IsInternalLoadBearingPartition => ContourType == 2;
+
+    [JsonIgnore]
+    public bool IsPartition => ContourType >= 3;
+
+    /// <summary>The walls of a partition contour fill a frame carried by the load-bearing walls.</summary>
+    [JsonIgnore]
+    public bool IsSupportGridFrame => IsPartition;
+
+    /// <summary>
+    /// Even-odd test of a plan point against the outline drawn by the contour's lines (arcs are
+    /// sampled). Lines without both nodes are skipped.
+    /// </summary>
+    public bool ContainsPoint(System.Windows.Point point)
+    {
+        bool inside = false;
+        foreach (var line in Lines)
+        {
+            if (line?.StartNode == null || line.EndNode == null) continue;
+            var points = line.TryGetArcMetrics(out var arc)
+                ? DaltaZo.Helpers.ArcGeometryHelper.SampleArcPoints(in arc, 0.0, 7.5, true, true)
+                : new List<System.Windows.Point> { new(line.StartNode.X, line.StartNode.Y), new(line.EndNode.X, line.EndNode.Y) };
+            for (int i = 0; i < points.Count - 1; i++)
+            {
+                var a = points[i];
+                var b = points[i + 1];
+                if ((a.Y > point.Y) != (b.Y > point.Y)
+                    && point.X < a.X + (point.Y - a.Y) / (b.Y - a.Y) * (b.X - a.X))
+                {
+                    inside = !inside;
+                }
+            }
+        }
+
+        return inside;
+    }
 }

@@ -1328,4 +1328,16 @@ public class LineModel : INotifyPropertyChanged
             ArcSagitta = 0;
         }
     }
+
+    /// <summary>Midpoint of the wall axis, on the arc for an arc wall; (0, 0) without both nodes.</summary>
+    [JsonIgnore]
+    public Point MidPoint
+    {
+        get
+        {
+            if (StartNode == null || EndNode == null) return default;
+            if (TryGetArcMetrics(out var arc)) return arc.GetPointAtDistance(arc.ArcLength * 0.5);
+            return new Point((StartNode.X + EndNode.X) * 0.5, (StartNode.Y + EndNode.Y) * 0.5);
+        }
+    }
 }

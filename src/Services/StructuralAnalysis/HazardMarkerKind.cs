@@ -11,5 +11,9 @@ public enum HazardMarkerKind
     LintelBendingBreak,
     PierOverload,
     CornerUnbondedJoint,
-    FoundationDpcSlip
+    FoundationDpcSlip,
+    // The names the analysis uses for the shear markers: a cut on the foundation damp-proof course
+    // and a shear break in a bed joint, drawn as a joint separation.
+    FoundationCutShear = FoundationDpcSlip,
+    PointShearBreak = SeamSeparation
 }

@@ -11,7 +11,7 @@ namespace DaltaZo.Services.StructuralAnalysis;
 
 public static partial class StructuralAnalysisEngine
 {
-    internal static double GetAlignmentOffset(LineModel line)
+    internal static double GetWallCenterlineOffset(LineModel line)
     {
         // A sign of 0 counts as +1. Exterior and Interior shift by half the thickness in opposite
         // directions; for example, a thickness of 300 gives ±150.
@@ -24,9 +24,9 @@ public static partial class StructuralAnalysisEngine
         };
     }
 
-    internal static double GetEffectiveBlockLength(BlockModel block)
+    internal static double GetBlockLengthMm(BlockModel block)
     {
-        if (block.Shape == BlockShapeType.Standard && block.HasAngledCut)
+        if (block.Shape == BlockShapeType.Regular && block.HasAngledCut)
         {
             // For angled cuts the mean of the two face lengths is used. Example: 600 and 500 give
             // 550. Means of 10 or less fall back to Length.
@@ -47,7 +47,7 @@ public static partial class StructuralAnalysisEngine
     {
         if (line.TryGetArcMetrics(out var arcMetrics))
         {
-            var offset = GetAlignmentOffset(line);
+            var offset = GetWallCenterlineOffset(line);
             // On arcs the distance is clamped and the alignment offset applied. On straight walls
             // the point extrapolates past the ends and the caller's start and normal are used
             // unchanged.
@@ -65,6 +65,10 @@ public static partial class StructuralAnalysisEngine
             rightNormalY = normalY;
         }
     }
+
+    private static void ExtractCrackAxisOnSection(LineModel line, double distance, double dirX, double dirY, double normalX, double normalY, double startX, double startY,
+        out Point point, out double tangentX, out double tangentY, out double rightNormalX, out double rightNormalY)
+        => GetFrameAtDistance(line, distance, dirX, dirY, normalX, normalY, startX, startY, out point, out tangentX, out tangentY, out rightNormalX, out rightNormalY);
 
     internal static double GetDistanceSquaredToLine(LineModel line, double x, double y)
     {
@@ -88,12 +92,12 @@ public static partial class StructuralAnalysisEngine
         return GetPointToSegmentDistanceSquared(x, y, startNode.X, startNode.Y, endNode.X, endNode.Y);
     }
 
-    private static double GetSlendernessReductionFactor(double slenderness, double thickness)
+    internal static double ComputeBucklingPhi(double slenderness, double elasticCharacteristic)
     {
-        // Thinner walls are penalised by scaling with sqrt(1000/thickness), with thickness floored
-        // at 200. Example: slenderness 10, thickness 250 gives 20 and a factor of 1/(1+0.0018·256)
-        // ≈ 0.685.
-        var effectiveSlenderness = slenderness * Math.Sqrt(1000.0 / Math.Max(200.0, thickness));
+        // Masonry with a lower elastic characteristic α is penalised by scaling the slenderness with
+        // sqrt(1000/α), with α floored at 200. Example: slenderness 10, α 250 gives 20 and a factor
+        // of 1/(1+0.0018·256) ≈ 0.685.
+        var effectiveSlenderness = slenderness * Math.Sqrt(1000.0 / Math.Max(200.0, elasticCharacteristic));
         // Up to 4 there is no reduction. The factor never drops below 0.42.
         return effectiveSlenderness <= 4.0 ? 1.0 : Math.Clamp(1.0 / (1.0 + 0.0018 * Math.Pow(effectiveSlenderness - 4.0, 2.0)), 0.42, 1.0);
     }
@@ -199,6 +203,16 @@ public static partial class StructuralAnalysisEngine
         }
     }
 
+    private static void DetectFreeWallEnds(LineModel line, bool isArc, ArcCircleMetrics arcMetrics, NodeModel startNode, double dirX, double dirY, double length,
+        List<LineModel> lines, Dictionary<Guid, WallStructuralRole> wallRoles, bool isPartition, out bool startIsFree, out bool endIsFree)
+    {
+        // An end is free when no transverse wall supports it. A partition may be braced by any
+        // wall, a bearing wall only by other bearing walls.
+        DetectEndSupports(line, isArc, arcMetrics, startNode, dirX, dirY, length, lines, wallRoles, isPartition, out var hasStartSupport, out var hasEndSupport);
+        startIsFree = !hasStartSupport;
+        endIsFree = !hasEndSupport;
+    }
+
     internal static List<BracingSegment> BuildBracingSegments(IEnumerable<LineModel> lines)
     {
         var segments = new List<BracingSegment>();
@@ -228,7 +242,9 @@ public static partial class StructuralAnalysisEngine
         return segments;
     }
 
-    private static double GetDensity(BlockModel block, BlockCatalogItem? cat)
+    private static List<BracingSegment> BuildStructuralBoundarySlots(IEnumerable<LineModel> lines) => BuildBracingSegments(lines);
+
+    private static double GetBlockDensityKgPerM3(BlockModel block, BlockCatalogItem? cat)
     {
         if (cat != null && cat.DensityKgPerM3 > 100.0)
         {
@@ -245,11 +261,11 @@ public static partial class StructuralAnalysisEngine
         return block.IsRalmebex ? 600.0 : 1400.0;
     }
 
-    private static double GetCompressiveStrength(BlockModel block, BlockCatalogItem? cat)
+    private static double GetBlockCompressiveStrengthMPa(BlockModel block, BlockCatalogItem? cat)
     {
         // && binds tighter than ||. Legacy non-RALMEBEX blocks get 3.6 either with no catalog entry, or
         // with an entry near 1.5 MPa (±0.05) and density ≥ 1100.
-        if (!block.IsRalmebex && block.BlockSystem == WallBlockSystem.Legacy && (cat == null || Math.Abs(cat.CompressiveStrengthMPa - 1.5) < 0.05 && cat.DensityKgPerM3 >= 1100.0))
+        if (!block.IsRalmebex && block.BlockSystem == WallBlockSystem.MegaBlock && (cat == null || Math.Abs(cat.CompressiveStrengthMPa - 1.5) < 0.05 && cat.DensityKgPerM3 >= 1100.0))
         {
             return 3.6;
         }
@@ -262,11 +278,11 @@ public static partial class StructuralAnalysisEngine
         return block.IsRalmebex ? 1.5 : 3.6;
     }
 
-    private static double GetTensileStrength(BlockModel block, BlockCatalogItem? cat)
+    private static double GetBlockTensileStrengthMPa(BlockModel block, BlockCatalogItem? cat)
     {
         // Same rule for tension: an entry near 0.22 MPa (±0.02) with density ≥ 1100, or no entry,
         // gives 0.42.
-        if (!block.IsRalmebex && block.BlockSystem == WallBlockSystem.Legacy && (cat == null || Math.Abs(cat.TensileStrengthMPa - 0.22) < 0.02 && cat.DensityKgPerM3 >= 1100.0))
+        if (!block.IsRalmebex && block.BlockSystem == WallBlockSystem.MegaBlock && (cat == null || Math.Abs(cat.TensileStrengthMPa - 0.22) < 0.02 && cat.DensityKgPerM3 >= 1100.0))
         {
             return 0.42;
         }
@@ -293,7 +309,11 @@ public static partial class StructuralAnalysisEngine
         return (bottom, bottom + height, height);
     }
 
-    private static List<(BlockModel, double Along, double Extent, BlockCatalogItem? Cat)> CollectBlockSpans(LineModel line, List<BlockModel> blocks,
+    private static (double Z0, double Z1, double H) GetCourseStructureBounds(LineModel line, int course, double fallbackHeight) => GetCourseBounds(line, course, fallbackHeight);
+
+    private static (double Z0, double Z1, double H) GetCourseElevationMm(LineModel line, int course, double fallbackHeight) => GetCourseBounds(line, course, fallbackHeight);
+
+    private static List<(BlockModel, double Along, double Extent, BlockCatalogItem? Cat)> AssignBlocksAlongWall(LineModel line, List<BlockModel> blocks,
         BlockCatalogService catalog, string wallLabel, double dirX, double dirY, double normalX, double normalY, double startX, double startY, double wallLength,
         double fallbackCourseHeight, int totalCourses, BuildingStructuralReport report, out List<(int Course, double Along)> unbondedSeamZones)
     {
@@ -351,7 +371,7 @@ public static partial class StructuralAnalysisEngine
                 spanStart = Math.Clamp(minAlong, 0.0, wallLength);
                 spanEnd = Math.Clamp(maxAlong, 0.0, wallLength);
             }
-            else if (block.Shape == BlockShapeType.Standard && block.HasAngledCut)
+            else if (block.Shape == BlockShapeType.Regular && block.HasAngledCut)
             {
                 var minAlong = double.MaxValue;
                 var maxAlong = double.MinValue;
@@ -517,6 +537,10 @@ public static partial class StructuralAnalysisEngine
         return spans;
     }
 
+    private static double CalculateFootprintAreaM2(List<LineModel> lines) => EstimateEnclosedArea(lines);
+
+    private static double CalculateSequenceAreaM2(List<LineModel> lines) => EstimateEnclosedArea(lines);
+
     private static double EstimateEnclosedArea(List<LineModel> lines)
     {
         var segments = BuildBracingSegments(lines);
@@ -647,7 +671,7 @@ public static partial class StructuralAnalysisEngine
         return false;
     }
 
-    private static Dictionary<Guid, double> DistributeFloorLoad(List<LineModel> lines, double targetTotal, ProjectStructuralSettings settings,
+    private static Dictionary<Guid, double> ComputeWallSpatialLoadShares(List<LineModel> lines, double targetTotal, ProjectStructuralSettings settings,
         Dictionary<Guid, WallStructuralRole>? wallRoles = null)
     {
         var result = new Dictionary<Guid, double>();
@@ -750,7 +774,7 @@ public static partial class StructuralAnalysisEngine
         return result;
     }
 
-    private static double GetTributaryWidth(double wallLength, double span, FloorSlabType slabType)
+    internal static double GetTributaryWidth(double wallLength, double span, FloorSlabType slabType)
     {
         if (slabType == FloorSlabType.MonolithicConcrete)
         {
@@ -809,7 +833,10 @@ public static partial class StructuralAnalysisEngine
         return nearest / 1000.0;
     }
 
-    private static double GetClearHeightAt(LineModel line, double along, int course, double fallbackCourseHeight)
+    private static double GetStructuralBoundaryCoverage(double originX, double originY, double dirX, double dirY, Guid excludedLineId, List<BracingSegment> segments)
+        => CastRayToNearestSegment(originX, originY, dirX, dirY, excludedLineId, segments);
+
+    private static double GetMasonryHeightAboveMeters(LineModel line, double along, int course, double fallbackCourseHeight)
     {
         var (bottom, _, height) = GetCourseBounds(line, course, fallbackCourseHeight);
         if (line.Openings == null)
@@ -836,6 +863,6 @@ public static partial class StructuralAnalysisEngine
         }
 
         var (bottom, top, _) = GetCourseBounds(line, course, fallbackCourseHeight);
-        return line.Openings.Any(opening => opening.OpeningType is "Window" or "Окно" && along > bottom + 150.0 && along < top - 800.0 && along >= opening.DistanceFromStart && along <= opening.DistanceFromStart + opening.Width);
+        return line.Openings.Any(opening => opening.Type == OpeningType.Window && along > bottom + 150.0 && along < top - 800.0 && along >= opening.DistanceFromStart && along <= opening.DistanceFromStart + opening.Width);
     }
 }

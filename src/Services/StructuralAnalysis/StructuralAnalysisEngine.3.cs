@@ -72,7 +72,7 @@ namespace DaltaZo.Services.StructuralAnalysis
         /// parts. It returns 1.0 with no openings, with a wall of 200 mm or less, or when every
         /// opening ends at or below the course bottom.
         /// </summary>
-        internal static double CalculateSeismicOpeningContinuityFactor(
+        internal static double ComputePierLoadConcentration(
             LineModel structure,
             double wallLength,
             double segmentStart,
@@ -248,7 +248,7 @@ namespace DaltaZo.Services.StructuralAnalysis
         /// course top and whose bearing zone overlaps the segment by more than 8 mm. Without one,
         /// stress stays 0 and deflection stays at 1.35 × globalRigidity.
         /// </summary>
-        private static bool TryGetCantileverData(
+        internal static bool CheckLocalBearing(
             LineModel structure,
             List<(BlockModel Block, double Start, double End, BlockCatalogItem Catalog)> blockProjections,
             double segmentStart, double segmentEnd, int currentIndex, int totalCourses, double courseHeight,
@@ -350,7 +350,7 @@ namespace DaltaZo.Services.StructuralAnalysis
         /// <summary>
         /// Поиск проема, у которого подоконник или верх совпадает с текущим рядом кладки вблизи границ участка.
         /// </summary>
-        private static bool TryGetBoundaryOpeningPlateParameters(LineModel structure, double segmentStart, double segmentEnd, int currentIndex, double courseHeight, out double openingEdge, out double edgeElevation, out int sideDirection)
+        private static bool IsAtOpeningCorner(LineModel structure, double segmentStart, double segmentEnd, int currentIndex, double courseHeight, out double openingEdge, out double edgeElevation, out int sideDirection)
         {
             openingEdge = 0; edgeElevation = 0; sideDirection = -1;
             if (structure.Openings == null) {
@@ -388,7 +388,7 @@ namespace DaltaZo.Services.StructuralAnalysis
             return false;
         }
 
-        private static bool TryGetContinuityOpeningParameters(LineModel structure, double rangeStart, double rangeEnd, int currentIndex, double courseHeight)
+        internal static bool HasLocalBedJointReinforcement(LineModel structure, double rangeStart, double rangeEnd, int currentIndex, double courseHeight)
         {
             if (structure.Openings == null) {
                 return false;
@@ -400,7 +400,7 @@ namespace DaltaZo.Services.StructuralAnalysis
             return structure.Openings.Any(o => o.Elevation < courseTop && o.Elevation + o.Height > courseTop - courseSpan && o.DistanceFromStart < rangeEnd && o.DistanceFromStart + o.Width > rangeStart);
         }
 
-        private static double ApplyOpeningReachToSpan(LineModel structure, double baseReach, int currentIndex, double courseHeight)
+        internal static double GetShearResistingLengthMm(LineModel structure, double baseReach, int currentIndex, double courseHeight)
         {
             if (structure.Openings == null || structure.Openings.Count == 0) {
                 return baseReach;
@@ -416,16 +416,16 @@ namespace DaltaZo.Services.StructuralAnalysis
             return Math.Max(400, baseReach - openingWidths);
         }
 
-        private static List<LineModel> CollectActiveStructuralWallLines(ProjectDocument doc)
+        private static List<LineModel> CompileStructuralWallCollection(ProjectDocument doc)
         {
-            return CollectActiveStructuralWallLines(doc, out _);
+            return GetLinesWithRoles(doc, out _);
         }
 
         /// <summary>
         /// Merges masonry walls from free lines and contours, keeping the first line seen per Id,
         /// then assigns each a role.
         /// </summary>
-        internal static List<LineModel> CollectActiveStructuralWallLines(ProjectDocument doc, out Dictionary<Guid, WallStructuralRole> structuralRoles)
+        internal static List<LineModel> GetLinesWithRoles(ProjectDocument doc, out Dictionary<Guid, WallStructuralRole> structuralRoles)
         {
             var lines = new List<LineModel>();
             var paths = new HashSet<Guid>();
@@ -555,7 +555,7 @@ namespace DaltaZo.Services.StructuralAnalysis
         /// even when this returns false. The branches are tried in order: supported block, belt,
         /// reinforced block over a direct cover.
         /// </summary>
-        private static bool TryGetStandardBlockParameters(
+        internal static bool CheckLintel(
             LineModel structure,
             BlockModel block,
             BlockCatalogItem? cat,

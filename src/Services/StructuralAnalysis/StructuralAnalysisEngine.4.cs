@@ -13,7 +13,7 @@ namespace DaltaZo.Services.StructuralAnalysis
         /// <summary>
         /// Определяет для блока максимальный коэффициент использования, определяющий фактор и расчётную зону.
         /// </summary>
-        private static void ApplyEscSeverityOverride(BlockStressResult result, bool isForcedLintelZone, double forcedLintelSpanHeightMm, bool isLintelZone, bool useSpanDeflectionCalc, bool isTransferBeamKind, bool isPanelBeamKind, bool isSideColumnKind, string lintelZeroDivRecommendation)
+        internal static void EnrichWithSummaryFields(BlockStressResult result, bool isForcedLintelZone, double forcedLintelSpanHeightMm, bool isLintelZone, bool useSpanDeflectionCalc, bool isTransferBeamKind, bool isPanelBeamKind, bool isSideColumnKind, string lintelZeroDivRecommendation)
         {
             double maxUtil = result.CompressionRatio;
             string gov = IntegratedStressStrings.Common_StressComprKey;
@@ -82,7 +82,7 @@ namespace DaltaZo.Services.StructuralAnalysis
         /// Проверяет рассчитанный блок на критические зоны перегрузки и размещает 
         /// 3D-маркеры (плавающие мишени в 3D-сцене) непосредственно на обнаруженных опасных точках.
         /// </summary>
-        private static void ExtractCriticalHotspotsAndMarkers(BuildingStructuralReport report, LineModel line, BlockModel block, BlockStressResult result, string wallMark,
+        private static void AccumulateBlockReport(BuildingStructuralReport report, LineModel line, BlockModel block, BlockStressResult result, string wallMark,
             double weldZoneSleeve, double weldZoneTie, double axisStartX, double axisStartY, double axisEndX, double axisEndY,
             double xLeftSleeve, double xRightSleeve, double singleBlockHeight, bool isPierZone, double pierWidthMm,
             bool isTensionZone, double crackStartX, double crackStartZ, int crackDirectionSign,
@@ -234,7 +234,7 @@ namespace DaltaZo.Services.StructuralAnalysis
         /// <summary>
         /// Валидирует соблюдение проектных норм RALMEBEX и формирует инженерные рекомендации.
         /// </summary>
-        private static void ValidateProjectAndStackCompliance(ProjectDocument project, ProjectStructuralSettings settings, BuildingStructuralReport report)
+        internal static void CheckDeviceLoadCompliance(ProjectDocument project, ProjectStructuralSettings settings, BuildingStructuralReport report)
         {
             List<LineModel> analyzedWalls = CompileStructuralWallCollection(project);
             // The unbraced wall limit depends on seismic intensity: 9 m at 8 and above, 12 m at
@@ -273,7 +273,7 @@ namespace DaltaZo.Services.StructuralAnalysis
                 // wall. It does so only with foam joints or the fibreglass bed-joint grid.
                 if (analyzedWall.TryGetArcMetrics(out ArcCircleMetrics arcMetrics) && arcMetrics.Radius < analyzedWall.Thickness * 3.0)
                 {
-                    if (settings.JointType == MortarJointType.PolyurethaneFoam || settings.HorizontalRebarRule == BondLayGridMinStep.F50_FiberGlass)
+                    if (settings.JointType == MortarJointType.PolyurethaneFoam || (settings.HorizontalRebarRule != BedJointRebarRule.None && settings.HorizontalRebarKind == RebarMaterialKind.FiberglassComposite))
                     {
                         report.Recommendations.Add(new EngineeringRecommendation
                         {

@@ -10,7 +10,7 @@ namespace DaltaZo.Services.StructuralAnalysis;
 
 public static partial class StructuralAnalysisEngine
 {
-    private static string FormatGoverningDetail(BlockStressResult r)
+    internal static string GetStressLevelDescriptor(BlockStressResult r)
     {
         var gov = r.GoverningFactorName;
         if (gov is not null)
@@ -61,7 +61,7 @@ public static partial class StructuralAnalysisEngine
             r.CompressiveStressMPa, r.AllowableCompressionMPa, AppLanguageManager.Instance.GetString(AppStringKeys.MU65), r.BucklingPhi);
     }
 
-    internal static List<(double CenterlineX, List<LineModel> Lines)> ClusterLinesByCenterline(
+    internal static List<(double CenterlineX, List<LineModel> Lines)> GroupWallsByStorevey(
         List<LineModel> rearDeckLines,
         Dictionary<Guid, List<BlockModel>> lineBlockMap)
     {
@@ -72,7 +72,7 @@ public static partial class StructuralAnalysisEngine
             if (!lineBlockMap.TryGetValue(line.Id, out var blocks) || blocks.Count == 0) continue;
             // The centreline is the smallest block CenterX on the line; the list is then sorted so
             // clusters form left to right.
-            linesWithX.Add((line, blocks.Min(b => b.CenterX)));
+            linesWithX.Add((line, blocks.Min(b => b.Position.Z)));
         }
         linesWithX.Sort((a, b) => a.CenterlineX.CompareTo(b.CenterlineX));
 
@@ -91,7 +91,7 @@ public static partial class StructuralAnalysisEngine
         return clusters;
     }
 
-    internal static void DistributeRearDeckForcesToSupportBeams(
+    internal static void PropagateWallDemandsDownward(
         List<LineModel> rearDeckLines,
         List<LineModel> supportBeamLines,
         Dictionary<Guid, WallStructuralRole> roleMap,
@@ -182,7 +182,7 @@ public static partial class StructuralAnalysisEngine
         // Spread the unmatched force over all support beam candidates.
         if (totalPointForce > 0.1)
         {
-            var totalArea = Math.Max(1, supportBeamCandidates.Sum(l => l.Area));
+            var totalArea = Math.Max(1, supportBeamCandidates.Sum(l => Math.Max(0.5, l.WallSpanLength / 1000.0)));
             foreach (var sbLine in supportBeamCandidates)
             {
                 if (sbLine.StartNode == null || sbLine.EndNode == null) continue;
@@ -217,7 +217,7 @@ public static partial class StructuralAnalysisEngine
             var midX = (rdStart.X + rdEnd.X) * 0.5;
             var midY = (rdStart.Y + rdEnd.Y) * 0.5;
             // The rear deck's midpoint must lie within the half-width band of the beam segment.
-            if (PointToSegmentDistanceSquared(midX, midY, sbStart.X, sbStart.Y, sbEnd.X, sbEnd.Y) > templateHalfWidth * templateHalfWidth)
+            if (GetPointToSegmentDistanceSquared(midX, midY, sbStart.X, sbStart.Y, sbEnd.X, sbEnd.Y) > templateHalfWidth * templateHalfWidth)
                 return 0;
 
             var pStart = (rdStart.X - sbStart.X) * sbDirX + (rdStart.Y - sbStart.Y) * sbDirY;
@@ -283,7 +283,7 @@ public static partial class StructuralAnalysisEngine
                 // Allows samples up to 100 mm past either beam end.
                 if (longitudinalB < -100 || longitudinalB > sbSpanLen + 100)
                     continue;
-                if (PointToSegmentDistanceSquared(sampleA.X, sampleA.Y, sbStart.X, sbStart.Y, sbEnd.X, sbEnd.Y) > templateHalfWidth * templateHalfWidth)
+                if (GetPointToSegmentDistanceSquared(sampleA.X, sampleA.Y, sbStart.X, sbStart.Y, sbEnd.X, sbEnd.Y) > templateHalfWidth * templateHalfWidth)
                     continue;
 
                 sum += dt;

@@ -12,7 +12,7 @@ namespace DaltaZo.Services.StructuralAnalysis;
     public static partial class StructuralAnalysisEngine
     {
 
-        internal static Dictionary<Guid, WallSpatialMetrics> ComputeWallSpatialMetrics(List<LineModel> lines, Dictionary<Guid, List<BlockModel>> blocksByLine, Dictionary<Guid, double> tributaryWidthByLine, ProjectStructuralSettings settings, double floorLoadKnPerM2
+        internal static Dictionary<Guid, WallSpatialMetrics> ComputeSpatialMetrics(List<LineModel> lines, Dictionary<Guid, List<BlockModel>> blocksByLine, Dictionary<Guid, double> tributaryWidthByLine, ProjectStructuralSettings settings, double floorLoadKnPerM2
             , double seismicCoefficient, BuildingStructuralReport report, Dictionary<Guid, WallStructuralRole> wallRoles)
         {
             Dictionary<Guid, WallSpatialMetrics> result = new Dictionary<Guid, WallSpatialMetrics>();
@@ -95,7 +95,7 @@ namespace DaltaZo.Services.StructuralAnalysis;
                         continue;
                     }
 
-                    List<(double OffsetMm, double PointX, double PointY, bool IsTransverse, bool IsSkewOrCurved)> junctions = FindJunctionPoints(wall, isArc, arcMetrics, start, dirX, dirY, wallLen_mm, other, otherStart, otherEnd);
+                    List<(double OffsetMm, double PointX, double PointY, bool IsTransverse, bool IsSkewOrCurved)> junctions = EnumerateWallContacts(wall, isArc, arcMetrics, start, dirX, dirY, wallLen_mm, other, otherStart, otherEnd);
                     int i = 0;
                     for (int count = junctions.Count; i < count; i++)
                     {
@@ -166,8 +166,8 @@ namespace DaltaZo.Services.StructuralAnalysis;
                 {
                     foreach (BlockModel block in wallBlocks)
                     {
-                        double density = dwd(block, catalog.MatchBlockModel(block));
-                        double volume = dwd(block) / 1000.0 * (block.Width / 1000.0) * (block.Height / 1000.0);
+                        double density = GetBlockDensityKgPerM3(block, catalog.MatchBlockModel(block));
+                        double volume = GetBlockLengthMm(block) / 1000.0 * (block.Width / 1000.0) * (block.Height / 1000.0);
                         // Weight is volume × density × 9.81, with the final /1000 scaling N to kN.
                         selfWeightKn += volume * density * 9.81 / 1000.0;
                     }
@@ -293,7 +293,7 @@ namespace DaltaZo.Services.StructuralAnalysis;
             return result;
         }
 
-        private static List<(double OffsetMm, double PointX, double PointY, bool IsTransverse, bool IsSkewOrCurved)> FindJunctionPoints(LineModel wall, bool isArc, ArcCircleMetrics arcMetrics, NodeModel wallStart
+        private static List<(double OffsetMm, double PointX, double PointY, bool IsTransverse, bool IsSkewOrCurved)> EnumerateWallContacts(LineModel wall, bool isArc, ArcCircleMetrics arcMetrics, NodeModel wallStart
             , double dirX, double dirY, double wallLen_mm, LineModel other, NodeModel otherStart, NodeModel otherEnd)
         {
             List<(double OffsetMm, double PointX, double PointY, bool IsTransverse, bool IsSkewOrCurved)> list = new List<(double OffsetMm, double PointX, double PointY, bool IsTransverse, bool IsSkewOrCurved)>();
@@ -460,8 +460,8 @@ namespace DaltaZo.Services.StructuralAnalysis;
                 return (inter_x, inter_y);
             }
 
-            double offsetI = dwd(line_i);
-            double offsetJ = dwd(line_j);
+            double offsetI = GetWallCenterlineOffset(line_i);
+            double offsetJ = GetWallCenterlineOffset(line_j);
             // Each centreline is shifted along its normal (uy, -ux) by its own offset, and the
             // shifted lines are intersected. t is the distance along wall i from its shifted point
             // to the crossing.
@@ -509,7 +509,7 @@ namespace DaltaZo.Services.StructuralAnalysis;
 
             return false;
         }
-        internal static double EstimateLintelDemand(LineModel line, double lintelDepthMm, double fallbackUnitMm, double storey_count, double loadFactor, out double overloadExcess, double capacity)
+        internal static double ComputePierRockingStressMPa(LineModel line, double lintelDepthMm, double fallbackUnitMm, double storey_count, double loadFactor, out double overloadExcess, double capacity)
         {
             overloadExcess = 0.0;
             // Depths outside (80, 1400] mm return 0 with no overload.
@@ -564,5 +564,9 @@ namespace DaltaZo.Services.StructuralAnalysis;
                 get => _lineId;
                 init => _lineId = value;
             }
+
+            public bool Equals(WallRestraintInfo other) =>
+                _lineId == other._lineId && _lengthMm.Equals(other._lengthMm) && _startValue.Equals(other._startValue)
+                && _endValue.Equals(other._endValue) && _factor.Equals(other._factor);
         }
     }

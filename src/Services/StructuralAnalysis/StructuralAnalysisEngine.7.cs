@@ -8,17 +8,17 @@ public static partial class StructuralAnalysisEngine
     /// <summary>
     /// LineId ties this segment back to its wall line.
     /// </summary>
-    internal readonly record struct LineSegment2D(Guid LineId, double X1, double Y1, double X2, double Y2);
+    internal readonly record struct BracingSegment(Guid LineId, double X1, double Y1, double X2, double Y2);
 }
 
 public class CriticalHazardMarker3D
 {
-    public HazardMarkerKind Kind { get; init; }
-    public StressSeverity Severity { get; init; }
-    public Point3D StartPoint { get; init; }
-    public Point3D EndPoint { get; init; }
-    public double RadiusOrThicknessMm { get; init; } = 28.0;
-    public string Description { get; init; } = string.Empty;
+    public HazardMarkerKind Kind { get; set; }
+    public StressSeverity Severity { get; set; }
+    public Point3D StartPoint { get; set; }
+    public Point3D EndPoint { get; set; }
+    public double RadiusOrThicknessMm { get; set; } = 28.0;
+    public string Description { get; set; } = string.Empty;
 }
 
 public class WallSpatialMetrics

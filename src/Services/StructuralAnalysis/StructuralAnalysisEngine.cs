@@ -24,7 +24,7 @@ namespace DaltaZo.Services.StructuralAnalysis
             // there are no walls or blocks.
             report.MaterialSummary = RebarLayoutGenerator.GenerateProjectRebar(project);
 
-            var walls = GetLinesWithRoles(project, out var wallRolesByLineId).Where(l => l.Type == LineType.Wall).ToList();
+            var walls = GetLinesWithRoles(project, out var wallRolesByLineId).Where(l => !l.IsAuxiliary).ToList();
             var blocks = project.Blocks ?? new System.Collections.ObjectModel.ObservableCollection<BlockModel>();
 
             if (walls.Count == 0 || blocks.Count == 0)
@@ -406,7 +406,7 @@ namespace DaltaZo.Services.StructuralAnalysis
                                     bool isAtFreeEnd = (startIsFree && blStart <= line.Thickness + 40.0)
                                         || (endIsFree && blEnd >= wallLength - line.Thickness - 40.0);
                                     bool isOpeningCourse = line.Openings != null
-                                        && line.Openings.Any(op => op.SillHeight < courseTopMm && op.SillHeight + op.Height > courseBaseMm);
+                                        && line.Openings.Any(op => op.Elevation < courseTopMm && op.Elevation + op.Height > courseBaseMm);
 
                                     // 1 at the wall base, falling to a minimum of 0.05 near the
                                     // top.
@@ -517,7 +517,7 @@ namespace DaltaZo.Services.StructuralAnalysis
                                         || HasLocalBedJointReinforcement(line, blStart, blEnd, block.CourseIndex, courseHeightMm);
                                     double jointReinforcementShearMPa = 0;
                                     double jointReinforcementTensileMPa = 0;
-                                    if (isBedJointReinforced && settings.HorizontalRebarRule != HorizontalRebarRule.None)
+                                    if (isBedJointReinforced && settings.HorizontalRebarRule != BedJointRebarRule.None)
                                     {
                                         double reinforcedCourseHeightMm = line.GetCourseHeight(block.CourseIndex) > 0 ? line.GetCourseHeight(block.CourseIndex) : courseHeightMm;
                                         // For example, two 8 mm bars give 2 * 50.3 = 100.5 mm².

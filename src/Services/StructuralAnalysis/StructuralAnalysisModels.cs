@@ -9,6 +9,7 @@ public class BlockStressResult
     public required BlockModel Block { get; init; }
     public string WallMark { get; set; } = string.Empty;
     public WallStructuralRole WallRole { get; set; }
+    public string StoreyName { get; set; } = string.Empty;
 
     // Расчетные напряжения
     public double CompressiveStressMPa { get; set; }

@@ -7,5 +7,7 @@ public enum WallStructuralRole
 {
     ExteriorLoadBearing,
     LoadBearingPartition,
-    NonBearingPartition
+    NonBearingPartition,
+    // A curtain wall carries no load from above: the non-bearing partition.
+    Curtain = NonBearingPartition
 }
