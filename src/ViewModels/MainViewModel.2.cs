@@ -11,16 +11,16 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using DaltaZo.Constants;
-using DaltaZo.Core.Commands;
-using DaltaZo.Core.Export;
+// using DaltaZo.Core.Commands; (namespace not in the sources; nothing of it is used)
+// using DaltaZo.Core.Export; (namespace not in the sources; nothing of it is used)
 using DaltaZo.Core.Models;
 using DaltaZo.Models;
 using DaltaZo.Services;
 using DaltaZo.Services.Persistence;
-using DaltaZo.Services.Warehouse;
+// using DaltaZo.Services.Warehouse; (namespace not in the sources; nothing of it is used)
 using DaltaZo.Views;
 using DaltaZo.Views.Inspector;
-using DrawingCommands = DaltaZo.Core.Commands;
+// using DrawingCommands = DaltaZo.Core.Commands; (namespace not in the sources; nothing of it is used)
 
 namespace DaltaZo.ViewModels {
     public partial class MainViewModel : ObservableObject {
@@ -28,6 +28,7 @@ namespace DaltaZo.ViewModels {
         private double _doorWidth = 1000;
 
         [ObservableProperty]
+        [NotifyPropertyChangedFor(nameof(Project), nameof(Planes), nameof(ProjectName))]
         private ProjectDocument currentProject = new();
 
         [ObservableProperty]
@@ -78,8 +79,8 @@ namespace DaltaZo.ViewModels {
         private readonly ObservableCollection<string> insertCatalogNames = new();
         private readonly ObservableCollection<int> insertCatalogLengths = new();
 
-        [ObservableProperty]
-        private int insertBlockLength = 400;
+        // insertBlockLength is declared once, as a double (cut lengths are fractional), in
+        // MainViewModel.Properties.cs with this initial value of 400.
 
         [ObservableProperty]
         private double lintelLength = 1200;
@@ -550,7 +551,7 @@ namespace DaltaZo.ViewModels {
         /// </summary>
         private static Rect3D GetBlockBounds(BlockModel b) {
             var size = CornerCutService.GetBlockLocalSizeXY(b);
-            double LL = size.LX, WW = size.LY;
+            double LL = size.SizeX, WW = size.SizeY;
             // A non-positive height falls back to the standard course height.
             double hh = b.Height > 0 ? b.Height : ProjectConstants.CourseHeight;
 

@@ -10,7 +10,7 @@ using DaltaZo.Models;
 using DaltaZo.Services;
 using DaltaZo.Services.Export;
 using DaltaZo.Services.Persistence;
-using DaltaZo.Services.Constructor3D;
+// using DaltaZo.Services.Constructor3D; (namespace not in the sources; nothing of it is used)
 using DaltaZo.Views;
 using DaltaZo.Constants;
 using System.IO;
@@ -747,8 +747,8 @@ namespace DaltaZo.ViewModels
             IsAutoRebuild = false; SaveStateForUndo(); block.IsLocked = true;
             if (!CurrentProject.CustomBlocks.Contains(block)) CurrentProject.CustomBlocks.Add(block);
             var dims = CornerCutService.GetBlockLocalSizeXY(block); 
-            double w = dims.Width; 
-            double l = dims.Length;
+            double w = dims.SizeX; 
+            double l = dims.SizeY;
             double angleRad = block.RotationZ * Math.PI / 180.0;
             double dx = (w / 2.0) * Math.Cos(angleRad) - (l / 2.0) * Math.Sin(angleRad);
             double dy = (w / 2.0) * Math.Sin(angleRad) + (l / 2.0) * Math.Cos(angleRad);
