@@ -1340,4 +1340,10 @@ public class LineModel : INotifyPropertyChanged
             return new Point((StartNode.X + EndNode.X) * 0.5, (StartNode.Y + EndNode.Y) * 0.5);
         }
     }
+
+    /// <summary>
+    /// Auxiliary lines are construction lines; every other line is a wall.
+    /// </summary>
+    [JsonIgnore]
+    public LineType LineType => IsAuxiliary ? LineType.Construction : LineType.Wall;
 }
