@@ -26,7 +26,10 @@ public enum WallBlockSystem
     Ralmebex,
     BalconyRailing,
     // The large-format series under the name the contour inspector uses.
-    Series400 = MegaBlock
+    Series400 = MegaBlock,
+    // The standard (GOST) masonry block system under its older names.
+    Classic = MegaBlock,
+    Gost = MegaBlock
 }
 
 public enum MortarJointType
@@ -34,7 +37,8 @@ public enum MortarJointType
     CementSandMortar,
     ThinBedMineralGlue,
     PolyurethaneFoam,
-    CustomCompound
+    CustomCompound,
+    CementSand = CementSandMortar
 }
 
 public enum RebarMaterialKind
