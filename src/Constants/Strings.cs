@@ -118,5 +118,12 @@ namespace DaltaZo.Constants
         public const string RootInstalledEnd = " мм, обрезок ";
         public const string RootCutLabel = ": обрезок ";
         public const string RootEnd = " мм";
+
+        // Размеры прямоугольника на плане
+        public const string Canvas_LabelWidth = "Ш: ";
+        public const string Canvas_LabelHeight = "В: ";
+        public const string Canvas_LabelX = " × ";
+        public const string Canvas_LabelBrkt = "[";
+        public const string Canvas_LabelBrktRight = "]";
     }
 }

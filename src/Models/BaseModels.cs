@@ -12,7 +12,7 @@ public enum AngledJointStrategy {
 	None = Standard90
 }
 
-public enum AngularConstraint { None, Horizontal, Vertical }
+public enum AngularConstraint { None, Horizontal, Vertical, Oblique = None }
 
 public enum BalconyRailingStyle {
 	MetalBalusters,

@@ -313,4 +313,8 @@ public partial class ContourModel : ObservableObject
     }
 
     public bool ContainsLine(LineModel line) => line != null && Lines.Any(l => l != null && l.Id == line.Id);
+
+    /// <summary>Any contour but the outer walls (type 1).</summary>
+    [JsonIgnore]
+    public bool IsInnerContour => ContourType >= 2;
 }

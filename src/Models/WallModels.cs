@@ -29,7 +29,9 @@ public enum WallBlockSystem
     Series400 = MegaBlock,
     // The standard (GOST) masonry block system under its older names.
     Classic = MegaBlock,
-    Gost = MegaBlock
+    Gost = MegaBlock,
+    // Ralmebex under the short name the 2D plan uses.
+    RC = Ralmebex
 }
 
 public enum MortarJointType

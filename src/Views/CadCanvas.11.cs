@@ -13,6 +13,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Media3D;
+using AngularType = DaltaZo.Models.AngularConstraint;
 
 namespace DaltaZo.Views;
 

@@ -10,6 +10,7 @@ using DaltaZo.Core.Models;
 using DaltaZo.Helpers;
 using DaltaZo.Models;
 using DaltaZo.ViewModels;
+using BlockSystem = DaltaZo.Models.WallBlockSystem;
 
 namespace DaltaZo.Views
 {

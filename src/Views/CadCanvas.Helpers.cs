@@ -27,7 +27,8 @@ namespace DaltaZo.Views
         private double MagneticRadiusMm => 12.0 / avd;
         /// <summary>A free point snaps to the project grid.</summary>
         private static double Sn(double value) => SnapDistanceToGrid(value);
-        private static double SnapToGrid(double value) => SnapDistanceToGrid(value);
+        /// <summary>Dimension values and offsets are kept to whole millimetres.</summary>
+        private static double SnapToGrid(double value) => Math.Round(value);
         /// <summary>Typed and dragged lengths are kept to 0.1 mm and whole millimetres.</summary>
         private static double GetSnappedInput(double value) => Math.Round(value, 1);
         private static double axn(double value) => Math.Round(value, 1);
@@ -52,20 +53,7 @@ namespace DaltaZo.Views
         private static List<LineModel> GetLinesForSagittaCheck(ProjectDocument project) =>
             GetLockedLines(project).Where(l => l.IsArc && l.Openings?.Count > 0).ToList();
 
-        /// <summary>Nodes, lines, openings and dimensions of the active plane (or without a plane).</summary>
-        private static bool IsItemOnActivePlane(object item, ProjectDocument project)
-        {
-            if (project == null || item == null) return true;
-            Guid active = GetActivePlaneId(project);
-            return item switch
-            {
-                NodeModel n => IsPlaneMatch(n.PlaneId, active, project),
-                LineModel l => IsPlaneMatch(l.PlaneId, active, project),
-                DimensionModel d => IsPlaneMatch(d.PlaneId, active, project),
-                OpeningModel o => GetLockedLines(project).Any(l => l.Openings?.Contains(o) == true && IsPlaneMatch(l.PlaneId, active, project)),
-                _ => true,
-            };
-        }
+        private static bool IsItemOnActivePlane(object item, ProjectDocument project) => item == null || IsOnActivePlane(item, project);
 
         private static bool IsSelectableInActivePlane(object item, ProjectDocument project) =>
             item is NodeModel or LineModel or OpeningModel or DimensionModel && IsItemOnActivePlane(item, project);
@@ -162,5 +150,393 @@ namespace DaltaZo.Views
             foreach (var line in project.Lines.Where(l => nodeIds.Contains(l.StartNodeId) || nodeIds.Contains(l.EndNodeId)))
                 line.RefreshArcCalculatedProperties();
         }
+
+        // ---- Render passes (OnRender) ----
+        private void axm(DrawingContext dc) => DrawContourAreaLabels(dc);
+        private void axm(DrawingContext dc, MainViewModel viewModel) => RenderArcToolPreview(dc, viewModel);
+        private void axn(DrawingContext dc, double width, double height) => DrawVerticalGuides(dc, width, height);
+        private void axm(DrawingContext dc, double width, double height) => RenderArcPreview(dc, _fleetingCursor.X, _fleetingCursor.Y);
+        private void axn(DrawingContext dc) => HandleDimensionToolInteraction(dc);
+        private void axo(DrawingContext dc) => DrawSnapMarker(dc);
+        private void axp(DrawingContext dc) => DrawAreaSelection(dc);
+
+        /// <summary>The grid step in use, written in the lower left corner.</summary>
+        private void axm(DrawingContext dc, double width, double height, double gridStep)
+        {
+            string text = (gridStep >= 1000 ? (gridStep / 1000).ToString("0.##") + " м" : gridStep.ToString("0") + " мм");
+            var ft = new FormattedText(text, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
+                new Typeface(DaltaZo.Core.Constants.AppConstants.FontFamilyLight), 11, Brushes.DimGray, VisualTreeHelper.GetDpi(this).PixelsPerDip);
+            double barLength = gridStep * avd;
+            var origin = new Point(12, height - 14);
+            var pen = new Pen(Brushes.DimGray, 1.2);
+            dc.DrawLine(pen, origin, new Point(origin.X + barLength, origin.Y));
+            dc.DrawLine(pen, new Point(origin.X, origin.Y - 4), new Point(origin.X, origin.Y + 4));
+            dc.DrawLine(pen, new Point(origin.X + barLength, origin.Y - 4), new Point(origin.X + barLength, origin.Y + 4));
+            dc.DrawText(ft, new Point(origin.X + barLength + 6, origin.Y - ft.Height / 2));
+        }
+
+        private static void axm(DrawingContext dc, Pen pen, List<Point> screenPoints) => DrawArcPolyline(dc, pen, screenPoints);
+        private void DrawPolyline(DrawingContext dc, Pen pen, IReadOnlyList<Point> screenPoints) => DrawArcPolyline(dc, pen, screenPoints);
+
+        // ---- Wall polygons on screen ----
+        private List<(double StartDist, double EndDist)> GetPolygonSegments(Wall2DPolygonInfo wp) => GetFreeIntervals(wp);
+        private StreamGeometry GetPolygonSegmentGeometry(Wall2DPolygonInfo wp, double startDist, double endDist) => BuildIntervalGeometry(wp, startDist, endDist);
+        private StreamGeometry BuildIntervalArcGeometry(Wall2DPolygonInfo wp, double startDist, double endDist) => BuildArcSegmentGeometry(wp, startDist, endDist);
+        private (Point SPlus, Point EPlus, Point EMinus, Point SMinus) GetStraightSegmentCorners(Wall2DPolygonInfo wp, double startDist, double endDist) => GetWorldRect(wp, startDist, endDist);
+        private void DrawPolygonSegmentStroke(DrawingContext dc, Pen pen, Wall2DPolygonInfo wp, double startDist, double endDist) => DrawWallSegmentFaces(dc, pen, wp, startDist, endDist);
+        private void DrawPolygonCenterline(DrawingContext dc, Pen pen, Wall2DPolygonInfo wp) => DrawWallAxis(dc, pen, wp);
+        private void DrawBalconyRailingPattern(DrawingContext dc, Wall2DPolygonInfo wp, Brush fill) => DrawSingleWallMesh(dc, wp, fill);
+        private void DrawConstraintBadge(DrawingContext dc, LineModel line, List<LineModel> lines, Point screenStart, Point screenEnd) => DrawAngularLabels(dc, line, lines, screenStart, screenEnd);
+        private static void DrawDoorSymbol(DrawingContext dc, OpeningModel door, Point screenStart, Point screenEnd) => DrawNormalHinge(dc, door, screenStart, screenEnd);
+
+        /// <summary>
+        /// Screen points of the arc of the given radius around the world centre, from the world
+        /// point start to the world point end, turning counter-clockwise when ccw is set.
+        /// </summary>
+        private List<Point> SampleArcFace(Point center, double radius, Point start, Point end, bool ccw, double sweep)
+        {
+            double a0 = Math.Atan2(start.Y - center.Y, start.X - center.X);
+            double a1 = Math.Atan2(end.Y - center.Y, end.X - center.X);
+            double span = a1 - a0;
+            if (ccw) { while (span < 0) span += TwoPi; } else { while (span > 0) span -= TwoPi; }
+            // The sweep given by the caller settles a full-turn ambiguity at coinciding ends.
+            if (Math.Abs(span) < 1e-9 && sweep > Math.PI) span = ccw ? TwoPi : -TwoPi;
+            int steps = Math.Clamp((int)Math.Ceiling(Math.Abs(span) / (Math.PI / 90)), 1, 360);
+            var points = new List<Point>(steps + 1) { ToScreen(start) };
+            for (int i = 1; i < steps; i++)
+            {
+                double a = a0 + span * i / steps;
+                points.Add(ToScreen(new Point(center.X + radius * Math.Cos(a), center.Y + radius * Math.Sin(a))));
+            }
+            points.Add(ToScreen(end));
+            return points;
+        }
+
+        private List<Point> BuildArcScreenPoints(Point center, double radius, Point start, Point end, bool ccw, double sweep) =>
+            SampleArcFace(center, radius, start, end, ccw, sweep);
+
+        /// <summary>An opening in an arc wall: the wall band over its span cleared, with jamb lines.</summary>
+        private void DrawPolygonIntegratedOpeningForArc(DrawingContext dc, MainViewModel viewModel, Wall2DPolygonInfo wp, OpeningModel op, Brush selectedBrush, Brush hoverBrush)
+        {
+            double start = Math.Clamp(op.DistanceFromStart, 0, wp.Length);
+            double end = Math.Clamp(op.DistanceFromStart + op.Width, 0, wp.Length);
+            if (end - start <= 0.5) return;
+            bool isHover = ReferenceEquals(avi, op);
+            bool isSelected = ReferenceEquals(viewModel.SelectedItem, op) || avm.Contains(op);
+            Brush fill = isSelected ? ProjectConstants.GetBrush(ProjectConstants.Color2DWallSelected, 95)
+                : (isHover ? ProjectConstants.GetBrush(ProjectConstants.Color2DWallHovered, 95) : Brushes.White);
+            dc.DrawGeometry(fill, null, BuildArcSegmentGeometry(wp, start, end));
+            var border = new Pen(isSelected ? selectedBrush : (isHover ? hoverBrush : Brushes.Black), (isSelected || isHover) ? 2.2 : 1.0);
+            dc.DrawLine(border, ToScreen(wp.GetPointAt(start, wp.OffsetPlus)), ToScreen(wp.GetPointAt(start, wp.OffsetMinus)));
+            dc.DrawLine(border, ToScreen(wp.GetPointAt(end, wp.OffsetPlus)), ToScreen(wp.GetPointAt(end, wp.OffsetMinus)));
+            double mid = (wp.OffsetPlus + wp.OffsetMinus) * 0.5;
+            if (op.Type == OpeningType.Door)
+                DrawDoorSymbol(dc, op, ToScreen(wp.GetPointAt(start, mid)), ToScreen(wp.GetPointAt(end, mid)));
+            else if (op.Type == OpeningType.Window)
+                DrawWallSegmentFaces(dc, new Pen(Brushes.DodgerBlue, 1.0), wp, start, end);
+        }
+
+        // ---- Snapping ----
+        private SnapResult axm(Point worldPoint, double scale, ProjectDocument project) => TryResolveSnapTarget(worldPoint, scale, project);
+        private SnapResult CalculateSnap(Point worldPoint, double scale, ProjectDocument project) => TryResolveSnapTarget(worldPoint, scale, project);
+        private SnapResult FindSnapCandidates(Point worldPoint, double scale, ProjectDocument project) => TryResolveSnapTarget(worldPoint, scale, project);
+        private SnapResult GetSnappedPoint(Point worldPoint, double scale, ProjectDocument project) => TryResolveSnapTarget(worldPoint, scale, project);
+        private SnapResult FindNearestSnap(Point worldPoint, double scale, ProjectDocument project) => TryResolveSnapTarget(worldPoint, scale, project);
+        private SnapResult GetSnapResult(Point worldPoint, Point previewPoint, ProjectDocument project) => TryResolveSnapTarget(worldPoint, avd, project);
+        private double _currentView => avd;
+        /// <summary>Offset of a dimension line through the point, square to start-end, on the grid.</summary>
+        private double GetSnappedPoint(Point start, Point end, Point point) => SnapToGrid(ComputePerpSignedOffset(start, end, point));
+
+        public DimensionAnchorInfo FindDimensionSnapAnchor(Point rawWorldPt, ProjectDocument project, DimensionAnchorInfo? firstAnchor) =>
+            FindDimensionSnapAnchor(rawWorldPt, avd, project, firstAnchor);
+
+        private Point? GetElementPoint(Guid elementId, ProjectDocument project, bool isStart, DimensionModel dimension, Dictionary<Guid, Wall2DPolygonInfo> wallPolygons) =>
+            GetDimensionAnchorPoint(elementId, project, isStart, dimension, wallPolygons);
+
+        public static bool IsPlaneMatch(Guid itemPlaneId, Guid? activePlaneId, ProjectDocument project) =>
+            IsPlaneMatch(itemPlaneId, activePlaneId ?? Guid.Empty, project);
+
+        // ---- Dimension chains and line removal ----
+        private void axm(DimensionModel dimension, ProjectDocument project, OpeningModel startOpening, LineModel startLine, OpeningModel endOpening, LineModel endLine, double dirX, double dirY, double delta) =>
+            ResizeChainBasedOnEditedDim(dimension, project, startOpening, startLine, endOpening, endLine, dirX, dirY, delta);
+        private void axm(DimensionModel dimension, ProjectDocument project, List<LineModel> lines, double dirX, double dirY, double delta) =>
+            ResizeChainBasedOnEditedElement(dimension, project, lines, dirX, dirY, delta);
+        private void OnDragDeleteWall(ProjectDocument project, LineModel line, bool updateClosedContours, LineModel replacement) =>
+            RemoveLineFromContent(project, line, updateClosedContours, replacement);
+        private void RemoveLineFromProject(ProjectDocument project, LineModel line, bool updateClosedContours, LineModel replacement) =>
+            RemoveLineFromContent(project, line, updateClosedContours, replacement);
+
+        private void axm(object item) => OnRequestDelete(item);
+
+        // ---- Walls ----
+        /// <summary>
+        /// A new wall between two nodes of the active plane, with the settings of the template
+        /// line (or of the first wall of the plane); elevations and links are refreshed.
+        /// </summary>
+        private LineModel CreateWall(NodeModel start, NodeModel end, LineModel templateLine)
+        {
+            var vm = DataContext as MainViewModel;
+            var project = vm?.CurrentProject;
+            if (project == null || start == null || end == null || start.Id == end.Id) return null;
+            if (Distance(new Point(start.X, start.Y), new Point(end.X, end.Y)) < 0.1) return null;
+            // The same two nodes are joined only once.
+            var existing = project.Lines.FirstOrDefault(l => (l.StartNodeId == start.Id && l.EndNodeId == end.Id) || (l.StartNodeId == end.Id && l.EndNodeId == start.Id));
+            if (existing != null) return existing;
+
+            var plane = start.Plane ?? vm.ActivePlane ?? project.GetActivePlane();
+            var line = new LineModel
+            {
+                StartNodeId = start.Id,
+                EndNodeId = end.Id,
+                StartNode = start,
+                EndNode = end,
+                PlaneId = plane.Id,
+                Plane = plane,
+            };
+            line.AttachedNodes.Add(start);
+            line.AttachedNodes.Add(end);
+            templateLine ??= GetActivePlaneLines(project).FirstOrDefault(IsWallTemplateCandidate);
+            if (templateLine != null) CopyBasePropertiesFromTemplate(templateLine, line);
+            project.Lines.Add(line);
+            project.RecalculatePlaneElevationsAndLeveling();
+            UpdateProjectGeometry(project);
+            vm.MarkAsModified();
+            return line;
+        }
+
+        private LineModel CreateLine(NodeModel start, NodeModel end, LineModel templateLine) => CreateWall(start, end, templateLine);
+        private LineModel AddLine(NodeModel start, NodeModel end, LineModel templateLine) => CreateWall(start, end, templateLine);
+
+        /// <summary>The wall settings: block system, thickness, alignment, courses, railing and side.</summary>
+        private static void CopyBasePropertiesFromTemplate(LineModel template, LineModel target)
+        {
+            if (template == null || target == null) return;
+            target.BlockSystem = template.BlockSystem;
+            target.Thickness = template.Thickness;
+            target.Alignment = template.Alignment;
+            target.CourseCount = template.CourseCount;
+            target.LevelingCourseHeight = template.LevelingCourseHeight;
+            target.IsAuxiliary = template.IsAuxiliary;
+            target.RailingStyle = template.RailingStyle;
+            target.RailingHeight = template.RailingHeight;
+            target.RailingRoofMode = template.RailingRoofMode;
+            target.CachedInwardSign = template.CachedInwardSign;
+        }
+
+        /// <summary>The wall settings and the horizontal/vertical constraint.</summary>
+        private static void CopyWallProperties(LineModel template, LineModel target)
+        {
+            CopyBasePropertiesFromTemplate(template, target);
+            if (template != null && target != null) target.AngularType = template.AngularType;
+        }
+
+        private static void TryCopyLineProperties(LineModel source, LineModel target) => CopyWallProperties(source, target);
+
+        // ---- Dimension editing ----
+        private void ResetTwoClickDimState() => ResetDimensionState();
+        private void ResetArcInput()
+        {
+            _activeArcValue = string.Empty;
+            _isInputModeSagitta = false;
+        }
+
+        private void OpenDimensionEditBoxInline(DimensionModel dimension)
+        {
+            if (_dimEditor == null) CreateDimInlineEditor();
+            ShowDimInlineEditor(dimension);
+        }
+        private void UpdateDimensionEditBoxPosition() => PositionDimInlineEditor();
+        private void ConfirmDimensionEditInline() => CommitDimInlineEditor();
+        private void CommitDimensionEdit() => CommitDimInlineEditor();
+        private void axr() => CommitDimInlineEditor();
+        private void CancelDimensionEdit()
+        {
+            if (_dimEditor != null) CancelDimInlineEditor();
+        }
+        private void FocusDimEditor() => FocusDimensionEditor();
+        private void DimEditor_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) => OnDimensionEditorLostFocus(sender, e);
+
+        /// <summary>The inline editor of a dimension no longer selected is closed with its value.</summary>
+        private void ClearServiceLineSelection()
+        {
+            if (_editingDimension != null) CommitDimInlineEditor();
+        }
+
+        /// <summary>Applies the dimension value that waited on the timer.</summary>
+        private void CommitPendingImperativeConstraint()
+        {
+            awt?.Stop();
+            var pending = awu;
+            awu = null;
+            if (pending != null && DataContext is MainViewModel vm && vm.CurrentProject != null)
+                ApplyImperativeDimension(pending, vm);
+        }
+
+        private void ApplyImperativeDimension(DimensionModel dimension, MainViewModel viewModel)
+        {
+            ApplyDimensionValue(dimension, viewModel);
+            viewModel.MarkAsModified();
+            InvalidateVisual();
+        }
+
+        /// <summary>Dimensions tied to the opening move along its wall with it.</summary>
+        private void ApplyOpeningShift(Guid openingId, LineModel line, double shift, ProjectDocument project) => ShiftDimensionsAlongLine(openingId, line, shift, project);
+        private void ShiftOpeningDimensions(Guid openingId, LineModel line, double shift, ProjectDocument project) => ShiftDimensionsAlongLine(openingId, line, shift, project);
+        private void ProcessFollowerDrag(Guid elementId, LineModel line, double shift, ProjectDocument project) => ShiftDimensionsAlongLine(elementId, line, shift, project);
+
+        /// <summary>Dimension ends are read again from the nodes, openings and wall faces they are tied to.</summary>
+        private void UpdateConnectedDimensions(ProjectDocument project) => RefreshDimensionPositions(project);
+        private void SyncAutoDimensionsForElement(object element, ProjectDocument project) => RefreshDimensionPositions(project);
+
+        // ---- Mouse: tools ----
+        /// <summary>The constraint, contour and remove-constraint modes take the click first.</summary>
+        private bool HandleRailsAndLinesCaptureClick(MainViewModel viewModel, Point worldPoint) => TryApplyConstraintOrTool(viewModel, worldPoint);
+        private void IsRemoveConstraintActiveAction(MainViewModel viewModel, Point worldPoint) => HandlePlaceNodeTool(viewModel, worldPoint);
+        private void CreateArc(MainViewModel viewModel, Point worldPoint) => HandleArcToolClick(viewModel, worldPoint);
+        private void CreateDimension(MainViewModel viewModel, Point worldPoint) => HandleDimensionClick(viewModel, worldPoint);
+        private void HandleSelectToolClick(MainViewModel viewModel, Point screenPoint, Point worldPoint) => HandleSelectToolMouseDown(viewModel, screenPoint, worldPoint);
+        private bool HandleDimArcKeyboard(MainViewModel viewModel, KeyEventArgs e) => HandleArcToolKey(viewModel, e);
+
+        /// <summary>The sagitta handle of a selected arc starts a bend drag.</summary>
+        private bool TryBeginHandleDrag(MainViewModel viewModel, Point screenPoint)
+        {
+            if (!TryBeginArcSagittaDrag(viewModel, screenPoint)) return false;
+            _jointPivot = _activeArcLine;
+            return true;
+        }
+
+        private void FinishJointPivotDrag()
+        {
+            EndArcSagittaDrag();
+            _jointPivot = null;
+        }
+
+        /// <summary>After an arc was bent: links, dimensions and room areas follow, and the layout when it rebuilds itself.</summary>
+        private void FinalizeArcEdit(MainViewModel viewModel, LineModel line)
+        {
+            var project = viewModel.CurrentProject;
+            if (project == null) return;
+            line?.RefreshArcCalculatedProperties();
+            UpdateProjectGeometry(project);
+            RefreshDimensionPositions(project);
+            RefreshContourAreas(project);
+            viewModel.MarkAsModified();
+            if (viewModel.IsAutoRebuild) viewModel.RebuildLayout();
+        }
+
+        /// <summary>
+        /// Mouse move without a button action: a bend drag, a move of the select tool, or the
+        /// previews of the drawing tools. The hovered element follows the snap.
+        /// </summary>
+        private bool HandleHoverActions(MainViewModel viewModel, Point worldPoint, MouseEventArgs e)
+        {
+            if (_jointPivot != null) return UpdateArcSagittaDrag(viewModel, worldPoint, e);
+            bool handled = HandleMovingLogic(viewModel, worldPoint, e);
+            if (!handled) avi = _snappedItem;
+            return handled;
+        }
+
+        private void HandleDragDimension(MainViewModel viewModel, Point worldPoint)
+        {
+            _fleetingCursor = worldPoint;
+            UpdateDimensionPreview(viewModel, worldPoint);
+        }
+
+        /// <summary>Bending the dragged arc through the cursor (the openings must still fit).</summary>
+        private bool HandleMovingLogic_DraggingLine(MainViewModel viewModel, Point worldPoint, MouseEventArgs e)
+        {
+            if (!StartMovingIfNeeded(viewModel, e)) return true;
+            var line = _draggingLine;
+            if (line.StartNode == null || line.EndNode == null) return true;
+            double sagitta = ArcGeometryHelper.ComputeSagittaFromThroughPoint(
+                new Point(line.StartNode.X, line.StartNode.Y), new Point(line.EndNode.X, line.EndNode.Y), worldPoint, 300.0);
+            if (line.ValidateAllOpeningsForSagitta(sagitta, line.CachedInwardSign, out _))
+            {
+                line.ArcSagitta = Math.Round(sagitta, 1);
+                UpdateProjectGeometry(viewModel.CurrentProject);
+            }
+            InvalidateVisual();
+            return true;
+        }
+
+        // ---- Mouse: moves of the select tool ----
+        /// <summary>
+        /// The grabbed node is the dragged node; the far nodes of the walls meeting it are kept
+        /// with their start positions.
+        /// </summary>
+        private void CaptureNodeAndConnectedWalls(NodeModel node, ProjectDocument project)
+        {
+            _draggedNode = node;
+            _wallNodesCaptured.Clear();
+            if (node == null || project == null) return;
+            _wallNodesCaptured[node.Id] = new Point(node.X, node.Y);
+        }
+
+        /// <summary>Start positions of the node and of the nodes tied to it by dimensions locked to it.</summary>
+        private void CaptureDragNodeOriginalPositions(NodeModel node, ProjectDocument project)
+        {
+            _dragNodeOriginalPositions.Clear();
+            if (node == null || project == null) return;
+            _dragNodeOriginalPositions[node.Id] = new Point(node.X, node.Y);
+            foreach (var dim in project.Dimensions.Where(d => d.IsLocked && d.StartElementId.HasValue && d.EndElementId.HasValue))
+            {
+                Guid? other = dim.StartElementId == node.Id ? dim.EndElementId : (dim.EndElementId == node.Id ? dim.StartElementId : null);
+                var otherNode = other.HasValue ? project.Nodes.FirstOrDefault(n => n.Id == other.Value) : null;
+                if (otherNode != null) _dragNodeOriginalPositions[otherNode.Id] = new Point(otherNode.X, otherNode.Y);
+            }
+        }
+
+        private void StartMoveLine(LineModel line, Point worldPoint, bool captureMouse)
+        {
+            if (line?.StartNode == null || line.EndNode == null) return;
+            _movingLine = line;
+            _moveLineStartMouse = worldPoint;
+            _moveLineStartNodePos = new Point(line.StartNode.X, line.StartNode.Y);
+            _moveLineEndNodePos = new Point(line.EndNode.X, line.EndNode.Y);
+            _moveLineActualShiftX = 0;
+            _moveLineActualShiftY = 0;
+            if (captureMouse) CaptureMouse();
+        }
+
+        private void FinishNodeDrag()
+        {
+            FinishMovingNode();
+            _draggedNode = null;
+        }
+        private void FinishLineMove() => FinishMovingLine();
+        private void FinishOpeningMove() => FinishMovingOpening();
+        private void FinishDimensionMove() => FinishMovingDimension();
+        private void FinishBandSelection(Point screenEnd) => CompleteSelectionRectangle(screenEnd);
+        private void SelectElementsInRect(MainViewModel viewModel, double minX, double maxX, double minY, double maxY) =>
+            SelectLinesAndOpeningsInRect(viewModel, minX, maxX, minY, maxY);
+        private void SyncSelectionFromVisualElements(MainViewModel viewModel) => ApplyMultiSelection(viewModel);
+
+        /// <summary>Escape during a move: everything moved goes back to where the drag began.</summary>
+        private bool CancelActiveMove(MainViewModel viewModel)
+        {
+            if (_movingNode == null && _movingLine == null && _movingOpening == null && _movingDimension == null) return false;
+            if (_isMoving && viewModel.CurrentProject != null)
+            {
+                RestoreToNodesSnapshot(viewModel.CurrentProject);
+                if (_movingOpening != null) _movingOpening.DistanceFromStart = _moveOpeningStartDist;
+                UpdateLinesByNodeIds(viewModel.CurrentProject, _nodesSnapshot.Keys.ToHashSet());
+                RefreshDimensionPositions(viewModel.CurrentProject);
+            }
+            _movingNode = null;
+            _movingLine = null;
+            _movingOpening = null;
+            _movingOpeningLine = null;
+            _movingDimension = null;
+            _draggedNode = null;
+            _isMoving = false;
+            _canUndoMove = false;
+            _wallNodesCaptured.Clear();
+            ReleaseMouseCapture();
+            InvalidateVisual();
+            return true;
+        }
+
+        /// <summary>A locked dimension tied to the opening being moved holds it in place.</summary>
+        private bool IsLockedDimensionOnMovingOpening(DimensionModel dimension) => _movingOpening != null && IsLockedToOpening(dimension);
     }
 }

@@ -208,7 +208,8 @@ namespace DaltaZo.Views
         private bool _dimSnapEnabled = true;
         private LineModel _dimensionPickLine;
         private NodeModel _dimensionPickNode;
-        private Point _dimPivot1;
+        /// <summary>The first picked point of the dimension tool.</summary>
+        private Point? _dimPivot1 => awv;
         /// <summary>Held while a typed dimension value is applied.</summary>
         private bool axf;
         private bool _isApplyingDimensionValue { get => axf; set => axf = value; }
