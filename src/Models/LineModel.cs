@@ -1355,6 +1355,10 @@ public class LineModel : INotifyPropertyChanged
     [JsonIgnore]
     public bool IsPhantomWall => IsAuxiliary;
 
+    /// <summary>The line belongs to an outer-wall contour (set when the plan refreshes its links).</summary>
+    [JsonIgnore]
+    public bool IsPerimeter { get; set; }
+
     /// <summary>Selected on the 2D plan.</summary>
     [JsonIgnore]
     public bool IsSelected { get; set; }

@@ -12,7 +12,6 @@ using DaltaZo.Services;
 using DaltaZo.Services.Cad2D;
 using DaltaZo.ViewModels;
 using DaltaZo.Core.Models;
-using DaltaZo.Core.State;
 using DaltaZo.Views;
 using DaltaZo.Converters;
 

@@ -1,11 +1,7 @@
 using DaltaZo.Core.Models;
-using DaltaZo.Core.Services.Core;
-using DaltaZo.Core.Services.GridSystem;
-using DaltaZo.Core.Services.SnapServices;
 using DaltaZo.Helpers;
 using DaltaZo.Models;
 using DaltaZo.Services.Cad2D;
-using DaltaZo.Services.Core;
 using DaltaZo.ViewModels;
 using System;
 using System.Collections.Generic;

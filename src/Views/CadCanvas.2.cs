@@ -13,7 +13,6 @@ using DaltaZo.Core.Models;
 using CommunityToolkit.Mvvm.Input;
 using DaltaZo.Constants;
 using DaltaZo.Services.Cad2D;
-using DaltaZo.Core.Utilities;
 using System.Threading.Tasks;
 
 namespace DaltaZo.Views

@@ -11,7 +11,6 @@ using DaltaZo.Services.Cad2D;
 using DaltaZo.ViewModels;
 using DaltaZo.Models;
 using DaltaZo.Core.Models;
-using DaltaZo.Views.Cad2D;
 
 namespace DaltaZo.Views
 {

@@ -10,12 +10,8 @@ using DaltaZo.Core.Models;
 using DaltaZo.Core.Services;
 using DaltaZo.Helpers;
 using DaltaZo.Models;
-using DaltaZo.Services.Analysis;
 using DaltaZo.Services.Cad2D;
-using DaltaZo.Services.Dimensions;
 using DaltaZo.ViewModels;
-using RalmebexGeometry.Primitives;
-using Constants = RalmebexGeometry.Primitives.Constants;
 
 namespace DaltaZo.Views
 {

@@ -131,6 +131,8 @@ namespace DaltaZo.Views
         {
             if (project == null) return;
             project.ResolveLinks();
+            foreach (var line in project.Lines)
+                line.IsPerimeter = project.Contours.Any(c => c.ContourType == 1 && c.ContainsLine(line));
             InvalidateVisual();
         }
         private void UpdateProjectGeometry(ProjectDocument project) => axn(project);
@@ -259,8 +261,12 @@ namespace DaltaZo.Views
         // ---- Dimension chains and line removal ----
         private void axm(DimensionModel dimension, ProjectDocument project, OpeningModel startOpening, LineModel startLine, OpeningModel endOpening, LineModel endLine, double dirX, double dirY, double delta) =>
             ResizeChainBasedOnEditedDim(dimension, project, startOpening, startLine, endOpening, endLine, dirX, dirY, delta);
-        private void axm(DimensionModel dimension, ProjectDocument project, List<LineModel> lines, double dirX, double dirY, double delta) =>
-            ResizeChainBasedOnEditedElement(dimension, project, lines, dirX, dirY, delta);
+        private void axm(DimensionModel dimension, ProjectDocument project, List<LineModel> lines, double dirX, double dirY, double delta)
+        {
+            _chainDimension = dimension;
+            try { ResizeChainBasedOnEditedElement(dimension, project, lines, dirX, dirY, delta); }
+            finally { _chainDimension = null; }
+        }
         private void OnDragDeleteWall(ProjectDocument project, LineModel line, bool updateClosedContours, LineModel replacement) =>
             RemoveLineFromContent(project, line, updateClosedContours, replacement);
         private void RemoveLineFromProject(ProjectDocument project, LineModel line, bool updateClosedContours, LineModel replacement) =>
@@ -538,5 +544,222 @@ namespace DaltaZo.Views
 
         /// <summary>A locked dimension tied to the opening being moved holds it in place.</summary>
         private bool IsLockedDimensionOnMovingOpening(DimensionModel dimension) => _movingOpening != null && IsLockedToOpening(dimension);
+
+        // ---- Dimension chains ----
+        /// <summary>
+        /// The nodes one end of the dimension being applied is tied to: its node, or the two
+        /// nodes of the wall it measures from.
+        /// </summary>
+        private HashSet<Guid> FindChainNodes(ProjectDocument project, List<LineModel> lines, bool isStart)
+        {
+            var result = new HashSet<Guid>();
+            var dim = _chainDimension;
+            Guid? id = dim == null ? null : (isStart ? dim.StartElementId : dim.EndElementId);
+            if (!id.HasValue || project == null) return result;
+            if (project.Nodes.Any(n => n.Id == id.Value))
+            {
+                result.Add(id.Value);
+                return result;
+            }
+            var host = lines.FirstOrDefault(l => l.Id == id.Value || l.Openings?.Any(o => o.Id == id.Value) == true);
+            if (host != null)
+            {
+                result.Add(host.StartNodeId);
+                result.Add(host.EndNodeId);
+            }
+            return result;
+        }
+
+        /// <summary>How firmly a group of nodes is held: locked dimensions first, then chained ones, then its size.</summary>
+        private static long GetConnectedNodesCount(HashSet<Guid> nodes, Dictionary<Guid, int> lockCounts, Dictionary<Guid, int> chainCounts) =>
+            nodes.Sum(id => lockCounts.GetValueOrDefault(id) * 1_000_000L + chainCounts.GetValueOrDefault(id) * 1_000L + 1);
+
+        private static double ComputeMergeLineScore(LineModel line, NodeModel node, Guid referenceId, List<LineModel> lines) =>
+            GetWallPriority(line, node, referenceId, lines);
+
+        private bool TryFindChainWallLine(ProjectDocument project, out Wall2DPolygonInfo wall, out Point start, out Point end, out DimensionAnchorKind kind, out int sideSign) =>
+            TryGetWallDimensionCorners(project, out wall, out start, out end, out kind, out sideSign);
+        private bool ResolveFirstPhaseWall(ProjectDocument project, out Wall2DPolygonInfo wall, out Point start, out Point end, out DimensionAnchorKind kind, out int sideSign) =>
+            TryGetWallDimensionCorners(project, out wall, out start, out end, out kind, out sideSign);
+        private double CalculateWallPerpendicularOffset(Point start, Point end, Point cursor) => SnapToGrid(ComputePerpSignedOffset(start, end, cursor));
+        private void AutoWallHost(DimensionModel dimension, ProjectDocument project, Dictionary<Guid, Wall2DPolygonInfo> wallPolygons) =>
+            EnsureDimensionElementIds(dimension, project, wallPolygons);
+        private static bool IsAnchorOnWallLine(DimensionAnchorInfo anchor, Guid wallLineId, ProjectDocument project) => !IsAnchorOffWall(anchor, wallLineId, project);
+
+        /// <summary>The node of the active plane at the point (within 1 mm), other than the one excluded.</summary>
+        private static Guid? FindSnapElement(Point point, ProjectDocument project, Guid? excludedId, Guid? planeId)
+        {
+            if (project == null) return null;
+            Guid plane = planeId ?? GetActivePlaneId(project);
+            return project.Nodes
+                .Where(n => n.Id != excludedId && IsPlaneMatch(n.PlaneId, plane, project) && Math.Abs(n.X - point.X) <= 1.0 && Math.Abs(n.Y - point.Y) <= 1.0)
+                .Select(n => (Guid?)n.Id)
+                .FirstOrDefault();
+        }
+
+        /// <summary>
+        /// A dimension from p1 to p2 drawn offset along the left normal of p1→p2: extension lines,
+        /// the dimension line with ticks and its length in millimetres.
+        /// </summary>
+        private void DrawDimension(DrawingContext dc, Point p1, Point p2, double offset, bool isPreview, bool isSelected, bool isHovered, bool isInputVisible)
+        {
+            double dx = p2.X - p1.X, dy = p2.Y - p1.Y;
+            double len = Math.Sqrt(dx * dx + dy * dy);
+            if (len < 0.1) return;
+            double nx = -dy / len, ny = dx / len;
+            Point a1 = new Point(p1.X + nx * offset, p1.Y + ny * offset);
+            Point a2 = new Point(p2.X + nx * offset, p2.Y + ny * offset);
+            Point s1 = ToScreen(p1), s2 = ToScreen(p2), sa1 = ToScreen(a1), sa2 = ToScreen(a2);
+
+            Brush brush = isSelected ? ProjectConstants.GetBrush(ProjectConstants.Color2DDimensionSelected, 255)
+                : isHovered ? Brushes.DarkOrange
+                : ProjectConstants.GetBrush(ProjectConstants.Color2DDimensionNormal, (byte)(isPreview ? 150 : 255));
+            var pen = new Pen(brush, isSelected || isHovered ? 1.6 : 1.0);
+            if (isPreview) pen.DashStyle = DashStyles.Dash;
+
+            dc.DrawLine(pen, s1, sa1);
+            dc.DrawLine(pen, s2, sa2);
+            dc.DrawLine(pen, sa1, sa2);
+            // Ticks at 45° across both ends.
+            var along = sa2 - sa1;
+            along.Normalize();
+            var tick = new Vector(along.X - along.Y, along.Y + along.X) * 4.0;
+            dc.DrawLine(pen, sa1 - tick, sa1 + tick);
+            dc.DrawLine(pen, sa2 - tick, sa2 + tick);
+
+            if (isInputVisible) return;
+            var ft = new FormattedText(Math.Round(len).ToString(System.Globalization.CultureInfo.InvariantCulture),
+                System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
+                new Typeface(DaltaZo.Core.Constants.AppConstants.FontFamilyLight), 11, brush, VisualTreeHelper.GetDpi(this).PixelsPerDip);
+            var mid = new Point((sa1.X + sa2.X) / 2, (sa1.Y + sa2.Y) / 2);
+            double angle = Math.Atan2(sa2.Y - sa1.Y, sa2.X - sa1.X) * 180 / Math.PI;
+            // Text is kept upright.
+            if (angle > 90) angle -= 180; else if (angle < -90) angle += 180;
+            dc.PushTransform(new RotateTransform(angle, mid.X, mid.Y));
+            dc.DrawText(ft, new Point(mid.X - ft.Width / 2, mid.Y - ft.Height - 1));
+            dc.Pop();
+        }
+
+        // ---- Drawing with angle and length locks ----
+        private Point ApplyPolarSnap(Point worldPoint, MainViewModel viewModel) => SnapPointWithAngles(worldPoint, viewModel);
+        private Point GetClosedContourSnapPoint(Point worldPoint, MainViewModel viewModel) => SnapPointWithAngles(worldPoint, viewModel);
+        private double GetArcSagittaForPreview(Point worldPoint, MainViewModel viewModel) => ComputeArcSagitta(worldPoint, viewModel);
+
+        /// <summary>Before the arc's end node exists the cursor follows the chord point; then it bends the arc.</summary>
+        private Point CalculateArcMidPointFromRadius(Point worldPoint, MainViewModel viewModel) =>
+            _lastWallNode == null ? GetArcChordPoint(worldPoint, viewModel) : worldPoint;
+
+        /// <summary>
+        /// The end of a wall from _wallStart toward the point: Shift locks the direction to
+        /// steps of 45°, and a typed length (_lengthInputValue) sets the distance.
+        /// </summary>
+        private Point GetConstrainedWallPoint(Point worldPoint, MainViewModel viewModel)
+        {
+            if (_wallStart == null) return worldPoint;
+            var start = new Point(_wallStart.X, _wallStart.Y);
+            double dx = worldPoint.X - start.X, dy = worldPoint.Y - start.Y;
+            double dist = Math.Sqrt(dx * dx + dy * dy);
+            if (dist < 1e-6) return worldPoint;
+            double angle = Math.Atan2(dy, dx);
+            if (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift))
+                angle = Math.Round(angle / (Math.PI / 4)) * (Math.PI / 4);
+            if (double.TryParse(_lengthInputValue, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double typed) && typed > 0)
+                dist = typed;
+            return new Point(Normalize(start.X + Math.Cos(angle) * dist), Normalize(start.Y + Math.Sin(angle) * dist));
+        }
+
+        // ---- Constraints ----
+        private void PropagateConstraintsForDirtyWalls(ProjectDocument project, HashSet<Guid> nodeIds)
+        {
+            if (project == null) return;
+            ApplyConstraintChain(project, nodeIds);
+            UpdateLinesByNodeIds(project, nodeIds ?? project.Nodes.Select(n => n.Id).ToHashSet());
+        }
+
+        /// <summary>The openings of the walls at the node keep inside their walls after it moved onto a line.</summary>
+        private void SyncProjectedOpeningsForManipulationSet(LineModel targetLine, NodeModel node, MainViewModel viewModel)
+        {
+            var project = viewModel.CurrentProject;
+            if (project == null || node == null) return;
+            foreach (var line in project.Lines.Where(l => l == targetLine || l.StartNodeId == node.Id || l.EndNodeId == node.Id))
+            {
+                if (line.Openings == null) continue;
+                double span = line.WallSpanLength;
+                foreach (var opening in line.Openings)
+                    opening.DistanceFromStart = Math.Max(0, Math.Min(Math.Max(0, span - opening.Width), opening.DistanceFromStart));
+            }
+            RefreshDimensionPositions(project);
+        }
+
+        /// <summary>A new opening: its copies on other planes follow, and the dimensions tied to its wall.</summary>
+        private void EnsureOpeningCapability(OpeningModel opening, ProjectDocument project)
+        {
+            if (project == null || opening == null) return;
+            SyncOpeningCopies(opening, project);
+            RefreshDimensionPositions(project);
+        }
+
+        // ---- Deleting ----
+        private void DeleteItem(MainViewModel viewModel, object item, bool isSingleAction) => OnDragDeleteWall(viewModel, item, isSingleAction);
+        private void DeleteSelectedItems(MainViewModel viewModel) => ExecuteLassoDelete(viewModel);
+        private void DeleteSelectedVisualElements(MainViewModel viewModel) => ExecuteLassoDelete(viewModel);
+        private void OnContextMenuItemClick(object sender, RoutedEventArgs e) => OnDeleteMenuClick(sender, e);
+
+        private void TrySimplifyNode(NodeModel node, ProjectDocument project) => CleanupOrMergeNode(node, project);
+        private static bool CheckCollinearSegments(LineModel a, LineModel b, NodeModel node, ProjectDocument project) => CanMergeLine(a, b, node, project);
+
+        /// <summary>
+        /// Nodes that only join two walls running on in one line (or one circle) are dropped and
+        /// the walls merged; nodes that are locked or that dimensions are tied to stay.
+        /// </summary>
+        private void SimplifyInternalStructure(ProjectDocument project)
+        {
+            if (project == null) return;
+            var anchored = project.Dimensions
+                .SelectMany(d => new[] { d.StartElementId, d.EndElementId })
+                .Where(id => id.HasValue).Select(id => id.Value).ToHashSet();
+            foreach (var node in project.Nodes.ToList())
+            {
+                if (node.IsLockedX || node.IsLockedY || anchored.Contains(node.Id)) continue;
+                var incident = project.Lines.Where(l => l.StartNodeId == node.Id || l.EndNodeId == node.Id).ToList();
+                if (incident.Count == 2 && CanMergeLine(incident[0], incident[1], node, project))
+                    TryMergeCollinearWallsAtNode(node, project, false);
+            }
+        }
+
+        // ---- Hover and keys ----
+        /// <summary>The wall of the active plane whose window or door lies under the screen point.</summary>
+        private LineModel GetWindowDoorLineAt(MainViewModel viewModel, Point screenPoint)
+        {
+            var project = viewModel.CurrentProject;
+            if (project == null) return null;
+            var world = ToWorld(screenPoint);
+            var polygons = BuildProjectWallPolygons(project);
+            foreach (var line in GetActivePlaneLines(project))
+            {
+                if (line.Openings == null || line.Openings.Count == 0 || !polygons.TryGetValue(line.Id, out var wp)) continue;
+                double along, across;
+                if (wp.IsArc)
+                {
+                    var arc = wp.Arc;
+                    if (!ArcGeometryHelper.TryProjectOntoArc(in arc, world, double.MaxValue, out along, out across, out _)) continue;
+                }
+                else
+                {
+                    along = (world.X - wp.StartAxis.X) * wp.Ux + (world.Y - wp.StartAxis.Y) * wp.Uy;
+                    across = (world.X - wp.StartAxis.X) * wp.Px + (world.Y - wp.StartAxis.Y) * wp.Py;
+                }
+                if (across < wp.OffsetMinus - 1 || across > wp.OffsetPlus + 1) continue;
+                if (line.Openings.Any(o => (o.Type == OpeningType.Window || o.Type == OpeningType.Door) && along >= o.DistanceFromStart && along <= o.DistanceFromStart + o.Width))
+                    return line;
+            }
+            return null;
+        }
+
+        /// <summary>Ctrl+A selects everything on the active plane.</summary>
+        private void InitializeInputBindings()
+        {
+            InputBindings.Add(new KeyBinding(new CommunityToolkit.Mvvm.Input.RelayCommand(SelectAllOnActivePlane), Key.A, ModifierKeys.Control));
+        }
     }
 }

@@ -173,6 +173,8 @@ namespace DaltaZo.Views
         private Point _dragStartMouse;
         private object _jointPivot;
         private readonly Dictionary<Guid, double> _chainResizeCache = new();
+        /// <summary>The dimension whose typed value resizes the plan (its two ends seed the chains).</summary>
+        private DimensionModel _chainDimension;
         /// <summary>Held while lines are removed, so contour updates wait.</summary>
         private bool _isLoading;
 
