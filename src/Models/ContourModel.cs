@@ -271,4 +271,42 @@ public partial class ContourModel : ObservableObject
             }
         }
     }
+
+    /// <summary>
+    /// True when a wall of this contour crosses a wall of the other one on the same plane. Walls
+    /// are taken as their chords; walls that only meet at a node, or the same wall in both, do not
+    /// count.
+    /// </summary>
+    public bool IsIntersectsWith(ContourModel other)
+    {
+        if (other == null || ReferenceEquals(other, this))
+            return false;
+        if (PlaneId != Guid.Empty && other.PlaneId != Guid.Empty && PlaneId != other.PlaneId)
+            return false;
+
+        foreach (var a in Lines)
+        {
+            if (a?.StartNode == null || a.EndNode == null) continue;
+            foreach (var b in other.Lines)
+            {
+                if (b?.StartNode == null || b.EndNode == null || b.Id == a.Id) continue;
+                if (SegmentsCross(a.StartNode.X, a.StartNode.Y, a.EndNode.X, a.EndNode.Y,
+                                  b.StartNode.X, b.StartNode.Y, b.EndNode.X, b.EndNode.Y))
+                    return true;
+            }
+        }
+        return false;
+    }
+
+    /// <summary>Proper crossing: each segment has the other's ends strictly on opposite sides.</summary>
+    private static bool SegmentsCross(double ax, double ay, double bx, double by, double cx, double cy, double dx, double dy)
+    {
+        const double eps = 1e-6;
+        double d1 = (bx - ax) * (cy - ay) - (by - ay) * (cx - ax);
+        double d2 = (bx - ax) * (dy - ay) - (by - ay) * (dx - ax);
+        double d3 = (dx - cx) * (ay - cy) - (dy - cy) * (ax - cx);
+        double d4 = (dx - cx) * (by - cy) - (dy - cy) * (bx - cx);
+        return ((d1 > eps && d2 < -eps) || (d1 < -eps && d2 > eps))
+            && ((d3 > eps && d4 < -eps) || (d3 < -eps && d4 > eps));
+    }
 }

@@ -136,7 +136,7 @@ namespace DaltaZo.ViewModels
                 RefreshInsertCatalogOptions(InsertIsCorner);
                 if (IsAutoRebuild) RebuildLayout(); else Refresh3DScene();
                 StatusMessage = UiText.StatusBlocksSaved(
-                    BlockCatalogService.Instance.Items.Count(x => x.IsActive));
+                    BlockCatalogService.Instance.Items.Count(x => x.IsEnabled));
             }
         }
 
@@ -291,7 +291,7 @@ namespace DaltaZo.ViewModels
             {
                 try
                 {
-                    int maxLevel = CurrentProject.Blocks.Max(b => b.Level);
+                    int maxLevel = CurrentProject.Blocks.Max(b => b.CourseIndex);
                     // This covers levels 0 to the highest used level. For example, a maximum of 2
                     // gives [0, 1, 2], including levels that have no blocks.
                     var visibleLevels = Enumerable.Range(0, maxLevel + 1).ToList();
@@ -541,7 +541,7 @@ namespace DaltaZo.ViewModels
             var catalog = BlockCatalogService.Instance;
             BlockShapeType requestedShape = InsertIsCorner
                 ? (InsertIsLeftCorner ? BlockShapeType.CornerLeft : BlockShapeType.CornerRight)
-                : BlockShapeType.Straight;
+                : BlockShapeType.Regular;
 
             // Catalogue items are matched by the side-specific corner mark. Straight blocks use
             // the category as it is.
@@ -552,8 +552,8 @@ namespace DaltaZo.ViewModels
             // The list is sorted longest first, with ties broken by greater height. Index 0 is
             // therefore the longest item and ^1 the shortest.
             var compatible = catalog.GetActiveItems()
-                .Where(x => x.Type == requestedShape
-                    && string.Equals(x.Mark, exactMark, StringComparison.OrdinalIgnoreCase))
+                .Where(x => x.Shape == requestedShape
+                    && string.Equals(x.MarkPrefix, exactMark, StringComparison.OrdinalIgnoreCase))
                 .OrderByDescending(x => x.Length)
                 .ThenByDescending(x => x.Height)
                 .ToList();

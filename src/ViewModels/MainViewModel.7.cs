@@ -256,8 +256,17 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
+    /// <summary>
+    /// The wall layout resolves a wall to its elevation group, and reads the project, through this
+    /// view model; the wall list is filled on first use.
+    /// </summary>
     public void EnsureWallGroupingInitialized()
     {
+        if (currentWallLayout.SegmentGroupResolver == null)
+        {
+            currentWallLayout.SegmentGroupResolver = ResolveWallSegmentsForLine;
+            currentWallLayout.ProjectProvider = () => CurrentProject;
+        }
         if (ProjectWalls.Count == 0)
         {
             UpdateProjectWallsList();

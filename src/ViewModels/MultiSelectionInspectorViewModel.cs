@@ -81,7 +81,7 @@ namespace DaltaZo.ViewModels
                 _mainVm.CurrentInspectorView = null;
                 _mainVm.MarkAsModified();
                 _mainVm.Refresh3DScene();
-                _mainVm.RefreshLayoutsAndSpecifications(incrementVersion: true);
+                _mainVm.RefreshLayoutsAndSpecifications(true);
                 _onDeleteOrRefreshCallback?.Invoke();
                 return;
             }
@@ -144,7 +144,7 @@ namespace DaltaZo.ViewModels
                 }
                 else
                 {
-                    _mainVm.RefreshLayoutsAndSpecifications(incrementVersion: true);
+                    _mainVm.RefreshLayoutsAndSpecifications(true);
                 }
 
                 _onDeleteOrRefreshCallback?.Invoke();

@@ -543,6 +543,23 @@ public class WallLayoutViewModel : ObservableObject
         }
     }
 
+    private IReadOnlyList<LineModel>? _lastSegments;
+    private IEnumerable<BlockModel>? _lastBlocks;
+    private ProjectDocument? _lastProject;
+
+    /// <summary>
+    /// Перестраивает развёртку по последним загруженным сегментам (после пересчёта раскладки
+    /// блоки проекта уже другие).
+    /// </summary>
+    public Task BuildAsync()
+    {
+        if (_lastSegments != null)
+        {
+            LoadWallSegments(_lastSegments, _lastProject?.Blocks ?? _lastBlocks, _lastProject);
+        }
+        return Task.CompletedTask;
+    }
+
     /// <summary>Собирает развёртку стены из привязанных к ней линий.</summary>
     public void LoadWall(LineModel? line, IEnumerable<BlockModel>? allProjectBlocks)
     {
@@ -570,6 +587,9 @@ public class WallLayoutViewModel : ObservableObject
         IEnumerable<BlockModel>? allProjectBlocks,
         ProjectDocument? project = null)
     {
+        _lastSegments = segments;
+        _lastBlocks = allProjectBlocks;
+        _lastProject = project;
         // Selection is cleared before the collections, so highlight flags are reset on the old
         // items.
         ClearCalloutSelection();
