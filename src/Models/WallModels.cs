@@ -53,5 +53,7 @@ public enum PlaneRelationMode
 {
     BaseFoundation,
     SteppedLevel,
-    NextFloorOverSlab
+    NextFloorOverSlab,
+    // The foundation plane under the name the plane bar uses: it sits at 0.
+    Ground = BaseFoundation
 }
