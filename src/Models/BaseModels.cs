@@ -93,7 +93,7 @@ public enum DoorKind {
 	Balcony
 }
 
-public enum EdgeTopology { Tenon, Groove, FlatCut }
+public enum EdgeTopology { Tenon, Groove, FlatCut, Unknown }
 
 public enum FloorSlabType {
 	WoodenBeams,

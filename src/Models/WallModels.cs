@@ -29,7 +29,13 @@ public enum WallBlockSystem
     Series400 = MegaBlock,
     // The standard (GOST) masonry block system under its older names.
     Classic = MegaBlock,
-    Gost = MegaBlock
+    Gost = MegaBlock,
+    // The names the group inspectors use: the building (regular) blocks, the reinforced-block
+    // series and the railing columns.
+    Regular = MegaBlock,
+    BuildingBlock = MegaBlock,
+    ArmoBlock = Ralmebex,
+    RailingColumn = BalconyRailing
 }
 
 public enum MortarJointType
