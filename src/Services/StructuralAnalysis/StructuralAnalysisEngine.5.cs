@@ -70,8 +70,8 @@ public static partial class StructuralAnalysisEngine
         {
             // Lines with no mapped blocks get no centreline and are left out of every cluster.
             if (!lineBlockMap.TryGetValue(line.Id, out var blocks) || blocks.Count == 0) continue;
-            // The centreline is the smallest block CenterX on the line; the list is then sorted so
-            // clusters form left to right.
+            // A wall stands at the lowest base elevation of its blocks; the list is then sorted so
+            // storeys form from the ground up.
             linesWithX.Add((line, blocks.Min(b => b.Position.Z)));
         }
         linesWithX.Sort((a, b) => a.CenterlineX.CompareTo(b.CenterlineX));
@@ -80,9 +80,9 @@ public static partial class StructuralAnalysisEngine
         var clusters = new List<(double CenterlineX, List<LineModel> Lines)>();
         foreach (var (line, x) in linesWithX)
         {
-            // The band is measured from each cluster's first (smallest) X, which is never updated,
-            // so it does not chain. With lines at 0, 500 and 1000 mm, the first two group and 1000
-            // starts a new cluster.
+            // The band is measured from each cluster's first (lowest) elevation, which is never
+            // updated, so it does not chain. With walls at 0, 500 and 1000 mm, the first two group
+            // and 1000 starts a new storey.
             if (clusters.Count == 0 || Math.Abs(x - clusters[^1].CenterlineX) > clusterBandMm)
                 clusters.Add((x, new List<LineModel> { line }));
             else

@@ -24,7 +24,7 @@ namespace DaltaZo.Services.StructuralAnalysis
             // there are no walls or blocks.
             report.MaterialSummary = RebarLayoutGenerator.GenerateProjectRebar(project);
 
-            var walls = GetLinesWithRoles(project, out var wallRolesByLineId).Where(l => !l.IsAuxiliary).ToList();
+            var walls = GetLinesWithRoles(project, out var wallRolesByLineId).Where(l => l.LineType == LineType.Wall).ToList();
             var blocks = project.Blocks ?? new System.Collections.ObjectModel.ObservableCollection<BlockModel>();
 
             if (walls.Count == 0 || blocks.Count == 0)
@@ -580,6 +580,7 @@ namespace DaltaZo.Services.StructuralAnalysis
                                         Block = block,
                                         WallMark = wallMark,
                                         WallRole = role,
+                                        StoreyName = (gi + 1).ToString(),
                                         CompressiveStressMPa = Math.Round(totalCompressiveStressMPa, 2),
                                         AllowableCompressionMPa = Math.Round(allowableCompressionMPa, 2),
                                         PierRockingStressMPa = Math.Round(pierRockingMPa, 2),
