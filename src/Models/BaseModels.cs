@@ -83,7 +83,9 @@ public enum BlockShapeType {
 	Rectangle = Regular,
 	RalmebexStandardFlat = Regular,
 	UShapeLeft = CornerLeft,
-	UShapeRight = CornerRight
+	UShapeRight = CornerRight,
+	// The straight (not corner) block under the name the insert panel and the floor plan use.
+	Straight = Regular
 }
 
 // ПРОЕМЫ И ОКНА

@@ -541,7 +541,7 @@ namespace DaltaZo.ViewModels
             var catalog = BlockCatalogService.Instance;
             BlockShapeType requestedShape = InsertIsCorner
                 ? (InsertIsLeftCorner ? BlockShapeType.CornerLeft : BlockShapeType.CornerRight)
-                : BlockShapeType.Regular;
+                : BlockShapeType.Straight;
 
             // Catalogue items are matched by the side-specific corner mark. Straight blocks use
             // the category as it is.
