@@ -83,7 +83,9 @@ public enum BlockShapeType {
 	Rectangle = Regular,
 	RalmebexStandardFlat = Regular,
 	UShapeLeft = CornerLeft,
-	UShapeRight = CornerRight
+	UShapeRight = CornerRight,
+	// The standard block shape of the second wall system under the name the 3D rotate gizmo uses.
+	S4 = Regular
 }
 
 // ПРОЕМЫ И ОКНА

@@ -47,7 +47,9 @@ public enum RebarMaterialKind
     FiberglassComposite,
     BasaltComposite,
     SteelWireMesh,
-    CustomRebar
+    CustomRebar,
+    Rebar6,
+    Rebar8
 }
 
 /// <summary>

@@ -42,4 +42,29 @@ internal static class UiText
     public static string MsgElevationGroupsExported(int count) => $"В PDF сохранено развёрток: {count}.";
     public static string MsgPlanLevelsExported(int count) => $"План сохранён в PDF, уровней: {count}.";
     public static string StatusBlocksSaved(int count) => $"Каталог блоков сохранён. Активных блоков: {count}.";
+
+    /// <summary>Выравнивание и стыковка блоков в 3D-виде.</summary>
+    public static class AlignMode
+    {
+        public const string AlignBlockFace = "Выравнивание грани блока";
+        public const string DockBlockWallPanel = "Стыковка блока";
+        public const string BlockAlignedSuccess = "Блок выровнен.";
+        public const string BlockDockedSuccess = "Блок пристыкован.";
+        public const string MixedFaceOrientation = "Нельзя совместить горизонтальную грань с вертикальной.";
+        public const string DockOppositeHorizontalFaces = "Для стыковки выберите противоположные горизонтальные грани: верх к низу.";
+        public const string AlignSameHorizontalFaces = "Для выравнивания выберите одинаковые горизонтальные грани: верх к верху или низ к низу.";
+        public const string BlockCannotGoBelowGround = "Блок нельзя опустить ниже нулевой отметки.";
+        public const string ZeroHorizontalNormal = "У выбранной грани нет горизонтального направления.";
+        public static string DockCollisionFormat(string mode, string aborted) => $"{mode}: блок пересёкся бы с другим блоком. {aborted}";
+        public static string DockCollisionDetectedTitle(string mode) => $"{mode}: пересечение блоков";
+    }
+
+    /// <summary>Общие слова сообщений 3D-вида.</summary>
+    public static class Generic
+    {
+        public const string FirstSelect = "первая грань выбрана, выберите вторую";
+        public const string Cancelled = "отменено";
+        public const string Aborted = "Действие прервано.";
+        public const string CollisionDetected = "обнаружено пересечение";
+    }
 }
