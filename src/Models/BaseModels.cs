@@ -84,6 +84,8 @@ public enum BlockShapeType {
 	RalmebexStandardFlat = Regular,
 	UShapeLeft = CornerLeft,
 	UShapeRight = CornerRight,
+	// The standard block shape of the second wall system under the name the 3D rotate gizmo uses.
+	S4 = Regular,
 	// The straight (not corner) block under the name the insert panel and the floor plan use.
 	Straight = Regular
 }

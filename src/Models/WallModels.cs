@@ -53,7 +53,9 @@ public enum RebarMaterialKind
     FiberglassComposite,
     BasaltComposite,
     SteelWireMesh,
-    CustomRebar
+    CustomRebar,
+    Rebar6,
+    Rebar8
 }
 
 /// <summary>
