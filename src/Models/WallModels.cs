@@ -31,7 +31,13 @@ public enum WallBlockSystem
     Classic = MegaBlock,
     Gost = MegaBlock,
     // Ralmebex under the short name the 2D plan uses.
-    RC = Ralmebex
+    RC = Ralmebex,
+    // The names the group inspectors use: the building (regular) blocks, the reinforced-block
+    // series and the railing columns.
+    Regular = MegaBlock,
+    BuildingBlock = MegaBlock,
+    ArmoBlock = Ralmebex,
+    RailingColumn = BalconyRailing
 }
 
 public enum MortarJointType
@@ -49,7 +55,9 @@ public enum RebarMaterialKind
     FiberglassComposite,
     BasaltComposite,
     SteelWireMesh,
-    CustomRebar
+    CustomRebar,
+    Rebar6,
+    Rebar8
 }
 
 /// <summary>
@@ -59,5 +67,7 @@ public enum PlaneRelationMode
 {
     BaseFoundation,
     SteppedLevel,
-    NextFloorOverSlab
+    NextFloorOverSlab,
+    // The foundation plane under the name the plane bar uses: it sits at 0.
+    Ground = BaseFoundation
 }
