@@ -2,9 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
+using System.ComponentModel;
 using System.Windows.Controls;
+using System.Windows.Threading;
+using DaltaZo.Core.Models;
 using DaltaZo.Helpers;
 using DaltaZo.Models;
+using DaltaZo.Services.Cad2D;
 
 namespace DaltaZo.Views
 {
@@ -13,6 +17,224 @@ namespace DaltaZo.Views
     /// </summary>
     public partial class CadCanvas : Canvas
     {
+
+        // ---- View transform: world millimetres to screen pixels ----
+        // avd is the scale (pixels per millimetre), avc the screen position of the world origin;
+        // world Y points up, screen Y down. The pieces name them in several ways.
+        private double avd = 0.1;
+        private Point avc = new Point(400, 300);
+        private double _scale { get => avd; set => avd = value; }
+        private double _currentZoom { get => avd; set => avd = value; }
+        private double _viewScale => avd;
+        private Point _origin { get => avc; set => avc = value; }
+        private Point _panOffset { get => avc; set => avc = value; }
+        private Point _viewOrigin => avc;
+        private Point _translateTransform => avc;
+        /// <summary>Set once the first non-empty size has centred the view.</summary>
+        private bool avh;
+        private Point _panStart;
+
+        private Point ToScreen(Point world) => new Point(world.X * avd + avc.X, avc.Y - world.Y * avd);
+        private Point ToWorld(Point screen) => new Point((screen.X - avc.X) / avd, (avc.Y - screen.Y) / avd);
+
+        // ---- Cursor ----
+        /// <summary>Last cursor position in world coordinates (after snapping).</summary>
+        private Point _fleetingCursor;
+        private Point _currentMouse { get => _fleetingCursor; set => _fleetingCursor = value; }
+        private Point _lastRenderedMousePos { get => _fleetingCursor; set => _fleetingCursor = value; }
+        private Point _previewPoint { get => _fleetingCursor; set => _fleetingCursor = value; }
+        /// <summary>Last world point under the cursor used by the dimension preview.</summary>
+        private Point avg;
+        /// <summary>The snap kind and snapped item shown by the snap marker.</summary>
+        private SnapType avj { get => _snapType; set => _snapType = value; }
+        private object _snappedItem { get => _snapItem; set => _snapItem = value; }
+        /// <summary>Hovered element (node, line, opening or dimension).</summary>
+        private object avi;
+        private OpeningModel _hoveredOpening => avi as OpeningModel;
+        private object _lastHover => avi;
+        private LineModel _hoveredSpecialLine;
+
+        // ---- Selection ----
+        /// <summary>The multi-selection: nodes, lines, openings and dimensions.</summary>
+        private List<object> avm => _selectableItems;
+        private List<object> _selectedVisualElements => _selectableItems;
+        private List<object> _selectedItems => _selectableItems;
+        private List<object> _lassoNodes => _selectableItems;
+        private List<object> _multiSelectedDimensions => _selectableItems;
+        private List<object> _selectedOpenings => _selectableItems;
+        /// <summary>Screen start and rectangle of a band selection.</summary>
+        private Point? avk;
+        private Rect avl;
+        private Point? _selectionBoxStart { get => avk; set => avk = value; }
+        private Point? _bandSelectStart { get => avk; set => avk = value; }
+        private Rect _selectionBox { get => avl; set => avl = value; }
+        private Rect _bandSelectRect { get => avl; set => avl = value; }
+        /// <summary>The selected item whose property changes are observed.</summary>
+        private INotifyPropertyChanged avn;
+        /// <summary>Distance of the selected opening, to shift its dimensions when it moves.</summary>
+        private double avt;
+        /// <summary>Held while the selection is rewired, so the raised changes are ignored.</summary>
+        private bool awi;
+        /// <summary>Held while the constraint solver moves nodes.</summary>
+        private bool awh;
+
+        // ---- Drawing tools ----
+        /// <summary>Start node of the line being drawn, and whether it was created for it.</summary>
+        private NodeModel awb;
+        private bool awc;
+        private NodeModel _lineStartNode { get => awb; set => awb = value; }
+        private NodeModel _tempLineStart { get => awb; set => awb = value; }
+        private NodeModel _startNode { get => awb; set => awb = value; }
+        private bool _lineStartNodeIsNew { get => awc; set => awc = value; }
+        private bool _isExistingTempLineStart;
+        /// <summary>First corner of the rectangle being drawn (world).</summary>
+        private Point? awe;
+        private Point? _rectStartPoint { get => awe; set => awe = value; }
+        private Point? _dimRectStart { get => awe; set => awe = value; }
+        /// <summary>Typed rectangle sizes; awo true while the height is typed.</summary>
+        private bool awo;
+        private bool _isDimRectDimsActive { get => awo; set => awo = value; }
+        private string _dynamicInputWidth = string.Empty;
+        private string _dynamicInputHeight = string.Empty;
+        private string _dimInputRectX { get => _dynamicInputWidth; set => _dynamicInputWidth = value; }
+        private string _dimInputRectY { get => _dynamicInputHeight; set => _dynamicInputHeight = value; }
+        /// <summary>Typed length of the line being drawn.</summary>
+        private string _measurementVal = string.Empty;
+        private string _dimInputLength { get => _measurementVal; set => _measurementVal = value; }
+        private string _inputBuffer { get => _measurementVal; set => _measurementVal = value; }
+        private string _manualLengthBuffer => _measurementVal;
+        private string _lengthInputValue = string.Empty;
+        /// <summary>Typed value of the arc tool (chord length, then sagitta or radius).</summary>
+        private string _activeArcValue = string.Empty;
+        private string _arcInputBuffer { get => _activeArcValue; set => _activeArcValue = value; }
+        private bool _isInputModeSagitta;
+        private Point? _arcGhostEndpoint;
+        private NodeModel _arcStartNode { get => _firstWallNode; set => _firstWallNode = value; }
+        private NodeModel _arcEndNode { get => _lastWallNode; set => _lastWallNode = value; }
+        private NodeModel _arcMidNode;
+        private LineModel _arcToolStartLine;
+        private LineModel _arcToolEndLine;
+        private bool _isDraggingArc { get => _isActiveArcDragging; set => _isActiveArcDragging = value; }
+        private double _dragStartSagitta;
+        /// <summary>Nodes next to the node being placed, for the angle guides.</summary>
+        private readonly Dictionary<Guid, Point> _adjacencyNodes = new();
+
+        // ---- Constraint tools ----
+        /// <summary>First line and first node picked by a two-pick constraint.</summary>
+        private LineModel awf;
+        private NodeModel awg;
+        private LineModel _dimLines { get => awf; set => awf = value; }
+        private NodeModel _snapNodeA { get => awg; set => awg = value; }
+        private bool _isProcessingQuickConstraint;
+        private string _hoverConstraintFixId;
+        private ConstraintHandleInfo _hoveredConstraint;
+        private readonly List<ConstraintHandleInfo> _hoverTargets = new();
+        /// <summary>Constraint icons drawn in the last render pass, and the hovered one.</summary>
+        private readonly List<AngularIconHit> _angularIcons = new();
+        private List<AngularIconHit> awk => _angularIcons;
+        private AngularIconHit awl;
+
+        // ---- Moving with the select tool ----
+        private NodeModel _movingNode;
+        private LineModel _movingLine;
+        private OpeningModel _movingOpening;
+        private DimensionModel _movingDimension;
+        private NodeModel avo { get => _movingNode; set => _movingNode = value; }
+        private LineModel avs { get => _movingLine; set => _movingLine = value; }
+        private OpeningModel avu { get => _movingOpening; set => _movingOpening = value; }
+        private DimensionModel aux { get => _movingDimension; set => _movingDimension = value; }
+        private LineModel _movingOpeningLine;
+        private double _movingOpeningDistance;
+        private bool _isMoving;
+        private bool _canUndoMove;
+        private Point _moveStartScreenPos;
+        private Point _moveStartMouse;
+        private Point _moveStartNodePos;
+        private Point _moveLineStartMouse;
+        private Point _moveLineStartNodePos;
+        private Point _moveLineEndNodePos;
+        private double _moveLineActualShiftX;
+        private double _moveLineActualShiftY;
+        private Point _moveOpeningStartMouse;
+        private double _moveOpeningStartDist;
+        private bool _isReadyToMoveDimension;
+        /// <summary>Positions at drag start: nodes, dimension lengths, and nodes moved with a node.</summary>
+        private readonly Dictionary<Guid, Point> _nodesSnapshot = new();
+        private readonly Dictionary<Guid, double> _dimensionsSnapshot = new();
+        private readonly Dictionary<Guid, Point> _wallNodesCaptured = new();
+        private readonly Dictionary<Guid, Point> _dragNodeOriginalPositions = new();
+        /// <summary>Line dragged off its nodes by the delete drag, and its two nodes.</summary>
+        private LineModel _draggingLine;
+        private Point _dragStartNode1;
+        private Point _dragStartNode2;
+        /// <summary>The nodes dragged by the select tool: a node, or the two ends of a line.</summary>
+        private NodeModel aur => _movingNode ?? _movingLine?.StartNode;
+        private NodeModel aus => _movingLine?.EndNode;
+        private Point _dragStartMouse;
+        private object _jointPivot;
+        private readonly Dictionary<Guid, double> _chainResizeCache = new();
+        /// <summary>The dimension whose typed value resizes the plan (its two ends seed the chains).</summary>
+        private DimensionModel _chainDimension;
+        /// <summary>Held while lines are removed, so contour updates wait.</summary>
+        private bool _isLoading;
+
+        // ---- Dimensions ----
+        /// <summary>Two-click dimension: the picked points, anchors, elements and wall lock.</summary>
+        private Point? awv;
+        private Point? aww;
+        private Guid? awx;
+        private Guid? awy;
+        private DimensionAnchorInfo? awz;
+        private DimensionAnchorInfo? axa;
+        /// <summary>Anchor under the cursor shown by the snap marker.</summary>
+        private DimensionAnchorInfo? axb;
+        private Guid? axc;
+        private int axd;
+        /// <summary>The second point left the wall the first one locked to.</summary>
+        private bool axe;
+        private Point? _twoClickDimStart { get => awv; set => awv = value; }
+        private Point? _twoClickDimEnd { get => aww; set => aww = value; }
+        private Point? _dimFirstPoint { get => awv; set => awv = value; }
+        private Point? _dimSecondPoint { get => aww; set => aww = value; }
+        private Guid? _twoClickDimStartElementId { get => awx; set => awx = value; }
+        private Guid? _twoClickDimEndElementId { get => awy; set => awy = value; }
+        private Guid? _dimStartElementId { get => awx; set => awx = value; }
+        private Guid? _dimEndElementId { get => awy; set => awy = value; }
+        private DimensionAnchorInfo? _twoClickDimStartInfo { get => awz; set => awz = value; }
+        private DimensionAnchorInfo? _twoClickDimEndInfo { get => axa; set => axa = value; }
+        private DimensionAnchorInfo? _dimStartAnchor { get => awz; set => awz = value; }
+        private DimensionAnchorInfo? _dimEndAnchor { get => axa; set => axa = value; }
+        private DimensionAnchorInfo? _hoverDimensionAnchor { get => axb; set => axb = value; }
+        private Guid? _twoClickDimLockedWallLineId { get => axc; set => axc = value; }
+        private int _twoClickDimLockedSideSign { get => axd; set => axd = value; }
+        private bool _dimSnapEnabled = true;
+        private LineModel _dimensionPickLine;
+        private NodeModel _dimensionPickNode;
+        /// <summary>The first picked point of the dimension tool.</summary>
+        private Point? _dimPivot1 => awv;
+        /// <summary>Held while a typed dimension value is applied.</summary>
+        private bool axf;
+        private bool _isApplyingDimensionValue { get => axf; set => axf = value; }
+        /// <summary>Inline editor of a dimension value and the dimension it edits.</summary>
+        private TextBox _dimEditor;
+        private TextBox awr
+        {
+            get
+            {
+                if (_dimEditor == null) CreateDimInlineEditor();
+                return _dimEditor;
+            }
+        }
+        private TextBox _dimensionEditBox => awr;
+        private TextBox _dimensionEditBoxHost => _dimEditor;
+        private DimensionModel _editingDimension;
+        private DimensionModel aws { get => _editingDimension; set => _editingDimension = value; }
+        private DispatcherTimer _caretBlinkTimer;
+        private DimensionModel _caretBlinkDimension;
+        /// <summary>A dimension whose typed value waits on the timer.</summary>
+        private DispatcherTimer awt;
+        private DimensionModel awu;
+
         /// <summary>
         /// Builds the face polygon of every line of the project that has both nodes, keyed by
         /// line id. The faces lie OffsetPlus and OffsetMinus along the right normal of the axis
@@ -86,7 +308,93 @@ namespace DaltaZo.Views
             };
         }
 
-        /// <summary>Cuts the faces of walls meeting at a node (CadCanvas.Junctions.cs).</summary>
-        static partial void ResolveWallJunctions(Dictionary<Guid, Wall2DPolygonInfo> polygons);
+        /// <summary>
+        /// At each node shared by two or more walls of one plane, the wall ends are ordered by the
+        /// angle of their direction away from the node; each end's counter-clockwise face is cut
+        /// with the clockwise face of the next end at the crossing of the two face lines.
+        /// Parallel faces (a wall running straight through) keep their square corners.
+        /// </summary>
+        private static void ResolveWallJunctions(Dictionary<Guid, Wall2DPolygonInfo> polygons)
+        {
+            var ends = new Dictionary<(Guid PlaneId, Guid NodeId), List<WallEnd>>();
+            foreach (var wp in polygons.Values)
+            {
+                AddWallEnd(ends, wp, true);
+                AddWallEnd(ends, wp, false);
+            }
+
+            foreach (var group in ends.Values)
+            {
+                if (group.Count < 2) continue;
+                group.Sort((a, b) => a.AngleRad.CompareTo(b.AngleRad));
+                for (int i = 0; i < group.Count; i++)
+                {
+                    var a = group[i];
+                    var b = group[(i + 1) % group.Count];
+                    // a's counter-clockwise face and b's clockwise face bound the sector between them.
+                    CutFaces(a, a.CcwSideSign, b, b.CwSideSign);
+                }
+            }
+        }
+
+        private static void AddWallEnd(Dictionary<(Guid, Guid), List<WallEnd>> ends, Wall2DPolygonInfo wp, bool isStart)
+        {
+            var line = wp.Line;
+            Guid nodeId = isStart ? line.StartNodeId : line.EndNodeId;
+            double dirX, dirY;
+            if (wp.IsArc)
+            {
+                var (rx, ry) = isStart ? wp.Arc.GetStartRayDirection() : wp.Arc.GetEndRayDirection();
+                dirX = rx; dirY = ry;
+            }
+            else
+            {
+                dirX = isStart ? wp.Ux : -wp.Ux;
+                dirY = isStart ? wp.Uy : -wp.Uy;
+            }
+            var end = new WallEnd(wp, isStart, dirX, dirY, Math.Atan2(dirY, dirX));
+            var key = (line.PlaneId, nodeId);
+            if (!ends.TryGetValue(key, out var list)) ends[key] = list = new List<WallEnd>();
+            list.Add(end);
+        }
+
+        /// <summary>
+        /// Crosses the face line of a on sideA with the face line of b on sideB (each taken as the
+        /// tangent line at the node) and moves both corners there. Faces that are parallel, or
+        /// that cross farther than four thicknesses from the node, keep their corners.
+        /// </summary>
+        private static void CutFaces(WallEnd a, int sideA, WallEnd b, int sideB)
+        {
+            Point pa = a.GetSidePoint(sideA), pb = b.GetSidePoint(sideB);
+            double cross = a.DirX * b.DirY - a.DirY * b.DirX;
+            if (Math.Abs(cross) < 1e-6) return;
+            double s = ((pb.X - pa.X) * b.DirY - (pb.Y - pa.Y) * b.DirX) / cross;
+            var p = new Point(pa.X + a.DirX * s, pa.Y + a.DirY * s);
+            Point node = a.NodePoint;
+            double reach = 4.0 * Math.Max(a.Wall.OffsetPlus - a.Wall.OffsetMinus, b.Wall.OffsetPlus - b.Wall.OffsetMinus);
+            if (Math.Sqrt((p.X - node.X) * (p.X - node.X) + (p.Y - node.Y) * (p.Y - node.Y)) > Math.Max(reach, 1.0)) return;
+            a.SetCorner(sideA, p);
+            b.SetCorner(sideB, p);
+        }
+
+        /// <summary>A constraint icon drawn beside a line: where it is, its line(s) and action.</summary>
+        private sealed class AngularIconHit
+        {
+            public Rect Bounds { get; set; }
+            public Guid LineId { get; set; }
+            public Guid? TargetLineId { get; set; }
+            public string Type { get; set; } = string.Empty;
+        }
+    }
+
+    /// <summary>What a drag on the canvas moves.</summary>
+    public enum DragMode
+    {
+        None,
+    }
+
+    /// <summary>A snap found by the canvas (kept in its snap history).</summary>
+    public sealed class CadCanvasSnapResult : SnapResult
+    {
     }
 }
