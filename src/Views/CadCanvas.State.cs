@@ -19,10 +19,11 @@ namespace DaltaZo.Views
     {
 
         // ---- View transform: world millimetres to screen pixels ----
-        // avd is the scale (pixels per millimetre), avc the screen position of the world origin;
-        // world Y points up, screen Y down. The pieces name them in several ways.
+        // avd is the scale (pixels per millimetre), avc the screen position of the world origin
+        // (_offset, centred on the first layout); world Y points up, screen Y down. The pieces
+        // name them in several ways.
         private double avd = 0.1;
-        private Point avc = new Point(400, 300);
+        private Point avc { get => _offset; set => _offset = value; }
         private double _scale { get => avd; set => avd = value; }
         private double _currentZoom { get => avd; set => avd = value; }
         private double _viewScale => avd;
