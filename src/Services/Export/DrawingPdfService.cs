@@ -36,6 +36,12 @@ namespace DaltaZo.Services.Export
         private const double DoorSwingAngleRad = 0.6632251157578452;
 
         /// <summary>
+        /// PDFsharp's Core build finds no fonts by itself: the sheets' fonts come from the fonts
+        /// installed on the machine.
+        /// </summary>
+        static DrawingPdfService() => SystemFontResolver.Install();
+
+        /// <summary>
         /// 导出建筑平面图：墙体、门窗开口、房间面积与尺寸标注
         /// </summary>
         private static void ExportArchitecturalPlanCore(string filePath, ProjectDocument project, string projectName)
