@@ -68,7 +68,9 @@ public enum BlockRole {
 	Standard = Wall,
 	Filling = Wall,
 	Lintel = Wall,
-	Corner = UShapeBelt
+	Corner = UShapeBelt,
+	// The starter course's T-shaped block under the name the wall sheets use.
+	TShapeMain = Starter
 }
 
 public enum BlockShapeType {
@@ -83,7 +85,9 @@ public enum BlockShapeType {
 	Rectangle = Regular,
 	RalmebexStandardFlat = Regular,
 	UShapeLeft = CornerLeft,
-	UShapeRight = CornerRight
+	UShapeRight = CornerRight,
+	// The straight block under the name the drawing sheets use.
+	StraightUnit = Regular
 }
 
 // ПРОЕМЫ И ОКНА
