@@ -87,7 +87,9 @@ public enum BlockShapeType {
 	UShapeLeft = CornerLeft,
 	UShapeRight = CornerRight,
 	// The straight block under the name the drawing sheets use.
-	StraightUnit = Regular
+	StraightUnit = Regular,
+	// The standard block shape of the second wall system under the name the 3D rotate gizmo uses.
+	S4 = Regular
 }
 
 // ПРОЕМЫ И ОКНА
