@@ -119,6 +119,12 @@ namespace DaltaZo.Constants
         public const string RootCutLabel = ": обрезок ";
         public const string RootEnd = " мм";
 
+        // Размеры прямоугольника на плане
+        public const string Canvas_LabelWidth = "Ш: ";
+        public const string Canvas_LabelHeight = "В: ";
+        public const string Canvas_LabelX = " × ";
+        public const string Canvas_LabelBrkt = "[";
+        public const string Canvas_LabelBrktRight = "]";
         // Склад: спецификация, обрезки, свой склад (WarehouseViewModel)
         public const string WarehouseNoData = "Нет данных";
         public const string WarehouseNoValue = "—";

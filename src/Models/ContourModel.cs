@@ -312,6 +312,11 @@ public partial class ContourModel : ObservableObject
         return inside;
     }
 
+    public bool ContainsLine(LineModel line) => line != null && Lines.Any(l => l != null && l.Id == line.Id);
+
+    /// <summary>Any contour but the outer walls (type 1).</summary>
+    [JsonIgnore]
+    public bool IsInnerContour => ContourType >= 2;
     /// <summary>
     /// True when a wall of this contour crosses a wall of the other one on the same plane. Walls
     /// are taken as their chords; walls that only meet at a node, or the same wall in both, do not

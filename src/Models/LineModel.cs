@@ -1346,4 +1346,26 @@ public class LineModel : INotifyPropertyChanged
     /// </summary>
     [JsonIgnore]
     public LineType LineType => IsAuxiliary ? LineType.Construction : LineType.Wall;
+
+    /// <summary>A wall of blocks: neither a construction line nor a railing.</summary>
+    [JsonIgnore]
+    public bool IsWall => !IsAuxiliary && IsMasonryWall;
+
+    /// <summary>A line without a body of blocks (a construction line).</summary>
+    [JsonIgnore]
+    public bool IsPhantomWall => IsAuxiliary;
+
+    /// <summary>The line belongs to an outer-wall contour (set when the plan refreshes its links).</summary>
+    [JsonIgnore]
+    public bool IsPerimeter { get; set; }
+
+    /// <summary>Selected on the 2D plan.</summary>
+    [JsonIgnore]
+    public bool IsSelected { get; set; }
+
+    public IEnumerable<Guid> GetPathNodeIds()
+    {
+        yield return StartNodeId;
+        yield return EndNodeId;
+    }
 }
