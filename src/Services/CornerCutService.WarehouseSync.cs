@@ -9,9 +9,11 @@ namespace DaltaZo.Services
     // SyncWarehouseOffcutsNow takes the warehouse view model, so it joins the build with WarehouseViewModel.
     public static partial class CornerCutService
     {
-        public static void SyncWarehouseOffcutsNow(ProjectDocument project, WarehouseViewModel warehouseVm)
+        /// <summary>Returns true when a block was re-attached to another wall or plane.</summary>
+        public static bool SyncWarehouseOffcutsNow(ProjectDocument project, WarehouseViewModel warehouseVm)
         {
-            if (project?.Blocks == null || warehouseVm == null) return;
+            if (project?.Blocks == null || warehouseVm == null) return false;
+            bool moved = false;
 
             if (project.CustomBlocks != null)
             {
@@ -19,12 +21,15 @@ namespace DaltaZo.Services
                 {
                     // Every custom block is re-attached, so moved blocks rebind. Regular blocks
                     // are re-attached only when they have no wall.
+                    var (lineId, planeId) = (block.ParentLineId, block.PlaneId);
                     AttachBlockToNearestWallAndPlane(block, project);
+                    moved |= block.ParentLineId != lineId || block.PlaneId != planeId;
                 }
             }
             foreach (var block in project.Blocks.Where(b => b.ParentLineId == Guid.Empty))
             {
                 AttachBlockToNearestWallAndPlane(block, project);
+                moved |= block.ParentLineId != Guid.Empty;
             }
 
             // The view model state is copied into a fresh warehouse, offcuts are rebuilt from
@@ -35,6 +40,7 @@ namespace DaltaZo.Services
             warehouse.RebuildDynamicOffcutsFromFinalBlocks(project.Blocks, project);
             warehouseVm.ImportFromCoreWarehouse(warehouse);
             warehouseVm.LoadProjectSpecification(project);
+            return moved;
         }
     }
 }
