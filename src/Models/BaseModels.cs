@@ -85,7 +85,9 @@ public enum BlockShapeType {
 	UShapeLeft = CornerLeft,
 	UShapeRight = CornerRight,
 	// The standard block shape of the second wall system under the name the 3D rotate gizmo uses.
-	S4 = Regular
+	S4 = Regular,
+	// The straight (not corner) block under the name the insert panel and the floor plan use.
+	Straight = Regular
 }
 
 // ПРОЕМЫ И ОКНА
