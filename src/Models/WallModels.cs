@@ -30,6 +30,8 @@ public enum WallBlockSystem
     // The standard (GOST) masonry block system under its older names.
     Classic = MegaBlock,
     Gost = MegaBlock,
+    // Ralmebex under the short name the 2D plan uses.
+    RC = Ralmebex,
     // The names the group inspectors use: the building (regular) blocks, the reinforced-block
     // series and the railing columns.
     Regular = MegaBlock,
