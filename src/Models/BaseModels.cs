@@ -68,7 +68,9 @@ public enum BlockRole {
 	Standard = Wall,
 	Filling = Wall,
 	Lintel = Wall,
-	Corner = UShapeBelt
+	Corner = UShapeBelt,
+	// The starter course's T-shaped block under the name the wall sheets use.
+	TShapeMain = Starter
 }
 
 public enum BlockShapeType {
@@ -84,6 +86,8 @@ public enum BlockShapeType {
 	RalmebexStandardFlat = Regular,
 	UShapeLeft = CornerLeft,
 	UShapeRight = CornerRight,
+	// The straight block under the name the drawing sheets use.
+	StraightUnit = Regular,
 	// The standard block shape of the second wall system under the name the 3D rotate gizmo uses.
 	S4 = Regular,
 	// The straight (not corner) block under the name the insert panel and the floor plan use.
