@@ -116,10 +116,21 @@ public partial class MainViewModel : ObservableObject
 
     public ObservableCollection<WallElevationGroupItem> WallElevationGroups => wallElevationGroups;
 
+    /// <summary>
+    /// Choosing an elevation chooses its first wall (the export commands read it) and loads the
+    /// whole elevation into the wall layout.
+    /// </summary>
     public WallElevationGroupItem SelectedWallElevationGroup
     {
         get => cos;
-        set => SetProperty(ref cos, value);
+        set
+        {
+            if (SetProperty(ref cos, value) && value != null && CurrentProject != null)
+            {
+                SelectedWallForLayout = value.PrimaryLine;
+                CurrentWallLayout.LoadWallSegments(value.Segments, CurrentProject.Blocks, CurrentProject);
+            }
+        }
     }
 
     // ---- 3D depth numbers --------------------------------------------------------------------
