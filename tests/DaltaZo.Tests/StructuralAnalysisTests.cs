@@ -68,8 +68,9 @@ public class StructuralAnalysisTests
         Assert.Equal(0.96, rocking, 6);
         Assert.Equal(0.96 - 0.255, excess, 6);
 
-        // Under the limit there is no excess; the ratio is capped at 3.5 for very narrow piers.
-        StructuralAnalysisEngine.ComputePierRockingStressMPa(line, 600, 250, 0.3, 0.2, out double noExcess, 2.0);
+        // At 83% of a 1.15 MPa compression there is no excess yet; the ratio is capped at 3.5 for
+        // very narrow piers.
+        StructuralAnalysisEngine.ComputePierRockingStressMPa(line, 600, 250, 0.3, 0.2, out double noExcess, 1.15);
         Assert.Equal(0.0, noExcess);
         Assert.Equal(0.2 * 2.4 * 3.5, StructuralAnalysisEngine.ComputePierRockingStressMPa(line, 100, 250, 0.3, 0.2, out _, 5.0), 6);
 
