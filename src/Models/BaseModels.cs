@@ -83,7 +83,11 @@ public enum BlockShapeType {
 	Rectangle = Regular,
 	RalmebexStandardFlat = Regular,
 	UShapeLeft = CornerLeft,
-	UShapeRight = CornerRight
+	UShapeRight = CornerRight,
+	// The standard block shape of the second wall system under the name the 3D rotate gizmo uses.
+	S4 = Regular,
+	// The straight (not corner) block under the name the insert panel and the floor plan use.
+	Straight = Regular
 }
 
 // ПРОЕМЫ И ОКНА
@@ -93,7 +97,7 @@ public enum DoorKind {
 	Balcony
 }
 
-public enum EdgeTopology { Tenon, Groove, FlatCut }
+public enum EdgeTopology { Tenon, Groove, FlatCut, Unknown }
 
 public enum FloorSlabType {
 	WoodenBeams,

@@ -29,7 +29,13 @@ public enum WallBlockSystem
     Series400 = MegaBlock,
     // The standard (GOST) masonry block system under its older names.
     Classic = MegaBlock,
-    Gost = MegaBlock
+    Gost = MegaBlock,
+    // The names the group inspectors use: the building (regular) blocks, the reinforced-block
+    // series and the railing columns.
+    Regular = MegaBlock,
+    BuildingBlock = MegaBlock,
+    ArmoBlock = Ralmebex,
+    RailingColumn = BalconyRailing
 }
 
 public enum MortarJointType
@@ -47,7 +53,9 @@ public enum RebarMaterialKind
     FiberglassComposite,
     BasaltComposite,
     SteelWireMesh,
-    CustomRebar
+    CustomRebar,
+    Rebar6,
+    Rebar8
 }
 
 /// <summary>
