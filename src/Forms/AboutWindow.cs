@@ -1,7 +1,7 @@
 using Microsoft.Win32;
 using DaltaZo.Data;
 using DaltaZo.Services;
-using DaltaZo.Structures;
+// using DaltaZo.Structures; (no type of that namespace is used here)
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -851,6 +851,20 @@ public partial class StructuralSetupWindow : Window
         Close();
     }
 
+    /// <summary>The first element of type T in the visual tree under obj (obj itself included).</summary>
+    private static T? FindVisualChild<T>(DependencyObject? obj) where T : DependencyObject
+    {
+        if (obj == null) return null;
+        if (obj is T t) return t;
+        int cnt = System.Windows.Media.VisualTreeHelper.GetChildrenCount(obj);
+        for (int i = 0; i < cnt; i++)
+        {
+            var res = FindVisualChild<T>(System.Windows.Media.VisualTreeHelper.GetChild(obj, i));
+            if (res != null) return res;
+        }
+        return null;
+    }
+
     private static bool TryParseDouble(string? text, out double value)
     {
         // Commas become dots before invariant parsing, so "1,5" and "1.5" both read as 1.5.
