@@ -12,7 +12,7 @@ public enum AngledJointStrategy {
 	None = Standard90
 }
 
-public enum AngularConstraint { None, Horizontal, Vertical }
+public enum AngularConstraint { None, Horizontal, Vertical, Oblique = None }
 
 public enum BalconyRailingStyle {
 	MetalBalusters,
@@ -83,7 +83,11 @@ public enum BlockShapeType {
 	Rectangle = Regular,
 	RalmebexStandardFlat = Regular,
 	UShapeLeft = CornerLeft,
-	UShapeRight = CornerRight
+	UShapeRight = CornerRight,
+	// The standard block shape of the second wall system under the name the 3D rotate gizmo uses.
+	S4 = Regular,
+	// The straight (not corner) block under the name the insert panel and the floor plan use.
+	Straight = Regular
 }
 
 // ПРОЕМЫ И ОКНА
