@@ -3,6 +3,7 @@ using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using ClosedXML.Excel;
 using DaltaZo.Models;
+using DaltaZo.Services;
 using DaltaZo.Services.Export;
 using DaltaZo.ViewModels;
 using DaltaZo.Views;
@@ -334,6 +335,20 @@ public class ExportTests : IDisposable
         Assert.Equal(1, pdf.Pages);
         Assert.Contains("Статус", pdf.Text);
         Assert.DoesNotContain("Блок", pdf.Text);
+    }
+
+    // ---------- Drawing sheets ----------
+
+    [Fact]
+    public void WallSheetsAreNotWrittenWithoutALicence()
+    {
+        string path = Path.Combine(dir, "walls.pdf");
+
+        // With a licence an empty wall list still gives a blank page.
+        DrawingPdfService.ExportWallsToPdf(path, new List<WallLayoutViewModel>(), "Дом");
+
+        Assert.False(LicenseGuard.IsActivated());
+        Assert.False(File.Exists(path));
     }
 
     /// <summary>
