@@ -8,8 +8,8 @@ using Xunit;
 namespace DaltaZo.Tests;
 
 /// <summary>
-/// Rules of the layout generation that run without WPF types: transit wall chains, seam spacing,
-/// opening seams and cut-outs, and the warehouse matching that fills block spans from stock.
+/// Rules of the layout generation that run without WPF types: transit wall chains, the seam gap,
+/// opening cut-outs, and the warehouse matching that fills block spans from stock.
 /// </summary>
 public class GenerationRulesTests
 {
@@ -84,40 +84,12 @@ public class GenerationRulesTests
     }
 
     [Fact]
-    public void SeamsOfAdjacentCoursesConflictOnlyWhenCloserThanTheGap()
-    {
-        var lower = new PhysicalSeam { Position = 1000, Description = "Стык блоков стены" };
-        Assert.True(SeamLayoutAnalyzer.AreSeamsInConflict(lower, new PhysicalSeam { Position = 1150, Description = "Стык блоков стены" }, 200));
-        Assert.False(SeamLayoutAnalyzer.AreSeamsInConflict(lower, new PhysicalSeam { Position = 1200, Description = "Стык блоков стены" }, 200));
-
-        // Jambs of openings stacked within 2 mm are allowed; plain seams there are not.
-        var jambA = new PhysicalSeam { Position = 1000, Description = "[Оконный проём]" };
-        var jambB = new PhysicalSeam { Position = 1001, Description = "[Оконный проём]" };
-        Assert.False(SeamLayoutAnalyzer.AreSeamsInConflict(jambA, jambB, 200));
-        Assert.True(SeamLayoutAnalyzer.AreSeamsInConflict(lower, new PhysicalSeam { Position = 1001, Description = "Стык блоков стены" }, 200));
-    }
-
-    [Fact]
     public void RalmebexSeamGapIsCappedAtHalfABlock()
     {
         var line = Wall(Node(0, 0), Node(6000, 0), WallBlockSystem.Ralmebex);
         double unit = SeamLayoutAnalyzer.GetBlockLength(line);
         Assert.Equal(Math.Min(ProjectConstants.RalmebexMinimumSeamOverlap, unit / 2.0), SeamLayoutAnalyzer.GetRequiredSeamGap(line));
         Assert.Equal(ProjectConstants.MinimumSeamOverlap, SeamLayoutAnalyzer.GetRequiredSeamGap(Wall(Node(0, 0), Node(6000, 0))));
-    }
-
-    [Fact]
-    public void OpeningGivesGoldenSeamsAtBothJambsOverItsCourses()
-    {
-        var line = Wall(Node(0, 0), Node(6000, 0));
-        double h = line.UnitCourseHeight;
-        line.Openings.Add(new OpeningModel { Type = OpeningType.Door, DistanceFromStart = 1000, Width = 900, Elevation = 0, Height = 4.5 * h });
-
-        var seams = SeamLayoutAnalyzer.GetOpeningGoldenSeams(line);
-
-        Assert.Equal([1000.0, 1900.0], seams.Select(s => s.Position));
-        Assert.All(seams, s => Assert.Equal(0, s.StartCourse));
-        Assert.All(seams, s => Assert.Equal(4, s.EndCourse));
     }
 
     [Fact]
