@@ -7,10 +7,15 @@ using Xunit;
 
 namespace DaltaZo.Tests;
 
+// One test changes a RALMEBEX block size in the settings for a moment, so these run alone.
+[CollectionDefinition(nameof(GenerationRulesTests), DisableParallelization = true)]
+public class GenerationRulesCollection;
+
 /// <summary>
 /// Rules of the layout generation that run without WPF types: transit wall chains, the seam gap,
 /// opening cut-outs, and the warehouse matching that fills block spans from stock.
 /// </summary>
+[Collection(nameof(GenerationRulesTests))]
 public class GenerationRulesTests
 {
     private static NodeModel Node(double x, double y) => new() { X = x, Y = y };
