@@ -536,9 +536,7 @@ public partial class MainViewModel : ObservableObject
         var canvas = FindVisualChild<DaltaZo.Views.CadCanvas>(Plan2DView);
         if (canvas != null)
         {
-            // TEMPORARY (main11): CadCanvas.SelectAllOnActivePlane lives in CadCanvas.4.cs, which
-            // joins the build after MainViewModel; this call is restored then.
-            // canvas.SelectAllOnActivePlane();
+            canvas.SelectAllOnActivePlane();
             StatusMessage = UiTextHelper.Text(
                 "Все элементы выделены (Ctrl+A). Теперь можно перетаскивать группу одной рамкой захвата.",
                 "All elements selected (Ctrl+A). You can now drag the whole group with a single marquee.");
