@@ -78,7 +78,7 @@ public sealed class UpdateServer : IDisposable
         string root = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "site");
         int port = args.Length > 1 ? int.Parse(args[1]) : 8765;
         using var server = new UpdateServer(root, port);
-        Console.WriteLine($"Serving {Path.GetFullPath(root)} at {server.BaseUrl}/ (Enter stops)");
-        Console.ReadLine();
+        Console.WriteLine($"Serving {Path.GetFullPath(root)} at {server.BaseUrl}/ (Ctrl+C stops)");
+        Thread.Sleep(Timeout.Infinite);
     }
 }
