@@ -7,15 +7,19 @@ namespace DaltaZo.Models;
 public enum AngledJointStrategy {
 	Standard90,
 	Miter,
-	Overlap
+	Overlap,
+	// A right-angle or straight joint: no angled strategy, the corner blocks take it.
+	None = Standard90
 }
 
-public enum AngularConstraint { None, Horizontal, Vertical }
+public enum AngularConstraint { None, Horizontal, Vertical, Oblique = None }
 
 public enum BalconyRailingStyle {
 	MetalBalusters,
 	TemperedGlass,
-	HorizontalSlats
+	HorizontalSlats,
+	// Balusters under the name the railing mesh uses.
+	Spindles = MetalBalusters
 }
 
 /// <summary>
@@ -52,7 +56,21 @@ public enum BlockRole {
 	Wall,
 	UShapeBelt,
 	// The starter course under the name the block marks use (its marks are the ПСБК ones).
-	Cantilever = Starter
+	Cantilever = Starter,
+	// The names the layout generators use for the same three course roles: the bottom course,
+	// the body of the wall (lintels included) and the top course.
+	Socle = Starter,
+	BaseCourse = Starter,
+	Default = Starter,
+	StructuralSee = Wall,
+	SolidBody = Wall,
+	Regular = Wall,
+	Standard = Wall,
+	Filling = Wall,
+	Lintel = Wall,
+	Corner = UShapeBelt,
+	// The starter course's T-shaped block under the name the wall sheets use.
+	TShapeMain = Starter
 }
 
 public enum BlockShapeType {
@@ -61,7 +79,19 @@ public enum BlockShapeType {
 	CornerRight,
 	LShapeSmall,
 	// The plain rectangular block under the name the ordered-length rule uses.
-	StandardRectangular = Regular
+	StandardRectangular = Regular,
+	// The plain block under the names the generators use, and the U belt corner hands.
+	Closer = Regular,
+	Rectangle = Regular,
+	RalmebexStandardFlat = Regular,
+	UShapeLeft = CornerLeft,
+	UShapeRight = CornerRight,
+	// The straight block under the name the drawing sheets use.
+	StraightUnit = Regular,
+	// The standard block shape of the second wall system under the name the 3D rotate gizmo uses.
+	S4 = Regular,
+	// The straight (not corner) block under the name the insert panel and the floor plan use.
+	Straight = Regular
 }
 
 // ПРОЕМЫ И ОКНА
@@ -71,7 +101,7 @@ public enum DoorKind {
 	Balcony
 }
 
-public enum EdgeTopology { Tenon, Groove, FlatCut }
+public enum EdgeTopology { Tenon, Groove, FlatCut, Unknown }
 
 public enum FloorSlabType {
 	WoodenBeams,

@@ -26,7 +26,18 @@ public enum WallBlockSystem
     Ralmebex,
     BalconyRailing,
     // The large-format series under the name the contour inspector uses.
-    Series400 = MegaBlock
+    Series400 = MegaBlock,
+    // The standard (GOST) masonry block system under its older names.
+    Classic = MegaBlock,
+    Gost = MegaBlock,
+    // Ralmebex under the short name the 2D plan uses.
+    RC = Ralmebex,
+    // The names the group inspectors use: the building (regular) blocks, the reinforced-block
+    // series and the railing columns.
+    Regular = MegaBlock,
+    BuildingBlock = MegaBlock,
+    ArmoBlock = Ralmebex,
+    RailingColumn = BalconyRailing
 }
 
 public enum MortarJointType
@@ -34,7 +45,8 @@ public enum MortarJointType
     CementSandMortar,
     ThinBedMineralGlue,
     PolyurethaneFoam,
-    CustomCompound
+    CustomCompound,
+    CementSand = CementSandMortar
 }
 
 public enum RebarMaterialKind
@@ -43,7 +55,9 @@ public enum RebarMaterialKind
     FiberglassComposite,
     BasaltComposite,
     SteelWireMesh,
-    CustomRebar
+    CustomRebar,
+    Rebar6,
+    Rebar8
 }
 
 /// <summary>
@@ -53,5 +67,7 @@ public enum PlaneRelationMode
 {
     BaseFoundation,
     SteppedLevel,
-    NextFloorOverSlab
+    NextFloorOverSlab,
+    // The foundation plane under the name the plane bar uses: it sits at 0.
+    Ground = BaseFoundation
 }
