@@ -10,7 +10,7 @@ public class SeamRulesTests
     [Fact]
     public void OpeningSeamsCoverTheCoursesTheOpeningCuts()
     {
-        var line = new LineModel { BlockSystem = WallBlockSystem.MegaBlock, Thickness = 300 };
+        var line = new LineModel { Thickness = 300, BlockSystem = WallBlockSystem.MegaBlock };
         double unit = line.UnitCourseHeight;
         line.Openings.Add(new OpeningModel { Type = OpeningType.Door, DistanceFromStart = 1000, Width = 900, Elevation = 0, Height = unit * 3.5 });
         line.Openings.Add(new OpeningModel { Type = OpeningType.Window, DistanceFromStart = 3000, Width = 1200, Elevation = unit * 1.5, Height = 1 });
