@@ -248,7 +248,7 @@ namespace DaltaZo.Views
       Vector3D outward = normal;
       outward.Normalize();
 
-      dv part = new dv
+      SurfaceInfo part = new SurfaceInfo
       {
         Model = model,
         DefaultMaterial = defaultMaterial,
@@ -320,7 +320,7 @@ namespace DaltaZo.Views
       Vector3D outward = normal;
       outward.Normalize();
 
-      dv part = new dv
+      SurfaceInfo part = new SurfaceInfo
       {
         Model = model,
         DefaultMaterial = defaultMaterial,
@@ -383,7 +383,7 @@ namespace DaltaZo.Views
       Vector3D outward = normal;
       outward.Normalize();
 
-      dv part = new dv
+      SurfaceInfo part = new SurfaceInfo
       {
         Model = model,
         DefaultMaterial = defaultMaterial,
@@ -751,7 +751,7 @@ namespace DaltaZo.Views
         // until they pass the threshold; hover is still updated below.
         if (delta.Length > 2.0)
         {
-          boq(
+          OrbitCamera(
             delta.X * 0.85,
             delta.Y * 0.85);
 
@@ -763,7 +763,7 @@ namespace DaltaZo.Views
       }
 
       Point pos = e.GetPosition(bok);
-      dv hovered = FindPartAt(pos);
+      SurfaceInfo hovered = FindPartAt(pos);
       SetHoveredPart(hovered);
     }
 
@@ -798,16 +798,16 @@ namespace DaltaZo.Views
 
       if (isClick)
       {
-        dv part = FindPartAt(position);
+        SurfaceInfo part = FindPartAt(position);
 
         if (part != null)
-          bor(part);
+          AnimateCameraToFace(part);
       }
 
       e.Handled = true;
     }
 
-  private dv FindPartAt(Point pos)
+  private SurfaceInfo FindPartAt(Point pos)
 {
   et hitState = new et();
   hitState.bvg = this;
@@ -824,7 +824,7 @@ namespace DaltaZo.Views
     return hitState.bvi;
   }
 
-    private void SetHoveredPart(dv part)
+    private void SetHoveredPart(SurfaceInfo part)
     {
       // The early return keeps repeated moves over the same part from reassigning the material and
       // text on every event.

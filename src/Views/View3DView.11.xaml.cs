@@ -54,7 +54,7 @@ namespace DaltaZo.Views
             this.DataContextChanged += View3DView_DataContextChanged;
         }
 
-        private void AnimateCameraToFace(ComparisonBinding binding)
+        private void AnimateCameraToFace(SurfaceInfo binding)
         {
             var camera = MainViewport?.Camera;
             if (camera == null)
@@ -347,7 +347,7 @@ namespace DaltaZo.Views
                 .Select(k => k.PlaneId)
                 .Concat(_scene.PlaneRailings.Keys)
                 .Distinct()
-                .OrderBy(id => planeLookup.TryGetValue(id, out var sortPlane) ? sortPlane.Elevation : double.MaxValue)
+                .OrderBy(id => planeLookup.TryGetValue(id, out var sortPlane) ? sortPlane.ElevationZ : double.MaxValue)
                 .ToList();
 
             foreach (var planeId in planeIds)
@@ -396,7 +396,7 @@ namespace DaltaZo.Views
             }
 
             RebuildScene();
-            UpdateRebar3DVisuals();
+            UpdateRebarVisualizationLayer();
             UpdateFloorSlabs3DVisuals();
             UpdateComparisonVisuals();
 
@@ -405,7 +405,7 @@ namespace DaltaZo.Views
             // right after.
             if (!_hasExplicitFocusRequest)
             {
-                Dispatcher.BeginInvoke(new Action(ZoomToExtents), DispatcherPriority.ApplicationIdle);
+                Dispatcher.BeginInvoke(new Action(ZoomToFit), DispatcherPriority.ApplicationIdle);
             }
 
             _hasExplicitFocusRequest = false;

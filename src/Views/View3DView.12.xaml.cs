@@ -141,7 +141,7 @@ namespace DaltaZo.Views
             public required double[] Ys { get; init; }
             public required bool[,] Inside { get; init; }
             public required List<Rect> MergedRects { get; init; }
-            public required List<(Point, Point, Vector)> OuterEdges { get; init; }
+            public required List<(Point Start, Point End, Vector OutwardNormal)> OuterEdges { get; init; }
             public required Rect MainCoreRect { get; init; }
             public required List<Rect> WingRects { get; init; }
             public required Rect TotalBounds2D { get; init; }

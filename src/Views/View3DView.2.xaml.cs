@@ -23,9 +23,9 @@ namespace DaltaZo.Views
 {
     public partial class View3DView : UserControl
     {
-        private static List<FillEnclosure> FindFillEnclosures(ProjectDocument project, List<LineModel> lines, ProjectContourAnalysisResult contourAnalysis)
+        private static List<RailingEnclosure> FindFillEnclosures(ProjectDocument project, List<LineModel> lines, ProjectContourAnalysisResult contourAnalysis)
         {
-            var result = new List<FillEnclosure>();
+            var result = new List<RailingEnclosure>();
 
             if (project == null || lines.Count < 2 || !lines.Any(line => line.StartNode != null && line.EndNode != null))
             {
@@ -193,10 +193,10 @@ namespace DaltaZo.Views
 
                 coveredByRoof = IsEnclosureCoveredByRoofLike(cycleEdges.Select(edge => edge.Line).ToList());
 
-                baseElevation = wallEdges.Min(edge => edge.Line.Z1);
+                baseElevation = wallEdges.Min(edge => edge.Line.BaseElevationZ);
                 samplePoint = TryGetRepresentativeInteriorPoint(outerPolygon);
 
-                result.Add(new FillEnclosure
+                result.Add(new RailingEnclosure
                 {
                     RailingLineIds = wallEdges.Select(edge => edge.Line.Id).ToHashSet(),
                     OuterPolygon = outerPolygon,
@@ -360,7 +360,7 @@ namespace DaltaZo.Views
             return centroid;
         }
 
-        private static bool IsPointInsidePolygon(Point point, CoverageRegion region)
+        private static bool IsPointInsidePolygon(Point point, FootprintGrid region)
         {
             if (region == null)
             {
@@ -402,7 +402,7 @@ namespace DaltaZo.Views
                 return false;
             }
 
-            BlockCatalogItem catalogItem = ResolveInsertCatalogItem(viewModel, out string markPrefix, out BlockRole role, out BlockShapeType shape, out _, out bool isReinforced, out bool isRalmebex);
+            BlockCatalogItem catalogItem = GetBlockRenderParameters(viewModel, out string markPrefix, out BlockRole role, out BlockShapeType shape, out _, out bool isReinforced, out bool isRalmebex);
             double height = catalogItem != null && catalogItem.Height > 0
                 ? catalogItem.Height
                 : isRalmebex ? ProjectConstants.RalmebexCourseHeight : ProjectConstants.CourseHeight;
@@ -531,7 +531,7 @@ namespace DaltaZo.Views
 
             if (hitPoint.HasValue)
             {
-                BlockCatalogItem catalogItem = ResolveInsertCatalogItem(viewModel, out _, out _, out _, out _, out _, out bool isRalmebex);
+                BlockCatalogItem catalogItem = GetBlockRenderParameters(viewModel, out _, out _, out _, out _, out _, out bool isRalmebex);
                 double height = catalogItem != null && catalogItem.Height > 0
                     ? catalogItem.Height
                     : isRalmebex ? ProjectConstants.RalmebexCourseHeight : ProjectConstants.CourseHeight;

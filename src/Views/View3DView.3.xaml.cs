@@ -25,23 +25,25 @@ namespace DaltaZo.Views
 {
     public partial class View3DView
     {
-        /// <summary>
-        /// Xs and Ys are the sorted grid lines. Inside[c, r] covers cell c between Xs[c] and Xs[c +
-        /// 1], and row r between Ys[r] and Ys[r + 1].
-        /// </summary>
-        private sealed class HorizontalGridGeometry
-        {
-            public double[] Xs { get; set; } = System.Array.Empty<double>();
-            public double[] Ys { get; set; } = System.Array.Empty<double>();
-            public bool[,] Inside { get; set; } = new bool[0, 0];
-            public List<Rect> MergedRects { get; set; } = new();
-            public List<(Point P1, Point P2, Vector EdgeNormal)> OuterEdges { get; set; } = new();
-            public Rect MainCoreRect { get; set; }
-            public List<Rect> WingRects { get; set; } = new();
-            public Rect TotalBounds2D { get; set; }
-            public List<List<Point>> SmoothOuterPolygons { get; set; } = new();
-            public bool HasArcWalls { get; set; }
-        }
+        // The footprint grid is built as FootprintGrid (View3DView.12.xaml.cs), the fuller copy of
+        // this class.
+        // /// <summary>
+        // /// Xs and Ys are the sorted grid lines. Inside[c, r] covers cell c between Xs[c] and Xs[c +
+        // /// 1], and row r between Ys[r] and Ys[r + 1].
+        // /// </summary>
+        // private sealed class HorizontalGridGeometry
+        // {
+        //     public double[] Xs { get; set; } = System.Array.Empty<double>();
+        //     public double[] Ys { get; set; } = System.Array.Empty<double>();
+        //     public bool[,] Inside { get; set; } = new bool[0, 0];
+        //     public List<Rect> MergedRects { get; set; } = new();
+        //     public List<(Point P1, Point P2, Vector EdgeNormal)> OuterEdges { get; set; } = new();
+        //     public Rect MainCoreRect { get; set; }
+        //     public List<Rect> WingRects { get; set; } = new();
+        //     public Rect TotalBounds2D { get; set; }
+        //     public List<List<Point>> SmoothOuterPolygons { get; set; } = new();
+        //     public bool HasArcWalls { get; set; }
+        // }
 
         private double GetGizmoPixelsPerWorldUnit(Point screenPoint, Point3D worldPoint, Vector3D axisDirection)
         {
@@ -112,7 +114,7 @@ namespace DaltaZo.Views
             // bmc keeps the full point list as it was read before filtering. bnn is then left with
             // only the segments that are not highlighted.
             bmc = bnn.Points;
-            Rect3D projHull = GetProjHull(block);
+            Rect3D projHull = GetBlockLocalBounds(block);
 
             Transform3DGroup transform = new();
             transform.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 0, 1), block.RotationZ)));
@@ -236,7 +238,7 @@ namespace DaltaZo.Views
                 blr.Material = bly;
             }
 
-            ApplyBlockTransform(blq, blr);
+            ApplyBlockGeometry(blq, blr);
             UpdateGizmoForBlock(blq);
             CornerCutService.AttachBlockToNearestWallAndPlane(blq, viewModel?.CurrentProject);
             // Notification comes last, after the transform, the gizmo and wall attachment have all
@@ -277,14 +279,14 @@ namespace DaltaZo.Views
             }
         }
 
-        private HorizontalGridGeometry BuildHorizontalGridGeometry(
+        private FootprintGrid BuildHorizontalGridGeometry(
             ProjectDocument document,
             HashSet<Guid> targetPlaneIds,
             Rect3D fallbackBounds,
             bool allowPaledFootprintFallback = false)
         {
             // === 1. 数据收集与初步判定 ===
-            var planeLines = GetLinesForPlanes(document, targetPlaneIds);
+            var planeLines = CollectPlaneLineModels(document, targetPlaneIds);
             var contourAnalysis = ClosedContourAreaService.GetCachedOrAnalyze(document);
 
             // 构建多轮廓区域列表
@@ -300,10 +302,10 @@ namespace DaltaZo.Views
             var footprintLines = strictInteriorPadTiles.Count > 0
                 ? planeLines.Where(l => strictInteriorPadTiles.Contains(l.Id)).ToList()
                 : planeLines;
-            bool hasArcWalls = footprintLines.Any(l => l.IsCurveWall && l.TryGetArcMetrics(out _));
+            bool hasArcWalls = footprintLines.Any(l => l.IsArc && l.TryGetArcMetrics(out _));
 
             var wallRects = new List<Rect>();
-            var arcBands = new List<ArcWallBand>();
+            var arcBands = new List<ArcWallProfile>();
             var xCoords = new List<double>();
             var yCoords = new List<double>();
 
@@ -356,7 +358,7 @@ namespace DaltaZo.Views
                             _ => 0
                         };
                         double halfThickness = Math.Max(50.0, line.Thickness * 0.5);
-                        arcBands.Add(new ArcWallBand(arc, alignOffset, halfThickness));
+                        arcBands.Add(new ArcWallProfile(arc, alignOffset, halfThickness));
 
                         // The cell grid has to cover both the inner and outer edges of the band,
                         // so the bounds of the two offset arcs are joined.
@@ -426,7 +428,7 @@ namespace DaltaZo.Views
 
             if (wallRects.Count == 0 && arcBands.Count == 0)
             {
-                return CreateRectangularFootprintGeometry(
+                return CreateSingleRectFootprint(
                     new Rect(fallbackBounds.X, fallbackBounds.Y, fallbackBounds.SizeX, fallbackBounds.SizeY));
             }
 
@@ -439,15 +441,15 @@ namespace DaltaZo.Views
             }
 
             // 生成精细瓦片格点坐标
-            double[] xs = BuildSortedCoordinates(xCoords, 25.0);
-            double[] ys = BuildSortedCoordinates(yCoords, 25.0);
+            double[] xs = GetSortedUniqueCoords(xCoords, 25.0);
+            double[] ys = GetSortedUniqueCoords(yCoords, 25.0);
             int cols = xs.Length - 1;
             int rows = ys.Length - 1;
             // With fewer than two distinct coordinates on either axis there is no cell, so the
             // rectangle fallback is used.
             if (cols < 1 || rows < 1)
             {
-                return CreateRectangularFootprintGeometry(
+                return CreateSingleRectFootprint(
                     new Rect(fallbackBounds.X, fallbackBounds.Y, fallbackBounds.SizeX, fallbackBounds.SizeY));
             }
 
@@ -475,7 +477,7 @@ namespace DaltaZo.Views
                     if (!isWall && arcBands.Count > 0)
                     {
                         var cellCenter = new Point(centerX, centerY);
-                        foreach (ArcWallBand band in arcBands)
+                        foreach (ArcWallProfile band in arcBands)
                         {
                             ArcCircleMetrics bandArc = band.Arc;
                             if (ArcGeometryHelper.TryProjectOntoArc(in bandArc, cellCenter, 47.0, out _, out double radialOffset, out _) &&
@@ -537,7 +539,7 @@ namespace DaltaZo.Views
             }
 
             var smoothOuterPolygons = hasArcWalls
-                ? BuildSmoothOuterPolygons(footprintLines, contourAnalysis)
+                ? BuildWallUnionContours(footprintLines, contourAnalysis)
                 : new List<List<Point>>();
 
             var inside = new bool[cols, rows];
@@ -557,7 +559,7 @@ namespace DaltaZo.Views
                     {
                         foreach (List<Point> polygon in smoothOuterPolygons)
                         {
-                            if (IsPointInPolygon(cellCenter, polygon))
+                            if (IsPointInsidePolygon(cellCenter, polygon))
                             {
                                 isInside = true;
                                 break;
@@ -569,7 +571,7 @@ namespace DaltaZo.Views
                     {
                         foreach (ClosedContourAreaInfo contour in closedRoomContours)
                         {
-                            if (IsPointInPolygon(cellCenter, contour.PolygonPoints))
+                            if (IsPointInsidePolygon(cellCenter, contour.PolygonPoints))
                             {
                                 isInside = true;
                                 break;
@@ -589,7 +591,7 @@ namespace DaltaZo.Views
             // fallbackBounds.
             if (insideCount == 0)
             {
-                return CreateRectangularFootprintGeometry(
+                return CreateSingleRectFootprint(
                     new Rect(fallbackBounds.X, fallbackBounds.Y, fallbackBounds.SizeX, fallbackBounds.SizeY));
             }
 
@@ -611,9 +613,9 @@ namespace DaltaZo.Views
                 }
             }
 
-            List<Rect> mergedRects = MergeInsideCells(xs, ys, inside);
-            List<(Point P1, Point P2, Vector EdgeNormal)> outerEdges = BuildOuterEdges(xs, ys, inside);
-            SplitCoreAndWings(xs, ys, inside, out Rect mainCoreRect, out List<Rect> wingRects);
+            List<Rect> mergedRects = DecomposeInsideFootprintIntoRects(xs, ys, inside);
+            List<(Point P1, Point P2, Vector EdgeNormal)> outerEdges = ExtractGridEdges(xs, ys, inside);
+            ExtractMainRectAndWings(xs, ys, inside, out Rect mainCoreRect, out List<Rect> wingRects);
 
             // === 5. 收集并最终返回结果 ===
             Rect totalBounds2D = mergedRects[0];
@@ -622,7 +624,7 @@ namespace DaltaZo.Views
                 totalBounds2D.Union(mergedRects[i]);
             }
 
-            return new HorizontalGridGeometry
+            return new FootprintGrid
             {
                 Xs = xs,
                 Ys = ys,

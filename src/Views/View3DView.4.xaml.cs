@@ -30,7 +30,7 @@ namespace DaltaZo.Views
             var validWalls = new List<(LineModel Wall, int StartNodeId, int EndNodeId, Vector RayAtStart, Vector RayAtEnd, double SignedAreaMm2)>();
             foreach (var wall in wallLines)
             {
-                if (wall.StartNode is not PointNode start || wall.EndNode is not PointNode end) continue;
+                if (wall.StartNode is not NodeModel start || wall.EndNode is not NodeModel end) continue;
 
                 int startId = AddOriginalCorner(start);
                 int endId = AddOriginalCorner(end);
@@ -160,7 +160,7 @@ namespace DaltaZo.Views
 
             return polygons;
 
-            int AddOriginalCorner(PointNode node)
+            int AddOriginalCorner(NodeModel node)
             {
                 var point = new Point(node.X, node.Y);
                 for (int cornerIndex = 0; cornerIndex < originalCorners.Count; cornerIndex++)
@@ -347,7 +347,7 @@ namespace DaltaZo.Views
                         // every call, so the handles follow the block.
                         if (_helperModels.Children.Count == 0)
                         {
-                            var bbox = GetBoundingBox(selectedBlock);
+                            var bbox = GetBlockLocalBounds(selectedBlock);
                             if (mainViewModel.IsMove3DActive)
                             {
                                 CreateMoveHelpers(selectedBlock, bbox);
@@ -399,16 +399,16 @@ namespace DaltaZo.Views
             Color hoverColor = Color.FromArgb(185, byte.MaxValue, 138, 128);
             // Arrows start 18 mm outside each bbox face so they don't overlap the block. Colours
             // are red for X, green for Y and blue for Z, with alpha 115 normally and 185 on hover.
-            AddHelper(BuildArrowMesh(new Point3D(bbox.X + bbox.SizeX + 18.0, num3, z), new Vector3D(1.0, 0.0, 0.0), new Vector3D(0.0, 1.0, 0.0), num6, num4, num5), new Vector3D(1.0, 0.0, 0.0), baseColor, hoverColor, UiStrings.HelperMoveXPos);
-            AddHelper(BuildArrowMesh(new Point3D(bbox.X - 18.0, num3, z), new Vector3D(-1.0, 0.0, 0.0), new Vector3D(0.0, -1.0, 0.0), num6, num4, num5), new Vector3D(-1.0, 0.0, 0.0), baseColor, hoverColor, UiStrings.HelperMoveXNeg);
+            AddHelper(_CreateRulerArrowMesh(new Point3D(bbox.X + bbox.SizeX + 18.0, num3, z), new Vector3D(1.0, 0.0, 0.0), new Vector3D(0.0, 1.0, 0.0), num6, num4, num5), new Vector3D(1.0, 0.0, 0.0), baseColor, hoverColor, UiStrings.HelperMoveXPos);
+            AddHelper(_CreateRulerArrowMesh(new Point3D(bbox.X - 18.0, num3, z), new Vector3D(-1.0, 0.0, 0.0), new Vector3D(0.0, -1.0, 0.0), num6, num4, num5), new Vector3D(-1.0, 0.0, 0.0), baseColor, hoverColor, UiStrings.HelperMoveXNeg);
             Color baseColor2 = Color.FromArgb(115, 0, 220, 115);
             Color hoverColor2 = Color.FromArgb(185, 105, 245, 160);
-            AddHelper(BuildArrowMesh(new Point3D(num2, bbox.Y + bbox.SizeY + 18.0, z), new Vector3D(0.0, 1.0, 0.0), new Vector3D(-1.0, 0.0, 0.0), num6, num4, num5), new Vector3D(0.0, 1.0, 0.0), baseColor2, hoverColor2, UiStrings.HelperMoveYPos);
-            AddHelper(BuildArrowMesh(new Point3D(num2, bbox.Y - 18.0, z), new Vector3D(0.0, -1.0, 0.0), new Vector3D(1.0, 0.0, 0.0), num6, num4, num5), new Vector3D(0.0, -1.0, 0.0), baseColor2, hoverColor2, UiStrings.HelperMoveYNeg);
+            AddHelper(_CreateRulerArrowMesh(new Point3D(num2, bbox.Y + bbox.SizeY + 18.0, z), new Vector3D(0.0, 1.0, 0.0), new Vector3D(-1.0, 0.0, 0.0), num6, num4, num5), new Vector3D(0.0, 1.0, 0.0), baseColor2, hoverColor2, UiStrings.HelperMoveYPos);
+            AddHelper(_CreateRulerArrowMesh(new Point3D(num2, bbox.Y - 18.0, z), new Vector3D(0.0, -1.0, 0.0), new Vector3D(1.0, 0.0, 0.0), num6, num4, num5), new Vector3D(0.0, -1.0, 0.0), baseColor2, hoverColor2, UiStrings.HelperMoveYNeg);
             Color baseColor3 = Color.FromArgb(115, 0, 176, byte.MaxValue);
             Color hoverColor3 = Color.FromArgb(185, 80, 205, byte.MaxValue);
-            AddHelper(BuildArrowMesh(new Point3D(num2, num3, bbox.Z + bbox.SizeZ + 18.0), new Vector3D(0.0, 0.0, 1.0), direction, num6 * 0.9, num4, num5), new Vector3D(0.0, 0.0, 1.0), baseColor3, hoverColor3, UiStrings.HelperMoveZPos);
-            AddHelper(BuildArrowMesh(new Point3D(num2, num3, bbox.Z - 18.0), new Vector3D(0.0, 0.0, -1.0), -direction, num6 * 0.9, num4, num5), new Vector3D(0.0, 0.0, -1.0), baseColor3, hoverColor3, UiStrings.HelperMoveZNeg);
+            AddHelper(_CreateRulerArrowMesh(new Point3D(num2, num3, bbox.Z + bbox.SizeZ + 18.0), new Vector3D(0.0, 0.0, 1.0), direction, num6 * 0.9, num4, num5), new Vector3D(0.0, 0.0, 1.0), baseColor3, hoverColor3, UiStrings.HelperMoveZPos);
+            AddHelper(_CreateRulerArrowMesh(new Point3D(num2, num3, bbox.Z - 18.0), new Vector3D(0.0, 0.0, -1.0), -direction, num6 * 0.9, num4, num5), new Vector3D(0.0, 0.0, -1.0), baseColor3, hoverColor3, UiStrings.HelperMoveZNeg);
         }
 
         private void CreateRotateHelpers(BlockModel block, Rect3D bbox)
@@ -427,8 +427,8 @@ namespace DaltaZo.Views
             Point3D center = new Point3D(num2, num3, num4 + 22.0);
             MeshGeometry3D meshGeometry3D = new MeshGeometry3D();
             // Two half rings leave 2.4° gaps at 0° and 180°.
-            AddArcToMesh(meshGeometry3D, center, vector3D, normal, num7, num5, num6, 1.2, 178.8, 36);
-            AddArcToMesh(meshGeometry3D, center, vector3D, normal, num7, num5, num6, 181.2, 358.8, 36);
+            _AppendRingArc(meshGeometry3D, center, vector3D, normal, num7, num5, num6, 1.2, 178.8, 36);
+            _AppendRingArc(meshGeometry3D, center, vector3D, normal, num7, num5, num6, 181.2, 358.8, 36);
             Color baseColor = Color.FromArgb(115, 0, 176, byte.MaxValue);
             Color hoverColor = Color.FromArgb(180, 64, 196, byte.MaxValue);
             AddHelper(meshGeometry3D, new Vector3D(0.0, 0.0, 1.0), baseColor, hoverColor, UiStrings.HelperRotateZ);
@@ -439,7 +439,7 @@ namespace DaltaZo.Views
                 Point3D center2 = new Point3D(num2, num3, num4 + 28.0);
                 double outerRadius = num7 * 0.85;
                 MeshGeometry3D meshGeometry3D2 = new MeshGeometry3D();
-                AddArcToMesh(meshGeometry3D2, center2, normal, new Vector3D(0.0, 0.0, 1.0), outerRadius, num5 * 0.88, num6, 5.0, 175.0, 32);
+                _AppendRingArc(meshGeometry3D2, center2, normal, new Vector3D(0.0, 0.0, 1.0), outerRadius, num5 * 0.88, num6, 5.0, 175.0, 32);
                 Color baseColor2 = Color.FromArgb(115, 0, 220, 115);
                 Color hoverColor2 = Color.FromArgb(180, 80, 240, 155);
                 AddHelper(meshGeometry3D2, new Vector3D(1.0, 0.0, 0.0), baseColor2, hoverColor2, UiStrings.HelperRotateX);
@@ -448,7 +448,7 @@ namespace DaltaZo.Views
 
         private void AddHelper(MeshGeometry3D mesh, Vector3D constraintAxis, Color baseColor, Color hoverColor, string text)
         {
-            MaterialGroup material = CreateGlowMaterial(baseColor);
+            MaterialGroup material = CreateInteractionHoverMaterial(baseColor);
             GeometryModel3D geometryModel3D = new GeometryModel3D
             {
                 Geometry = mesh,

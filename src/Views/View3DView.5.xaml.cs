@@ -41,7 +41,7 @@ namespace DaltaZo.Views
             // The position is assigned before the transform and guides are updated, so both use
             // the new location.
             _movingBlock.Position = _editorBlockPosition;
-            UpdateBlockGeometryTransform(_movingBlock, _movingGeometry);
+            ApplyBlockGeometry(_movingBlock, _movingGeometry);
             UpdateMoveGuides(_movingBlock);
 
             // 🔑 Границы сдвигаются относительно стартовой позиции
@@ -138,7 +138,7 @@ namespace DaltaZo.Views
             }
         }
 
-        private void OnViewportMouseDown(object sender, MouseButtonEventArgs e)
+        private void OnViewportPreviewMouseDown(object sender, MouseButtonEventArgs e)
         {
             // No click origin is recorded during drags or moves, so releasing the mouse after them
             // is not read as a click.
@@ -261,7 +261,7 @@ namespace DaltaZo.Views
 
             if (e.Key == Key.Escape)
             {
-                ClearHighlightMaterial();
+                ClearSelectionHighlight();
                 ResetAlignBlockState();
                 ResetRuler3DState();
                 vm.SelectToolCommand.Execute(null);
@@ -312,7 +312,7 @@ namespace DaltaZo.Views
                     var entry = _sceneResult.ModelToBlockMap.FirstOrDefault(pair => pair.Value == selectedBlock);
                     if (entry.Key is GeometryModel3D selectedGeometry)
                     {
-                        ClearHighlightMaterial();
+                        ClearSelectionHighlight();
                         AddToMultiSelection(selectedBlock, selectedGeometry);
                     }
                 }
@@ -664,7 +664,7 @@ namespace DaltaZo.Views
 
             // The last resort is the first non-offcut block on the source line.
             if (offcutBlock.SourceInfo != null && offcutBlock.SourceInfo.SourceLineId != Guid.Empty)
-                return blocks.FirstOrDefault(b => !b.IsOffcut && b.LineId == offcutBlock.SourceInfo.SourceLineId);
+                return blocks.FirstOrDefault(b => !b.IsOffcut && b.ParentLineId == offcutBlock.SourceInfo.SourceLineId);
 
             return null;
         }

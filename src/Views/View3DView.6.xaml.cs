@@ -19,7 +19,7 @@ namespace DaltaZo.Views
         //  屋根メッシュ生成
         // ════════════════════════════════════════════════
 
-        private static void BuildMonoPitchRoof(RoofFootprint data, bool useOutline, double pitch,
+        private static void BuildMonoPitchRoof(FootprintGrid data, bool useOutline, double pitch,
             double eaveMm, double baseZ, MeshGeometry3D ribs, MeshGeometry3D roofMesh)
         {
             // Slope direction follows the main core's proportions, while the span uses the whole
@@ -30,7 +30,7 @@ namespace DaltaZo.Views
             // instead of 6000.
             var rise = Math.Min(span * Math.Tan(pitch), span * 0.85);
 
-            double ZAt(double x, double y) => GetMonoPitchZ(data, isVertical, baseZ, rise, x, y);
+            double ZAt(double x, double y) => InterpolateAcrossFootprint(x, y, isVertical, data, baseZ, rise);
 
             if (useOutline)
             {
@@ -123,7 +123,7 @@ namespace DaltaZo.Views
         /// Returns true when at least one outline produced roof geometry.
         /// </summary>
         private static bool TryBuildOutlineRoof(RoofStructureType roofType, double pitch, double eaveMm,
-            RoofFootprint data, double baseZ, MeshGeometry3D ribs, MeshGeometry3D roofMesh)
+            FootprintGrid data, double baseZ, MeshGeometry3D ribs, MeshGeometry3D roofMesh)
         {
             var built = false;
             foreach (var outline in data.SmoothOuterPolygons)
@@ -270,7 +270,7 @@ namespace DaltaZo.Views
             var start = -1;
             for (var i = 0; i < count; i++)
             {
-                if (!IsOutsideRect(outline[i], core))
+                if (!IsFarOutside(outline[i], core))
                 {
                     start = i;
                     break;
@@ -285,7 +285,7 @@ namespace DaltaZo.Views
             while (step < count)
             {
                 var index = (start + step) % count;
-                if (!IsOutsideRect(outline[index], core))
+                if (!IsFarOutside(outline[index], core))
                 {
                     step++;
                     continue;
@@ -294,7 +294,7 @@ namespace DaltaZo.Views
                 // A run starts at the vertex inside the core just before the outside vertices and
                 // ends at the one just after, so the fan closes onto the core roof.
                 var run = new List<Pt> { outline[(index - 1 + count) % count] };
-                while (step < count && IsOutsideRect(outline[(start + step) % count], core))
+                while (step < count && IsFarOutside(outline[(start + step) % count], core))
                 {
                     run.Add(outline[(start + step++) % count]);
                 }
@@ -363,7 +363,7 @@ namespace DaltaZo.Views
         }
 
         private static void BuildRectangularRoofs(RoofStructureType roofType, double pitch, double eaveMm,
-            RoofFootprint data, double baseZ, MeshGeometry3D ribs, MeshGeometry3D roofMesh)
+            FootprintGrid data, double baseZ, MeshGeometry3D ribs, MeshGeometry3D roofMesh)
         {
             var core = data.MainCoreRect;
             BuildRectRoof(roofType, pitch, core.Left, core.Right, core.Top, core.Bottom,
@@ -433,9 +433,9 @@ namespace DaltaZo.Views
         {
             // All work here is in along/cross coordinates, with along running in the ridge
             // direction. These helpers map back to X/Y for either orientation.
-            Pt3 At(double along, double cross, double z) => ToRoofPoint(along, cross, z, isVertical);
-            void Triangle(Pt3 a, Pt3 b, Pt3 c) => AddRoofTriangle(roofMesh, isVertical, a, b, c);
-            void Quad(Pt3 a, Pt3 b, Pt3 c, Pt3 d) => AddRoofQuad(roofMesh, isVertical, a, b, c, d);
+            Pt3 At(double along, double cross, double z) => ToWorldPoint(along, cross, z, isVertical);
+            void Triangle(Pt3 a, Pt3 b, Pt3 c) => AddOrientedTriangle(roofMesh, isVertical, a, b, c);
+            void Quad(Pt3 a, Pt3 b, Pt3 c, Pt3 d) => AddOrientedQuad(roofMesh, isVertical, a, b, c, d);
 
             var outerLeft = left - eaveLeft;
             var outerRight = right + eaveRight;
@@ -770,17 +770,17 @@ namespace DaltaZo.Views
 
         public void ResetRuler3DState()
         {
-            bmq = null;
-            bmu = null;
-            bmv = null;
-            bmr = null;
-            bms = null;
-            bmt = null;
+            _rulerPointStart = null;
+            _rulerGuideStart = null;
+            _rulerGuideEnd = null;
+            _rulerEdgeStart = null;
+            _rulerEdgeEnd = null;
+            _rulerFaceNormal = null;
             // These two keep their point collections and are only emptied.
-            bmw.Points.Clear();
-            bmx.Points.Clear();
-            bkq.Geometry = null;
-            bks.Geometry = null;
+            _rulerSnapPoint.Points.Clear();
+            _rulerGuideLine.Points.Clear();
+            _hoverFaceOrEdgeModel.Geometry = null;
+            _startFaceOrEdgeModel.Geometry = null;
         }
     }
 }

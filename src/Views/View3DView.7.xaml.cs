@@ -140,7 +140,7 @@ namespace DaltaZo.Views
         {
             if (!vm.IsRuler3DActive) return false;
             RayMeshGeometry3DHitTestResult? meshHitResult = null;
-            VisualTreeHelper.HitTest(Viewport3D, null, result =>
+            VisualTreeHelper.HitTest(MainViewport, null, result =>
             {
                 if (result is RayMeshGeometry3DHitTestResult ray)
                 {
@@ -294,7 +294,7 @@ namespace DaltaZo.Views
         /// <summary>
         /// Render 3D dachu wedlug typu: plaski lub spadzisty wzgledem obrysu zewnetrznego.
         /// </summary>
-        private void Create3DRoofBasedOnType(RoofStructureType roofType, double roofSlopeDeg, BoundingCourseInfo b, double baseY)
+        private void Create3DRoofBasedOnType(RoofStructureType roofType, double roofSlopeDeg, FootprintGrid b, double baseY)
         {
             // Footprints under 400 in either direction get no roof.
             if (b.TotalBounds2D.Width < 400 || b.TotalBounds2D.Height < 400) return;
@@ -317,7 +317,7 @@ namespace DaltaZo.Views
                 }
                 else
                 {
-                    foreach (var r in b.MergedRects) AddBeamBlock(ribMesh, r.Left, r.Right, r.Top, r.Bottom, baseY, baseY + 160);
+                    foreach (var r in b.MergedRects) AppendTowerRectangularSlabBoard(ribMesh, r.Left, r.Right, r.Top, r.Bottom, baseY, baseY + 160);
 
                     // Obrzeze dachu tylko wzdluz krawedzi zewnetrznych
                     foreach (var (p1, p2, dir) in b.OuterEdges)
@@ -327,12 +327,12 @@ namespace DaltaZo.Views
                         // dir picks the side that gets the 200-wide band. A mostly Y-facing dir
                         // gives a band along X on the +Y or -Y side; otherwise the band runs along
                         // Y on the +X or -X side.
-                        if (Math.Abs(dir.Y) > 0.5) AddBeamBlock(topMesh, minX, maxX, dir.Y > 0 ? minY : minY - 200, dir.Y > 0 ? minY + 200 : minY, baseY + 160, baseY + 160 + 420);
-                        else AddBeamBlock(topMesh, dir.X > 0 ? minX : minX - 200, dir.X > 0 ? minX + 200 : minX, minY, maxY, baseY + 160, baseY + 160 + 420);
+                        if (Math.Abs(dir.Y) > 0.5) AppendTowerRectangularSlabBoard(topMesh, minX, maxX, dir.Y > 0 ? minY : minY - 200, dir.Y > 0 ? minY + 200 : minY, baseY + 160, baseY + 160 + 420);
+                        else AppendTowerRectangularSlabBoard(topMesh, dir.X > 0 ? minX : minX - 200, dir.X > 0 ? minX + 200 : minX, minY, maxY, baseY + 160, baseY + 160 + 420);
                     }
                 }
-                AddBeam(_floorSlabsGroup, topMesh, Color.FromArgb(190, 96, 125, 139));
-                AddBeam(_floorSlabsGroup, ribMesh, Color.FromArgb(135, 120, 144, 156));
+                AppendJackMeshWithBrush(_floorSlabsGroup, topMesh, Color.FromArgb(190, 96, 125, 139));
+                AppendJackMeshWithBrush(_floorSlabsGroup, ribMesh, Color.FromArgb(135, 120, 144, 156));
                 return;
             }
 
@@ -341,24 +341,24 @@ namespace DaltaZo.Views
             double slope = Math.Clamp(roofSlopeDeg, 6, 58) * Math.PI / 180;
             if (roofType == RoofStructureType.PitchedSingleRoof)
             {
-                CreateSlopedFlatRoof(b, hasArcRoof, slope, 380, baseY, topMesh, ribMesh);
+                BuildMonoPitchRoof(b, hasArcRoof, slope, 380, baseY, ribMesh, topMesh);
             }
             else
             {
                 // The smoothed-ring roof is tried only with arc walls. If it is not applied, the
                 // rectangle-based roof is built instead.
-                bool handled = hasArcRoof && CreateSlopedRoofFromSmoothedRing(
+                bool handled = hasArcRoof && TryBuildOutlineRoof(
                     roofType,
                     slope,
                     380,
                     b,
                     baseY,
-                    topMesh,
-                    ribMesh);
-                if (!handled) CreateSymmetricRoofFromRects(roofType, slope, 380, b, baseY, topMesh, ribMesh);
+                    ribMesh,
+                    topMesh);
+                if (!handled) BuildRectangularRoofs(roofType, slope, 380, b, baseY, ribMesh, topMesh);
             }
-            AddBeam(_floorSlabsGroup, topMesh, Color.FromArgb(220, 161, 102, 47));
-            AddBeam(_floorSlabsGroup, ribMesh, Color.FromArgb(125, 158, 78, 54));
+            AppendJackMeshWithBrush(_floorSlabsGroup, topMesh, Color.FromArgb(220, 161, 102, 47));
+            AppendJackMeshWithBrush(_floorSlabsGroup, ribMesh, Color.FromArgb(125, 158, 78, 54));
         }
 
         /// <summary>
@@ -366,7 +366,7 @@ namespace DaltaZo.Views
         /// </summary>
         private void AppendSmoothRing(MeshGeometry3D mesh, IReadOnlyList<Point> sourceOuter, double z0, double z1, double inset)
         {
-            (List<Point> outer, List<(int a, int b, int c)> triangles) = ResolveOuterRingForDisplay(sourceOuter);
+            (List<Point> outer, List<(int a, int b, int c)> triangles) = TriangulatePolygon(sourceOuter);
             int n = outer.Count;
             // The triangulation must be non-empty even for the ring case, which does not use it.
             if (n < 3 || triangles.Count == 0)
@@ -403,7 +403,7 @@ namespace DaltaZo.Views
             }
 
             // The inner ring is expected to have one point per outer point, matched by index.
-            var inner = ComputeInwardInsetRing(outer, -inset);
+            var inner = OffsetPolygon(outer, -inset);
             for (int i = 0; i < n; i++)
             {
                 int j = (i + 1) % n;
@@ -469,8 +469,8 @@ namespace DaltaZo.Views
                 }
             }
 
-            BoundingCourseInfo? highestSlabInfo = null;
-            BoundingCourseInfo? previousSlabInfo = null;
+            FootprintGrid? highestSlabInfo = null;
+            FootprintGrid? previousSlabInfo = null;
             double lastTopZ = double.NaN;
             int highestMergedPlaneIndex = mergedPlanes.Count - 1;
 
@@ -486,10 +486,10 @@ namespace DaltaZo.Views
                     double dynamicSlabHeight = Math.Max(20, slab.SlabThicknessMm);
 
                     var lsList = CollectPlaneLineModels(doc, pIds);
-                    var compList = CollectPlaneContourAreas(doc, lsList, analyzeR);
+                    var compList = FindFillEnclosures(doc, lsList, analyzeR);
 
-                    if (compList.Count > 0) Apply3dSlabColoring(compList, previousSlabInfo, lastTopZ, dynamicSlabHeight);
-                    var branch = GetBoundingCourseInfo(doc, pIds, rectWorld, false);
+                    if (compList.Count > 0) BuildReplicatedRingSlabs(compList, previousSlabInfo, lastTopZ, dynamicSlabHeight);
+                    var branch = BuildHorizontalGridGeometry(doc, pIds, rectWorld, false);
 
                     if (mIdx == highestMergedPlaneIndex) highestSlabInfo = branch;
 
@@ -497,8 +497,8 @@ namespace DaltaZo.Views
                     double botT = rectWorld.Z + rectWorld.SizeZ;
                     double topT = botT + dynamicSlabHeight;
                     var tMesh = new MeshGeometry3D(); var rMesh = new MeshGeometry3D();
-                    Create3DSlabModel(slab.SlabType, branch, botT, topT, tMesh, rMesh);
-                    AddSlabModel(_floorSlabsGroup, slab.SlabType, tMesh, rMesh);
+                    BuildJackAndPaintShell(slab.SlabType, branch, botT, topT, tMesh, rMesh);
+                    AppendJackPlateStandardizedSheet(_floorSlabsGroup, slab.SlabType, tMesh, rMesh);
                     // The next group's coloring is based on this slab's info and top.
                     previousSlabInfo = branch;
                     lastTopZ = topT;
@@ -509,7 +509,7 @@ namespace DaltaZo.Views
             {
                 var (_, roofIds, roofRect) = mergedPlanes[^1];
                 // When slabs are hidden the loop above never ran, so the outline is built here.
-                if (highestSlabInfo == null) highestSlabInfo = GetBoundingCourseInfo(doc, roofIds, roofRect, false);
+                if (highestSlabInfo == null) highestSlabInfo = BuildHorizontalGridGeometry(doc, roofIds, roofRect, false);
                 var topSlabInfo = catalog.GetSlabForPlane(mergedPlanes[^1].Key, structural);
                 // The roof sits on the top slab only when slabs are drawn. Otherwise it starts
                 // right at the top of the highest group.
@@ -525,7 +525,7 @@ namespace DaltaZo.Views
             var lsList = CollectPlaneLineModels(doc, new HashSet<Guid> { pKey });
             if (lsList.Count > 0 && _current3DResult != null)
             {
-                GetPlaneArea(lsList, out double mpMinX, out double mpMaxX, out double mpMinY, out double mpMaxY);
+                GetPaddedLineBounds(lsList, out double mpMinX, out double mpMaxX, out double mpMinY, out double mpMaxY);
                 var models = new HashSet<Guid>(lsList.Select(l => l.Id));
                 foreach (var pair in _current3DResult.ModelToBlockMap)
                 {

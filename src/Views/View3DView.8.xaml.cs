@@ -16,9 +16,9 @@ namespace DaltaZo.Views
 {
     public partial class View3DView : global::System.Windows.Controls.UserControl
     {
-        private static MultiStoryFootprint CreateSingleRectFootprint(Rect rect)
+        private static FootprintGrid CreateSingleRectFootprint(Rect rect)
         {
-            var fp = new MultiStoryFootprint
+            var fp = new FootprintGrid
             {
                 Xs = new[] { rect.Left, rect.Right },
                 Ys = new[] { rect.Top, rect.Bottom },
@@ -298,7 +298,7 @@ namespace DaltaZo.Views
         /// Cold and warm receive different parts of the shell depending on the floor type, and each
         /// is later given its own color. Both meshes are appended to and not cleared.
         /// </summary>
-        private void BuildJackAndPaintShell(FloorSlabType floorType, MultiStoryFootprint fp, double shellColdZ, double shellWarmZ, MeshGeometry3D coldSolid, MeshGeometry3D warmSolid)
+        private void BuildJackAndPaintShell(FloorSlabType floorType, FootprintGrid fp, double shellColdZ, double shellWarmZ, MeshGeometry3D coldSolid, MeshGeometry3D warmSolid)
         {
             // Footprints under 300 on either side produce no slab at all.
             if (fp.TotalBounds2D.Width < 300 || fp.TotalBounds2D.Height < 300) return;
@@ -314,8 +314,8 @@ namespace DaltaZo.Views
                 {
                     foreach (var outerPoly in fp.SmoothOuterPolygons)
                     {
-                        AppendSmoothArchOuterSlabExteriorWall(coldSolid, outerPoly, shellColdZ, shellWarmZ, 0);
-                        AppendSmoothArchOuterSlabExteriorWall(warmSolid, outerPoly, shellColdZ, shellWarmZ, 28);
+                        AppendSmoothRing(coldSolid, outerPoly, shellColdZ, shellWarmZ, 0);
+                        AppendSmoothRing(warmSolid, outerPoly, shellColdZ, shellWarmZ, 28);
                     }
                     // If the arch walls added no geometry, fall back to the rectangular boards
                     // below.
@@ -368,7 +368,7 @@ namespace DaltaZo.Views
                         // 10 remains.
                         if (maxY > y0 + 40)
                         {
-                            var runs = fp.GetSlabRunsInFootprintSpan(y0, maxY, 0);
+                            var runs = fp.GetSpansAlongX(y0, maxY, 0);
                             foreach (var (start, end) in runs)
                             {
                                 AppendTowerRectangularSlabBoard(coldSolid, start, end, y0, maxY, shellColdZ, shellWarmZ);
@@ -385,7 +385,7 @@ namespace DaltaZo.Views
                         double maxX = Math.Min(fp.TotalBounds2D.Right, x0 + 1200 - 35);
                         if (maxX > x0 + 40)
                         {
-                            var cols = fp.GetSlabColumnsInFootprintSpan(x0, maxX, 0);
+                            var cols = fp.GetSpansAlongY(x0, maxX, 0);
                             foreach (var (start, end) in cols)
                             {
                                 // The cold board spans the full strip x0..maxX. The columns only
@@ -412,7 +412,7 @@ namespace DaltaZo.Views
                 // 100, 700 and 1300.
                 for (double center = fp.TotalBounds2D.Top + 100.0; center <= fp.TotalBounds2D.Bottom - 100.0; center += 600.0)
                 {
-                    var spans = fp.GetSlabRunsInFootprintSpan(center - beamDepthMm * 0.5, center + beamDepthMm * 0.5, 20);
+                    var spans = fp.GetSpansAlongX(center - beamDepthMm * 0.5, center + beamDepthMm * 0.5, 20);
                     foreach (var (start, end) in spans)
                     {
                         // Beams run from the bottom of the shell up to the underside of the deck,
@@ -425,7 +425,7 @@ namespace DaltaZo.Views
             {
                 for (double center = fp.TotalBounds2D.Left + 100.0; center <= fp.TotalBounds2D.Right - 100.0; center += 600.0)
                 {
-                    var spans = fp.GetSlabColumnsInFootprintSpan(center - beamDepthMm * 0.5, center + beamDepthMm * 0.5, 20);
+                    var spans = fp.GetSpansAlongY(center - beamDepthMm * 0.5, center + beamDepthMm * 0.5, 20);
                     foreach (var (start, end) in spans)
                     {
                         AppendTowerRectangularSlabBoard(coldSolid, center - beamDepthMm * 0.5, center + beamDepthMm * 0.5, start, end, shellColdZ, slabXYCenter);
@@ -439,7 +439,7 @@ namespace DaltaZo.Views
             {
                 foreach (var outerPoly in fp.SmoothOuterPolygons)
                 {
-                    AppendSmoothArchOuterSlabExteriorWall(warmSolid, outerPoly, coreTopExclusiveXY, shellWarmZ, 0);
+                    AppendSmoothRing(warmSolid, outerPoly, coreTopExclusiveXY, shellWarmZ, 0);
                 }
                 // Falls back to the rectangular deck boards when the arch walls added nothing.
                 if (warmSolid.Positions.Count > 0) return; // Smooth arch outer wall built successfully!
@@ -522,7 +522,7 @@ namespace DaltaZo.Views
             mesh.Positions.Add(new Point3D(xMax, yMax, zB)); mesh.Positions.Add(new Point3D(xMin, yMax, zB));
             mesh.Positions.Add(new Point3D(xMin, yMin, zT)); mesh.Positions.Add(new Point3D(xMax, yMin, zT));
             mesh.Positions.Add(new Point3D(xMax, yMax, zT)); mesh.Positions.Add(new Point3D(xMin, yMax, zT));
-            foreach (int idx in bmy) mesh.TriangleIndices.Add(b + idx);
+            foreach (int idx in QuadIndicesFwd) mesh.TriangleIndices.Add(b + idx);
         }
 
         /// <summary>
@@ -543,7 +543,7 @@ namespace DaltaZo.Views
             group.Children.Add(gm);
         }
 
-        private void BuildReplicatedRingSlabs(List<FootprintRing> rings, MultiStoryFootprint? lowerFootprint, double lowerTopZ, double slabThickness)
+        private void BuildReplicatedRingSlabs(List<RailingEnclosure> rings, FootprintGrid? lowerFootprint, double lowerTopZ, double slabThickness)
         {
             var coldSolid = new MeshGeometry3D();
             var warmSolid = new MeshGeometry3D();
@@ -557,19 +557,19 @@ namespace DaltaZo.Views
                 bool coveredByLower = lowerFootprint != null
                     && !double.IsNaN(lowerTopZ)
                     && Math.Abs(ring.BaseElevationZ - lowerTopZ) <= 120.0
-                    && IsPointInsideFootprint(ring.InnerSamplePoint, lowerFootprint);
+                    && IsPointInsidePolygon(ring.InnerSamplePoint, lowerFootprint);
                 if (coveredByLower) continue;
 
                 // The slab hangs below the ring base rather than sitting on top of it.
                 double topZ = ring.BaseElevationZ;
                 double bottomZ = topZ - thickness;
-                AppendSmoothArchOuterSlabExteriorWall(coldSolid, ring.OuterPolygon, bottomZ, topZ, 0);
-                AppendSmoothArchOuterSlabExteriorWall(warmSolid, ring.OuterPolygon, bottomZ, topZ, 28);
+                AppendSmoothRing(coldSolid, ring.OuterPolygon, bottomZ, topZ, 0);
+                AppendSmoothRing(warmSolid, ring.OuterPolygon, bottomZ, topZ, 28);
             }
             if (coldSolid.Positions.Count > 0)
             {
-                AppendJackMeshWithBrush(bmz, coldSolid, Color.FromArgb(155, 144, 164, 174));
-                AppendJackMeshWithBrush(bmz, warmSolid, Color.FromArgb(205, 84, 110, 122));
+                AppendJackMeshWithBrush(_floorSlabsGroup, coldSolid, Color.FromArgb(155, 144, 164, 174));
+                AppendJackMeshWithBrush(_floorSlabsGroup, warmSolid, Color.FromArgb(205, 84, 110, 122));
             }
         }
 

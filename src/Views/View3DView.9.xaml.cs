@@ -43,7 +43,7 @@ public partial class View3DView : UserControl
 
         bool isRebarActive = BtnToggleRebarVisualization.IsChecked == true;
         bool isHeatmapActive = BtnToggleStructuralHeatmap.IsChecked == true;
-        var stressMapMode = GetStressMapDisplayMode();
+        var stressMapMode = GetSelectedStressMapMode();
 
         // The report is computed only while the heatmap is on and nothing is cached. A non-null
         // cached report is reused as is, even if the project has changed since.

@@ -104,7 +104,7 @@ namespace DaltaZo.Views
             if (block == null || vm == null) return;
             
             // Поворот на 90° вокруг центра габаритов блока: позиция корректируется так, чтобы центр остался на месте.
-            var bounds = _GetWorldBounds(block);
+            var bounds = GetBlockLocalBounds(block);
             var center = new Point3D(bounds.X + bounds.SizeX * 0.5, bounds.Y + bounds.SizeY * 0.5, bounds.Z + bounds.SizeZ * 0.5);
             var oldRt = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 0, 1), block.RotationZ));
             // The pivot is the bounds centre, taken in the block's unrotated frame, turned by the
@@ -223,7 +223,7 @@ namespace DaltaZo.Views
         private void _OpenBlockPropertiesWindow(BlockModel block, MainViewModel vm)
         {
             // Reset highlight and reselect the block so the gizmo is rebuilt for its new orientation.
-            _ClearHighlight();
+            ClearSelectionHighlight();
 
             if (_sceneBuildResult != null)
             {
@@ -235,7 +235,7 @@ namespace DaltaZo.Views
                     {
                         if (kvp.Key is GeometryModel3D geom)
                         {
-                            _HighlightModel(geom);
+                            HighlightSelection(geom);
                             break;
                         }
                     }
@@ -588,7 +588,7 @@ namespace DaltaZo.Views
                     var viewModel = sender as MainViewModel;
                     if (viewModel != null && viewModel.SelectedItem == null)
                     {
-                        _ClearHighlight();
+                        ClearSelectionHighlight();
                     }
                 }
                 _gizmoVisual.Children.Clear();
@@ -627,7 +627,7 @@ namespace DaltaZo.Views
                     // cannot be hit. Leaving either mode only resets the align state.
                     if (vm.IsAlignBlockActive || vm.IsDockBlockActive)
                     {
-                        _ClearHighlight();
+                        ClearSelectionHighlight();
                         _gizmoVisual.Children.Clear();
                         _gizmoAxisMap.Clear();
                         _interactionHoverModels.Clear();
@@ -652,13 +652,13 @@ namespace DaltaZo.Views
                 return;
             }
 
-            if (vm != null && ProcessRulerMouseDown(vm))
+            if (vm != null && HandleRulerPointSelection(vm))
             {
                 e.Handled = true;
                 return;
             }
 
-            if (vm != null && ProcessAlignBlockMouseDown(vm))
+            if (vm != null && RunAlignBlockMode(vm))
             {
                 e.Handled = true;
                 return;
@@ -715,7 +715,7 @@ namespace DaltaZo.Views
                 return;
             }
 
-            _ClearHighlight();
+            ClearSelectionHighlight();
             _ClearHoverState();
             if (vm == null) return;
 
@@ -749,7 +749,7 @@ namespace DaltaZo.Views
                             _draggedModel = kvp.Key as GeometryModel3D;
                             if (_draggedModel != null)
                             {
-                                _HighlightModel(_draggedModel);
+                                HighlightSelection(_draggedModel);
                             }
                             _draggedOriginalMaterial = _draggedModel?.Material;
                             break;
@@ -787,7 +787,7 @@ namespace DaltaZo.Views
             {
                 bool wasSelected = ReferenceEquals(vm.SelectedItem, hitBlock);
                 _is3DSceneDirty = true;
-                _HighlightModel(hitBlockModel);
+                HighlightSelection(hitBlockModel);
                 vm.SelectedItem = hitBlock;
                 if (vm.IsMove3DActive)
                 {
@@ -856,8 +856,8 @@ namespace DaltaZo.Views
             }
 
             if (vm != null && ProcessCoTWallStretchMouseMove(vm, pos)) return;
-            if (vm != null && ProcessRulerMouseMove(vm, pos)) return;
-            if (vm != null && ProcessAlignBlockMouseMove(vm, pos)) return;
+            if (vm != null && HandleRulerHover(vm, pos)) return;
+            if (vm != null && RunAlignBlockMode(vm, pos)) return;
 
             // Placement and dragging need both a block and its model; otherwise the move is
             // ignored.

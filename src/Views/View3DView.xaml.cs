@@ -8,6 +8,7 @@ using System.Windows.Media.Media3D;
 using HelixToolkit.Wpf;
 using DaltaZo.Constants;
 using DaltaZo.Models;
+using DaltaZo.Services;
 using DaltaZo.ViewModels;
 using Resources = global::DaltaZo.Resources;
 
@@ -22,10 +23,10 @@ namespace DaltaZo.Views
         #region Alignment Block Mode Cache
 
         // Preview of the hovered face and highlight of the first selected face.
-        private readonly ModelVisual3D _previewFaceVisual;
-        private readonly GeometryModel3D _previewFaceRect;
-        private readonly ModelVisual3D _lastSelectedFaceVisual;
-        private readonly GeometryModel3D _lastSelectedFaceHighlight;
+        private readonly ModelVisual3D _previewFaceVisual = new();
+        private readonly GeometryModel3D _previewFaceRect = new();
+        private readonly ModelVisual3D _lastSelectedFaceVisual = new();
+        private readonly GeometryModel3D _lastSelectedFaceHighlight = new();
 
         // Block and face under the current hover point during alignment mode.
         private BlockModel _hoveredBlock;

@@ -21,6 +21,7 @@ public class HelixViewport3D : Border
 
     private ProjectionCamera _observedCamera;
     private Point _lastMouse;
+    private Point _downMouse;
     private MouseButton? _dragButton;
 
     public HelixViewport3D()
@@ -100,6 +101,7 @@ public class HelixViewport3D : Border
         {
             _dragButton = e.ChangedButton;
             _lastMouse = e.GetPosition(this);
+            _downMouse = _lastMouse;
         }
     }
 
@@ -111,6 +113,13 @@ public class HelixViewport3D : Border
             _dragButton = null;
             ReleaseMouseCapture();
         }
+    }
+
+    protected override void OnMouseRightButtonUp(MouseButtonEventArgs e)
+    {
+        base.OnMouseRightButtonUp(e);
+        // After an orbit drag the release opens no context menu.
+        if ((e.GetPosition(this) - _downMouse).Length > 3) e.Handled = true;
     }
 
     protected override void OnMouseMove(MouseEventArgs e)
