@@ -480,7 +480,9 @@ namespace DaltaZo.ViewModels {
         public void RebuildLayout() {
             if (CurrentProject == null) return;
             RunPreservingSelection(() => {
-                Refresh3DScene();
+                // The block courses are laid out again (MasonryOrchestrator); that ends by
+                // refreshing the layouts, the specification and the scene.
+                RebuildMasonryLayout();
                 // The wall layout is rebuilt only in wall view; the plan view needs just the scene
                 // refresh.
                 if (IsWallViewSelected) {
@@ -505,7 +507,9 @@ namespace DaltaZo.ViewModels {
                     sceneMutated = CornerCutService.SyncWarehouseOffcutsNow(CurrentProject, WarehouseVM);
                 }
 
-                Refresh3DScene();
+                // The scene is told the project changed. (Refresh3DScene itself calls this method,
+                // so calling it here would never end.)
+                OnPropertyChanged(nameof(CurrentProject));
                 if (sceneMutated || (WarehouseVM.ProjectSpecification?.Count ?? 0) == 0) {
                     WarehouseVM.LoadProjectSpecification(CurrentProject);
                 }
