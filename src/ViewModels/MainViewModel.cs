@@ -129,10 +129,8 @@ namespace DaltaZo.ViewModels
                 if (target == d.uc.ipa()) { cta(); return; }
                 if (target == d.uc.ipb())
                 {
-                    // TEMPORARY (main11): MainWindow joins the build after MainViewModel (it waits for
-                    // the plane bar); these two lines are restored then.
-                    // var owner = ownerWindow as MainWindow ?? Application.Current.MainWindow as MainWindow;
-                    // owner?.OpenStructuralSetup();
+                    var owner = ownerWindow as MainWindow ?? Application.Current.MainWindow as MainWindow;
+                    owner?.OpenStructuralSetup();
                 }
                 // An unknown target in this branch does nothing.
                 return;
