@@ -714,11 +714,13 @@ namespace DaltaZo.Views
                 if (model != null)
                 {
                     ApplyBlockGeometry(block, model);
+                    model.Material = _draggedOriginalMaterial ?? model.Material;
                 }
 
+                UpdateHelperTransform(block);
                 if (commit && vm != null)
                 {
-                    vm.StatusMessage = UiText.AlignMode.DockCollisionDetectedTitle(UiText.AlignMode.AlignBlockFace);
+                    vm.StatusMessage = $"{UiText.Generic.CollisionDetected}: {UiText.Generic.Cancelled}";
                 }
 
                 return;
