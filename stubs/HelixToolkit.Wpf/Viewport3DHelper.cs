@@ -13,9 +13,7 @@ namespace HelixToolkit.Wpf;
 public class HitResult
 {
     public double Distance { get; set; }
-    public Point3D Position { get; set; }
     public Model3D Model { get; set; }
-    public Visual3D Visual { get; set; }
 }
 
 public static class Viewport3DHelper
@@ -45,9 +43,7 @@ public static class Viewport3DHelper
                 hits.Add(new HitResult
                 {
                     Distance = meshHit.DistanceToRayOrigin,
-                    Position = meshHit.PointHit,
-                    Model = meshHit.ModelHit,
-                    Visual = meshHit.VisualHit
+                    Model = meshHit.ModelHit
                 });
             }
             return HitTestResultBehavior.Continue;
