@@ -302,7 +302,9 @@ namespace DaltaZo.Views
             line.AttachedNodes.Add(start);
             line.AttachedNodes.Add(end);
             templateLine ??= GetActivePlaneLines(project).FirstOrDefault(IsWallTemplateCandidate);
+            // Without any wall to copy, a new wall is of the Ralmebex system (as CommitArc does).
             if (templateLine != null) CopyBasePropertiesFromTemplate(templateLine, line);
+            else line.BlockSystem = WallBlockSystem.Ralmebex;
             project.Lines.Add(line);
             project.RecalculatePlaneElevationsAndLeveling();
             UpdateProjectGeometry(project);
