@@ -93,9 +93,9 @@ public partial class MainViewModel
     // currentProject is declared once, with its initial value, in MainViewModel.2.cs.
 
     /// <summary>
-    /// ProjectName depends on this flag and is re-raised with it.
+    /// ProjectName and the window title (its "*") depend on this flag and are re-raised with it.
     /// </summary>
-    [ObservableProperty][NotifyPropertyChangedFor(nameof(ProjectName))] private bool _isModified;
+    [ObservableProperty][NotifyPropertyChangedFor(nameof(ProjectName), nameof(WindowTitle))] private bool _isModified;
 
     // isAutoRebuild (which re-evaluates whether RebuildLayoutCommand can run) and warehouseVM are
     // declared once, with their initial values, in MainViewModel.2.cs.
