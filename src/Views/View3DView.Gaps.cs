@@ -244,6 +244,17 @@ namespace DaltaZo.Views
             MainViewport.Children.Add(bma);
         }
 
+        /// <summary>
+        /// Reads the project again after its structural settings changed (the structural setup
+        /// window calls this by name), keeping the camera where it is.
+        /// </summary>
+        private void RefreshViewport()
+        {
+            _hasExplicitFocusRequest = true;
+            OnProjectLoaded();
+            _hasExplicitFocusRequest = false;
+        }
+
         // The navigation cube is the camera indicator.
         private void UpdateCameraIndicators() => SyncCubeCamera();
 
