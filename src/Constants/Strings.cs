@@ -205,8 +205,8 @@ namespace DaltaZo.Constants
         public const string WarehouseRalmebexUnitReinforced = "RALMEBEX перемычка";
         public const string WarehouseRalmebexUnitUBelt = "RALMEBEX U-блок";
         public const string SaveUnit = "RALMEBEX блок";
-        public const string UnitPerPiece = " за шт.";
-        public const string UnitPerM3 = " за м³";
+        public const string UnitPerPiece = "шт";
+        public const string UnitPerM3 = "м³";
         public const string UnitM3 = " м³";
         public const string UnitKg = " кг";
         public const string UnitMeter = " м";
