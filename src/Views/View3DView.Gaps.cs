@@ -86,6 +86,11 @@ namespace DaltaZo.Views
         private readonly Dictionary<GeometryModel3D, Material> _originalMaterials = new();
         private bool _isUpdatingFromVM;
         private bool _hasExplicitFocusRequest;
+        // An edit made in this view (a block placed, moved or turned) asks the next load to keep
+        // the camera where it is; OnProjectLoaded reads and clears the request.
+        private bool bnr { get => _hasExplicitFocusRequest; set => _hasExplicitFocusRequest = value; }
+        private bool _keepSelectionOnRebuild { get => _hasExplicitFocusRequest; set => _hasExplicitFocusRequest = value; }
+        private bool _is3DSceneDirty { get => _hasExplicitFocusRequest; set => _hasExplicitFocusRequest = value; }
 
         #endregion
 
@@ -104,7 +109,6 @@ namespace DaltaZo.Views
         private Point3D bls;
         private double blt;
         private readonly Material bmd = new DiffuseMaterial(new SolidColorBrush(Color.FromArgb(160, 255, 60, 60)));
-        private bool bnr;
 
         private BlockModel blq;
         private GeometryModel3D blr;
@@ -133,7 +137,6 @@ namespace DaltaZo.Views
         private bool _isDraggingBlock;
         private bool _isLockedPanning;
         private bool _inLockedView;
-        private bool _keepSelectionOnRebuild;
         private Point _mouseDownPos;
         private Point3DCollection _preMovePoints;
         private readonly TranslateTransform3D _blockBoundsTranslation = new();
@@ -205,7 +208,6 @@ namespace DaltaZo.Views
         private Point3D _axisDragAnchor;
         private Point3D _axisDragStartPosition;
         private double _axisDragStartT;
-        private bool _is3DSceneDirty;
 
         private readonly ModelVisual3D _dragFilmModel = new();
         private readonly ModelVisual3D _stretchDragVisual = new();
@@ -307,10 +309,6 @@ namespace DaltaZo.Views
             {
                 RemoveSelectionGizmo();
             }
-
-            _keepSelectionOnRebuild = false;
-            bnr = false;
-            _is3DSceneDirty = false;
         }
 
         /// <summary>
