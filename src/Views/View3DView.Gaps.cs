@@ -556,7 +556,11 @@ namespace DaltaZo.Views
                 return false;
             }
 
-            var corners = GetFootprintCorners(position, rotationZ, length, width);
+            // A corner block lies with its width along local X and its length along Y, as
+            // CornerCutService.GetBlockLocalSizeXY lays out the other blocks below.
+            var corners = excluded != null && excluded.Shape != BlockShapeType.Regular
+                ? GetFootprintCorners(position, rotationZ, width, length)
+                : GetFootprintCorners(position, rotationZ, length, width);
             foreach (BlockModel other in project.Blocks)
             {
                 if (other == null || ReferenceEquals(other, excluded) || ReferenceEquals(other, alsoExcluded)
@@ -587,9 +591,12 @@ namespace DaltaZo.Views
 
         private bool HasBlockCollision(Point3D position, double rotationZ, double length, double width, double height, BlockModel excluded, bool isCorner)
         {
-            // A corner block covers its length along X and its width along Y like a straight one.
+            // A corner block to insert covers its width along X and its length along Y, like the
+            // corner blocks already laid.
             double sizeY = width > 0 ? width : ProjectConstants.DefaultWallThickness;
-            return IsPlacementBlocked(position, rotationZ, length, sizeY, height, excluded, null);
+            return isCorner
+                ? IsPlacementBlocked(position, rotationZ, sizeY, length, height, excluded, null)
+                : IsPlacementBlocked(position, rotationZ, length, sizeY, height, excluded, null);
         }
 
         private bool CheckDockCollision(Point3D position, double rotationZ, double length, double width, double height, BlockModel movingBlock)
