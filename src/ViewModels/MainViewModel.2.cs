@@ -510,6 +510,9 @@ namespace DaltaZo.ViewModels {
                 // The scene is told the project changed. (Refresh3DScene itself calls this method,
                 // so calling it here would never end.)
                 OnPropertyChanged(nameof(CurrentProject));
+                // The drawing studio groups the walls into elevations again (and with them the
+                // wall list the exports read) and reloads the open wall layout.
+                OnPropertyChanged(nameof(WallElevationGroups));
                 if (sceneMutated || (WarehouseVM.ProjectSpecification?.Count ?? 0) == 0) {
                     WarehouseVM.LoadProjectSpecification(CurrentProject);
                 }
