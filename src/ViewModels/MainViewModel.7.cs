@@ -313,6 +313,14 @@ public partial class MainViewModel : ObservableObject
         foreach (var group in walls.Select((wall, index) => (wall, index)).GroupBy(x => Find(x.index)))
         {
             var segments = group.Select(x => x.wall).ToList();
+            // In chain order from one end: the arc layout joins each next segment to the end of
+            // the chain so far.
+            var chain = new List<LineModel> { segments.FirstOrDefault(s => segments.Count(o => o != s && IsLineConnectedCollinear(s, o)) <= 1) ?? segments[0] };
+            while (chain.Count < segments.Count)
+            {
+                chain.Add(segments.FirstOrDefault(s => !chain.Contains(s) && IsLineConnectedCollinear(chain[^1], s)) ?? segments.First(s => !chain.Contains(s)));
+            }
+            segments = chain;
             var primary = segments[0];
             var item = new WallElevationGroupItem
             {
