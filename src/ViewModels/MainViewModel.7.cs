@@ -245,8 +245,9 @@ public partial class MainViewModel : ObservableObject
 
     // ---- Walls ---------------------------------------------------------------------------------
 
+    /// <summary>The walls the layout generator lays blocks on: visible, not construction lines, not railings.</summary>
     private List<LineModel> GetAllMasonryWalls() =>
-        GetAllLines().Where(line => line.IsMasonryWall && line.StartNode != null && line.EndNode != null).ToList();
+        GetAllLines().Where(line => line.IsVisible && !line.IsAuxiliary && line.IsMasonryWall && line.StartNode != null && line.EndNode != null).ToList();
 
     private ObservableCollection<LineModel> csn() => ProjectWalls;
 
