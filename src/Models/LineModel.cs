@@ -1359,10 +1359,6 @@ public class LineModel : INotifyPropertyChanged
     [JsonIgnore]
     public bool IsPerimeter { get; set; }
 
-    /// <summary>Selected on the 2D plan.</summary>
-    [JsonIgnore]
-    public bool IsSelected { get; set; }
-
     public IEnumerable<Guid> GetPathNodeIds()
     {
         yield return StartNodeId;

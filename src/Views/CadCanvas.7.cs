@@ -32,17 +32,17 @@ namespace DaltaZo.Views
             if (_hoveredConstraint != null)
             {
                 // 1. Активный якорь: сбрасываем его ограничения
-                var targetLine = lines.FirstOrDefault(l => l.IsSelected);
+                var targetLine = lines.FirstOrDefault(IsHitLine);
                 // The partner line is looked up only when the handle names one; otherwise only the
-                // selected line is reset.
+                // handle's own line is reset.
                 var blockerLine = _hoveredConstraint.TargetLineId.HasValue
                     ? lines.FirstOrDefault(l => l.Id == _hoveredConstraint.TargetLineId)
                     : null;
 
                 if (_hoveredConstraint.Type is ConstraintHandleTypes.Y or ConstraintHandleTypes.X)
                 {
-                    // Axis handles clear only the angular constraint of the first selected line
-                    // and never touch the partner.
+                    // Axis handles clear only the angular constraint of the handle's line and
+                    // never touch the partner.
                     if (targetLine != null) targetLine.AngularType = AngularConstraint.None;
                 }
                 else if (_hoveredConstraint.Type == ConstraintHandleTypes.ParallelIcon)
@@ -230,7 +230,7 @@ namespace DaltaZo.Views
                 mainVM.SaveStateForUndo();
                 if (snapAtClick.Type == SnapType.Node && snapAtClick.SnappedItem is NodeModel existingNode)
                 {
-                    // The out parameter sets whether the chain starts from an existing node.
+                    // The out parameter tells whether the start node was made for the chain.
                     _tempLineStart = GetOrCreateCandidateNode(existingNode, mainVM.ActivePlane, out _isExistingTempLineStart);
                 }
                 else if (snapAtClick.Type == SnapType.Midpoint && snapAtClick.SnappedItem is LineModel midLine && midLine.StartNode != null && midLine.EndNode != null && IsPlaneMatch(midLine.PlaneId, mainVM.ActivePlane.Id, mainVM.CurrentProject))
@@ -285,8 +285,7 @@ namespace DaltaZo.Views
                     // polyline from it.
                     _tempLineStart = endNode;
                     _isExistingTempLineStart = false;
-                    // The check above reads this value, so later segments of the same chain follow
-                    // it whenever it is non-empty.
+                    // The typed length is used up, so the next segment snaps again.
                     _hoverConstraintFixId = AppText.S_HOVER_CONSTRAINT_FIX;
                 }
             }

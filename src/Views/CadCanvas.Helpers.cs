@@ -93,12 +93,7 @@ namespace DaltaZo.Views
             return CreateNode(node.X, node.Y, plane);
         }
 
-        private NodeModel GetOrCreateCandidateNode(NodeModel node, PlaneModel plane, out bool isExisting)
-        {
-            var result = GetOrCreateNodeOnPlane(node, plane, out bool isNew);
-            isExisting = !isNew;
-            return result;
-        }
+        private NodeModel GetOrCreateCandidateNode(NodeModel node, PlaneModel plane, out bool isNew) => GetOrCreateNodeOnPlane(node, plane, out isNew);
 
         private static void EnsureNodeInProject(NodeModel node, ProjectDocument project)
         {

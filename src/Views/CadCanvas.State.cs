@@ -82,12 +82,12 @@ namespace DaltaZo.Views
         // ---- Drawing tools ----
         /// <summary>Start node of the line being drawn, and whether it was created for it.</summary>
         private NodeModel awb;
-        private bool awc;
+        private bool _isExistingTempLineStart;
+        private bool awc { get => _isExistingTempLineStart; set => _isExistingTempLineStart = value; }
         private NodeModel _lineStartNode { get => awb; set => awb = value; }
         private NodeModel _tempLineStart { get => awb; set => awb = value; }
         private NodeModel _startNode { get => awb; set => awb = value; }
         private bool _lineStartNodeIsNew { get => awc; set => awc = value; }
-        private bool _isExistingTempLineStart;
         /// <summary>First corner of the rectangle being drawn (world).</summary>
         private Point? awe;
         private Point? _rectStartPoint { get => awe; set => awe = value; }
@@ -127,13 +127,14 @@ namespace DaltaZo.Views
         private LineModel _dimLines { get => awf; set => awf = value; }
         private NodeModel _snapNodeA { get => awg; set => awg = value; }
         private bool _isProcessingQuickConstraint;
-        private string _hoverConstraintFixId;
-        private ConstraintHandleInfo _hoveredConstraint;
-        private readonly List<ConstraintHandleInfo> _hoverTargets = new();
-        /// <summary>Constraint icons drawn in the last render pass, and the hovered one.</summary>
+        /// <summary>A typed length holds the end of the next line segment off snap targets.</summary>
+        private string _hoverConstraintFixId { get => _measurementVal; set => _measurementVal = value; }
+        /// <summary>Constraint icons drawn in the last render pass (the hover targets), and the hovered one.</summary>
         private readonly List<AngularIconHit> _angularIcons = new();
         private List<AngularIconHit> awk => _angularIcons;
-        private AngularIconHit awl;
+        private IEnumerable<ConstraintHandleInfo> _hoverTargets => _angularIcons;
+        private ConstraintHandleInfo awl;
+        private ConstraintHandleInfo _hoveredConstraint { get => awl; set => awl = value; }
 
         // ---- Moving with the select tool ----
         private NodeModel _movingNode;
@@ -379,12 +380,8 @@ namespace DaltaZo.Views
         }
 
         /// <summary>A constraint icon drawn beside a line: where it is, its line(s) and action.</summary>
-        private sealed class AngularIconHit
+        private sealed class AngularIconHit : ConstraintHandleInfo
         {
-            public Rect Bounds { get; set; }
-            public Guid LineId { get; set; }
-            public Guid? TargetLineId { get; set; }
-            public string Type { get; set; } = string.Empty;
         }
     }
 

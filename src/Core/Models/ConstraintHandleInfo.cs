@@ -1,13 +1,13 @@
 using System;
 using System.Windows;
-using DaltaZo.Core.Enums;
 
 namespace DaltaZo.Core.Models;
 
-/// <summary>A constraint handle on the 2D plan: its screen box, kind and partner line.</summary>
-public sealed class ConstraintHandleInfo
+/// <summary>A constraint handle on the 2D plan: its screen box, its line, kind and partner line.</summary>
+public class ConstraintHandleInfo
 {
     public Rect Bounds { get; set; }
-    public ConstraintHandleTypes Type { get; set; }
+    public Guid LineId { get; set; }
     public Guid? TargetLineId { get; set; }
+    public string Type { get; set; } = string.Empty;
 }

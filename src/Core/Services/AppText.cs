@@ -3,8 +3,8 @@ namespace DaltaZo.Core.Services;
 /// <summary>Texts of the 2D plan editor (messages about openings, constraint marks).</summary>
 public static class AppText
 {
-    /// <summary>Marks a line chain whose further points are placed without snapping.</summary>
-    public const string S_HOVER_CONSTRAINT_FIX = "hover-constraint-fix";
+    /// <summary>The typed length once a line segment is placed: none, so the next point snaps again.</summary>
+    public const string S_HOVER_CONSTRAINT_FIX = "";
     public const string S_CANVAS_TITLE_ERROR = "Ошибка";
     public const string S_CANVAS_OPENING_BLOCK_RAILING_MSG = "В балконное ограждение нельзя вставить проём.";
     public const string S_CANVAS_OPENING_WIDTH_ISSUE_TITLE = "Ширина проёма";
