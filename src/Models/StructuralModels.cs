@@ -253,7 +253,7 @@ namespace DaltaZo.Models
         /// top loses its bed-joint rebar unless the rule is EveryCourseSeismic.
         /// </summary>
         private bool _enableSeismicBeltInUBlocks = true;
-        private string _beltConcreteClass = "В15";
+        private string _beltConcreteClass = "B15";
         private double _beltConcreteCompressiveMPa = 11.5;
         private double _beltConcreteElasticModulusMPa = 27500.0;
         private Guid? _beltLongitudinalRebarId;

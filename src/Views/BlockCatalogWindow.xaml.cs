@@ -672,7 +672,7 @@ public partial class BlockCatalogWindow : Window
             }
 
             // The returned count is what the message reports, not the catalog size.
-            var imported = _catalogService.ImportCatalogFromFile(dialog.FileName, merge);
+            var imported = _catalogService.ImportCatalogFromFile(dialog.FileName, replaceExisting: !merge);
             CatalogGrid.Items.Refresh();
             RefreshCountText();
 
