@@ -23,14 +23,15 @@ namespace DaltaZo.Views;
 /// </summary>
 public partial class View3DView : UserControl
 {
-    private const string DefaultBlockCategory = "<default-block-category>";
-    private const string LeftCornerSuffix = "<left-corner-suffix>";
-    private const string RightCornerSuffix = "<right-corner-suffix>";
-    private const string UChannelMarker = "<u-channel-marker>";
-    private const string UCornerMarkPrefix = "<u-corner-mark-prefix>";
-    private const string StarterMarkPrefix = "<starter-mark-prefix>";
-    private const string RalmebexMarkPrefix = "<ralmebex-mark-prefix>";
-    private const string ReinforcedMarker = "<reinforced-marker>";
+    // The catalog's block marks (PctText): a corner mark is a series mark plus the side letter.
+    private const string DefaultBlockCategory = UiText.DefaultBlockCategoryMark;
+    private const string LeftCornerSuffix = ProjectConstants.LeftCorner;
+    private const string RightCornerSuffix = ProjectConstants.RightCorner;
+    private const string UChannelMarker = PctText.SpecialMarkU;
+    private const string UCornerMarkPrefix = PctText.SpecialMarkU;
+    private const string StarterMarkPrefix = PctText.MegaBlockRegularMark;
+    private const string RalmebexMarkPrefix = PctText.RalmebexSeries;
+    private const string ReinforcedMarker = ProjectConstants.Kes;
 
     // --- FULL 3D STRUCTURAL ANALYSIS VISUALIZATION (HEATMAPS & HAZARDS) ---
 
