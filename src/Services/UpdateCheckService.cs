@@ -170,13 +170,13 @@ public static class UpdateCheckService
         string installerUrl = SiteBaseUrl + "/installer/DaltaZoSetup.exe";
         if (!string.IsNullOrWhiteSpace(url))
         {
-            // Paths under /releases/ or /installer/ are kept as relative paths without a host. Any
+            // Paths under /releases/ or /installer/ are taken as they are on the update site. Any
             // other value gets SiteBaseUrl prepended, with a slash added if needed: "setup.exe"
             // becomes SiteBaseUrl + "/setup.exe".
             if (url.StartsWith("/releases/", StringComparison.OrdinalIgnoreCase)
                 || url.StartsWith("/installer/", StringComparison.OrdinalIgnoreCase))
             {
-                installerUrl = url;
+                installerUrl = SiteBaseUrl + url;
             }
             else
             {

@@ -574,7 +574,7 @@ public partial class MainViewModel : ObservableObject
 
     /// <summary>
     /// Only the first public, readable and writable double property found from this list, in order,
-    /// is shifted. If none exists, the block is left unchanged.
+    /// is shifted. If none exists, the block's Position is shifted along X.
     /// </summary>
     private static void ShiftBlockCoordinates(BlockModel block, double deltaX)
     {
@@ -588,9 +588,10 @@ public partial class MainViewModel : ObservableObject
             {
                 double val = (double)(prop.GetValue(block) ?? 0.0);
                 prop.SetValue(block, val + deltaX);
-                break;
+                return;
             }
         }
+        block.Position = new Point3D(block.Position.X + deltaX, block.Position.Y, block.Position.Z);
     }
 
     /// <summary>

@@ -107,10 +107,10 @@ public partial class MainViewModel
     private string _optimizerMessage;
 
     /// <summary>
-    /// IsLayoutScrollSuppressed depends on the current view.
+    /// IsLayoutScrollSuppressed and IsPlaneBarVisible depend on the current view.
     /// </summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(IsLayoutScrollSuppressed))]
+    [NotifyPropertyChangedFor(nameof(IsLayoutScrollSuppressed), nameof(IsPlaneBarVisible))]
     private object _currentView;
 
     [ObservableProperty]

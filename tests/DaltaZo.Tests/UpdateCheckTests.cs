@@ -55,7 +55,7 @@ public class UpdateCheckTests : IDisposable
 
         Assert.True(result.IsSuccess, result.ErrorMessage);
         Assert.False(result.IsUpdateAvailable);
-        Assert.Equal("/installer/a.exe", result.LatestRelease.DownloadUrl);
+        Assert.Equal(_server.BaseUrl + "/installer/a.exe", result.LatestRelease.DownloadUrl);
         Assert.Equal(UpdateCheckService.GetCurrentVersionString(), result.CurrentVersionText);
     }
 

@@ -7,11 +7,11 @@ public static class Loc
 {
     private static readonly Dictionary<string, string> Texts = new()
     {
-        ["PlaneBar.CopyPlaneTooltip"] = "Скопировать активную плоскость со стенами в новую плоскость выше",
-        ["PlaneBar.CopyOnlyPlaneTooltip"] = "В проекте есть листовые плоскости: копируется только сама плоскость, без стен",
+        ["PlaneBar.CopyPlaneTooltip"] = "Добавить новую плоскость (этаж) над активной; стены на неё переносит кнопка «Стены с нижней плоскости»",
+        ["PlaneBar.CopyOnlyPlaneTooltip"] = "Над активной плоскостью уже есть плоскость: новый этаж добавляется над верхней",
         ["PlaneBar.CopyDownTooltip"] = "Удалить активную плоскость вместе с её стенами и контурами",
         ["PlaneBar.CopyDownUnavailableTooltip"] = "Нижнюю (нулевую) плоскость удалить нельзя",
-        ["PlaneBar.CopyNamePrefix"] = "-й этаж (копия)",
+        ["PlaneBar.CopyNamePrefix"] = "-й этаж",
         ["PlaneBar.ContourCopyName"] = "{0} ({1})",
         ["PlaneBar.NoSourcePlane"] = "Не найдена плоскость, из которой можно скопировать стены.",
         ["PlaneBar.SourcePlaneEmpty"] = "На плоскости «{0}» нет стен для копирования.",
