@@ -607,7 +607,7 @@ namespace DaltaZo.Views
                 _UpdateDynamicVisualizationStatus();
             }
 
-            if (e.PropertyName == nameof(MainViewModel.Is3DDepthNumberVisible))
+            if (e.PropertyName == nameof(MainViewModel.IsRuler3DActive))
             {
                 var viewModel = DataContext as MainViewModel;
                 if (viewModel != null && !viewModel.IsRuler3DActive)
