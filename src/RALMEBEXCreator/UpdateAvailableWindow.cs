@@ -179,8 +179,8 @@ internal class UpdateAvailableWindow : Window
         DockPanel.SetDock(leftActions, Dock.Left);
 
         var releaseNotesBtn = new Button { Content = "View release notes", Style = (Style)Resources["WinFormButton"], FontSize = 12.5 };
-        // This opens the fixed releases page, not a link taken from the release.
-        releaseNotesBtn.Click += (_, _) => UpdateCheckService.OpenUrlInBrowser("https://github.com/example-dev/DaltaZo/releases");
+        // This opens the update site's releases page, not a link taken from the release.
+        releaseNotesBtn.Click += (_, _) => UpdateCheckService.OpenUrlInBrowser(UpdateCheckService.ReleasesPageUrl);
         leftActions.Children.Add(releaseNotesBtn);
 
         var skipBtn = new Button { Content = "Skip this version", Style = (Style)Resources["WinFormButton"], FontSize = 12.5, Margin = new Thickness(14, 0, 0, 0), ToolTip = "No further reminders for this build" };

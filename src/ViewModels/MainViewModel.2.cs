@@ -57,7 +57,8 @@ namespace DaltaZo.ViewModels {
         private bool isGridVisible = true;
 
         private readonly IProjectFileService _projectFileService = new JsonProjectFileService();
-        private readonly UndoRedoManager _undoRedoManager = new();
+        // Replaced for each new or opened project, so undo never brings back another project.
+        private UndoRedoManager _undoRedoManager = new();
 
         private DateTime inspectorProtectedUntil = DateTime.MinValue;
 

@@ -639,6 +639,7 @@ public partial class MainViewModel : ObservableObject
         // Clearing the selection before the project is replaced detaches the inspector handlers
         // from items of the old project.
         SelectedItem = null;
+        _undoRedoManager = new();
         CurrentProject = new ProjectDocument();
         IsModified = false;
         OnPropertyChanged(nameof(WindowTitle));
@@ -711,6 +712,7 @@ public partial class MainViewModel : ObservableObject
                 doc.ProjectName = Path.GetFileNameWithoutExtension(filePath);
 
                 SelectedItem = null;
+                _undoRedoManager = new();
                 CurrentProject = doc;
                 IsModified = false;
                 OnPropertyChanged(nameof(WindowTitle));
@@ -810,9 +812,17 @@ public partial class MainViewModel : ObservableObject
             if (result == System.Windows.MessageBoxResult.Yes)
             {
                 SaveProject();
+                // A save that was cancelled or failed keeps the application open, as the window's
+                // own closing question does: the window cannot cancel a shutdown.
+                if (IsModified) return;
+            }
+            else
+            {
+                // "No" discards the changes, so the closing window does not ask a second time.
+                IsModified = false;
             }
         }
-        // Shutdown follows the Yes or No answer; only Cancel keeps the application open.
+        // Shutdown follows a completed save or the No answer.
         System.Windows.Application.Current.Shutdown();
     }
 
