@@ -753,6 +753,7 @@ namespace DaltaZo.Views
                 }
 
                 CornerCutService.AttachBlockToNearestWallAndPlane(block, vm.CurrentProject);
+                _keepSelectionOnRebuild = true;
                 vm.MarkAsModified();
                 vm.Refresh3DScene();
                 ReselectBlock(block, vm);
@@ -873,6 +874,7 @@ namespace DaltaZo.Views
                 return;
             }
 
+            _keepSelectionOnRebuild = true;
             vm.MarkAsModified();
             vm.Refresh3DScene();
         }
