@@ -90,7 +90,6 @@ namespace DaltaZo.Views
         // the camera where it is; OnProjectLoaded reads and clears the request.
         private bool bnr { get => _hasExplicitFocusRequest; set => _hasExplicitFocusRequest = value; }
         private bool _keepSelectionOnRebuild { get => _hasExplicitFocusRequest; set => _hasExplicitFocusRequest = value; }
-        private bool _is3DSceneDirty { get => _hasExplicitFocusRequest; set => _hasExplicitFocusRequest = value; }
 
         #endregion
 
@@ -208,6 +207,7 @@ namespace DaltaZo.Views
         private Point3D _axisDragAnchor;
         private Point3D _axisDragStartPosition;
         private double _axisDragStartT;
+        private bool _is3DSceneDirty;
 
         private readonly ModelVisual3D _dragFilmModel = new();
         private readonly ModelVisual3D _stretchDragVisual = new();
