@@ -86,8 +86,8 @@ namespace DaltaZo.Views
         private readonly Dictionary<GeometryModel3D, Material> _originalMaterials = new();
         private bool _isUpdatingFromVM;
         private bool _hasExplicitFocusRequest;
-        // An edit made in this view (a block placed, moved or turned) asks the next load to keep
-        // the camera where it is; OnProjectLoaded reads and clears the request.
+        // An edit made in this view (a block placed or moved) asks the next load to keep the
+        // camera where it is; OnProjectLoaded reads and clears the request.
         private bool bnr { get => _hasExplicitFocusRequest; set => _hasExplicitFocusRequest = value; }
         private bool _keepSelectionOnRebuild { get => _hasExplicitFocusRequest; set => _hasExplicitFocusRequest = value; }
 
