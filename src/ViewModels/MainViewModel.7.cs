@@ -152,7 +152,8 @@ public partial class MainViewModel : ObservableObject
 
     /// <summary>
     /// Every tool flag off (the arc tool and the block insert too), before a tool command sets its
-    /// own flag.
+    /// own flag. The plan canvas drops the previous tool's drawing state when it hears
+    /// IsNewNodeToolActive, so that change is told on every tool switch.
     /// </summary>
     private void ResetOtherTools()
     {
@@ -180,6 +181,7 @@ public partial class MainViewModel : ObservableObject
         IsDockBlockActive = false;
         DeactivateArcTool();
         ClearNewBlockFlags();
+        OnPropertyChanged(nameof(IsNewNodeToolActive));
     }
 
     private void ctm() => ResetOtherTools();

@@ -536,6 +536,7 @@ namespace DaltaZo.Views
             if (e.PropertyName == nameof(MainViewModel.IsNewNodeToolActive))
             {
                 // Сбрасываем временные режимы рисования прошлого инструмента
+                if (awb != null || awe.HasValue) ReleaseMouseCapture();
                 awb = null;
                 awc = false;
                 awe = null;

@@ -25,8 +25,6 @@ namespace DaltaZo.Views
             var walls = FindConnectedWalls(doc).Where(l => IsPlaneMatch(l.PlaneId, doc.ActivePlane?.Id ?? Guid.Empty, doc))
                                  .ToList();
 
-            bool changes = false;
-
             foreach (var w in walls.ToList())
             {
                 if (w.StartNode == null || w.EndNode == null) continue;
@@ -47,7 +45,6 @@ namespace DaltaZo.Views
                             if (!node.IsLockedY) node.Y = Math.Round(wPt.Y, 1);
 
                             SplitWall(w, node, doc);
-                            changes = true;
                         }
                     }
                     continue;
@@ -77,15 +74,12 @@ namespace DaltaZo.Views
                     if (!node.IsLockedY) node.Y = Math.Round(w.StartNode.Y + uy * dotX, 1);
 
                     SplitWall(w, node, doc);
-                    changes = true;
                 }
             }
 
-            if (changes)
-            {
-                // The structure is simplified only when at least one wall was split.
-                SimplifyInternalStructure(doc);
-            }
+            // The structure is simplified by ProjectWallPenetrationsOnLine once the new line ends at
+            // the node: simplified here, a node joining only the two halves of the wall it was cut
+            // into would be merged away again before that line exists.
         }
 
         private NodeModel? FindOrCreateNode(double x, double y, PlaneModel plane)

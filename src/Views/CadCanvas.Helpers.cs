@@ -271,44 +271,12 @@ namespace DaltaZo.Views
 
         // ---- Walls ----
         /// <summary>
-        /// A new wall between two nodes of the active plane, with the settings of the template
-        /// line (or of the first wall of the plane); elevations and links are refreshed.
+        /// A new wall between two nodes: ProjectWallPenetrationsOnLine cuts its ends into the walls
+        /// they land on, splits it where it crosses walls, and fixes a typed length.
         /// </summary>
-        private LineModel CreateWall(NodeModel start, NodeModel end, LineModel templateLine)
-        {
-            var vm = DataContext as MainViewModel;
-            var project = vm?.CurrentProject;
-            if (project == null || start == null || end == null || start.Id == end.Id) return null;
-            if (Distance(new Point(start.X, start.Y), new Point(end.X, end.Y)) < 0.1) return null;
-            // The same two nodes are joined only once.
-            var existing = project.Lines.FirstOrDefault(l => (l.StartNodeId == start.Id && l.EndNodeId == end.Id) || (l.StartNodeId == end.Id && l.EndNodeId == start.Id));
-            if (existing != null) return existing;
-
-            var plane = start.Plane ?? vm.ActivePlane ?? project.GetActivePlane();
-            var line = new LineModel
-            {
-                StartNodeId = start.Id,
-                EndNodeId = end.Id,
-                StartNode = start,
-                EndNode = end,
-                PlaneId = plane.Id,
-                Plane = plane,
-            };
-            line.AttachedNodes.Add(start);
-            line.AttachedNodes.Add(end);
-            templateLine ??= GetActivePlaneLines(project).FirstOrDefault(IsWallTemplateCandidate);
-            // Without any wall to copy, a new wall is of the Ralmebex system (as CommitArc does).
-            if (templateLine != null) CopyBasePropertiesFromTemplate(templateLine, line);
-            else line.BlockSystem = WallBlockSystem.Ralmebex;
-            project.Lines.Add(line);
-            project.RecalculatePlaneElevationsAndLeveling();
-            UpdateProjectGeometry(project);
-            vm.MarkAsModified();
-            return line;
-        }
-
-        private LineModel CreateLine(NodeModel start, NodeModel end, LineModel templateLine) => CreateWall(start, end, templateLine);
-        private LineModel AddLine(NodeModel start, NodeModel end, LineModel templateLine) => CreateWall(start, end, templateLine);
+        private void CreateWall(NodeModel start, NodeModel end, LineModel templateLine) => ProjectWallPenetrationsOnLine(start, end, templateLine);
+        private void CreateLine(NodeModel start, NodeModel end, LineModel templateLine) => ProjectWallPenetrationsOnLine(start, end, templateLine);
+        private void AddLine(NodeModel start, NodeModel end, LineModel templateLine) => ProjectWallPenetrationsOnLine(start, end, templateLine);
 
         /// <summary>The wall settings: block system, thickness, alignment, courses, railing and side.</summary>
         private static void CopyBasePropertiesFromTemplate(LineModel template, LineModel target)
@@ -464,15 +432,13 @@ namespace DaltaZo.Views
 
         // ---- Mouse: moves of the select tool ----
         /// <summary>
-        /// The grabbed node is the dragged node; the far nodes of the walls meeting it are kept
-        /// with their start positions.
+        /// The grabbed node is the dragged node; SyncToDatabase keeps its start position and those
+        /// of the far nodes of the walls meeting it, which move with it.
         /// </summary>
         private void CaptureNodeAndConnectedWalls(NodeModel node, ProjectDocument project)
         {
             _draggedNode = node;
-            _wallNodesCaptured.Clear();
-            if (node == null || project == null) return;
-            _wallNodesCaptured[node.Id] = new Point(node.X, node.Y);
+            SyncToDatabase(node, project);
         }
 
         /// <summary>Start positions of the node and of the nodes tied to it by dimensions locked to it.</summary>

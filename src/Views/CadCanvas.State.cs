@@ -116,9 +116,10 @@ namespace DaltaZo.Views
         private LineModel _arcToolStartLine;
         private LineModel _arcToolEndLine;
         private bool _isDraggingArc { get => _isActiveArcDragging; set => _isActiveArcDragging = value; }
-        private double _dragStartSagitta;
-        /// <summary>Nodes next to the node being placed, for the angle guides.</summary>
-        private readonly Dictionary<Guid, Point> _adjacencyNodes = new();
+        /// <summary>The bend of the arc when its sagitta drag began (Escape puts it back).</summary>
+        private double _dragStartSagitta { get => _originalArcSagitta; set => _originalArcSagitta = value; }
+        /// <summary>Start positions of the dragged node and of the nodes moved with it.</summary>
+        private Dictionary<Guid, Point> _adjacencyNodes => _wallNodesCaptured;
 
         // ---- Constraint tools ----
         /// <summary>First line and first node picked by a two-pick constraint.</summary>
@@ -165,8 +166,8 @@ namespace DaltaZo.Views
         private readonly Dictionary<Guid, double> _dimensionsSnapshot = new();
         private readonly Dictionary<Guid, Point> _wallNodesCaptured = new();
         private readonly Dictionary<Guid, Point> _dragNodeOriginalPositions = new();
-        /// <summary>Line dragged off its nodes by the delete drag, and its two nodes.</summary>
-        private LineModel _draggingLine;
+        /// <summary>The arc whose sagitta handle is dragged (the uncalled line drag OnDragDeleteWall also writes it).</summary>
+        private LineModel _draggingLine { get => _activeArcLine; set => _activeArcLine = value; }
         private Point _dragStartNode1;
         private Point _dragStartNode2;
         /// <summary>The nodes dragged by the select tool: a node, or the two ends of a line.</summary>
