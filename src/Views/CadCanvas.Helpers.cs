@@ -272,11 +272,20 @@ namespace DaltaZo.Views
         // ---- Walls ----
         /// <summary>
         /// A new wall between two nodes: ProjectWallPenetrationsOnLine cuts its ends into the walls
-        /// they land on, splits it where it crosses walls, and fixes a typed length.
+        /// they land on, splits it where it crosses walls, and fixes a typed length. The line and
+        /// rectangle tools go on from the end node, so when the simplification merged it away (it
+        /// joined a wall running on in the same line) it is cut back into the merged wall.
         /// </summary>
-        private void CreateWall(NodeModel start, NodeModel end, LineModel templateLine) => ProjectWallPenetrationsOnLine(start, end, templateLine);
-        private void CreateLine(NodeModel start, NodeModel end, LineModel templateLine) => ProjectWallPenetrationsOnLine(start, end, templateLine);
-        private void AddLine(NodeModel start, NodeModel end, LineModel templateLine) => ProjectWallPenetrationsOnLine(start, end, templateLine);
+        private void CreateWall(NodeModel start, NodeModel end, LineModel templateLine)
+        {
+            ProjectWallPenetrationsOnLine(start, end, templateLine);
+            var project = (DataContext as MainViewModel)?.CurrentProject;
+            if (end == null || project == null || project.Nodes.Contains(end)) return;
+            project.Nodes.Add(end);
+            TryApplyDoorInsertionOnWall(end, project);
+        }
+        private void CreateLine(NodeModel start, NodeModel end, LineModel templateLine) => CreateWall(start, end, templateLine);
+        private void AddLine(NodeModel start, NodeModel end, LineModel templateLine) => CreateWall(start, end, templateLine);
 
         /// <summary>The wall settings: block system, thickness, alignment, courses, railing and side.</summary>
         private static void CopyBasePropertiesFromTemplate(LineModel template, LineModel target)
