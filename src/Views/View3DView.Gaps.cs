@@ -1138,19 +1138,7 @@ namespace DaltaZo.Views
 
         /// <summary>A quad as the triangles p0-p1-p2 and p0-p2-p3.</summary>
         private static void AddQuad(MeshGeometry3D mesh, Point3D p0, Point3D p1, Point3D p2, Point3D p3)
-        {
-            int start = mesh.Positions.Count;
-            mesh.Positions.Add(p0);
-            mesh.Positions.Add(p1);
-            mesh.Positions.Add(p2);
-            mesh.Positions.Add(p3);
-            mesh.TriangleIndices.Add(start);
-            mesh.TriangleIndices.Add(start + 1);
-            mesh.TriangleIndices.Add(start + 2);
-            mesh.TriangleIndices.Add(start);
-            mesh.TriangleIndices.Add(start + 2);
-            mesh.TriangleIndices.Add(start + 3);
-        }
+            => OpeningMeshGenerator.AddQuad(mesh, p0, p1, p2, p3);
 
         /// <summary>
         /// A roof rib: a bar of the given width and height lying on the roof surface from one

@@ -691,7 +691,7 @@ namespace DaltaZo.Services.Rendering3D
             AddQuad(mesh, bottomBackLeft, bottomFrontLeft, topFrontLeft, topBackLeft);
         }
 
-        private static void AddQuad(MeshGeometry3D mesh, Point3D p0, Point3D p1, Point3D p2, Point3D p3)
+        internal static void AddQuad(MeshGeometry3D mesh, Point3D p0, Point3D p1, Point3D p2, Point3D p3)
         {
             int start = mesh.Positions.Count;
             mesh.Positions.Add(p0);
