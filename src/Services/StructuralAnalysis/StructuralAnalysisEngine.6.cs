@@ -255,7 +255,9 @@ namespace DaltaZo.Services.StructuralAnalysis;
                 report.PlanTorsionEccentricityMeters = eccentricity;
             }
 
-            double baseShearKn = totalLength * seismicCoefficient;
+            // The base shear is the walls' seismic weight (each wall's vertical load) times the
+            // coefficient, in kN.
+            double baseShearKn = walls.Sum(x => x.WallVerticalLoadKN) * seismicCoefficient;
             foreach (var wallData in walls)
             {
                 bool isPartitionWall = wallData.Role == WallStructuralRole.NonBearingPartition;
