@@ -178,6 +178,17 @@ public class ProjectDocument
             }
         }
 
+        // Blocks must share the same BlockModel instance as CustomBlocks, so a duplicate with the
+        // same Id is swapped for the CustomBlocks entry.
+        var customBlocksDict = CustomBlocks.DistinctBy(b => b.Id).ToDictionary(b => b.Id);
+        for (int i = 0; i < Blocks.Count; i++)
+        {
+            if (customBlocksDict.TryGetValue(Blocks[i].Id, out var customBlock) && !ReferenceEquals(Blocks[i], customBlock))
+            {
+                Blocks[i] = customBlock;
+            }
+        }
+
         foreach (var dimension in Dimensions)
         {
             if (!planesDict.ContainsKey(dimension.PlaneId))

@@ -632,6 +632,7 @@ public partial class MainViewModel : ObservableObject
             if (result == System.Windows.MessageBoxResult.Yes)
             {
                 SaveProject();
+                if (IsModified) return;
             }
         }
 
@@ -662,6 +663,7 @@ public partial class MainViewModel : ObservableObject
             if (result == System.Windows.MessageBoxResult.Yes)
             {
                 SaveProject();
+                if (IsModified) return;
             }
         }
 
