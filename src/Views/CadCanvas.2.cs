@@ -533,6 +533,8 @@ namespace DaltaZo.Views
                 }
             }
 
+            if (e.PropertyName == nameof(MainViewModel.IsGridVisible)) InvalidateVisual();
+
             if (e.PropertyName == nameof(MainViewModel.IsNewNodeToolActive))
             {
                 // Сбрасываем временные режимы рисования прошлого инструмента

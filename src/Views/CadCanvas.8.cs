@@ -700,7 +700,7 @@ namespace DaltaZo.Views
             }
 
             // ── Terminate dragging (Esc) ──────────────────────────
-            if (e.Key == Key.Escape && TerminateDrag(vm))
+            if (e.Key == Key.Escape && (TerminateDrag(vm) || CancelArcTool(vm)))
             {
                 InvalidateVisual();
                 e.Handled = true;

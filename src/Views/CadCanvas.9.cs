@@ -339,6 +339,7 @@ namespace DaltaZo.Views
                 step /= 2.0;
                 pixelStep = step * avd;
             }
+            if (DataContext is MainViewModel vm && !vm.IsGridVisible) return;
 
             Pen minorPen = new Pen(new SolidColorBrush(Color.FromRgb(240, 245, 250)), 1.0);
             Pen mediumPen = new Pen(new SolidColorBrush(Color.FromRgb(215, 230, 245)), 1.0);

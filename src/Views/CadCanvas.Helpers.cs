@@ -73,8 +73,8 @@ namespace DaltaZo.Views
         }
 
         /// <summary>Reuses a node within the magnet reach on the active plane, else creates one.</summary>
-        private NodeModel GetOrCreateNode(double x, double y, PlaneModel plane) => FindOrCreateNode(x, y, plane);
-        private NodeModel GetOrCreateCandidateNode(double x, double y, PlaneModel plane) => FindOrCreateNode(x, y, plane);
+        private NodeModel GetOrCreateNode(double x, double y, PlaneModel plane) => GetOrCreateNodeOnPlane(FindOrCreateNode(x, y, plane), plane, out _);
+        private NodeModel GetOrCreateCandidateNode(double x, double y, PlaneModel plane) => GetOrCreateNodeOnPlane(FindOrCreateNode(x, y, plane), plane, out _);
         private NodeModel axm(double x, double y, PlaneModel plane) => FindOrCreateNode(x, y, plane);
 
         /// <summary>
