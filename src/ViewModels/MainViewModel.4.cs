@@ -349,6 +349,7 @@ namespace DaltaZo.ViewModels
             InsertIsCorner = false;
             InsertBlockComment = string.Empty;
             IsNewBlockWallPanelOpen = true;
+            Set3DView();
         }
 
         [RelayCommand]
@@ -362,6 +363,7 @@ namespace DaltaZo.ViewModels
             InsertIsCornerCut = false;
             InsertBlockComment = string.Empty;
             IsNewBlockCornerPanelOpen = true;
+            Set3DView();
         }
 
         [RelayCommand]

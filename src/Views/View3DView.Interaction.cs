@@ -598,7 +598,8 @@ namespace DaltaZo.Views
                 _UpdateInteractionGizmo();
             }
             
-            if (e.PropertyName == nameof(MainViewModel.BlocksByAxisX) || 
+            if (e.PropertyName == nameof(MainViewModel.Is3DDepthNumberVisible) ||
+                e.PropertyName == nameof(MainViewModel.BlocksByAxisX) || 
                 e.PropertyName == nameof(MainViewModel.BlocksByAxisY) || 
                 e.PropertyName == nameof(MainViewModel.BlocksByLevelZ) ||
                 e.PropertyName == nameof(MainViewModel.Rebuild3DDepthScaleEligibilityProperty) ||
@@ -675,6 +676,7 @@ namespace DaltaZo.Views
             }
 
             GeometryModel3D? hitAxisModel = null;
+            Vector3D hitAxis = default;
             Point3D axisHitPoint = default;
             BlockModel? hitBlock = null;
             Point3D blockHitPoint = default;
@@ -688,7 +690,7 @@ namespace DaltaZo.Views
                 {
                     if (result is RayMeshGeometry3DHitTestResult meshResult && meshResult.ModelHit is GeometryModel3D hitPart)
                     {
-                        if (_gizmoAxisMap.ContainsKey(hitPart))
+                        if (_gizmoAxisMap.TryGetValue(hitPart, out hitAxis))
                         {
                             hitAxisModel = hitPart;
                             axisHitPoint = meshResult.PointHit;
@@ -729,7 +731,7 @@ namespace DaltaZo.Views
                     // The gizmo axis is stored in the block's local frame and turned into world
                     // space by RotationZ. It is normalized only when non-zero, so a degenerate
                     // axis stays zero instead of becoming NaN.
-                    Vector3D localAxis = _gizmoAxisMap[hitAxisModel];
+                    Vector3D localAxis = hitAxis;
                     var rotation = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 0, 1), selectedBlock.RotationZ));
                     Vector3D worldAxis = rotation.Transform(localAxis);
                     if (worldAxis.Length > 0.001)
@@ -769,7 +771,7 @@ namespace DaltaZo.Views
                     _is3DSceneDirty = true;
                     // An axis with a dominant X component flips a RALMEBEX block between its sections;
                     // any other axis rotates about Z.
-                    if (Math.Abs(_gizmoAxisMap[hitAxisModel].X) > 0.5)
+                    if (Math.Abs(hitAxis.X) > 0.5)
                     {
                         RotateRalmebexBlockAlongAxisXY(selectedBlock, vm);
                     }

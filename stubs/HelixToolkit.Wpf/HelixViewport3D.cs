@@ -81,14 +81,18 @@ public class HelixViewport3D : Border
         if (look.LengthSquared < 1e-12) look = new Vector3D(-1, 1, -1);
         look.Normalize();
 
+        // FieldOfView and Width are horizontal; the vertical extent follows from the aspect ratio,
+        // and the sphere is fitted to the narrower side.
+        double aspect = ActualHeight > 0 ? ActualWidth / ActualHeight : 1.0;
         double distance = radius * 2;
         if (camera is PerspectiveCamera perspective)
         {
-            distance = radius / Math.Sin(perspective.FieldOfView * Math.PI / 360.0);
+            double halfAngle = perspective.FieldOfView * Math.PI / 360.0;
+            distance = radius / Math.Sin(Math.Min(halfAngle, Math.Atan(Math.Tan(halfAngle) / aspect)));
         }
         else if (camera is OrthographicCamera orthographic)
         {
-            orthographic.Width = radius * 2;
+            orthographic.Width = radius * 2 * Math.Max(1.0, aspect);
         }
 
         CameraHelper.AnimateTo(camera, center - look * distance, look * distance, camera.UpDirection, animationTime);
