@@ -643,10 +643,8 @@ namespace DaltaZo.ViewModels
         /// </summary>
         public void Refresh3DScene()
         {
-            // The CurrentProject change is raised even though the reference is unchanged, so
-            // bindings re-read the project.
-            OnPropertyChanged(nameof(CurrentProject));
-
+            // The refresh raises the CurrentProject change once (the reference is unchanged), so
+            // bindings and the views re-read the project once.
             RefreshLayoutsAndSpecifications(true);
         }
 
