@@ -480,6 +480,8 @@ namespace DaltaZo.ViewModels {
         [RelayCommand(CanExecute = nameof(CanRebuildLayout))]
         public void RebuildLayout() {
             if (CurrentProject == null) return;
+            // A rebuild takes in the edits whose rebuild deadline is still pending.
+            _wallRebuildTimer = default;
             RunPreservingSelection(() => {
                 // The block courses are laid out again (MasonryOrchestrator); that ends by
                 // refreshing the layouts, the specification and the scene.

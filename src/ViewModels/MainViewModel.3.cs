@@ -187,11 +187,18 @@ public partial class MainViewModel : ObservableObject
         }
     }
 
-    private void OnWallLengthPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    private async void OnWallLengthPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
+        // Changes the rebuild itself makes (inside RunPreservingSelection) move no deadline.
+        if (editingSyncFromSelectedItem) return;
         // Each change moves the rebuild deadline to 400 ms past now, so a burst of edits keeps
         // pushing it back and only the last edit's deadline counts.
-        _wallRebuildTimer = DateTime.UtcNow.AddMilliseconds(400);
+        var deadline = _wallRebuildTimer = DateTime.UtcNow.AddMilliseconds(400);
+        await Task.Delay(400);
+        // Once it has passed unmoved, the layout is rebuilt once (on the UI thread), while
+        // auto-rebuild is on.
+        if (_wallRebuildTimer != deadline || !IsAutoRebuild) return;
+        RebuildLayout();
     }
 
     // === УМНОЕ ПРИМЕНЕНИЕ К ВЫБОРКЕ ===

@@ -38,7 +38,7 @@ public partial class WarehouseViewModel : ObservableObject
     public string CurrentProjectName
     {
         get => _currentProjectName;
-        set => _currentProjectName = value;
+        set => SetProperty(ref _currentProjectName, value);
     }
     
     private string _structuralMaterialsSummaryBanner = Strings.WarehouseStructuralSummaryDefault;

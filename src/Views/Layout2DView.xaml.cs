@@ -33,7 +33,6 @@ public partial class Layout2DView : UserControl
     private static readonly Brush DefaultBlockFill = CreateFrozenBrush(235, 244, 247, 249);
     private static readonly Brush ReinforcedBlockFill = CreateFrozenBrush(235, 255, 253, 224);
     private static readonly Brush OpeningBlockFill = CreateFrozenBrush(235, 255, 228, 225);
-    private static readonly Brush CutBlockFill = CreateFrozenBrush(235, 255, 243, 224);
 
     private ProjectDocument _currentProject;
     private List<BlockModel> _manufacturedBlocks = [];
@@ -594,6 +593,7 @@ public partial class Layout2DView : UserControl
         var scheduleRows = new List<CourseScheduleRow>();
         var zoneWarning = string.Empty;
         var markBrush = ProjectConstants.GetBrush(ProjectConstants.ColorPlanCutBlockOutline, alpha: 255);
+        var cutBlockFill = ProjectConstants.GetBrush(ProjectConstants.ColorPlanCutBlockFill, alpha: 235);
         var callIndex = 0;
 
         var hasMultiplePlanGroups = PlaneLayerGroups.Count > 1;
@@ -627,7 +627,7 @@ public partial class Layout2DView : UserControl
                 }
                 else if (callout.IsCut)
                 {
-                    fillBrush = CutBlockFill;
+                    fillBrush = cutBlockFill;
                 }
 
                 // Cut blocks get the mark colour and a 4-unit outline. These defaults are stored
