@@ -480,8 +480,6 @@ namespace DaltaZo.ViewModels {
         [RelayCommand(CanExecute = nameof(CanRebuildLayout))]
         public void RebuildLayout() {
             if (CurrentProject == null) return;
-            // A rebuild takes in the edits whose rebuild deadline is still pending.
-            _wallRebuildTimer = default;
             RunPreservingSelection(() => {
                 // The block courses are laid out again (MasonryOrchestrator); that ends by
                 // refreshing the layouts, the specification and the scene.
@@ -492,6 +490,9 @@ namespace DaltaZo.ViewModels {
                     _ = CurrentWallLayout.BuildAsync();
                 }
             });
+            // The rebuild took in the pending edits and the changes it made itself: no deadline
+            // is left pending.
+            _wallRebuildTimer = default;
         }
 
         private bool CanRebuildLayout() {

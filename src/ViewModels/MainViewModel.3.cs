@@ -189,8 +189,6 @@ public partial class MainViewModel : ObservableObject
 
     private async void OnWallLengthPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        // Changes the rebuild itself makes (inside RunPreservingSelection) move no deadline.
-        if (editingSyncFromSelectedItem) return;
         // Each change moves the rebuild deadline to 400 ms past now, so a burst of edits keeps
         // pushing it back and only the last edit's deadline counts.
         var deadline = _wallRebuildTimer = DateTime.UtcNow.AddMilliseconds(400);
