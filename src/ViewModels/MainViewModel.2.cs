@@ -490,6 +490,9 @@ namespace DaltaZo.ViewModels {
                     _ = CurrentWallLayout.BuildAsync();
                 }
             });
+            // The rebuild took in the pending edits and the changes it made itself: no deadline
+            // is left pending.
+            _wallRebuildTimer = default;
         }
 
         private bool CanRebuildLayout() {
