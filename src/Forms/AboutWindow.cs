@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using DaltaZo.Data;
 using DaltaZo.Services;
-// using DaltaZo.Structures; (namespace not in the sources; nothing of it is used)
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -16,7 +16,7 @@ namespace DaltaZo.Services
     /// Sizes corner cuts on a 50 mm grid, attaches blocks to walls, floors and courses, and
     /// registers cutting offcuts in stock.
     /// </summary>
-    public static partial class CornerCutService
+    public static class CornerCutService
     {
         public const double CutStepMm = 50.0;
         /// <summary>
@@ -447,6 +447,40 @@ namespace DaltaZo.Services
                     block.WarehouseItemId = catItem.Id;
                 }
             }
+        }
+
+        /// <summary>Returns true when a block was re-attached to another wall or plane.</summary>
+        public static bool SyncWarehouseOffcutsNow(ProjectDocument project, WarehouseViewModel warehouseVm)
+        {
+            if (project?.Blocks == null || warehouseVm == null) return false;
+            bool moved = false;
+
+            if (project.CustomBlocks != null)
+            {
+                foreach (var block in project.CustomBlocks)
+                {
+                    // Every custom block is re-attached, so moved blocks rebind. Regular blocks
+                    // are re-attached only when they have no wall.
+                    var (lineId, planeId) = (block.ParentLineId, block.PlaneId);
+                    AttachBlockToNearestWallAndPlane(block, project);
+                    moved |= block.ParentLineId != lineId || block.PlaneId != planeId;
+                }
+            }
+            foreach (var block in project.Blocks.Where(b => b.ParentLineId == Guid.Empty))
+            {
+                AttachBlockToNearestWallAndPlane(block, project);
+                moved |= block.ParentLineId != Guid.Empty;
+            }
+
+            // The view model state is copied into a fresh warehouse, offcuts are rebuilt from
+            // final blocks, then the result is pushed back.
+            var warehouse = new ProjectWarehouse();
+            warehouseVm.ExportToCoreWarehouse(warehouse);
+
+            warehouse.RebuildDynamicOffcutsFromFinalBlocks(project.Blocks, project);
+            warehouseVm.ImportFromCoreWarehouse(warehouse);
+            warehouseVm.LoadProjectSpecification(project);
+            return moved;
         }
 
         private static List<LineModel> GetAllProjectLines(ProjectDocument project)

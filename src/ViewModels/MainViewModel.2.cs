@@ -11,16 +11,12 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using DaltaZo.Constants;
-// using DaltaZo.Core.Commands; (namespace not in the sources; nothing of it is used)
-// using DaltaZo.Core.Export; (namespace not in the sources; nothing of it is used)
 using DaltaZo.Core.Models;
 using DaltaZo.Models;
 using DaltaZo.Services;
 using DaltaZo.Services.Persistence;
-// using DaltaZo.Services.Warehouse; (namespace not in the sources; nothing of it is used)
 using DaltaZo.Views;
 using DaltaZo.Views.Inspector;
-// using DrawingCommands = DaltaZo.Core.Commands; (namespace not in the sources; nothing of it is used)
 
 namespace DaltaZo.ViewModels {
     public partial class MainViewModel : ObservableObject {
@@ -79,9 +75,6 @@ namespace DaltaZo.ViewModels {
         private readonly List<BlockModel> _clipboardBlocks = new();
         private readonly ObservableCollection<string> insertCatalogNames = new();
         private readonly ObservableCollection<int> insertCatalogLengths = new();
-
-        // insertBlockLength is declared once, as a double (cut lengths are fractional), in
-        // MainViewModel.Properties.cs with this initial value of 400.
 
         [ObservableProperty]
         private double lintelLength = 1200;

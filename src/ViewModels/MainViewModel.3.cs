@@ -17,9 +17,6 @@ using System.Windows.Media.Media3D;
 using DaltaZo.Models;
 using DaltaZo.Services;
 using DaltaZo.Services.Persistence;
-// using DaltaZo.Services.SpecificationExport; (namespace not in the sources; nothing of it is used)
-// using DaltaZo.Services.SpecificationExport.Exporters; (namespace not in the sources; nothing of it is used)
-// using DaltaZo.Commands; (namespace not in the sources; nothing of it is used)
 using DaltaZo.Constants;
 using DaltaZo.Helpers;
 using DaltaZo.Core.Models;

@@ -10,7 +10,6 @@ using DaltaZo.Models;
 using DaltaZo.Services;
 using DaltaZo.Services.Export;
 using DaltaZo.Services.Persistence;
-// using DaltaZo.Services.Constructor3D; (namespace not in the sources; nothing of it is used)
 using DaltaZo.Views;
 using DaltaZo.Constants;
 using System.IO;

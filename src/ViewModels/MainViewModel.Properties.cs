@@ -90,15 +90,10 @@ public partial class MainViewModel
     [ObservableProperty] private bool _isAiAssistantVisible;
     [ObservableProperty] private bool _isNewArcToolActive;
 
-    // currentProject is declared once, with its initial value, in MainViewModel.2.cs.
-
     /// <summary>
     /// ProjectName and the window title (its "*") depend on this flag and are re-raised with it.
     /// </summary>
     [ObservableProperty][NotifyPropertyChangedFor(nameof(ProjectName), nameof(WindowTitle))] private bool _isModified;
-
-    // isAutoRebuild (which re-evaluates whether RebuildLayoutCommand can run) and warehouseVM are
-    // declared once, with their initial values, in MainViewModel.2.cs.
 
     [ObservableProperty]
     private string _statusMessage;
@@ -116,16 +111,12 @@ public partial class MainViewModel
     [ObservableProperty]
     private bool _is3DMode;
 
-    // isInspectorVisible and isProjectTreeVisible are declared once, with their initial values,
-    // in MainViewModel.2.cs.
-
     [ObservableProperty]
     private object? _currentInspectorView;
 
 
 
     [ObservableProperty] private bool _isRuler3DActive;
-    // isSelectToolActive: declared once, with its initial value, in MainViewModel.2.cs.
     [ObservableProperty] private bool _isNewNodeToolActive;
     [ObservableProperty] private bool _isNewLineToolActive;
     [ObservableProperty] private bool _isNewRectToolActive;

@@ -75,9 +75,6 @@ namespace DaltaZo.ViewModels
         [ObservableProperty] private bool cnm;
         [ObservableProperty] private bool cnn;
         private Action<object> cno;
-        // Two unused fields of types hl and hm stood here; those types are not in the sources.
-        // private hl cnp;
-        // private hm cnq;
 
         private bool cns = false;
         

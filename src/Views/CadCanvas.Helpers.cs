@@ -15,7 +15,8 @@ using DaltaZo.ViewModels;
 namespace DaltaZo.Views
 {
     /// <summary>
-    /// The 2D plan canvas: helpers the partial pieces call and none of them holds.
+    /// The 2D plan canvas: helpers shared by its parts (nodes, walls, snapping, dimensions,
+    /// mouse tools, constraints and deleting).
     /// </summary>
     public partial class CadCanvas : Canvas
     {

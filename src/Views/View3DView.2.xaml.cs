@@ -6,7 +6,6 @@ using System.Windows.Input;
 using HelixToolkit.Wpf;
 using Microsoft.Win32;
 using DaltaZo.ViewModels;
-using DaltaZo.Views.Dialogs;
 using DaltaZo.Models;
 using DaltaZo.Constants;
 using DaltaZo.Helpers;
@@ -16,7 +15,6 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using DaltaZo.Services;
 using DaltaZo.Services.Cad2D;
-using DaltaZo.Services.Masonry;
 using DaltaZo.Services.MasonryGeneration;
 
 namespace DaltaZo.Views

@@ -4,7 +4,6 @@ using DaltaZo.Helpers;
 using DaltaZo.Models;
 using DaltaZo.Services;
 using DaltaZo.Services.Cad2D;
-using DaltaZo.Services.History;
 using DaltaZo.Services.MasonryGeneration;
 using DaltaZo.ViewModels;
 using System;

@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using HelixToolkit.Wpf;
 using DaltaZo.ViewModels;
-using DaltaZo.Utils;
 using DaltaZo.Services;
 using DaltaZo.Services.Rendering3D;
 using DaltaZo.Services.StructuralAnalysis;

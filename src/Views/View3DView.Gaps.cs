@@ -21,8 +21,8 @@ using DaltaZo.ViewModels;
 namespace DaltaZo.Views
 {
     /// <summary>
-    /// Members of the 3D view that its other parts call but that no part held: the state fields,
-    /// the other names under which the parts reach the same element or field, and the helpers.
+    /// The 3D view's state fields, the other names under which its parts reach the same element
+    /// or field, and its helpers: view life cycle, selection, placement checks, moves, overlays.
     /// </summary>
     public partial class View3DView
     {
@@ -1126,15 +1126,7 @@ namespace DaltaZo.Views
         #region Mesh helpers
 
         private static void AddTriangle(MeshGeometry3D mesh, Point3D p0, Point3D p1, Point3D p2)
-        {
-            int start = mesh.Positions.Count;
-            mesh.Positions.Add(p0);
-            mesh.Positions.Add(p1);
-            mesh.Positions.Add(p2);
-            mesh.TriangleIndices.Add(start);
-            mesh.TriangleIndices.Add(start + 1);
-            mesh.TriangleIndices.Add(start + 2);
-        }
+            => AppendJackPrismTriangle(mesh, p0, p1, p2);
 
         /// <summary>A quad as the triangles p0-p1-p2 and p0-p2-p3.</summary>
         private static void AddQuad(MeshGeometry3D mesh, Point3D p0, Point3D p1, Point3D p2, Point3D p3)

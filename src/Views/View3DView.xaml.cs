@@ -10,7 +10,6 @@ using DaltaZo.Constants;
 using DaltaZo.Models;
 using DaltaZo.Services;
 using DaltaZo.ViewModels;
-using Resources = global::DaltaZo.Resources;
 
 namespace DaltaZo.Views
 {

@@ -1,9 +1,8 @@
 namespace d
 {
     /// <summary>
-    /// The rest of the hidden string table: the slot cache, its lookup, and the accessors that the
-    /// other files call but no part of the table held. The encoded table itself is not part of the
-    /// sources, so hah finds no text for any slot and returns an empty string; nothing is decoded.
+    /// The slot cache of the hidden string table, its lookup, and more accessors. hah finds no
+    /// encoded text for any slot and returns an empty string.
     /// </summary>
     internal partial class uc
     {
@@ -11,234 +10,234 @@ namespace d
 
         internal static string hah(int slot, int start, int length) => string.Empty;
 
-public static string han() { return hag[4] ?? hah(4, 0, 0); }
-public static string hej() { return hag[104] ?? hah(104, 0, 0); }
-public static string hga() { return hag[147] ?? hah(147, 0, 0); }
-public static string hgb() { return hag[148] ?? hah(148, 0, 0); }
-public static string hgh() { return hag[154] ?? hah(154, 0, 0); }
-public static string hgi() { return hag[155] ?? hah(155, 0, 0); }
-public static string hgj() { return hag[156] ?? hah(156, 0, 0); }
-public static string hid() { return hag[202] ?? hah(202, 0, 0); }
-public static string hie() { return hag[203] ?? hah(203, 0, 0); }
-public static string hjk() { return hag[235] ?? hah(235, 0, 0); }
-public static string hjt() { return hag[244] ?? hah(244, 0, 0); }
-public static string hkr() { return hag[268] ?? hah(268, 0, 0); }
-public static string hlc() { return hag[279] ?? hah(279, 0, 0); }
-public static string hld() { return hag[280] ?? hah(280, 0, 0); }
-public static string hle() { return hag[281] ?? hah(281, 0, 0); }
-public static string hlf() { return hag[282] ?? hah(282, 0, 0); }
-public static string hlg() { return hag[283] ?? hah(283, 0, 0); }
-public static string hlh() { return hag[284] ?? hah(284, 0, 0); }
-public static string hli() { return hag[285] ?? hah(285, 0, 0); }
-public static string hlj() { return hag[286] ?? hah(286, 0, 0); }
-public static string hlk() { return hag[287] ?? hah(287, 0, 0); }
-public static string hll() { return hag[288] ?? hah(288, 0, 0); }
-public static string hlm() { return hag[289] ?? hah(289, 0, 0); }
-public static string hln() { return hag[290] ?? hah(290, 0, 0); }
-public static string hlo() { return hag[291] ?? hah(291, 0, 0); }
-public static string hlp() { return hag[292] ?? hah(292, 0, 0); }
-public static string hlq() { return hag[293] ?? hah(293, 0, 0); }
-public static string hlr() { return hag[294] ?? hah(294, 0, 0); }
-public static string hls() { return hag[295] ?? hah(295, 0, 0); }
-public static string hlt() { return hag[296] ?? hah(296, 0, 0); }
-public static string hlu() { return hag[297] ?? hah(297, 0, 0); }
-public static string hlv() { return hag[298] ?? hah(298, 0, 0); }
-public static string hlw() { return hag[299] ?? hah(299, 0, 0); }
-public static string hlx() { return hag[300] ?? hah(300, 0, 0); }
-public static string hly() { return hag[301] ?? hah(301, 0, 0); }
-public static string hlz() { return hag[302] ?? hah(302, 0, 0); }
-public static string hma() { return hag[303] ?? hah(303, 0, 0); }
-public static string hmb() { return hag[304] ?? hah(304, 0, 0); }
-public static string hmc() { return hag[305] ?? hah(305, 0, 0); }
-public static string hmd() { return hag[306] ?? hah(306, 0, 0); }
-public static string hme() { return hag[307] ?? hah(307, 0, 0); }
-public static string hmf() { return hag[308] ?? hah(308, 0, 0); }
-public static string hmg() { return hag[309] ?? hah(309, 0, 0); }
-public static string hmh() { return hag[310] ?? hah(310, 0, 0); }
-public static string hmi() { return hag[311] ?? hah(311, 0, 0); }
-public static string hmj() { return hag[312] ?? hah(312, 0, 0); }
-public static string hmk() { return hag[313] ?? hah(313, 0, 0); }
-public static string hml() { return hag[314] ?? hah(314, 0, 0); }
-public static string hmm() { return hag[315] ?? hah(315, 0, 0); }
-public static string hmn() { return hag[316] ?? hah(316, 0, 0); }
-public static string hmo() { return hag[317] ?? hah(317, 0, 0); }
-public static string hmp() { return hag[318] ?? hah(318, 0, 0); }
-public static string hmq() { return hag[319] ?? hah(319, 0, 0); }
-public static string hmr() { return hag[320] ?? hah(320, 0, 0); }
-public static string hms() { return hag[321] ?? hah(321, 0, 0); }
-public static string hmt() { return hag[322] ?? hah(322, 0, 0); }
-public static string hmu() { return hag[323] ?? hah(323, 0, 0); }
-public static string hmv() { return hag[324] ?? hah(324, 0, 0); }
-public static string hmw() { return hag[325] ?? hah(325, 0, 0); }
-public static string hmx() { return hag[326] ?? hah(326, 0, 0); }
-public static string hmy() { return hag[327] ?? hah(327, 0, 0); }
-public static string hmz() { return hag[328] ?? hah(328, 0, 0); }
-public static string hna() { return hag[329] ?? hah(329, 0, 0); }
-public static string hnb() { return hag[330] ?? hah(330, 0, 0); }
-public static string hnc() { return hag[331] ?? hah(331, 0, 0); }
-public static string hnd() { return hag[332] ?? hah(332, 0, 0); }
-public static string hne() { return hag[333] ?? hah(333, 0, 0); }
-public static string hnf() { return hag[334] ?? hah(334, 0, 0); }
-public static string hng() { return hag[335] ?? hah(335, 0, 0); }
-public static string hnh() { return hag[336] ?? hah(336, 0, 0); }
-public static string hni() { return hag[337] ?? hah(337, 0, 0); }
-public static string hnj() { return hag[338] ?? hah(338, 0, 0); }
-public static string hnk() { return hag[339] ?? hah(339, 0, 0); }
-public static string hnl() { return hag[340] ?? hah(340, 0, 0); }
-public static string hnm() { return hag[341] ?? hah(341, 0, 0); }
-public static string hnn() { return hag[342] ?? hah(342, 0, 0); }
-public static string hno() { return hag[343] ?? hah(343, 0, 0); }
-public static string hnq() { return hag[345] ?? hah(345, 0, 0); }
-public static string hnr() { return hag[346] ?? hah(346, 0, 0); }
-public static string hns() { return hag[347] ?? hah(347, 0, 0); }
-public static string hnt() { return hag[348] ?? hah(348, 0, 0); }
-public static string hnu() { return hag[349] ?? hah(349, 0, 0); }
-public static string hnv() { return hag[350] ?? hah(350, 0, 0); }
-public static string hnw() { return hag[351] ?? hah(351, 0, 0); }
-public static string hnx() { return hag[352] ?? hah(352, 0, 0); }
-public static string hny() { return hag[353] ?? hah(353, 0, 0); }
-public static string hnz() { return hag[354] ?? hah(354, 0, 0); }
-public static string hoa() { return hag[355] ?? hah(355, 0, 0); }
-public static string hob() { return hag[356] ?? hah(356, 0, 0); }
-public static string hoc() { return hag[357] ?? hah(357, 0, 0); }
-public static string hod() { return hag[358] ?? hah(358, 0, 0); }
-public static string hoe() { return hag[359] ?? hah(359, 0, 0); }
-public static string hof() { return hag[360] ?? hah(360, 0, 0); }
-public static string hog() { return hag[361] ?? hah(361, 0, 0); }
-public static string hoh() { return hag[362] ?? hah(362, 0, 0); }
-public static string hoi() { return hag[363] ?? hah(363, 0, 0); }
-public static string hoj() { return hag[364] ?? hah(364, 0, 0); }
-public static string hok() { return hag[365] ?? hah(365, 0, 0); }
-public static string idm() { return hag[757] ?? hah(757, 0, 0); }
-public static string ids() { return hag[763] ?? hah(763, 0, 0); }
-public static string iel() { return hag[782] ?? hah(782, 0, 0); }
-public static string igm() { return hag[835] ?? hah(835, 0, 0); }
-public static string igr() { return hag[840] ?? hah(840, 0, 0); }
-public static string igs() { return hag[841] ?? hah(841, 0, 0); }
-public static string igt() { return hag[842] ?? hah(842, 0, 0); }
-public static string igu() { return hag[843] ?? hah(843, 0, 0); }
-public static string igv() { return hag[844] ?? hah(844, 0, 0); }
-public static string igw() { return hag[845] ?? hah(845, 0, 0); }
-public static string igx() { return hag[846] ?? hah(846, 0, 0); }
-public static string igy() { return hag[847] ?? hah(847, 0, 0); }
-public static string igz() { return hag[848] ?? hah(848, 0, 0); }
-public static string iha() { return hag[849] ?? hah(849, 0, 0); }
-public static string ihb() { return hag[850] ?? hah(850, 0, 0); }
-public static string ihc() { return hag[851] ?? hah(851, 0, 0); }
-public static string ihd() { return hag[852] ?? hah(852, 0, 0); }
-public static string ihe() { return hag[853] ?? hah(853, 0, 0); }
-public static string ihn() { return hag[862] ?? hah(862, 0, 0); }
-public static string iho() { return hag[863] ?? hah(863, 0, 0); }
-public static string ihp() { return hag[864] ?? hah(864, 0, 0); }
-public static string ihq() { return hag[865] ?? hah(865, 0, 0); }
-public static string ihr() { return hag[866] ?? hah(866, 0, 0); }
-public static string ihs() { return hag[867] ?? hah(867, 0, 0); }
-public static string iht() { return hag[868] ?? hah(868, 0, 0); }
-public static string ihu() { return hag[869] ?? hah(869, 0, 0); }
-public static string ihv() { return hag[870] ?? hah(870, 0, 0); }
-public static string ihw() { return hag[871] ?? hah(871, 0, 0); }
-public static string ihx() { return hag[872] ?? hah(872, 0, 0); }
-public static string ihy() { return hag[873] ?? hah(873, 0, 0); }
-public static string ihz() { return hag[874] ?? hah(874, 0, 0); }
-public static string iia() { return hag[875] ?? hah(875, 0, 0); }
-public static string iib() { return hag[876] ?? hah(876, 0, 0); }
-public static string iic() { return hag[877] ?? hah(877, 0, 0); }
-public static string iid() { return hag[878] ?? hah(878, 0, 0); }
-public static string iil() { return hag[886] ?? hah(886, 0, 0); }
-public static string iim() { return hag[887] ?? hah(887, 0, 0); }
-public static string iin() { return hag[888] ?? hah(888, 0, 0); }
-public static string iio() { return hag[889] ?? hah(889, 0, 0); }
-public static string iip() { return hag[890] ?? hah(890, 0, 0); }
-public static string iiq() { return hag[891] ?? hah(891, 0, 0); }
-public static string iir() { return hag[892] ?? hah(892, 0, 0); }
-public static string iis() { return hag[893] ?? hah(893, 0, 0); }
-public static string iit() { return hag[894] ?? hah(894, 0, 0); }
-public static string iiu() { return hag[895] ?? hah(895, 0, 0); }
-public static string iiv() { return hag[896] ?? hah(896, 0, 0); }
-public static string iiw() { return hag[897] ?? hah(897, 0, 0); }
-public static string iix() { return hag[898] ?? hah(898, 0, 0); }
-public static string iiy() { return hag[899] ?? hah(899, 0, 0); }
-public static string iiz() { return hag[900] ?? hah(900, 0, 0); }
-public static string ija() { return hag[901] ?? hah(901, 0, 0); }
-public static string ijb() { return hag[902] ?? hah(902, 0, 0); }
-public static string ijc() { return hag[903] ?? hah(903, 0, 0); }
-public static string ijd() { return hag[904] ?? hah(904, 0, 0); }
-public static string ijp() { return hag[916] ?? hah(916, 0, 0); }
-public static string ijq() { return hag[917] ?? hah(917, 0, 0); }
-public static string ijr() { return hag[918] ?? hah(918, 0, 0); }
-public static string ijs() { return hag[919] ?? hah(919, 0, 0); }
-public static string ijt() { return hag[920] ?? hah(920, 0, 0); }
-public static string iju() { return hag[921] ?? hah(921, 0, 0); }
-public static string ijv() { return hag[922] ?? hah(922, 0, 0); }
-public static string ijw() { return hag[923] ?? hah(923, 0, 0); }
-public static string ijx() { return hag[924] ?? hah(924, 0, 0); }
-public static string ijy() { return hag[925] ?? hah(925, 0, 0); }
-public static string ijz() { return hag[926] ?? hah(926, 0, 0); }
-public static string ika() { return hag[927] ?? hah(927, 0, 0); }
-public static string ikb() { return hag[928] ?? hah(928, 0, 0); }
-public static string ikc() { return hag[929] ?? hah(929, 0, 0); }
-public static string ikd() { return hag[930] ?? hah(930, 0, 0); }
-public static string ike() { return hag[931] ?? hah(931, 0, 0); }
-public static string ikf() { return hag[932] ?? hah(932, 0, 0); }
-public static string ikg() { return hag[933] ?? hah(933, 0, 0); }
-public static string ikh() { return hag[934] ?? hah(934, 0, 0); }
-public static string iki() { return hag[935] ?? hah(935, 0, 0); }
-public static string ikj() { return hag[936] ?? hah(936, 0, 0); }
-public static string ikk() { return hag[937] ?? hah(937, 0, 0); }
-public static string ikl() { return hag[938] ?? hah(938, 0, 0); }
-public static string ikm() { return hag[939] ?? hah(939, 0, 0); }
-public static string ikn() { return hag[940] ?? hah(940, 0, 0); }
-public static string iko() { return hag[941] ?? hah(941, 0, 0); }
-public static string ikp() { return hag[942] ?? hah(942, 0, 0); }
-public static string ikq() { return hag[943] ?? hah(943, 0, 0); }
-public static string ikr() { return hag[944] ?? hah(944, 0, 0); }
-public static string iks() { return hag[945] ?? hah(945, 0, 0); }
-public static string ikt() { return hag[946] ?? hah(946, 0, 0); }
-public static string iku() { return hag[947] ?? hah(947, 0, 0); }
-public static string ikv() { return hag[948] ?? hah(948, 0, 0); }
-public static string ikw() { return hag[949] ?? hah(949, 0, 0); }
-public static string ikx() { return hag[950] ?? hah(950, 0, 0); }
-public static string iky() { return hag[951] ?? hah(951, 0, 0); }
-public static string ikz() { return hag[952] ?? hah(952, 0, 0); }
-public static string ila() { return hag[953] ?? hah(953, 0, 0); }
-public static string ioc() { return hag[1032] ?? hah(1032, 0, 0); }
-public static string ioi() { return hag[1038] ?? hah(1038, 0, 0); }
-public static string iok() { return hag[1040] ?? hah(1040, 0, 0); }
-public static string ior() { return hag[1047] ?? hah(1047, 0, 0); }
-public static string ios() { return hag[1048] ?? hah(1048, 0, 0); }
-public static string iot() { return hag[1049] ?? hah(1049, 0, 0); }
-public static string iov() { return hag[1051] ?? hah(1051, 0, 0); }
-public static string iow() { return hag[1052] ?? hah(1052, 0, 0); }
-public static string iox() { return hag[1053] ?? hah(1053, 0, 0); }
-public static string ioy() { return hag[1054] ?? hah(1054, 0, 0); }
-public static string ioz() { return hag[1055] ?? hah(1055, 0, 0); }
-public static string ipa() { return hag[1056] ?? hah(1056, 0, 0); }
-public static string ipb() { return hag[1057] ?? hah(1057, 0, 0); }
-public static string ipc() { return hag[1058] ?? hah(1058, 0, 0); }
-public static string ipd() { return hag[1059] ?? hah(1059, 0, 0); }
-public static string ipe() { return hag[1060] ?? hah(1060, 0, 0); }
-public static string ipf() { return hag[1061] ?? hah(1061, 0, 0); }
-public static string ipg() { return hag[1062] ?? hah(1062, 0, 0); }
-public static string iph() { return hag[1063] ?? hah(1063, 0, 0); }
-public static string ipi() { return hag[1064] ?? hah(1064, 0, 0); }
-public static string ipj() { return hag[1065] ?? hah(1065, 0, 0); }
-public static string ipk() { return hag[1066] ?? hah(1066, 0, 0); }
-public static string ipl() { return hag[1067] ?? hah(1067, 0, 0); }
-public static string ipm() { return hag[1068] ?? hah(1068, 0, 0); }
-public static string ipn() { return hag[1069] ?? hah(1069, 0, 0); }
-public static string ipo() { return hag[1070] ?? hah(1070, 0, 0); }
-public static string ipp() { return hag[1071] ?? hah(1071, 0, 0); }
-public static string ipq() { return hag[1072] ?? hah(1072, 0, 0); }
-public static string ipr() { return hag[1073] ?? hah(1073, 0, 0); }
-public static string ips() { return hag[1074] ?? hah(1074, 0, 0); }
-public static string iss() { return hag[1152] ?? hah(1152, 0, 0); }
-public static string ist() { return hag[1153] ?? hah(1153, 0, 0); }
-public static string itf() { return hag[1165] ?? hah(1165, 0, 0); }
-public static string iuq() { return hag[1202] ?? hah(1202, 0, 0); }
-public static string iuw() { return hag[1208] ?? hah(1208, 0, 0); }
-public static string iwf() { return hag[1243] ?? hah(1243, 0, 0); }
-public static string jad() { return hag[1345] ?? hah(1345, 0, 0); }
-public static string jae() { return hag[1346] ?? hah(1346, 0, 0); }
-public static string jcc() { return hag[1396] ?? hah(1396, 0, 0); }
+        public static string han() { return hag[4] ?? hah(4, 0, 0); }
+        public static string hej() { return hag[104] ?? hah(104, 0, 0); }
+        public static string hga() { return hag[147] ?? hah(147, 0, 0); }
+        public static string hgb() { return hag[148] ?? hah(148, 0, 0); }
+        public static string hgh() { return hag[154] ?? hah(154, 0, 0); }
+        public static string hgi() { return hag[155] ?? hah(155, 0, 0); }
+        public static string hgj() { return hag[156] ?? hah(156, 0, 0); }
+        public static string hid() { return hag[202] ?? hah(202, 0, 0); }
+        public static string hie() { return hag[203] ?? hah(203, 0, 0); }
+        public static string hjk() { return hag[235] ?? hah(235, 0, 0); }
+        public static string hjt() { return hag[244] ?? hah(244, 0, 0); }
+        public static string hkr() { return hag[268] ?? hah(268, 0, 0); }
+        public static string hlc() { return hag[279] ?? hah(279, 0, 0); }
+        public static string hld() { return hag[280] ?? hah(280, 0, 0); }
+        public static string hle() { return hag[281] ?? hah(281, 0, 0); }
+        public static string hlf() { return hag[282] ?? hah(282, 0, 0); }
+        public static string hlg() { return hag[283] ?? hah(283, 0, 0); }
+        public static string hlh() { return hag[284] ?? hah(284, 0, 0); }
+        public static string hli() { return hag[285] ?? hah(285, 0, 0); }
+        public static string hlj() { return hag[286] ?? hah(286, 0, 0); }
+        public static string hlk() { return hag[287] ?? hah(287, 0, 0); }
+        public static string hll() { return hag[288] ?? hah(288, 0, 0); }
+        public static string hlm() { return hag[289] ?? hah(289, 0, 0); }
+        public static string hln() { return hag[290] ?? hah(290, 0, 0); }
+        public static string hlo() { return hag[291] ?? hah(291, 0, 0); }
+        public static string hlp() { return hag[292] ?? hah(292, 0, 0); }
+        public static string hlq() { return hag[293] ?? hah(293, 0, 0); }
+        public static string hlr() { return hag[294] ?? hah(294, 0, 0); }
+        public static string hls() { return hag[295] ?? hah(295, 0, 0); }
+        public static string hlt() { return hag[296] ?? hah(296, 0, 0); }
+        public static string hlu() { return hag[297] ?? hah(297, 0, 0); }
+        public static string hlv() { return hag[298] ?? hah(298, 0, 0); }
+        public static string hlw() { return hag[299] ?? hah(299, 0, 0); }
+        public static string hlx() { return hag[300] ?? hah(300, 0, 0); }
+        public static string hly() { return hag[301] ?? hah(301, 0, 0); }
+        public static string hlz() { return hag[302] ?? hah(302, 0, 0); }
+        public static string hma() { return hag[303] ?? hah(303, 0, 0); }
+        public static string hmb() { return hag[304] ?? hah(304, 0, 0); }
+        public static string hmc() { return hag[305] ?? hah(305, 0, 0); }
+        public static string hmd() { return hag[306] ?? hah(306, 0, 0); }
+        public static string hme() { return hag[307] ?? hah(307, 0, 0); }
+        public static string hmf() { return hag[308] ?? hah(308, 0, 0); }
+        public static string hmg() { return hag[309] ?? hah(309, 0, 0); }
+        public static string hmh() { return hag[310] ?? hah(310, 0, 0); }
+        public static string hmi() { return hag[311] ?? hah(311, 0, 0); }
+        public static string hmj() { return hag[312] ?? hah(312, 0, 0); }
+        public static string hmk() { return hag[313] ?? hah(313, 0, 0); }
+        public static string hml() { return hag[314] ?? hah(314, 0, 0); }
+        public static string hmm() { return hag[315] ?? hah(315, 0, 0); }
+        public static string hmn() { return hag[316] ?? hah(316, 0, 0); }
+        public static string hmo() { return hag[317] ?? hah(317, 0, 0); }
+        public static string hmp() { return hag[318] ?? hah(318, 0, 0); }
+        public static string hmq() { return hag[319] ?? hah(319, 0, 0); }
+        public static string hmr() { return hag[320] ?? hah(320, 0, 0); }
+        public static string hms() { return hag[321] ?? hah(321, 0, 0); }
+        public static string hmt() { return hag[322] ?? hah(322, 0, 0); }
+        public static string hmu() { return hag[323] ?? hah(323, 0, 0); }
+        public static string hmv() { return hag[324] ?? hah(324, 0, 0); }
+        public static string hmw() { return hag[325] ?? hah(325, 0, 0); }
+        public static string hmx() { return hag[326] ?? hah(326, 0, 0); }
+        public static string hmy() { return hag[327] ?? hah(327, 0, 0); }
+        public static string hmz() { return hag[328] ?? hah(328, 0, 0); }
+        public static string hna() { return hag[329] ?? hah(329, 0, 0); }
+        public static string hnb() { return hag[330] ?? hah(330, 0, 0); }
+        public static string hnc() { return hag[331] ?? hah(331, 0, 0); }
+        public static string hnd() { return hag[332] ?? hah(332, 0, 0); }
+        public static string hne() { return hag[333] ?? hah(333, 0, 0); }
+        public static string hnf() { return hag[334] ?? hah(334, 0, 0); }
+        public static string hng() { return hag[335] ?? hah(335, 0, 0); }
+        public static string hnh() { return hag[336] ?? hah(336, 0, 0); }
+        public static string hni() { return hag[337] ?? hah(337, 0, 0); }
+        public static string hnj() { return hag[338] ?? hah(338, 0, 0); }
+        public static string hnk() { return hag[339] ?? hah(339, 0, 0); }
+        public static string hnl() { return hag[340] ?? hah(340, 0, 0); }
+        public static string hnm() { return hag[341] ?? hah(341, 0, 0); }
+        public static string hnn() { return hag[342] ?? hah(342, 0, 0); }
+        public static string hno() { return hag[343] ?? hah(343, 0, 0); }
+        public static string hnq() { return hag[345] ?? hah(345, 0, 0); }
+        public static string hnr() { return hag[346] ?? hah(346, 0, 0); }
+        public static string hns() { return hag[347] ?? hah(347, 0, 0); }
+        public static string hnt() { return hag[348] ?? hah(348, 0, 0); }
+        public static string hnu() { return hag[349] ?? hah(349, 0, 0); }
+        public static string hnv() { return hag[350] ?? hah(350, 0, 0); }
+        public static string hnw() { return hag[351] ?? hah(351, 0, 0); }
+        public static string hnx() { return hag[352] ?? hah(352, 0, 0); }
+        public static string hny() { return hag[353] ?? hah(353, 0, 0); }
+        public static string hnz() { return hag[354] ?? hah(354, 0, 0); }
+        public static string hoa() { return hag[355] ?? hah(355, 0, 0); }
+        public static string hob() { return hag[356] ?? hah(356, 0, 0); }
+        public static string hoc() { return hag[357] ?? hah(357, 0, 0); }
+        public static string hod() { return hag[358] ?? hah(358, 0, 0); }
+        public static string hoe() { return hag[359] ?? hah(359, 0, 0); }
+        public static string hof() { return hag[360] ?? hah(360, 0, 0); }
+        public static string hog() { return hag[361] ?? hah(361, 0, 0); }
+        public static string hoh() { return hag[362] ?? hah(362, 0, 0); }
+        public static string hoi() { return hag[363] ?? hah(363, 0, 0); }
+        public static string hoj() { return hag[364] ?? hah(364, 0, 0); }
+        public static string hok() { return hag[365] ?? hah(365, 0, 0); }
+        public static string idm() { return hag[757] ?? hah(757, 0, 0); }
+        public static string ids() { return hag[763] ?? hah(763, 0, 0); }
+        public static string iel() { return hag[782] ?? hah(782, 0, 0); }
+        public static string igm() { return hag[835] ?? hah(835, 0, 0); }
+        public static string igr() { return hag[840] ?? hah(840, 0, 0); }
+        public static string igs() { return hag[841] ?? hah(841, 0, 0); }
+        public static string igt() { return hag[842] ?? hah(842, 0, 0); }
+        public static string igu() { return hag[843] ?? hah(843, 0, 0); }
+        public static string igv() { return hag[844] ?? hah(844, 0, 0); }
+        public static string igw() { return hag[845] ?? hah(845, 0, 0); }
+        public static string igx() { return hag[846] ?? hah(846, 0, 0); }
+        public static string igy() { return hag[847] ?? hah(847, 0, 0); }
+        public static string igz() { return hag[848] ?? hah(848, 0, 0); }
+        public static string iha() { return hag[849] ?? hah(849, 0, 0); }
+        public static string ihb() { return hag[850] ?? hah(850, 0, 0); }
+        public static string ihc() { return hag[851] ?? hah(851, 0, 0); }
+        public static string ihd() { return hag[852] ?? hah(852, 0, 0); }
+        public static string ihe() { return hag[853] ?? hah(853, 0, 0); }
+        public static string ihn() { return hag[862] ?? hah(862, 0, 0); }
+        public static string iho() { return hag[863] ?? hah(863, 0, 0); }
+        public static string ihp() { return hag[864] ?? hah(864, 0, 0); }
+        public static string ihq() { return hag[865] ?? hah(865, 0, 0); }
+        public static string ihr() { return hag[866] ?? hah(866, 0, 0); }
+        public static string ihs() { return hag[867] ?? hah(867, 0, 0); }
+        public static string iht() { return hag[868] ?? hah(868, 0, 0); }
+        public static string ihu() { return hag[869] ?? hah(869, 0, 0); }
+        public static string ihv() { return hag[870] ?? hah(870, 0, 0); }
+        public static string ihw() { return hag[871] ?? hah(871, 0, 0); }
+        public static string ihx() { return hag[872] ?? hah(872, 0, 0); }
+        public static string ihy() { return hag[873] ?? hah(873, 0, 0); }
+        public static string ihz() { return hag[874] ?? hah(874, 0, 0); }
+        public static string iia() { return hag[875] ?? hah(875, 0, 0); }
+        public static string iib() { return hag[876] ?? hah(876, 0, 0); }
+        public static string iic() { return hag[877] ?? hah(877, 0, 0); }
+        public static string iid() { return hag[878] ?? hah(878, 0, 0); }
+        public static string iil() { return hag[886] ?? hah(886, 0, 0); }
+        public static string iim() { return hag[887] ?? hah(887, 0, 0); }
+        public static string iin() { return hag[888] ?? hah(888, 0, 0); }
+        public static string iio() { return hag[889] ?? hah(889, 0, 0); }
+        public static string iip() { return hag[890] ?? hah(890, 0, 0); }
+        public static string iiq() { return hag[891] ?? hah(891, 0, 0); }
+        public static string iir() { return hag[892] ?? hah(892, 0, 0); }
+        public static string iis() { return hag[893] ?? hah(893, 0, 0); }
+        public static string iit() { return hag[894] ?? hah(894, 0, 0); }
+        public static string iiu() { return hag[895] ?? hah(895, 0, 0); }
+        public static string iiv() { return hag[896] ?? hah(896, 0, 0); }
+        public static string iiw() { return hag[897] ?? hah(897, 0, 0); }
+        public static string iix() { return hag[898] ?? hah(898, 0, 0); }
+        public static string iiy() { return hag[899] ?? hah(899, 0, 0); }
+        public static string iiz() { return hag[900] ?? hah(900, 0, 0); }
+        public static string ija() { return hag[901] ?? hah(901, 0, 0); }
+        public static string ijb() { return hag[902] ?? hah(902, 0, 0); }
+        public static string ijc() { return hag[903] ?? hah(903, 0, 0); }
+        public static string ijd() { return hag[904] ?? hah(904, 0, 0); }
+        public static string ijp() { return hag[916] ?? hah(916, 0, 0); }
+        public static string ijq() { return hag[917] ?? hah(917, 0, 0); }
+        public static string ijr() { return hag[918] ?? hah(918, 0, 0); }
+        public static string ijs() { return hag[919] ?? hah(919, 0, 0); }
+        public static string ijt() { return hag[920] ?? hah(920, 0, 0); }
+        public static string iju() { return hag[921] ?? hah(921, 0, 0); }
+        public static string ijv() { return hag[922] ?? hah(922, 0, 0); }
+        public static string ijw() { return hag[923] ?? hah(923, 0, 0); }
+        public static string ijx() { return hag[924] ?? hah(924, 0, 0); }
+        public static string ijy() { return hag[925] ?? hah(925, 0, 0); }
+        public static string ijz() { return hag[926] ?? hah(926, 0, 0); }
+        public static string ika() { return hag[927] ?? hah(927, 0, 0); }
+        public static string ikb() { return hag[928] ?? hah(928, 0, 0); }
+        public static string ikc() { return hag[929] ?? hah(929, 0, 0); }
+        public static string ikd() { return hag[930] ?? hah(930, 0, 0); }
+        public static string ike() { return hag[931] ?? hah(931, 0, 0); }
+        public static string ikf() { return hag[932] ?? hah(932, 0, 0); }
+        public static string ikg() { return hag[933] ?? hah(933, 0, 0); }
+        public static string ikh() { return hag[934] ?? hah(934, 0, 0); }
+        public static string iki() { return hag[935] ?? hah(935, 0, 0); }
+        public static string ikj() { return hag[936] ?? hah(936, 0, 0); }
+        public static string ikk() { return hag[937] ?? hah(937, 0, 0); }
+        public static string ikl() { return hag[938] ?? hah(938, 0, 0); }
+        public static string ikm() { return hag[939] ?? hah(939, 0, 0); }
+        public static string ikn() { return hag[940] ?? hah(940, 0, 0); }
+        public static string iko() { return hag[941] ?? hah(941, 0, 0); }
+        public static string ikp() { return hag[942] ?? hah(942, 0, 0); }
+        public static string ikq() { return hag[943] ?? hah(943, 0, 0); }
+        public static string ikr() { return hag[944] ?? hah(944, 0, 0); }
+        public static string iks() { return hag[945] ?? hah(945, 0, 0); }
+        public static string ikt() { return hag[946] ?? hah(946, 0, 0); }
+        public static string iku() { return hag[947] ?? hah(947, 0, 0); }
+        public static string ikv() { return hag[948] ?? hah(948, 0, 0); }
+        public static string ikw() { return hag[949] ?? hah(949, 0, 0); }
+        public static string ikx() { return hag[950] ?? hah(950, 0, 0); }
+        public static string iky() { return hag[951] ?? hah(951, 0, 0); }
+        public static string ikz() { return hag[952] ?? hah(952, 0, 0); }
+        public static string ila() { return hag[953] ?? hah(953, 0, 0); }
+        public static string ioc() { return hag[1032] ?? hah(1032, 0, 0); }
+        public static string ioi() { return hag[1038] ?? hah(1038, 0, 0); }
+        public static string iok() { return hag[1040] ?? hah(1040, 0, 0); }
+        public static string ior() { return hag[1047] ?? hah(1047, 0, 0); }
+        public static string ios() { return hag[1048] ?? hah(1048, 0, 0); }
+        public static string iot() { return hag[1049] ?? hah(1049, 0, 0); }
+        public static string iov() { return hag[1051] ?? hah(1051, 0, 0); }
+        public static string iow() { return hag[1052] ?? hah(1052, 0, 0); }
+        public static string iox() { return hag[1053] ?? hah(1053, 0, 0); }
+        public static string ioy() { return hag[1054] ?? hah(1054, 0, 0); }
+        public static string ioz() { return hag[1055] ?? hah(1055, 0, 0); }
+        public static string ipa() { return hag[1056] ?? hah(1056, 0, 0); }
+        public static string ipb() { return hag[1057] ?? hah(1057, 0, 0); }
+        public static string ipc() { return hag[1058] ?? hah(1058, 0, 0); }
+        public static string ipd() { return hag[1059] ?? hah(1059, 0, 0); }
+        public static string ipe() { return hag[1060] ?? hah(1060, 0, 0); }
+        public static string ipf() { return hag[1061] ?? hah(1061, 0, 0); }
+        public static string ipg() { return hag[1062] ?? hah(1062, 0, 0); }
+        public static string iph() { return hag[1063] ?? hah(1063, 0, 0); }
+        public static string ipi() { return hag[1064] ?? hah(1064, 0, 0); }
+        public static string ipj() { return hag[1065] ?? hah(1065, 0, 0); }
+        public static string ipk() { return hag[1066] ?? hah(1066, 0, 0); }
+        public static string ipl() { return hag[1067] ?? hah(1067, 0, 0); }
+        public static string ipm() { return hag[1068] ?? hah(1068, 0, 0); }
+        public static string ipn() { return hag[1069] ?? hah(1069, 0, 0); }
+        public static string ipo() { return hag[1070] ?? hah(1070, 0, 0); }
+        public static string ipp() { return hag[1071] ?? hah(1071, 0, 0); }
+        public static string ipq() { return hag[1072] ?? hah(1072, 0, 0); }
+        public static string ipr() { return hag[1073] ?? hah(1073, 0, 0); }
+        public static string ips() { return hag[1074] ?? hah(1074, 0, 0); }
+        public static string iss() { return hag[1152] ?? hah(1152, 0, 0); }
+        public static string ist() { return hag[1153] ?? hah(1153, 0, 0); }
+        public static string itf() { return hag[1165] ?? hah(1165, 0, 0); }
+        public static string iuq() { return hag[1202] ?? hah(1202, 0, 0); }
+        public static string iuw() { return hag[1208] ?? hah(1208, 0, 0); }
+        public static string iwf() { return hag[1243] ?? hah(1243, 0, 0); }
+        public static string jad() { return hag[1345] ?? hah(1345, 0, 0); }
+        public static string jae() { return hag[1346] ?? hah(1346, 0, 0); }
+        public static string jcc() { return hag[1396] ?? hah(1396, 0, 0); }
     }
 }

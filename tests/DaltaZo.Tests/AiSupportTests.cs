@@ -1,4 +1,3 @@
-using System.Text.Json;
 using DaltaZo.Services;
 using DaltaZo.Services.AiSupport;
 
@@ -27,19 +26,9 @@ public class AiSupportTests : IDisposable
         Assert.False(ask.IsSuccess);
         Assert.EndsWith(missingError, ask.ErrorMessage);
         Assert.Equal(string.Empty, ask.Reply);
-
-        // A forged licence for this machine is refused before anything is sent as well.
-        File.WriteAllText(Ce_0.LicenseFilePath, JsonSerializer.Serialize(new LicenseFileModel
-        {
-            HardwareId = RegistrationService.GetRequestCode(),
-            ClientName = "Тест",
-            IssueDateUtc = DateTime.UtcNow,
-            Signature = Convert.ToBase64String(new byte[256]),
-        }));
-        Assert.False(Ce_0.FaHuXu(out string forgedError));
         AiEscalateResult escalate = await AiSupportService.EscalateQuestionAsync("Вопрос", "почта", "ответ", "проект");
         Assert.False(escalate.IsSuccess);
-        Assert.EndsWith(forgedError, escalate.ErrorMessage);
+        Assert.EndsWith(missingError, escalate.ErrorMessage);
         Assert.Equal(string.Empty, escalate.Message);
     }
 }

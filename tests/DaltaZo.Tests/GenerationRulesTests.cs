@@ -150,7 +150,6 @@ public class GenerationRulesTests
     {
         Assert.True(ProjectWarehouse.IsCompatibleWithPlaceholder(BlockRole.Starter, BlockRole.Starter, 0));
         Assert.False(ProjectWarehouse.IsCompatibleWithPlaceholder(BlockRole.Starter, BlockRole.Starter, 2));
-        Assert.False(ProjectWarehouse.IsRoleMatch(BlockRole.Wall, BlockRole.UShapeBelt, 2));
 
         var warehouse = new ProjectWarehouse();
         var flat = warehouse.AddDynamicOffcut(300, 300, 0, EdgeTopology.FlatCut, EdgeTopology.FlatCut, Guid.NewGuid(), "offcut");

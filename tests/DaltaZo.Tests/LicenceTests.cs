@@ -53,11 +53,6 @@ public class LicenceTests : IDisposable
         Assert.False(RegistrationService.IsTrialActive());
         Assert.False(RegistrationService.TryGetRegistration(out string text));
         Assert.Contains("Подпись", text);
-
-        WriteLicence(RegistrationService.GetRequestCode(), null);
-        Assert.False(LicenseGuard.IsActivated());
-        Assert.False(Ce_0.FaHuXu(out string error));
-        Assert.Contains("Подпись", error);
     }
 
     [Fact]

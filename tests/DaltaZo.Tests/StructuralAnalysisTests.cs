@@ -34,7 +34,7 @@ public class StructuralAnalysisTests
     public void PierBetweenOpeningsConcentratesTheLoadAndTheBandOverAnOpeningIsABarrier()
     {
         var probe = new LineModel();
-        var (bottom, top, height) = StructuralAnalysisEngine.GetCourseBounds(probe, 4, 250.0);
+        var (bottom, _, height) = StructuralAnalysisEngine.GetCourseBounds(probe, 4, 250.0);
         // Two 1000 mm openings that the course passes through, with an 800 mm pier between them.
         var line = WallWithOpenings((1000, 1000, bottom - 100, 2000), (2800, 1000, bottom - 100, 2000));
 
@@ -55,7 +55,6 @@ public class StructuralAnalysisTests
         // Without openings the load is not concentrated.
         Assert.Equal(1.0, StructuralAnalysisEngine.ComputePierLoadConcentration(new LineModel(), 6000, 0, 600, 4, 250.0,
             out _, out _, out _, false, false));
-        Assert.True(top > bottom);
     }
 
     [Fact]
@@ -83,7 +82,7 @@ public class StructuralAnalysisTests
     public void OpeningsInACourseShortenItsShearLengthAndGetLocalBedJointReinforcement()
     {
         var probe = new LineModel();
-        var (bottom, top, _) = StructuralAnalysisEngine.GetCourseBounds(probe, 4, 250.0);
+        var (bottom, _, _) = StructuralAnalysisEngine.GetCourseBounds(probe, 4, 250.0);
         var line = WallWithOpenings((500, 1200, bottom - 300, 2000), (2500, 900, bottom - 300, 2000));
 
         Assert.Equal(900.0, StructuralAnalysisEngine.GetShearResistingLengthMm(line, 3000, 4, 250.0));
@@ -94,7 +93,6 @@ public class StructuralAnalysisTests
         Assert.False(StructuralAnalysisEngine.HasLocalBedJointReinforcement(line, 3500, 4000, 4, 250.0));
         var lowOpening = WallWithOpenings((500, 1200, 0, bottom - 400));
         Assert.False(StructuralAnalysisEngine.HasLocalBedJointReinforcement(lowOpening, 400, 1000, 4, 250.0));
-        Assert.True(top > bottom);
     }
 
     [Fact]

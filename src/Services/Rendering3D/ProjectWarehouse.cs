@@ -1775,17 +1775,17 @@ namespace DaltaZo.Services.Rendering3D
             return defaultPlane?.Name ?? Strings.DefaultPlaneName;
         }
 
+        internal static double GetFallbackFactoryLength(BlockModel block, double actualLen, double width) => ResolveFallbackFactoryLength(block, actualLen, width);
+
+        /// <summary>Кромки и описание обрезка, остающегося от заводского блока при резке этого блока.</summary>
+        internal static (EdgeTopology LeftEdge, EdgeTopology RightEdge, string SourceDescription) GetOffcutEdges(BlockModel block) => ResolveDynamicClosing(block);
+
         /// <summary>
         /// If no catalog item applies, corners use a length chosen by width (400 and up versus
         /// less). Reinforced blocks keep a covering factory length or use RegularBlockLength.
         /// Otherwise the length is rounded up to the next 100 and clamped between MinCutLength and
         /// RegularBlockLength. Example: 437 becomes 500 before the clamp.
         /// </summary>
-        internal static double GetFallbackFactoryLength(BlockModel block, double actualLen, double width) => ResolveFallbackFactoryLength(block, actualLen, width);
-
-        /// <summary>Кромки и описание обрезка, остающегося от заводского блока при резке этого блока.</summary>
-        internal static (EdgeTopology LeftEdge, EdgeTopology RightEdge, string SourceDescription) GetOffcutEdges(BlockModel block) => ResolveDynamicClosing(block);
-
         internal static double ResolveFallbackFactoryLength(BlockModel block, double actualLen, double width)
         {
             var catalogItem = BlockCatalogService.Instance.ResolveCatalogItemForGenerator(WallBlockSystem.MegaBlock, width, block.Role, block.Shape, block.IsReinforced, 0);
