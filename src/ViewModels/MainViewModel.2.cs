@@ -510,7 +510,9 @@ namespace DaltaZo.ViewModels {
                 // The drawing studio groups the walls into elevations again (and with them the
                 // wall list the exports read) and reloads the open wall layout.
                 OnPropertyChanged(nameof(WallElevationGroups));
-                if (sceneMutated || (WarehouseVM.ProjectSpecification?.Count ?? 0) == 0) {
+                // Without the offcut sync (which loads it) the specification is loaded here, so it
+                // follows a rebuild's new blocks.
+                if (!syncOffcutsFromScene || sceneMutated || (WarehouseVM.ProjectSpecification?.Count ?? 0) == 0) {
                     WarehouseVM.LoadProjectSpecification(CurrentProject);
                 }
             });

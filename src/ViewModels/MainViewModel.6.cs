@@ -106,8 +106,6 @@ namespace DaltaZo.ViewModels
             // Auto rebuilds leave the modified flag untouched.
             if (!IsAutoRebuild) MarkAsModified();
             OnPropertyChanged(nameof(WarehouseVM));
-            // The refresh reloads an empty specification, so it follows the new blocks.
-            WarehouseVM.ProjectSpecification.Clear();
             RefreshLayoutsAndSpecifications(hasCollision);
         }
 
