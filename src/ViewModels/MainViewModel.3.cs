@@ -469,7 +469,6 @@ public partial class MainViewModel : ObservableObject
             }
 
             MarkAsModified();
-            Refresh3DScene();
             RefreshLayoutsAndSpecifications(true);
             StatusMessage = UiTextHelper.Format(
                 "Вставлено в 3D-сцену {0} отдельных доборных блоков.",

@@ -75,7 +75,7 @@ namespace DaltaZo.Views
 
         /// <summary>Reuses a node within the magnet reach on the active plane, else creates one.</summary>
         private NodeModel GetOrCreateNode(double x, double y, PlaneModel plane) => GetOrCreateNodeOnPlane(FindOrCreateNode(x, y, plane), plane, out _);
-        private NodeModel GetOrCreateCandidateNode(double x, double y, PlaneModel plane) => GetOrCreateNodeOnPlane(FindOrCreateNode(x, y, plane), plane, out _);
+        private NodeModel GetOrCreateCandidateNode(double x, double y, PlaneModel plane) => GetOrCreateNode(x, y, plane);
         private NodeModel axm(double x, double y, PlaneModel plane) => FindOrCreateNode(x, y, plane);
 
         /// <summary>
