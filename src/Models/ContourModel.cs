@@ -87,7 +87,7 @@ public partial class ContourModel : ObservableObject
             SortLinesSequentially();
         }
 
-        if (Lines.Count < 2)
+        if (Lines.Count < 2 || Lines.Any(l => l == null))
         {
             IsClosed = false;
             return;

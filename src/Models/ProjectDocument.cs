@@ -167,7 +167,7 @@ public class ProjectDocument
             // A contour without its own plane takes the plane of its first line.
             if (contour.PlaneId == Guid.Empty && contour.Lines.Count > 0)
             {
-                contour.PlaneId = contour.Lines[0].PlaneId;
+                contour.PlaneId = contour.Lines.FirstOrDefault(l => l != null)?.PlaneId ?? Guid.Empty;
             }
 
             var plane = planesDict.GetValueOrDefault(contour.PlaneId) ?? basePlane;

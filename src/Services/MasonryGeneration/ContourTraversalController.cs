@@ -36,7 +36,7 @@ namespace DaltaZo.Services.MasonryGeneration
             // reversed, since -1 % 2 is -1.
             bool isReverse = courseIndex % 2 != 0;
             // Reversal copies the lines, so contour.Lines keeps its sorted order.
-            var displayLines = isReverse ? contour.Lines.AsEnumerable().Reverse().ToList() : contour.Lines.ToList();
+            var displayLines = (isReverse ? contour.Lines.AsEnumerable().Reverse() : contour.Lines).Where(l => l != null).ToList();
 
             NodeModel? currentStart = null;
             for (int i = 0; i < displayLines.Count; i++)
