@@ -49,6 +49,7 @@ namespace DaltaZo.Models
                 if (SetProperty(ref _doorKind, value))
                 {
                     OnPropertyChanged(nameof(DoorKindIndex));
+                    OnPropertyChanged(nameof(TypeName));
                     OnPropertyChanged(nameof(IsDoubleLeafDoor));
                     OnPropertyChanged(nameof(IsAsymmetricDoubleDoor));
                 }
