@@ -963,21 +963,20 @@ namespace DaltaZo.Services.MasonryGeneration
             bool lineBIsUShape = ResolveDesiredCourseRole(lineB, courseIndex, project) == BlockRole.UShapeBelt;
 
             // lineA always takes the master cut and lineB the slave cut, both with the same turn
-            // angle. The bevel flag is the inverse of the U-belt role, so a U-belt end is marked
-            // as needing no row-block bevel.
+            // angle. Both mitered ends are marked as needing a row-block bevel.
             layoutController.SetAngledNodeCut(
                 lineA.Id, courseIndex, lineA.StartNodeId == node.Id,
                 solution.MasterCut,
                 AngledJointStrategy.Miter,
                 solution.TurnAngleDeg,
-                needsRowBlockBevel: !lineAIsUShape,
+                needsRowBlockBevel: true,
                 isUShapeBelt: lineAIsUShape);
             layoutController.SetAngledNodeCut(
                 lineB.Id, courseIndex, lineB.StartNodeId == node.Id,
                 solution.SlaveCut,
                 AngledJointStrategy.Miter,
                 solution.TurnAngleDeg,
-                needsRowBlockBevel: !lineBIsUShape,
+                needsRowBlockBevel: true,
                 isUShapeBelt: lineBIsUShape);
         }
 
