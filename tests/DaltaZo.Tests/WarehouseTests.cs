@@ -1,6 +1,7 @@
 using DaltaZo.Constants;
 using DaltaZo.Models;
 using DaltaZo.Services;
+using DaltaZo.Services.Optimization;
 using DaltaZo.Services.Rendering3D;
 using DaltaZo.ViewModels;
 
@@ -40,6 +41,20 @@ public class WarehouseTests
         Status = status,
         SourceInfo = new OffcutSourceInfo { Description = description, SourceCourseIndex = 0 },
     };
+
+    [Fact]
+    public void PooledOffcut_IsNotTakenBelowTheCourseItWasCutIn()
+    {
+        var warehouse = new ProjectWarehouse();
+        warehouse.AddItemDirect(new WarehouseItem
+        {
+            BlockSystem = WallBlockSystem.Ralmebex, Role = BlockRole.Wall, Width = 300, Height = 200,
+            Length = 400, Status = WarehouseItemStatus.Available, AvailableFromCourse = 3,
+        });
+
+        Assert.Null(BlockReuseHelper.TryTakeGenericBulkBlock(warehouse, WallBlockSystem.Ralmebex, 350, 600, 300, 200, 1, BlockRole.Wall, false, Guid.NewGuid()));
+        Assert.NotNull(BlockReuseHelper.TryTakeGenericBulkBlock(warehouse, WallBlockSystem.Ralmebex, 350, 600, 300, 200, 3, BlockRole.Wall, false, Guid.NewGuid()));
+    }
 
     [Fact]
     public void UserStock_IsSentToTheWarehouse_AndUsedPiecesAreCountedBackOntoTheirRow()

@@ -258,6 +258,7 @@ namespace DaltaZo.Services.Optimization
                 .Where(i => i.Status == WarehouseItemStatus.Available && 
                             !i.IsUserInventory &&
                             i.BlockSystem == system &&
+                            i.AvailableFromCourse <= courseIndex &&
                             IsCompatibleWithPlaceholder(i.Role, itemRole, courseIndex) &&
                             Math.Abs(i.Width - lineThickness) < 0.5 &&
                             Math.Abs(i.Height - height) < 0.5 &&
@@ -376,7 +377,7 @@ namespace DaltaZo.Services.Optimization
 
         /// <summary>
         /// MegaBlock assignment. The edges follow the item when nothing is cut. This height falls
-        /// back to the constant, not the course height.
+        /// back to the course height, then to the constant.
         /// </summary>
         private static void ApplyPerfectMatch(BlockModel block, LineModel line, WarehouseItem item, int targetLen,
             int innerRegionStart, int innerRegionEnd, bool trimStartTenon, bool trimEndTenon, string? extraNote,
@@ -394,7 +395,7 @@ namespace DaltaZo.Services.Optimization
             block.HasOpeningCutout = conflict;
 
             var offcutLen = Math.Max(0, (int)Math.Round(item.Length - targetLen));
-            var theoryHeight = block.Height > 0 ? block.Height : ProjectConstants.CourseHeight;
+            var theoryHeight = block.Height > 0 ? block.Height : (line.GetCourseHeight(block.CourseIndex) > 0 ? line.GetCourseHeight(block.CourseIndex) : ProjectConstants.CourseHeight);
 
             if (item.IsUserInventory)
             {
