@@ -993,9 +993,9 @@ public static class BlockMeshGenerator
             MakeQuad(mesh, 0, tTotal, innerX1, pocketEndY, beamDepth, true);
 
             // Inner walls
-            AddQuad(mesh, new Point3D(innerX2, 0, beamDepth), new Point3D(innerX2, pocketEndY, beamDepth), new Point3D(innerX2, pocketEndY, height), new Point3D(innerX2, 0, height));
-            AddQuad(mesh, new Point3D(innerX2, pocketEndY, beamDepth), new Point3D(0, pocketEndY, beamDepth), new Point3D(0, pocketEndY, height), new Point3D(innerX2, pocketEndY, height));
-            AddQuad(mesh, new Point3D(innerX1, 0, height), new Point3D(innerX1, pocketStartY, height), new Point3D(innerX1, pocketStartY, beamDepth), new Point3D(innerX1, 0, beamDepth));
+            AddQuad(mesh, new Point3D(innerX2, 0, beamDepth), new Point3D(innerX2, 0, height), new Point3D(innerX2, pocketEndY, height), new Point3D(innerX2, pocketEndY, beamDepth));
+            AddQuad(mesh, new Point3D(innerX2, pocketEndY, beamDepth), new Point3D(innerX2, pocketEndY, height), new Point3D(0, pocketEndY, height), new Point3D(0, pocketEndY, beamDepth));
+            AddQuad(mesh, new Point3D(innerX1, 0, height), new Point3D(innerX1, 0, beamDepth), new Point3D(innerX1, pocketStartY, beamDepth), new Point3D(innerX1, pocketStartY, height));
             AddQuad(mesh, new Point3D(0, pocketStartY, height), new Point3D(innerX1, pocketStartY, height), new Point3D(innerX1, pocketStartY, beamDepth), new Point3D(0, pocketStartY, beamDepth));
 
             // Outer walls
@@ -1045,9 +1045,9 @@ public static class BlockMeshGenerator
             MakeQuad(mesh, innerX2, tTotal, width, pocketEndY, beamDepth, true);
 
             // Inner walls
-            AddQuad(mesh, new Point3D(innerX1, 0, height), new Point3D(innerX1, pocketEndY, height), new Point3D(innerX1, pocketEndY, beamDepth), new Point3D(innerX1, 0, beamDepth));
-            AddQuad(mesh, new Point3D(width, pocketEndY, beamDepth), new Point3D(innerX1, pocketEndY, beamDepth), new Point3D(innerX1, pocketEndY, height), new Point3D(width, pocketEndY, height));
-            AddQuad(mesh, new Point3D(innerX2, 0, beamDepth), new Point3D(innerX2, pocketStartY, beamDepth), new Point3D(innerX2, pocketStartY, height), new Point3D(innerX2, 0, height));
+            AddQuad(mesh, new Point3D(innerX1, 0, height), new Point3D(innerX1, 0, beamDepth), new Point3D(innerX1, pocketEndY, beamDepth), new Point3D(innerX1, pocketEndY, height));
+            AddQuad(mesh, new Point3D(width, pocketEndY, beamDepth), new Point3D(width, pocketEndY, height), new Point3D(innerX1, pocketEndY, height), new Point3D(innerX1, pocketEndY, beamDepth));
+            AddQuad(mesh, new Point3D(innerX2, 0, beamDepth), new Point3D(innerX2, 0, height), new Point3D(innerX2, pocketStartY, height), new Point3D(innerX2, pocketStartY, beamDepth));
             AddQuad(mesh, new Point3D(innerX2, pocketStartY, height), new Point3D(width, pocketStartY, height), new Point3D(width, pocketStartY, beamDepth), new Point3D(innerX2, pocketStartY, beamDepth));
 
             // Outer walls
@@ -1101,9 +1101,9 @@ public static class BlockMeshGenerator
             // Tenon at the front
             AddQuad(mesh, new Point3D(innerX1, 0, 0), new Point3D(ty, 0, 0), new Point3D(ty, 0, beamDepth), new Point3D(innerX1, 0, beamDepth));
             AddQuad(mesh, new Point3D(ly, 0, 0), new Point3D(innerX2, 0, 0), new Point3D(innerX2, 0, beamDepth), new Point3D(ly, 0, beamDepth));
-            AddQuad(mesh, new Point3D(ty, -lockDepth, 0), new Point3D(ty, 0, 0), new Point3D(ty, 0, beamDepth), new Point3D(ty, -lockDepth, beamDepth));
-            AddQuad(mesh, new Point3D(ly, -lockDepth, 0), new Point3D(ty, -lockDepth, 0), new Point3D(ty, -lockDepth, beamDepth), new Point3D(ly, -lockDepth, beamDepth));
-            AddQuad(mesh, new Point3D(ly, 0, 0), new Point3D(ly, -lockDepth, 0), new Point3D(ly, -lockDepth, beamDepth), new Point3D(ly, 0, beamDepth));
+            AddQuad(mesh, new Point3D(ty, -lockDepth, 0), new Point3D(ty, -lockDepth, beamDepth), new Point3D(ty, 0, beamDepth), new Point3D(ty, 0, 0));
+            AddQuad(mesh, new Point3D(ly, -lockDepth, 0), new Point3D(ly, -lockDepth, beamDepth), new Point3D(ty, -lockDepth, beamDepth), new Point3D(ty, -lockDepth, 0));
+            AddQuad(mesh, new Point3D(ly, 0, 0), new Point3D(ly, 0, beamDepth), new Point3D(ly, -lockDepth, beamDepth), new Point3D(ly, -lockDepth, 0));
         }
 
         // --- 4. Outer Wireframe ---
