@@ -103,8 +103,8 @@ public class CornerBlockGenerator
     }
 
     /// <summary>
-    /// Handles a three-line tee where at least one line is an arc. It returns false only when the
-    /// node is not such a tee or no branch can be found.
+    /// Handles a three-line tee where at least one line is an arc. It returns false when the node
+    /// is not such a tee, no branch can be found, or the angled resolver leaves the mains unsolved.
     /// </summary>
     internal static bool TryResolveArcTee(NodeModel node, ContourStep incoming, ContourStep outgoing, List<LineModel> connectedLines, int courseIndex, CourseLayoutController layoutController, ProjectWarehouse? warehouse, List<BlockModel> blocks, HashSet<Guid>? extensionLineIds)
     {
@@ -198,7 +198,10 @@ public class CornerBlockGenerator
             // TryResolveAngledCorner reads From and To in.
             ContourStep stepA = new() { Line = mainA, From = farA!, To = node };
             ContourStep stepB = new() { Line = mainB, From = node, To = farB! };
-            TryResolveAngledCorner(node, stepA, stepB, courseIndex, layoutController);
+            if (!TryResolveAngledCorner(node, stepA, stepB, courseIndex, layoutController))
+            {
+                return false;
+            }
         }
 
         if (courseIndex < branch.CourseCount)
