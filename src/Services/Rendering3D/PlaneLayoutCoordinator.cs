@@ -470,7 +470,8 @@ namespace DaltaZo.Services.Rendering3D
                 {
                     block.Note = levelingNote;
                 }
-                else if (!block.Note.Contains("выравнивающий ряд", StringComparison.OrdinalIgnoreCase))
+                else if (!block.Note.Contains("ВЫР.РЯД", StringComparison.OrdinalIgnoreCase) &&
+                         !block.Note.Contains("выравнивающий ряд", StringComparison.OrdinalIgnoreCase))
                 {
                     block.Note = block.Note + "; " + levelingNote;
                 }
@@ -491,17 +492,23 @@ namespace DaltaZo.Services.Rendering3D
                 double localBottomZ = line.GetCourseLocalBottomZ(courseIdx);
 
                 double targetZoffset = 0.0;
-                // Keeps the block's offset within its course. The local bottom is tried first,
-                // then the absolute bottom. Anything farther away snaps to the course bottom.
+                // Keeps the block's offset within its course. Z is local on the first pass and
+                // already absolute on a later pass; of the readings that fit the course, the
+                // smaller offset wins, so the plane elevation is applied once. Anything farther
+                // away snaps to the course bottom.
                 // Example: local bottom 400, absolute 1400, Z 450, unit 200 gives an offset of 50
                 // and a new Z of 1450.
-                if (Math.Abs(block.Position.Z - localBottomZ) < (unitHeight - 0.5))
+                double absOffset = block.Position.Z - courseAbsoluteBottomZ;
+                double localOffset = block.Position.Z - localBottomZ;
+                bool absFits = absOffset > -0.5 && absOffset < (unitHeight - 0.5);
+                bool localFits = Math.Abs(localOffset) < (unitHeight - 0.5);
+                if (absFits && (!localFits || Math.Abs(absOffset) <= Math.Abs(localOffset)))
                 {
-                    targetZoffset = block.Position.Z - localBottomZ;
+                    targetZoffset = absOffset;
                 }
-                else if (Math.Abs(block.Position.Z - courseAbsoluteBottomZ) < (unitHeight - 0.5))
+                else if (localFits)
                 {
-                    targetZoffset = block.Position.Z - courseAbsoluteBottomZ;
+                    targetZoffset = localOffset;
                 }
 
                 // Rounded to 0.1 mm.
