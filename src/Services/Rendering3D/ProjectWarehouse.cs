@@ -487,6 +487,7 @@ namespace DaltaZo.Services.Rendering3D
                 if (extra.Count > ownBlockCount)
                     continue;
                 CommitInventoryPlan(projectedProjections, plan, extra, group.Key.Item4, group.Key.Item5, isRalmebex, allowLockless, blocks);
+                availableOffcuts.RemoveAll(i => plan.Any(p => p.RootOffcut == i && p.Assigned.Count > 0));
             }
         }
 
