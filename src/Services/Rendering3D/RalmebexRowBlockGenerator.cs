@@ -1068,7 +1068,7 @@ public static class RalmebexRowBlockGenerator
                                 currentHeight,
                                 takenItem.SourceBlockName,
                                 "С-01",
-                                BlockRole.Wall,
+                                resolvedRole,
                                 "С-01");
                         }
                     }
