@@ -409,9 +409,10 @@ namespace DaltaZo.Services.StructuralAnalysis
                                      string.Equals(r.ZoneTypeDescription, IntegratedStressStrings.Common_NonSeismicZone, StringComparison.OrdinalIgnoreCase)))
                 .GroupBy(static r => (r.StoreyName, r.WallMark));
 
-            // This gives one recommendation per storey and wall, worst group first. There is no
-            // threshold, so lightly loaded walls are listed too, with HighWarning severity.
-            foreach (IGrouping<(string S, string W), BlockStressResult> worstGroupRows in groupedComplianceResults.OrderByDescending(static g => g.Max(static r => r.MaxUtilizationRatio)))
+            // This gives one recommendation per storey and wall, worst group first. Only groups
+            // whose worst block is HighWarning or worse (ratio 0.70 and up, as WarningBlocksCount)
+            // are listed.
+            foreach (IGrouping<(string S, string W), BlockStressResult> worstGroupRows in groupedComplianceResults.Where(static g => g.Max(static r => r.Severity) >= StressSeverity.HighWarning).OrderByDescending(static g => g.Max(static r => r.MaxUtilizationRatio)))
             {
                 // Only the worst block of each group is reported. OrderByDescending is stable, so
                 // among equal ratios the first in group order is taken.
@@ -440,9 +441,8 @@ namespace DaltaZo.Services.StructuralAnalysis
                 });
             }
 
-            // Every group that passes the filter above adds an entry, so this normal-margin entry
-            // appears only when no rule fired and every block result was filtered out or none
-            // exist.
+            // Every group that reaches the threshold above adds an entry, so this normal-margin
+            // entry appears only when no rule fired and no group reaches HighWarning.
             if (report.Recommendations.Count == 0)
             {
                 report.Recommendations.Add(new EngineeringRecommendation
