@@ -102,11 +102,13 @@ public class StructuralCatalogService
 
     /// <summary>
     /// A reload replaces the collections only when the file exists and parses to a non-null object.
-    /// Otherwise the in-memory entries stay, and only missing presets are added.
+    /// Otherwise the in-memory entries stay, and only missing presets are added. A file that fails to
+    /// read or parse is left untouched: the presets then fill the catalog in memory only.
     /// </summary>
     public void LoadOrInitializeDefaults()
     {
         bool initGostData = false;
+        bool readFailed = false;
 
         if (File.Exists(DefaultFilePath))
         {
@@ -152,7 +154,8 @@ public class StructuralCatalogService
             }
             catch (Exception)
             {
-                // Игнорируем ошибки чтения, если файл поврежден
+                // Игнорируем ошибки чтения, если файл поврежден, но не перезаписываем его
+                readFailed = true;
             }
         }
 
@@ -168,14 +171,14 @@ public class StructuralCatalogService
 
         if (Mortars.Count == 0 || Rebars.Count == 0 || Regions.Count == 0)
         {
-            AddStandardGostPresets();
+            AddStandardGostPresets(!readFailed);
             // The single save inside AddStandardGostPresets writes the whole catalog, so it also
             // covers concrete presets added by the step above. That holds only while the concrete
             // step runs first.
             initGostData = false; // сохранение уже выполняется в пресетах
         }
 
-        if (initGostData)
+        if (initGostData && !readFailed)
         {
             SaveToDefaultFile();
         }
@@ -370,10 +373,10 @@ public class StructuralCatalogService
     }
 
     /// <summary>
-    /// Unlike the concrete presets, this method ends with a save. It adds only names not already
-    /// present, so rerunning it adds nothing once every name exists.
+    /// Unlike the concrete presets, this method ends with a save unless save is false. It adds only
+    /// names not already present, so rerunning it adds nothing once every name exists.
     /// </summary>
-    public void AddStandardGostPresets()
+    public void AddStandardGostPresets(bool save = true)
     {
         // 1. Кладочные смеси / Связующие растворы
         EnsureMortar(new MortarCatalogItem
@@ -683,6 +686,6 @@ public class StructuralCatalogService
 
         // This save also writes any concrete presets added earlier in the same
         // LoadOrInitializeDefaults call.
-        SaveToDefaultFile();
+        if (save) SaveToDefaultFile();
     }
 }

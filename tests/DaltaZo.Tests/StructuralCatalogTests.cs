@@ -44,6 +44,7 @@ public class StructuralCatalogTests
     {
         var broken = StartWith("{ broken");
         Assert.True(broken.ConcreteDensityGrades.Count >= 15);
+        Assert.Equal("{ broken", File.ReadAllText(broken.DefaultFilePath));
 
         var thin = StartWith("{\"ConcreteDensityGrades\":[{\"DensityMark\":\"Д600\",\"DensityKgPerM3\":640}]}");
         Assert.Single(thin.ConcreteDensityGrades, g => StructuralCatalogService.NormalizeDensityMarkCode(g.DensityMark) == "D600");
