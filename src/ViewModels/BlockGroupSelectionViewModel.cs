@@ -39,10 +39,10 @@ public class BlockGroupSelectionViewModel : CommunityToolkit.Mvvm.ComponentModel
             // snapshot is taken, and no block is reset or locked.
             if (this.blocks.Count > 0 && this.blocks.All(b => b.BlockSystem == system))
             {
-                this.SetProperty(ref this.blockSystemIndex, value, nameof(Models.BlockModel.BlockSystem));
+                this.SetProperty(ref this.blockSystemIndex, value, nameof(this.BlockSystemIndex));
                 return;
             }
-            if (this.SetProperty(ref this.blockSystemIndex, value, nameof(Models.BlockModel.BlockSystem)))
+            if (this.SetProperty(ref this.blockSystemIndex, value, nameof(this.BlockSystemIndex)))
                 this.ApplyBlockSystem(system);
         }
     }
@@ -71,10 +71,10 @@ public class BlockGroupSelectionViewModel : CommunityToolkit.Mvvm.ComponentModel
             if (this.isRefreshing || value == null) return;
             if (this.blocks.Count > 0 && this.blocks.All(b => b.CatalogItemId == value.Id))
             {
-                this.SetProperty(ref this.selectedCatalogItem, value, nameof(Models.BlockModel.CatalogItemId));
+                this.SetProperty(ref this.selectedCatalogItem, value, nameof(this.SelectedCatalogItem));
                 return;
             }
-            if (this.SetProperty(ref this.selectedCatalogItem, value, nameof(Models.BlockModel.CatalogItemId)))
+            if (this.SetProperty(ref this.selectedCatalogItem, value, nameof(this.SelectedCatalogItem)))
                 this.ApplyCatalogItem(value);
         }
     }
@@ -114,7 +114,7 @@ public class BlockGroupSelectionViewModel : CommunityToolkit.Mvvm.ComponentModel
         {
             Models.WallBlockSystem firstSystem = this.blocks[0].BlockSystem;
             this.blockSystemIndex = this.blocks.All(b => b.BlockSystem == firstSystem) ? (int)firstSystem : null;
-            this.OnPropertyChanged(nameof(Models.BlockModel.BlockSystem));
+            this.OnPropertyChanged(nameof(this.BlockSystemIndex));
             // Options are rebuilt after the system is known and before the catalog item lookup,
             // because that lookup searches only AvailableCatalogItems.
             this.UpdateAvailableOptions();
@@ -129,7 +129,7 @@ public class BlockGroupSelectionViewModel : CommunityToolkit.Mvvm.ComponentModel
             // The item stays null if any block has no catalog id, or if the shared item is not
             // active for the shared system.
             this.selectedCatalogItem = firstCatalogItemId.HasValue && this.blocks.All(b => b.CatalogItemId == firstCatalogItemId) ? this.AvailableCatalogItems.FirstOrDefault(item => item.Id == firstCatalogItemId.Value) : null;
-            this.OnPropertyChanged(nameof(Models.BlockModel.CatalogItemId));
+            this.OnPropertyChanged(nameof(this.SelectedCatalogItem));
 
             bool firstLocked = this.blocks[0].IsLocked;
             this.isLocked = this.blocks.All(b => b.IsLocked == firstLocked) ? firstLocked : null;
