@@ -33,7 +33,7 @@ public class UserInventoryItemViewModel : ObservableObject
     public WallBlockSystem BlockSystem
     {
         get => _blockSystem;
-        set => SetProperty(ref _blockSystem, value);
+        set { if (SetProperty(ref _blockSystem, value)) OnPropertyChanged(nameof(CatalogDisplayName)); }
     }
 
     public string MarkPrefix
