@@ -132,8 +132,8 @@ public class WallLayoutViewModel : ObservableObject
             }
         }
 
-        // Straight distance between the extreme endpoints, e.g. (0,0) to (3000,4000) gives 5000.
-        var len = Math.Sqrt(Math.Pow(posB.X - posA.X, 2) + Math.Pow(posB.Y - posA.Y, 2));
+        // Span between the extreme endpoints measured along the axis, e.g. (0,0) to (3000,4000) on that axis gives 5000.
+        var len = srcMax - srcMin;
         return (posA, posB, dx, dy, len);
     }
 
