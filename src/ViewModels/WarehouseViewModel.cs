@@ -318,7 +318,7 @@ public partial class WarehouseViewModel : ObservableObject
                     item.RemainderOffcutLength >= 1.0
                         ? string.Format(Strings.WarehouseStatusUsedCutFormat, item.ConsumedLengthInWall, item.RemainderOffcutLength, item.ChainStep + 1)
                         : item.ConsumedLengthInWall > 0.5 ? string.Format(Strings.WarehouseStatusUsedWhole, item.ConsumedLengthInWall) : Strings.WarehouseStatusUsedMono,
-                WarehouseItemStatus.Scrapped => item.SourceInfo?.Description.Contains(Strings.WarehouseRecycleKeyword, StringComparison.OrdinalIgnoreCase) == true
+                WarehouseItemStatus.Scrapped => item.SourceInfo?.Description?.Contains(Strings.WarehouseRecycleKeyword, StringComparison.OrdinalIgnoreCase) == true
                     ? Strings.WarehouseStatusScrapRecycleTooSmall
                     : Strings.WarehouseStatusScrapGeneral,
                 _ => isScrapped
@@ -567,7 +567,7 @@ public partial class WarehouseViewModel : ObservableObject
                     BlockName = $"🔘 Бетон {structural.BeltConcreteClass}",
                     Quantity = 1,
                     Volume = summary.SeismicBeltConcreteVolumeM3,
-                    Note = $"Объем бетона: {summary.SeismicBeltConcreteVolumeM3:F5} м³   |   Расчетный вес: {summary.SeismicBeltConcreteVolumeM3 * 2.4:F1} кг"
+                    Note = $"Объем бетона: {summary.SeismicBeltConcreteVolumeM3:F5} м³   |   Расчетный вес: {summary.SeismicBeltConcreteVolumeM3 * 2.4 * 1000.0:F1} кг"
                 });
             }
         }

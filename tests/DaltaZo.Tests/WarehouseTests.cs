@@ -57,6 +57,18 @@ public class WarehouseTests
     }
 
     [Fact]
+    public void ScrappedOffcutWithoutDescription_ShowsTheGeneralScrapText()
+    {
+        var warehouse = new ProjectWarehouse();
+        warehouse.AddItemDirect(Offcut("Этаж 1", 400, WarehouseItemStatus.Scrapped, null!));
+
+        var vm = new WarehouseViewModel();
+        vm.ImportFromCoreWarehouse(warehouse);
+
+        Assert.Equal(Strings.WarehouseStatusScrapGeneral, vm.ProjectOffcuts.Single().StatusText);
+    }
+
+    [Fact]
     public void UserStock_IsSentToTheWarehouse_AndUsedPiecesAreCountedBackOntoTheirRow()
     {
         var block = CatalogBlock();
