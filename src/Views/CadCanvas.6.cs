@@ -553,7 +553,7 @@ namespace DaltaZo.Views
                         OnDragDeleteWall(d, conn, true, null);
                     }
 
-                    d.Nodes.Remove(nd);
+                    RemoveNodeIfUnused(nd, d);
                     foreach (var otherNode in discardedEndpointNodes)
                     {
                         TrySimplifyNode(otherNode, d);
