@@ -241,7 +241,7 @@ namespace DaltaZo.Views
         private void CreateDimInlineEditor()
         {
             var template = new ControlTemplate(typeof(TextBox));
-            var contentHost = new FrameworkElementFactory(typeof(ScrollViewer), "EditorContentHost");
+            var contentHost = new FrameworkElementFactory(typeof(ScrollViewer), "PART_ContentHost");
             template.VisualTree = contentHost;
 
             _dimEditor = new TextBox
