@@ -421,7 +421,7 @@ namespace DaltaZo.Views
                     double oldDist = op.DistanceFromStart;
                     // preservedDist is only used to size the anchor shift applied below to
                     // straight walls.
-                    double preservedDist = startMoved ? oldDist - wallDelta : oldDist;
+                    double preservedDist = startMoved ? oldDist + wallDelta : oldDist;
                     bool autoDimAtStart = false;
                     bool autoDimAtEnd = false;
 
