@@ -43,7 +43,7 @@ namespace DaltaZo.Views
             }
             else
             {
-                node = axm(point.X, point.Y, plane);
+                node = GetOrCreateNode(point.X, point.Y, plane);
             }
             // The wall is only split when its plane matches; otherwise the node is still returned,
             // but no lines are changed.

@@ -209,7 +209,7 @@ namespace DaltaZo.Views
                         // This is a fallback for hits that FindInterceptedLines rejects, for
                         // example because they lie within 2.0 of a line end or farther than 2.5
                         // from it.
-                        intersectNode = FindOrCreateNode(pt.X, pt.Y, currPlane);
+                        intersectNode = GetOrCreateNode(pt.X, pt.Y, currPlane);
                     }
 
                     // Two hits can resolve to the same node, for example through the magnetic
@@ -671,9 +671,9 @@ namespace DaltaZo.Views
             var match = vm.CurrentProject.Nodes.FirstOrDefault(n => Distance(new Point(n.X, n.Y), new Point(currentNode.X, currentNode.Y)) < 0.1 && IsPlaneMatch(n.PlaneId, plane.Id, vm.CurrentProject));
             if (match != null) return match;
 
-            // The flag is set whenever this fallback runs, whatever FindOrCreateNode returns.
+            // The flag is set whenever this fallback runs, whatever GetOrCreateNode returns.
             isNewCoordWasCreated = true;
-            return FindOrCreateNode(currentNode.X, currentNode.Y, plane);
+            return GetOrCreateNode(currentNode.X, currentNode.Y, plane);
         }
 
         /// <summary>
