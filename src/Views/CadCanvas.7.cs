@@ -438,7 +438,7 @@ namespace DaltaZo.Views
                 return DoorKind.Entrance; // Вход по умолчанию
 
             // 1. СНАЧАЛА проверяем балкон - самый простой и быстрый
-            if (GetActivePlaneLines(project).Any(l => l.IsBalconyRailing && (l.StartNode == line.EndNode || l.EndNode == line.StartNode)))
+            if (GetActivePlaneLines(project).Any(l => l.IsBalconyRailing && (l.StartNode == line.EndNode || l.EndNode == line.StartNode || l.StartNode == line.StartNode || l.EndNode == line.EndNode)))
                 return DoorKind.Balcony;
 
             // 2. Затем проверяем контура
