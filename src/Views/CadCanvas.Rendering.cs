@@ -380,12 +380,12 @@ public partial class CadCanvas
             }
 
             int segments = 34;
-            double startAngle = Math.Atan2(o.DoorSwingMm * side, leafW * side);
-            var prevPt = new Point(hinge.X + Math.Cos(startAngle) * leafW * side, hinge.Y + Math.Sin(startAngle) * leafW * side);
+            double startAngle = Math.Atan2(o.DoorSwingMm, leafW * side);
+            var prevPt = new Point(hinge.X + (tx * Math.Cos(startAngle) + nx * Math.Sin(startAngle)) * leafW, hinge.Y + (ty * Math.Cos(startAngle) + ny * Math.Sin(startAngle)) * leafW);
             for (int i = 1; i <= segments; i++)
             {
-                double angle = startAngle + (Math.PI / 2) * (i / (double)segments) * (o.DoorSwingMm >= 0 ? 1 : -1);
-                var pt = new Point(hinge.X + Math.Cos(angle) * leafW * side, hinge.Y + Math.Sin(angle) * leafW * side);
+                double angle = startAngle + (Math.PI / 2) * (i / (double)segments) * (o.DoorSwingMm >= 0 ? 1 : -1) * side;
+                var pt = new Point(hinge.X + (tx * Math.Cos(angle) + nx * Math.Sin(angle)) * leafW, hinge.Y + (ty * Math.Cos(angle) + ny * Math.Sin(angle)) * leafW);
                 dc.DrawLine(leafL, prevPt, pt);
                 prevPt = pt;
             }
