@@ -147,9 +147,9 @@ namespace DaltaZo.Views
                 // 1000 mm² are dropped.
                 if (signedChainAreaMm2 < -2000.0)
                 {
-                    // The chain is passed in reverse walk order. Each step keeps its own StartId
-                    // and EndId.
-                    var polygon = BuildPolygonForClosedLoop(chainIndices.AsEnumerable().Reverse().Select(i => steps[i]).ToList(), originalCorners, result);
+                    // The chain is passed in reverse walk order. Each step is replaced by its twin,
+                    // so consecutive steps share their nodes.
+                    var polygon = BuildPolygonForClosedLoop(chainIndices.AsEnumerable().Reverse().Select(i => steps[steps[i].InIndex]).ToList(), originalCorners, result);
                     if (polygon.Count >= 3)
                     {
                         polygons.Add(polygon);
