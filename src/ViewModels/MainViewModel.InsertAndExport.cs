@@ -22,8 +22,8 @@ namespace DaltaZo.ViewModels
     /// </summary>
     public partial class MainViewModel : ObservableObject
     {
-        public ObservableCollection<string> AvailableInsertBlockCategories => cnt;
-        public ObservableCollection<int> AvailableInsertBlockWidths => cnu;
+        public ObservableCollection<string> AvailableInsertBlockCategories => insertCatalogNames;
+        public ObservableCollection<int> AvailableInsertBlockWidths => insertCatalogLengths;
 
         public bool InsertIsCornerCut
         {
@@ -635,7 +635,7 @@ namespace DaltaZo.ViewModels
         {
             if (CurrentProject != null)
             {
-                clf.SaveState(CurrentProject);
+                _undoRedoManager.SaveState(CurrentProject);
             }
         }
 

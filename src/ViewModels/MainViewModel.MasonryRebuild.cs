@@ -125,13 +125,13 @@ namespace DaltaZo.ViewModels
 
         private void OnSwitchViewToPlan()
         {
-            if (CurrentView != clr) return;
+            if (CurrentView != view3DView) return;
 
             MessageBox.Show("Достройте план до замкнутого состояния, прежде чем переключиться в 3D.",
                             "Замкнутый контур", MessageBoxButton.OK, MessageBoxImage.Warning);
 
             Is3DMode = false;
-            CurrentView = clp;
+            CurrentView = plan2DView;
             StatusMessage = "Вернулись к редактору фундамента и плана.";
         }
 

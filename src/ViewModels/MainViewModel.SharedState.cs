@@ -53,9 +53,6 @@ public partial class MainViewModel : ObservableObject
     private string com = string.Empty;
 
     private IProjectFileService _persistence => _projectFileService;
-    private UndoRedoManager clf => _undoRedoManager;
-    private ObservableCollection<string> cnt => insertCatalogNames;
-    private ObservableCollection<int> cnu => insertCatalogLengths;
 
     /// <summary>
     /// How many panels the insert panel shows; a change lays the panel out again.
@@ -65,13 +62,9 @@ public partial class MainViewModel : ObservableObject
     // ---- The views, under the names the parts use --------------------------------------------
 
     private Plan2DView Plan2DView => plan2DView;
-    private Plan2DView clp => plan2DView;
     private Plan2DView _view2D => plan2DView;
-    private DrawingStudioView clq => drawingStudioView;
     private DrawingStudioView _drawingStudioView => drawingStudioView;
-    private View3DView clr => view3DView;
     private View3DView _view3D => view3DView;
-    private WarehouseView cls => warehouseView;
     private WarehouseView _warehouseView => warehouseView;
 
     private NodeInspectorView NodeInspectorView => nodeInspectorView;
@@ -184,8 +177,6 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(IsNewNodeToolActive));
     }
 
-    private void ctm() => ResetOtherTools();
-
     private void ClearNewBlockFlags()
     {
         IsNewBlockWallActive = false;
@@ -193,10 +184,6 @@ public partial class MainViewModel : ObservableObject
         IsNewBlockWallPanelOpen = false;
         IsNewBlockCornerPanelOpen = false;
     }
-
-    private void crj() => SetPlan2DView();
-    private void crk() => Set3DView();
-    private void cta() => OpenBlockCatalog();
 
     private void HideInspector() => IsInspectorVisible = false;
 
@@ -212,7 +199,7 @@ public partial class MainViewModel : ObservableObject
     {
         if (line != null)
         {
-            crc((DependencyObject)clp);
+            crc((DependencyObject)plan2DView);
         }
     }
 
@@ -250,8 +237,6 @@ public partial class MainViewModel : ObservableObject
     /// <summary>The walls the layout generator lays blocks on: visible, not construction lines, not railings.</summary>
     private List<LineModel> GetAllMasonryWalls() =>
         GetAllLines().Where(line => line.IsVisible && !line.IsAuxiliary && line.IsMasonryWall && line.StartNode != null && line.EndNode != null).ToList();
-
-    private ObservableCollection<LineModel> csn() => ProjectWalls;
 
     /// <summary>
     /// Refills the wall list from the project; the chosen wall is kept while it still exists.

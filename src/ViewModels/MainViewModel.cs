@@ -123,7 +123,7 @@ namespace DaltaZo.ViewModels
                 if (target == d.uc.iox()) { OpenSettingsFromAi(1, ownerWindow); return; }
                 if (target == d.uc.ioy()) { OpenSettingsFromAi(2, ownerWindow); return; }
                 if (target == d.uc.ioz()) { OpenSettingsFromAi(3, ownerWindow); return; }
-                if (target == d.uc.ipa()) { cta(); return; }
+                if (target == d.uc.ipa()) { OpenBlockCatalog(); return; }
                 if (target == d.uc.ipb())
                 {
                     var owner = ownerWindow as MainWindow ?? Application.Current.MainWindow as MainWindow;
@@ -135,8 +135,8 @@ namespace DaltaZo.ViewModels
 
             if (type.Equals(d.uc.ipc(), StringComparison.OrdinalIgnoreCase))
             {
-                if (target == d.uc.ipd()) { crj(); return; }
-                if (target == d.uc.ipe()) { crk(); return; }
+                if (target == d.uc.ipd()) { SetPlan2DView(); return; }
+                if (target == d.uc.ipe()) { Set3DView(); return; }
                 if (target == d.uc.ipf()) { cre(); return; }
                 if (target == d.uc.ipg()) { crf(); }
                 return;
@@ -184,12 +184,12 @@ namespace DaltaZo.ViewModels
                     Refresh3DScene();
                 }
 
-                if (((System.Windows.Controls.ContentControl)clp).Content is UIElement contentElement)
+                if (plan2DView.Content is UIElement contentElement)
                 {
                     contentElement.InvalidateVisual();
                 }
 
-                ((UIElement)clp).InvalidateVisual();
+                plan2DView.InvalidateVisual();
                 StatusMessage = d.uc.ipi();
             }
         }
@@ -208,14 +208,14 @@ namespace DaltaZo.ViewModels
             }
 
             // Marks are matched case-insensitively, and the first match wins when marks repeat.
-            var wall = csn().FirstOrDefault(line => string.Equals(line.Mark, wallMark, StringComparison.OrdinalIgnoreCase));
+            var wall = ProjectWalls.FirstOrDefault(line => string.Equals(line.Mark, wallMark, StringComparison.OrdinalIgnoreCase));
             if (wall == null)
             {
                 StatusMessage = d.uc.ipj() + wallMark + d.uc.ipk();
                 return;
             }
 
-            crj();
+            SetPlan2DView();
 
             if (wall.Plane != null)
             {
@@ -233,7 +233,7 @@ namespace DaltaZo.ViewModels
             IsInspectorVisible = true;
             SelectedItem = wall;
 
-            var drawingSurface = crd(clp);
+            var drawingSurface = crd(plan2DView);
             drawingSurface?.InvalidateVisual();
 
             StatusMessage = d.uc.ipl() + wall.Mark;
@@ -242,7 +242,7 @@ namespace DaltaZo.ViewModels
         [RelayCommand]
         private void crd()
         {
-            ctm();
+            ResetOtherTools();
             IsNewArcToolActive = true;
             StatusMessage = d.uc.ibu();
         }
@@ -407,7 +407,7 @@ namespace DaltaZo.ViewModels
                 // Without auto rebuild, layouts and specifications are refreshed but not rebuilt.
                 RefreshLayoutsAndSpecifications(true);
             }
-            CurrentView = clq;
+            CurrentView = drawingStudioView;
         }
 
         [RelayCommand]
@@ -416,9 +416,9 @@ namespace DaltaZo.ViewModels
             Is3DMode = false;
             // DataContext is assigned only when it differs, so an unchanged view model is not
             // rebound.
-            if (((System.Windows.FrameworkElement)cls).DataContext != WarehouseVM)
+            if (warehouseView.DataContext != WarehouseVM)
             {
-                ((System.Windows.FrameworkElement)cls).DataContext = WarehouseVM;
+                warehouseView.DataContext = WarehouseVM;
             }
             // Offcuts are synced before the warehouse view is shown, and only when a project is
             // open.
@@ -426,7 +426,7 @@ namespace DaltaZo.ViewModels
             {
                 CornerCutService.SyncWarehouseOffcutsNow(CurrentProject, WarehouseVM);
             }
-            CurrentView = cls;
+            CurrentView = warehouseView;
         }
     }
 }
