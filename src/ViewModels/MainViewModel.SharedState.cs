@@ -190,23 +190,23 @@ public partial class MainViewModel : ObservableObject
     // ---- Views and canvas ----------------------------------------------------------------------
 
     /// <summary>The first drawing canvas inside the element, or null.</summary>
-    private static CadCanvas crd(DependencyObject element) => FindVisualChild<CadCanvas>(element);
+    private static CadCanvas FindCadCanvas(DependencyObject element) => FindVisualChild<CadCanvas>(element);
 
     /// <summary>
     /// A wall's arc changed: every plan canvas draws it again.
     /// </summary>
-    private void crc(LineModel line)
+    private void RedrawArcWallOnPlan(LineModel line)
     {
         if (line != null)
         {
-            crc((DependencyObject)plan2DView);
+            InvalidateCadCanvases(plan2DView);
         }
     }
 
     /// <summary>
     /// Distance from a point to the segment a–b; a zero-length segment gives the distance to a.
     /// </summary>
-    internal static double crc(Point p, Point a, Point b)
+    internal static double DistanceToSegment(Point p, Point a, Point b)
     {
         var ab = b - a;
         double lengthSquared = ab.LengthSquared;
@@ -218,7 +218,7 @@ public partial class MainViewModel : ObservableObject
         return (p - (a + t * ab)).Length;
     }
 
-    private static double DistancePointToSegment(Point point, LineModel wall) => crc(point, wall);
+    private static double DistancePointToSegment(Point point, LineModel wall) => DistanceToWall(point, wall);
 
     private static System.Windows.Media.Media3D.Rect3D GetBlockBoundingBox(BlockModel block) => GetBlockBounds(block);
 
@@ -351,8 +351,8 @@ public partial class MainViewModel : ObservableObject
 
     // ---- Selection and inspectors -----------------------------------------------------------
 
-    private void OnSelectedLinePropertyChanged(object sender, PropertyChangedEventArgs e) => crc(sender, e);
-    private void OnSelectedOpeningPropertyChanged(object sender, PropertyChangedEventArgs e) => crd(sender, e);
+    private void OnSelectedLinePropertyChanged(object sender, PropertyChangedEventArgs e) => RecalculateAfterLineChange(sender, e);
+    private void OnSelectedOpeningPropertyChanged(object sender, PropertyChangedEventArgs e) => RecalculateAfterOpeningChange(sender, e);
 
     private void OnSelectedContourPropertyChanged(object sender, PropertyChangedEventArgs e)
     {

@@ -94,7 +94,7 @@ namespace DaltaZo.ViewModels
         private WallElevationGroupItem cos;
 
         [RelayCommand]
-        private void crc()
+        private void ToggleAiAssistant()
         {
             // When the module is off, the assistant is forced hidden instead of toggled.
             if (!IsAiModuleEnabled)
@@ -137,8 +137,8 @@ namespace DaltaZo.ViewModels
             {
                 if (target == d.uc.ipd()) { SetPlan2DView(); return; }
                 if (target == d.uc.ipe()) { Set3DView(); return; }
-                if (target == d.uc.ipf()) { cre(); return; }
-                if (target == d.uc.ipg()) { crf(); }
+                if (target == d.uc.ipf()) { SetDrawingStudioViewWithRecalculation(); return; }
+                if (target == d.uc.ipg()) { SetWarehouseViewWithOffcutSync(); }
                 return;
             }
 
@@ -233,14 +233,14 @@ namespace DaltaZo.ViewModels
             IsInspectorVisible = true;
             SelectedItem = wall;
 
-            var drawingSurface = crd(plan2DView);
+            var drawingSurface = FindCadCanvas(plan2DView);
             drawingSurface?.InvalidateVisual();
 
             StatusMessage = d.uc.ipl() + wall.Mark;
         }
 
         [RelayCommand]
-        private void crd()
+        private void NewArc()
         {
             ResetOtherTools();
             IsNewArcToolActive = true;
@@ -260,7 +260,7 @@ namespace DaltaZo.ViewModels
                 MessageBox.Show(message, d.uc.idm(), MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
-            crc(line);
+            RedrawArcWallOnPlan(line);
             CurrentProject.RecalculatePlaneElevationsAndLeveling();
             SyncLineWithContours(line);
             MarkAsModified();
@@ -279,7 +279,7 @@ namespace DaltaZo.ViewModels
             }
             SaveStateForUndo();
             line.ResetArcToStraight();
-            crc(line);
+            RedrawArcWallOnPlan(line);
             CurrentProject.RecalculatePlaneElevationsAndLeveling();
             SyncLineWithContours(line);
             MarkAsModified();
@@ -289,7 +289,7 @@ namespace DaltaZo.ViewModels
             }
         }
 
-        private void crc(object sender, PropertyChangedEventArgs e)
+        private void RecalculateAfterLineChange(object sender, PropertyChangedEventArgs e)
         {
             // While cln is set, line changes are ignored, so updates made in bulk do not each
             // trigger a recalculation.
@@ -323,7 +323,7 @@ namespace DaltaZo.ViewModels
             }
         }
 
-        private void crd(object sender, PropertyChangedEventArgs e)
+        private void RecalculateAfterOpeningChange(object sender, PropertyChangedEventArgs e)
         {
             // Opening changes are ignored while either cld or cln is set.
             if (cld || cln)
@@ -347,7 +347,7 @@ namespace DaltaZo.ViewModels
             });
         }
 
-        private static void crc(DependencyObject element)
+        private static void InvalidateCadCanvases(DependencyObject element)
         {
             if (element == null)
             {
@@ -363,14 +363,14 @@ namespace DaltaZo.ViewModels
             var childrenCount = VisualTreeHelper.GetChildrenCount(element);
             for (int i = 0; i < childrenCount; i++)
             {
-                crc(VisualTreeHelper.GetChild(element, i));
+                InvalidateCadCanvases(VisualTreeHelper.GetChild(element, i));
             }
         }
 
         /// <summary>
         /// Вычисляет минимальное евклидово расстояние от точки <paramref name="a"/> до отрезка или дуги <see cref="LineModel"/>.
         /// </summary>
-        internal static double crc(Point a, LineModel b)
+        internal static double DistanceToWall(Point a, LineModel b)
         {
             if (b.StartNode == null || b.EndNode == null)
             {
@@ -391,11 +391,11 @@ namespace DaltaZo.ViewModels
                 return Math.Sqrt(arcDx * arcDx + arcDy * arcDy);
             }
 
-            return crc(a, new Point(b.StartNode.X, b.StartNode.Y), new Point(b.EndNode.X, b.EndNode.Y));
+            return DistanceToSegment(a, new Point(b.StartNode.X, b.StartNode.Y), new Point(b.EndNode.X, b.EndNode.Y));
         }
 
         [RelayCommand]
-        private void cre()
+        private void SetDrawingStudioViewWithRecalculation()
         {
             Is3DMode = false;
             if (IsAutoRebuild)
@@ -411,7 +411,7 @@ namespace DaltaZo.ViewModels
         }
 
         [RelayCommand]
-        private void crf()
+        private void SetWarehouseViewWithOffcutSync()
         {
             Is3DMode = false;
             // DataContext is assigned only when it differs, so an unchanged view model is not
