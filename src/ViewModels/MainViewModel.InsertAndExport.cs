@@ -27,25 +27,25 @@ namespace DaltaZo.ViewModels
 
         public bool InsertIsCornerCut
         {
-            get => coh;
+            get => _insertIsCornerCut;
             set
             {
                 // Switching cutting on re-snaps the current cut and uses it as the block length.
                 // Switching it off restores the factory length. Either way the offcut and the info
                 // text are re-announced.
-                if (SetProperty(ref coh, value))
+                if (SetProperty(ref _insertIsCornerCut, value))
                 {
                     if (InsertIsCorner)
                     {
                         if (value)
                         {
                             InsertCornerCutLength = CornerCutService.SnapCutLength(
-                                col, coj, cok);
-                            InsertBlockLength = col;
+                                _insertCornerCutLength, _insertCornerMinCutLength, _insertCornerMaxCutLength);
+                            InsertBlockLength = _insertCornerCutLength;
                         }
                         else
                         {
-                            InsertBlockLength = coi;
+                            InsertBlockLength = _insertCornerFactoryLength;
                         }
                     }
 
@@ -56,41 +56,41 @@ namespace DaltaZo.ViewModels
 
         public double InsertCornerFactoryLength
         {
-            get => coi;
+            get => _insertCornerFactoryLength;
             set
             {
-                if (SetProperty(ref coi, value))
+                if (SetProperty(ref _insertCornerFactoryLength, value))
                     NotifyInsertCornerCutPropsChanged();
             }
         }
 
         public double InsertCornerMinCutLength
         {
-            get => coj;
-            set => SetProperty(ref coj, value);
+            get => _insertCornerMinCutLength;
+            set => SetProperty(ref _insertCornerMinCutLength, value);
         }
 
         public double InsertCornerMaxCutLength
         {
-            get => cok;
-            set => SetProperty(ref cok, value);
+            get => _insertCornerMaxCutLength;
+            set => SetProperty(ref _insertCornerMaxCutLength, value);
         }
 
         public double InsertCornerCutLength
         {
-            get => col;
+            get => _insertCornerCutLength;
             set
             {
-                // The stored cut length always comes from SnapCutLength, so it stays within [coj,
-                // cok] and on the snap grid.
-                var snapped = CornerCutService.SnapCutLength(value, coj, cok);
-                if (SetProperty(ref col, snapped))
+                // The stored cut length always comes from SnapCutLength, so it stays within
+                // [_insertCornerMinCutLength, _insertCornerMaxCutLength] and on the snap grid.
+                var snapped = CornerCutService.SnapCutLength(value, _insertCornerMinCutLength, _insertCornerMaxCutLength);
+                if (SetProperty(ref _insertCornerCutLength, snapped))
                 {
-                    if (InsertIsCorner && coh)
+                    if (InsertIsCorner && _insertIsCornerCut)
                         InsertBlockLength = snapped;
                     NotifyInsertCornerCutPropsChanged();
                 }
-                else if (InsertIsCorner && coh
+                else if (InsertIsCorner && _insertIsCornerCut
                     && Math.Abs(InsertBlockLength - snapped) > 0.01)
                 {
                     InsertBlockLength = snapped;
@@ -101,8 +101,8 @@ namespace DaltaZo.ViewModels
 
         public string InsertBlockComment
         {
-            get => com;
-            set => SetProperty(ref com, value ?? string.Empty);
+            get => _insertBlockComment;
+            set => SetProperty(ref _insertBlockComment, value ?? string.Empty);
         }
 
         public double InsertCornerLengthStep => 50;
@@ -111,16 +111,16 @@ namespace DaltaZo.ViewModels
         {
             get
             {
-                if (!InsertIsCorner || !coh)
+                if (!InsertIsCorner || !_insertIsCornerCut)
                     return 0;
                 // Offcut = factory length − cut length, rounded, never negative. For example, 1200
                 // − 850 gives 350. It is zero unless a corner block is being cut.
-                return Math.Max(0, Math.Round(coi - col));
+                return Math.Max(0, Math.Round(_insertCornerFactoryLength - _insertCornerCutLength));
             }
         }
 
         public string InsertCornerCutInfoText =>
-            $"Резать на {col:0} мм, " +
+            $"Резать на {_insertCornerCutLength:0} мм, " +
             $"отправить в переборку {InsertCornerOffcutLength:0} мм";
 
         [RelayCommand]
@@ -403,11 +403,11 @@ namespace DaltaZo.ViewModels
                 ? ResolveCornerCategoryMark(selected ?? UiText.DefaultBlockCategoryMark, InsertIsLeftCorner)
                 : ResolveWallCategoryMark(selected ?? UiText.DefaultBlockCategoryMark);
 
-            // cns is raised only while InsertBlockCategory is being assigned, and the finally
-            // block clears it even if the setter throws.
-            cns = true;
+            // _isRefreshingInsertCatalog is raised only while InsertBlockCategory is being assigned,
+            // and the finally block clears it even if the setter throws.
+            _isRefreshingInsertCatalog = true;
             try { InsertBlockCategory = target; }
-            finally { cns = false; }
+            finally { _isRefreshingInsertCatalog = false; }
 
             // Widths depend on the category just chosen, so they are refreshed after it.
             UpdateAvailableWidthsForSelectedMark();
@@ -508,7 +508,7 @@ namespace DaltaZo.ViewModels
             // The order of the two assignments keeps the stored minimum at or below the stored
             // maximum at every step, provided the new range is valid. When the maximum grows, it
             // is raised first; otherwise the minimum is lowered first.
-            if (cut.MaxCutLength > cok)
+            if (cut.MaxCutLength > _insertCornerMaxCutLength)
             {
                 InsertCornerMaxCutLength = cut.MaxCutLength;
                 InsertCornerMinCutLength = cut.MinCutLength;
@@ -520,15 +520,15 @@ namespace DaltaZo.ViewModels
             }
 
             InsertLengthStep = cut.StepMm;
-            double targetCut = col > 0
-                ? CornerCutService.SnapCutLength(col, cut.MinCutLength, cut.MaxCutLength)
+            double targetCut = _insertCornerCutLength > 0
+                ? CornerCutService.SnapCutLength(_insertCornerCutLength, cut.MinCutLength, cut.MaxCutLength)
                 : cut.DefaultCutLength;
 
             InsertCornerCutLength = targetCut;
 
             InsertMinBlockLength = cut.MinCutLength;
             InsertMaxBlockLength = cut.FactoryLength;
-            InsertBlockLength = InsertIsCornerCut ? col : cut.FactoryLength;
+            InsertBlockLength = InsertIsCornerCut ? _insertCornerCutLength : cut.FactoryLength;
 
             NotifyInsertCornerCutPropsChanged();
         }

@@ -46,11 +46,11 @@ public partial class MainViewModel : ObservableObject
     private bool _isSyncingInsertCorner;
 
     // Corner insert: factory length, cut range, cut length and the comment of the block to insert.
-    private double coi;
-    private double coj;
-    private double cok;
-    private double col;
-    private string com = string.Empty;
+    private double _insertCornerFactoryLength;
+    private double _insertCornerMinCutLength;
+    private double _insertCornerMaxCutLength;
+    private double _insertCornerCutLength;
+    private string _insertBlockComment = string.Empty;
 
     private IProjectFileService _persistence => _projectFileService;
 
@@ -115,10 +115,10 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     public WallElevationGroupItem SelectedWallElevationGroup
     {
-        get => cos;
+        get => _selectedWallElevationGroup;
         set
         {
-            if (SetProperty(ref cos, value) && value != null && CurrentProject != null)
+            if (SetProperty(ref _selectedWallElevationGroup, value) && value != null && CurrentProject != null)
             {
                 SelectedWallForLayout = value.PrimaryLine;
                 CurrentWallLayout.LoadWallSegments(value.Segments, CurrentProject.Blocks, CurrentProject);
@@ -356,7 +356,7 @@ public partial class MainViewModel : ObservableObject
 
     private void OnSelectedContourPropertyChanged(object sender, PropertyChangedEventArgs e)
     {
-        if (cln || sender is not ContourModel || CurrentProject == null)
+        if (_ignoreSelectionPropertyChanges || sender is not ContourModel || CurrentProject == null)
         {
             return;
         }
@@ -452,11 +452,11 @@ public partial class MainViewModel : ObservableObject
 
     /// <summary>
     /// The widths and format tiles follow the chosen category; while RefreshInsertCatalogOptions
-    /// assigns the category (cns), it refreshes them itself.
+    /// assigns the category (_isRefreshingInsertCatalog), it refreshes them itself.
     /// </summary>
     private void UpdateInsertPreview()
     {
-        if (cns)
+        if (_isRefreshingInsertCatalog)
         {
             return;
         }

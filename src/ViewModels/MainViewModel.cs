@@ -25,7 +25,7 @@ namespace DaltaZo.ViewModels
         
         private OpeningType clc;
 
-        private bool cld = false;
+        private bool _ignoreOpeningPropertyChanges = false;
         private string clg;
         private PlaneModel clh;
         private PlaneModel cli;
@@ -34,7 +34,7 @@ namespace DaltaZo.ViewModels
         private OpeningModel cll;
         private INotifyPropertyChanged clm;
 
-        private bool cln = false;
+        private bool _ignoreSelectionPropertyChanges = false;
         private int cma = 0;
         private LineModel cmc;
         private bool cme;
@@ -76,7 +76,7 @@ namespace DaltaZo.ViewModels
         [ObservableProperty] private bool cnn;
         private Action<object> cno;
 
-        private bool cns = false;
+        private bool _isRefreshingInsertCatalog = false;
         
         [ObservableProperty] private bool cnv;
         [ObservableProperty] private bool cnw;
@@ -88,10 +88,10 @@ namespace DaltaZo.ViewModels
         /// </summary>
         public bool IsAiModuleEnabled => AiSupportService.IsModuleEnabled;
         [ObservableProperty] private bool coe;
-        private bool coh;
+        private bool _insertIsCornerCut;
         private bool coo;
         private bool cop;
-        private WallElevationGroupItem cos;
+        private WallElevationGroupItem _selectedWallElevationGroup;
 
         [RelayCommand]
         private void ToggleAiAssistant()
@@ -291,9 +291,9 @@ namespace DaltaZo.ViewModels
 
         private void RecalculateAfterLineChange(object sender, PropertyChangedEventArgs e)
         {
-            // While cln is set, line changes are ignored, so updates made in bulk do not each
-            // trigger a recalculation.
-            if (cln)
+            // While _ignoreSelectionPropertyChanges is set, line changes are ignored, so updates made
+            // in bulk do not each trigger a recalculation.
+            if (_ignoreSelectionPropertyChanges)
             {
                 return;
             }
@@ -325,8 +325,9 @@ namespace DaltaZo.ViewModels
 
         private void RecalculateAfterOpeningChange(object sender, PropertyChangedEventArgs e)
         {
-            // Opening changes are ignored while either cld or cln is set.
-            if (cld || cln)
+            // Opening changes are ignored while either _ignoreOpeningPropertyChanges or
+            // _ignoreSelectionPropertyChanges is set.
+            if (_ignoreOpeningPropertyChanges || _ignoreSelectionPropertyChanges)
             {
                 return;
             }
