@@ -458,16 +458,16 @@ namespace DaltaZo.Views
                 oldVm.RequestDelete -= OnRequestDelete;
             }
 
-            if (avn != null)
+            if (_observedSelectedItem != null)
             {
-                avn.PropertyChanged -= OnSelectedItemPropertyChanged;
-                avn = null;
+                _observedSelectedItem.PropertyChanged -= OnSelectedItemPropertyChanged;
+                _observedSelectedItem = null;
             }
 
             // A dimension still pending on the timer is dropped, not applied, when the view model
             // changes.
-            awt?.Stop();
-            awu = null;
+            _pendingDimensionTimer?.Stop();
+            _pendingDimension = null;
 
             if (e.NewValue is MainViewModel newVm)
             {
@@ -501,9 +501,9 @@ namespace DaltaZo.Views
 
         private void UpdateSelection(object sender, PropertyChangedEventArgs e)
         {
-            // awi is set while this handler rewires the selection, so changes raised meanwhile are
+            // _isRewiringSelection is set while this handler rewires the selection, so changes raised meanwhile are
             // ignored.
-            if (awi) return;
+            if (_isRewiringSelection) return;
 
             if (e.PropertyName == nameof(MainViewModel.SelectedItem) ||
                 e.PropertyName == nameof(MainViewModel.SelectedOpening) ||
@@ -514,12 +514,12 @@ namespace DaltaZo.Views
             {
                 if (DataContext is MainViewModel vm)
                 {
-                    // awf and awg survive a selection change only while a parallel, perpendicular,
+                    // _constraintFirstLine and _constraintFirstNode survive a selection change only while a parallel, perpendicular,
                     // equal or on-line pick is in progress.
                     if (!vm.IsConstraintParallelActive && !vm.IsConstraintPerpendActive && !vm.IsConstraintEqualActive && !vm.IsConstraintOnLineActive)
                     {
-                        awf = null;
-                        awg = null;
+                        _constraintFirstLine = null;
+                        _constraintFirstNode = null;
                     }
 
                     if (!vm.IsDimensionToolActive)
@@ -538,12 +538,12 @@ namespace DaltaZo.Views
             if (e.PropertyName == nameof(MainViewModel.IsNewNodeToolActive))
             {
                 // Сбрасываем временные режимы рисования прошлого инструмента
-                if (awb != null || awe.HasValue) ReleaseMouseCapture();
-                awb = null;
+                if (_drawLineStartNode != null || _rectFirstCorner.HasValue) ReleaseMouseCapture();
+                _drawLineStartNode = null;
                 awc = false;
-                awe = null;
+                _rectFirstCorner = null;
                 ResetArcInput();
-                avi = null;
+                _hoveredItem = null;
                 _selectableItems.Clear();
                 InvalidateVisual();
                 return;
@@ -559,7 +559,7 @@ namespace DaltaZo.Views
                     var vm = DataContext as MainViewModel;
                     if (vm != null)
                     {
-                        awi = true;
+                        _isRewiringSelection = true;
                         try
                         {
                             if (aws != null && vm.SelectedItem != aws)
@@ -569,11 +569,11 @@ namespace DaltaZo.Views
 
                             // A dimension still waiting on the timer is committed at once when the
                             // selection changes, so the typed value is not lost.
-                            if (awt != null && awt.IsEnabled)
+                            if (_pendingDimensionTimer != null && _pendingDimensionTimer.IsEnabled)
                             {
-                                awt.Stop();
-                                var pendingDimension = awu;
-                                awu = null;
+                                _pendingDimensionTimer.Stop();
+                                var pendingDimension = _pendingDimension;
+                                _pendingDimension = null;
                                 if (pendingDimension != null && vm.CurrentProject != null)
                                 {
                                     ApplyImperativeDimension(pendingDimension, vm);
@@ -581,15 +581,15 @@ namespace DaltaZo.Views
                             }
 
                             // Отписка от предыдущего выделенного чтобы избежать маппинга фантомов
-                            if (avn != null)
+                            if (_observedSelectedItem != null)
                             {
-                                avn.PropertyChanged -= OnSelectedItemPropertyChanged;
+                                _observedSelectedItem.PropertyChanged -= OnSelectedItemPropertyChanged;
                             }
 
-                            avn = vm.SelectedItem as INotifyPropertyChanged;
-                            if (avn != null)
+                            _observedSelectedItem = vm.SelectedItem as INotifyPropertyChanged;
+                            if (_observedSelectedItem != null)
                             {
-                                avn.PropertyChanged += OnSelectedItemPropertyChanged;
+                                _observedSelectedItem.PropertyChanged += OnSelectedItemPropertyChanged;
                                 // Selecting an item outside the multi-selection ends the
                                 // multi-selection.
                                 if (!_selectableItems.Contains(vm.SelectedItem)) _selectableItems.Clear();
@@ -599,17 +599,17 @@ namespace DaltaZo.Views
                                 {
                                     // Baseline for the distance delta computed when the opening
                                     // later changes.
-                                    avt = selOpn.DistanceFromStart;
+                                    _selectedOpeningDistance = selOpn.DistanceFromStart;
                                 }
                             }
                             else
                             {
-                                avn = null;
+                                _observedSelectedItem = null;
                             }
                         }
                         finally
                         {
-                            awi = false;
+                            _isRewiringSelection = false;
                         }
                     }
                 }
@@ -619,9 +619,9 @@ namespace DaltaZo.Views
 
         private void OnSelectedItemPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            // Ignored while this canvas itself moves geometry (awh) or rewires the selection
-            // (awi); otherwise each node change made by the solver would re-enter here.
-            if (axf || awh || awi) return;
+            // Ignored while this canvas itself moves geometry (_isSolvingConstraints) or rewires the selection
+            // (_isRewiringSelection); otherwise each node change made by the solver would re-enter here.
+            if (_isApplyingDimValue || _isSolvingConstraints || _isRewiringSelection) return;
 
             if (sender is OpeningModel opening)
             {
@@ -633,8 +633,8 @@ namespace DaltaZo.Views
                         {
                             // Delta against the last known distance; the baseline is updated first
                             // so the same value arriving again gives a zero delta.
-                            double delta = opening.DistanceFromStart - avt;
-                            avt = opening.DistanceFromStart;
+                            double delta = opening.DistanceFromStart - _selectedOpeningDistance;
+                            _selectedOpeningDistance = opening.DistanceFromStart;
                             var hostLine = GetLockedLines(vm.CurrentProject).FirstOrDefault(l => l.Openings.Contains(opening));
                             if (hostLine != null && Math.Abs(delta) > 0.001)
                             {
@@ -647,7 +647,7 @@ namespace DaltaZo.Views
                     {
                         // While any of avu, avo, avs or aux is set the opening is not shifted
                         // here; only the baseline follows.
-                        avt = opening.DistanceFromStart;
+                        _selectedOpeningDistance = opening.DistanceFromStart;
                     }
                     vm.MarkAsModified();
                     InvalidateVisual();
@@ -664,16 +664,16 @@ namespace DaltaZo.Views
                         // Values below the grid step are ignored.
                         if (dimension.Value < ProjectConstants.GridStep) return;
 
-                        awu = dimension;
-                        if (awt == null)
+                        _pendingDimension = dimension;
+                        if (_pendingDimensionTimer == null)
                         {
                             // Each change restarts the 700 ms timer, so only the value left after
                             // a 700 ms pause is committed. The timer is created once and reused.
-                            awt = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(700) };
-                            awt.Tick += (s, args) => CommitPendingImperativeConstraint();
+                            _pendingDimensionTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(700) };
+                            _pendingDimensionTimer.Tick += (s, args) => CommitPendingImperativeConstraint();
                         }
-                        awt.Stop();
-                        awt.Start();
+                        _pendingDimensionTimer.Stop();
+                        _pendingDimensionTimer.Start();
                         return;
                     }
                     vm.MarkAsModified();
@@ -699,9 +699,9 @@ namespace DaltaZo.Views
             {
                 if (DataContext is MainViewModel vm && vm.CurrentProject != null)
                 {
-                    // awh blocks re-entry while the solver moves nodes. An angular constraint
+                    // _isSolvingConstraints blocks re-entry while the solver moves nodes. An angular constraint
                     // replaces any parallel or perpendicular link on this line.
-                    awh = true;
+                    _isSolvingConstraints = true;
                     try
                     {
                         if (angularLine.AngularType != AngularConstraint.None)
@@ -714,7 +714,7 @@ namespace DaltaZo.Views
                     }
                     finally
                     {
-                        awh = false;
+                        _isSolvingConstraints = false;
                     }
                 }
             }
@@ -726,7 +726,7 @@ namespace DaltaZo.Views
                     var dependents = vm.CurrentProject.Lines.Where(l => l.ParallelToLineId == parallelLine.Id).ToList();
                     if (parallelLine.ParallelToLineId.HasValue || dependents.Count > 0)
                     {
-                        awh = true;
+                        _isSolvingConstraints = true;
                         try
                         {
                             // The undo snapshot is taken before the links are cleared so the
@@ -743,7 +743,7 @@ namespace DaltaZo.Views
                         }
                         finally
                         {
-                            awh = false;
+                            _isSolvingConstraints = false;
                         }
                     }
                 }
@@ -756,7 +756,7 @@ namespace DaltaZo.Views
                     var dependents = vm.CurrentProject.Lines.Where(l => l.PerpendicularToLineId == perpendicularLine.Id).ToList();
                     if (perpendicularLine.PerpendicularToLineId.HasValue || dependents.Count > 0)
                     {
-                        awh = true;
+                        _isSolvingConstraints = true;
                         try
                         {
                             vm.SaveStateForUndo();
@@ -770,7 +770,7 @@ namespace DaltaZo.Views
                         }
                         finally
                         {
-                            awh = false;
+                            _isSolvingConstraints = false;
                         }
                     }
                 }
@@ -783,7 +783,7 @@ namespace DaltaZo.Views
                     var dependents = vm.CurrentProject.Lines.Where(l => l.EqualLengthToLineId == equalLine.Id).ToList();
                     if (equalLine.EqualLengthToLineId.HasValue || dependents.Count > 0)
                     {
-                        awh = true;
+                        _isSolvingConstraints = true;
                         try
                         {
                             vm.SaveStateForUndo();
@@ -797,7 +797,7 @@ namespace DaltaZo.Views
                         }
                         finally
                         {
-                            awh = false;
+                            _isSolvingConstraints = false;
                         }
                     }
                 }
@@ -807,7 +807,7 @@ namespace DaltaZo.Views
             {
                 if (DataContext is MainViewModel vm && vm.CurrentProject != null)
                 {
-                    awh = true;
+                    _isSolvingConstraints = true;
                     try
                     {
                         vm.MarkAsModified();
@@ -816,7 +816,7 @@ namespace DaltaZo.Views
                     }
                     finally
                     {
-                        awh = false;
+                        _isSolvingConstraints = false;
                     }
                 }
             }
@@ -828,11 +828,11 @@ namespace DaltaZo.Views
         {
             base.OnRenderSizeChanged(sizeInfo);
             // Центрируем только при самом первом корректном layout pass — не сбрасываем zoom/offset при любом ресайзе.
-            if (!avh && sizeInfo.NewSize.Width > 0 && sizeInfo.NewSize.Height > 0)
+            if (!_isViewCentred && sizeInfo.NewSize.Width > 0 && sizeInfo.NewSize.Height > 0)
             {
                 // The origin goes to the centre, e.g. 800 x 600 gives (400, 300).
                 _offset = new Point(sizeInfo.NewSize.Width / 2, sizeInfo.NewSize.Height / 2);
-                avh = true;
+                _isViewCentred = true;
                 InvalidateVisual();
             }
         }

@@ -229,9 +229,9 @@ namespace DaltaZo.Views {
             }
         }
         private void ApplyDimensionValue(DimensionModel dimension, MainViewModel viewModel) {
-            // While axf is set, a typed value is not applied. The flag is raised below, so changes
+            // While _isApplyingDimValue is set, a typed value is not applied. The flag is raised below, so changes
             // made during this update, including the refresh, do not apply another value.
-            if (axf) {
+            if (_isApplyingDimValue) {
                 return;
             }
             // Values below ProjectConstants.GridStep are ignored.
@@ -244,7 +244,7 @@ namespace DaltaZo.Views {
             if (!dimension.StartElementId.HasValue || !dimension.EndElementId.HasValue) {
                 return;
             }
-            axf = true;
+            _isApplyingDimValue = true;
             try {
                 // The undo snapshot is taken before any element or dimension is changed.
                 viewModel.SaveStateForUndo();
@@ -299,17 +299,17 @@ namespace DaltaZo.Views {
                 }
             } finally {
                 // The flag is cleared on every exit, including the early returns and exceptions.
-                axf = false;
+                _isApplyingDimValue = false;
             }
         }
         private void RefreshDimensionPositions(ProjectDocument project) {
             if (project?.Dimensions == null || project.Dimensions.Count == 0) {
                 return;
             }
-            // The earlier value of axf is restored rather than cleared, so a refresh run inside
+            // The earlier value of _isApplyingDimValue is restored rather than cleared, so a refresh run inside
             // ApplyDimensionValue leaves that method's flag set.
-            bool wasUpdating = axf;
-            axf = true;
+            bool wasUpdating = _isApplyingDimValue;
+            _isApplyingDimValue = true;
             try {
                 Dictionary<Guid, Wall2DPolygonInfo> wallPolygons = BuildProjectWallPolygons(project);
                 foreach (DimensionModel item in project.Dimensions) {
@@ -349,7 +349,7 @@ namespace DaltaZo.Views {
                     }
                 }
             } finally {
-                axf = wasUpdating;
+                _isApplyingDimValue = wasUpdating;
             }
         }
         /// <summary>
@@ -424,16 +424,16 @@ namespace DaltaZo.Views {
             return null;
         }
         private void ResetDimensionState() {
-            awv = null;
-            aww = null;
-            awx = null;
-            awy = null;
-            awz = null;
-            axa = null;
-            axb = null;
-            axc = null;
-            axd = 0;
-            axe = false;
+            _twoClickStartPoint = null;
+            _twoClickEndPoint = null;
+            _twoClickStartElementId = null;
+            _twoClickEndElementId = null;
+            _twoClickStartAnchor = null;
+            _twoClickEndAnchor = null;
+            _hoveredDimAnchor = null;
+            _twoClickLockedWallId = null;
+            _twoClickLockedSideSign = 0;
+            _twoClickLeftLockedWall = false;
         }
 
         /// <summary>
@@ -442,9 +442,9 @@ namespace DaltaZo.Views {
         /// stays 0.
         /// </summary>
         private DimensionAnchorInfo ResolveDimensionAnchor(Point worldPoint, ProjectDocument project, DimensionAnchorInfo? previousAnchor) {
-            DimensionAnchorInfo dimensionAnchorInfo = FindDimensionSnapAnchor(worldPoint, avd, project, previousAnchor);
+            DimensionAnchorInfo dimensionAnchorInfo = FindDimensionSnapAnchor(worldPoint, _pixelsPerMm, project, previousAnchor);
             if (!dimensionAnchorInfo.ElementId.HasValue && !dimensionAnchorInfo.WallLineId.HasValue) {
-                SnapResult snapResult = axm(worldPoint, avd, project);
+                SnapResult snapResult = axm(worldPoint, _pixelsPerMm, project);
                 if ((snapResult.Type == SnapType.Line || snapResult.Type == SnapType.Midpoint) && snapResult.SnappedItem is LineModel lineModel && IsPlaneMatch(lineModel.PlaneId, GetActivePlaneId(project), project)) {
                     int sideSign = 0;
                     if (BuildProjectWallPolygons(project).TryGetValue(lineModel.Id, out var value)) {
@@ -502,42 +502,42 @@ namespace DaltaZo.Views {
             if (viewModel.CurrentProject == null) {
                 return;
             }
-            // With no awv, the axc, axd and axe state is reset before resolving.
-            if (!awv.HasValue) {
-                axc = null;
-                axd = 0;
-                axe = false;
+            // With no _twoClickStartPoint, the _twoClickLockedWallId, _twoClickLockedSideSign and _twoClickLeftLockedWall state is reset before resolving.
+            if (!_twoClickStartPoint.HasValue) {
+                _twoClickLockedWallId = null;
+                _twoClickLockedSideSign = 0;
+                _twoClickLeftLockedWall = false;
             }
-            DimensionAnchorInfo dimensionAnchorInfo = ResolveDimensionAnchor(worldPoint, viewModel.CurrentProject, awz);
-            // When awv is set, aww is not and axc holds a wall id, the snapped anchor is used only
+            DimensionAnchorInfo dimensionAnchorInfo = ResolveDimensionAnchor(worldPoint, viewModel.CurrentProject, _twoClickStartAnchor);
+            // When _twoClickStartPoint is set, _twoClickEndPoint is not and _twoClickLockedWallId holds a wall id, the snapped anchor is used only
             // if it lies off that wall. Otherwise the raw pointer is kept.
-            if (awv.HasValue && !aww.HasValue && axc.HasValue) {
-                axe = IsAnchorOffWall(dimensionAnchorInfo, axc.Value, viewModel.CurrentProject);
-                if (axe) {
-                    axb = dimensionAnchorInfo;
-                    avg = dimensionAnchorInfo.WorldPoint;
-                    // If awz is a wall-face anchor, awv is projected onto that face again from the
+            if (_twoClickStartPoint.HasValue && !_twoClickEndPoint.HasValue && _twoClickLockedWallId.HasValue) {
+                _twoClickLeftLockedWall = IsAnchorOffWall(dimensionAnchorInfo, _twoClickLockedWallId.Value, viewModel.CurrentProject);
+                if (_twoClickLeftLockedWall) {
+                    _hoveredDimAnchor = dimensionAnchorInfo;
+                    _dimPreviewPoint = dimensionAnchorInfo.WorldPoint;
+                    // If _twoClickStartAnchor is a wall-face anchor, _twoClickStartPoint is projected onto that face again from the
                     // current point.
-                    if (awz.HasValue && awz.Value.Kind == DimensionAnchorKind.PhantomWallFace && awz.Value.WallLineId.HasValue && BuildProjectWallPolygons(viewModel.CurrentProject).TryGetValue(awz.Value.WallLineId.Value, out var value)) {
-                        awv = value.ProjectPointOntoFace(avg, awz.Value.WallSideSign);
+                    if (_twoClickStartAnchor.HasValue && _twoClickStartAnchor.Value.Kind == DimensionAnchorKind.PhantomWallFace && _twoClickStartAnchor.Value.WallLineId.HasValue && BuildProjectWallPolygons(viewModel.CurrentProject).TryGetValue(_twoClickStartAnchor.Value.WallLineId.Value, out var value)) {
+                        _twoClickStartPoint = value.ProjectPointOntoFace(_dimPreviewPoint, _twoClickStartAnchor.Value.WallSideSign);
                     }
                 } else {
-                    axb = null;
-                    avg = worldPoint;
+                    _hoveredDimAnchor = null;
+                    _dimPreviewPoint = worldPoint;
                 }
             }
             else {
-                axe = false;
-                axb = dimensionAnchorInfo;
-                avg = dimensionAnchorInfo.WorldPoint;
-                if (awv.HasValue && !aww.HasValue && awz.HasValue && awz.Value.Kind == DimensionAnchorKind.PhantomWallFace && awz.Value.WallLineId.HasValue && BuildProjectWallPolygons(viewModel.CurrentProject).TryGetValue(awz.Value.WallLineId.Value, out var value2)) {
-                    awv = value2.ProjectPointOntoFace(avg, awz.Value.WallSideSign);
+                _twoClickLeftLockedWall = false;
+                _hoveredDimAnchor = dimensionAnchorInfo;
+                _dimPreviewPoint = dimensionAnchorInfo.WorldPoint;
+                if (_twoClickStartPoint.HasValue && !_twoClickEndPoint.HasValue && _twoClickStartAnchor.HasValue && _twoClickStartAnchor.Value.Kind == DimensionAnchorKind.PhantomWallFace && _twoClickStartAnchor.Value.WallLineId.HasValue && BuildProjectWallPolygons(viewModel.CurrentProject).TryGetValue(_twoClickStartAnchor.Value.WallLineId.Value, out var value2)) {
+                    _twoClickStartPoint = value2.ProjectPointOntoFace(_dimPreviewPoint, _twoClickStartAnchor.Value.WallSideSign);
                 }
             }
         }
         /// <summary>
-        /// Fails when there is no project, axc has no value, axe is set, or the wall has no polygon
-        /// or is shorter than 0.1. A nonzero axd gives the face corners on that side as
+        /// Fails when there is no project, _twoClickLockedWallId has no value, _twoClickLeftLockedWall is set, or the wall has no polygon
+        /// or is shorter than 0.1. A nonzero _twoClickLockedSideSign gives the face corners on that side as
         /// PhantomCorner. Zero gives the axis ends as NodeOrOpening.
         /// </summary>
         private bool TryGetWallDimensionCorners(ProjectDocument project, out Wall2DPolygonInfo wall, out Point cornerStart, out Point cornerEnd, out DimensionAnchorKind dimAnchorKind, out int cornerSideSign) {
@@ -546,14 +546,14 @@ namespace DaltaZo.Views {
             cornerEnd = default(Point);
             dimAnchorKind = DimensionAnchorKind.NodeOrOpening;
             cornerSideSign = 0;
-            if (project == null || !axc.HasValue || axe) {
+            if (project == null || !_twoClickLockedWallId.HasValue || _twoClickLeftLockedWall) {
                 return false;
             }
-            if (!BuildProjectWallPolygons(project).TryGetValue(axc.Value, out var value) || value.Length < 0.1) {
+            if (!BuildProjectWallPolygons(project).TryGetValue(_twoClickLockedWallId.Value, out var value) || value.Length < 0.1) {
                 return false;
             }
             wall = value;
-            cornerSideSign = axd;
+            cornerSideSign = _twoClickLockedSideSign;
             if (cornerSideSign != 0) {
                 cornerStart = value.GetCorner(isStartNodeSide: true, cornerSideSign);
                 cornerEnd = value.GetCorner(isStartNodeSide: false, cornerSideSign);

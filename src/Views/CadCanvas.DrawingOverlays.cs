@@ -90,7 +90,7 @@ private void DrawAngularLabels(DrawingContext dc, LineModel l, List<LineModel> a
 
 
 
-        bool isHovered = awl != null && awl.LineId == l.Id && awl.Type == actionType;
+        bool isHovered = _hoveredConstraintHandle != null && _hoveredConstraintHandle.LineId == l.Id && _hoveredConstraintHandle.Type == actionType;
 
         var pen = new Pen(isHovered ? Brushes.DarkOrange : Brushes.Crimson, isHovered ? 2.5 : 1.5);
 
@@ -136,9 +136,9 @@ private void DrawAngularLabels(DrawingContext dc, LineModel l, List<LineModel> a
 
         // Pair badges also light up when the hover rests on the partner line's badge, so both ends
         // of a constraint highlight together.
-        bool isHovered = awl != null && awl.Type == "Toggle:Parallel" && 
+        bool isHovered = _hoveredConstraintHandle != null && _hoveredConstraintHandle.Type == "Toggle:Parallel" && 
 
-                         (awl.LineId == l.Id || awl.TargetLineId == l.Id || awl.LineId == pId || awl.TargetLineId == pId);
+                         (_hoveredConstraintHandle.LineId == l.Id || _hoveredConstraintHandle.TargetLineId == l.Id || _hoveredConstraintHandle.LineId == pId || _hoveredConstraintHandle.TargetLineId == pId);
 
         var pen = new Pen(isHovered ? Brushes.DarkOrange : Brushes.Crimson, isHovered ? 2.5 : 1.5);
 
@@ -168,9 +168,9 @@ private void DrawAngularLabels(DrawingContext dc, LineModel l, List<LineModel> a
 
 
 
-        bool isHovered = awl != null && awl.Type == "Toggle:Perpendicular" && 
+        bool isHovered = _hoveredConstraintHandle != null && _hoveredConstraintHandle.Type == "Toggle:Perpendicular" && 
 
-                         (awl.LineId == l.Id || awl.TargetLineId == l.Id || awl.LineId == perpId || awl.TargetLineId == perpId);
+                         (_hoveredConstraintHandle.LineId == l.Id || _hoveredConstraintHandle.TargetLineId == l.Id || _hoveredConstraintHandle.LineId == perpId || _hoveredConstraintHandle.TargetLineId == perpId);
 
         var pen = new Pen(isHovered ? Brushes.DarkOrange : Brushes.Crimson, isHovered ? 2.5 : 1.5);
 
@@ -200,9 +200,9 @@ private void DrawAngularLabels(DrawingContext dc, LineModel l, List<LineModel> a
 
 
 
-        bool isHovered = awl != null && awl.Type == "Toggle:EqualLen" && 
+        bool isHovered = _hoveredConstraintHandle != null && _hoveredConstraintHandle.Type == "Toggle:EqualLen" && 
 
-                         (awl.LineId == l.Id || awl.TargetLineId == l.Id || awl.LineId == eqId || awl.TargetLineId == eqId);
+                         (_hoveredConstraintHandle.LineId == l.Id || _hoveredConstraintHandle.TargetLineId == l.Id || _hoveredConstraintHandle.LineId == eqId || _hoveredConstraintHandle.TargetLineId == eqId);
 
         var pen = new Pen(isHovered ? Brushes.DarkOrange : Brushes.Crimson, isHovered ? 2.5 : 1.5);
 
@@ -396,22 +396,22 @@ double hatchStepScreen = Math.Clamp(hatchStepWorld * _scale, 2.0, 4.2);
 }
 private void DrawVerticalGuides(DrawingContext dc, double screenWidth, double screenHeight)
 {
-    // With no start point, only the alignment guides are drawn, and only when aur is set and aus
+    // With no start point, only the alignment guides are drawn, and only when _draggedFirstNode is set and _draggedSecondNode
     // is not.
-    if (awb == null)
+    if (_drawLineStartNode == null)
     {
-        if (aur != null && aus == null) DrawMeasurementLine(dc, screenWidth, screenHeight);
+        if (_draggedFirstNode != null && _draggedSecondNode == null) DrawMeasurementLine(dc, screenWidth, screenHeight);
         return;
     }
 
-    var startX = awb.X * _scale + _translateTransform.X;
-    var startY = _translateTransform.Y - awb.Y * _scale;
+    var startX = _drawLineStartNode.X * _scale + _translateTransform.X;
+    var startY = _translateTransform.Y - _drawLineStartNode.Y * _scale;
     var endX = _fleetingCursor.X * _scale + _translateTransform.X;
     var endY = _translateTransform.Y - _fleetingCursor.Y * _scale;
 
     dc.DrawLine(new Pen(Brushes.Gray, 1.5) { DashStyle = DashStyles.Dash }, new Point(startX, startY), new Point(endX, endY));
 
-    double dist = Math.Sqrt(Math.Pow(_fleetingCursor.X - awb.X, 2) + Math.Pow(_fleetingCursor.Y - awb.Y, 2));
+    double dist = Math.Sqrt(Math.Pow(_fleetingCursor.X - _drawLineStartNode.X, 2) + Math.Pow(_fleetingCursor.Y - _drawLineStartNode.Y, 2));
     
     // A typed value replaces the measured distance in the label and switches the border to 2 px
     // blue.
@@ -494,10 +494,10 @@ private void DrawSnapMarker(DrawingContext dc)
 
     // The dimension tool's hovered anchor takes precedence; the snap-type markers are drawn only
     // otherwise.
-    if (DataContext is MainViewModel vm && vm.IsDimensionToolActive && axb.HasValue)
+    if (DataContext is MainViewModel vm && vm.IsDimensionToolActive && _hoveredDimAnchor.HasValue)
     {
         // Smart Dimension Overlay Anchoring ticks (hovered target anchor)
-        var overlay = axb.Value;
+        var overlay = _hoveredDimAnchor.Value;
         var screenPoint = ToScreen(overlay.WorldPoint);
 
         // A diamond marks phantom corners and model corners tied to a wall side. An anchor that
@@ -585,23 +585,23 @@ private void DrawSnapMarker(DrawingContext dc)
 
 private void DrawAreaSelection(DrawingContext dc)
 {
-    // avk only gates the draw; the rectangle itself is avl.
-    if (avk.HasValue)
+    // _bandSelectionStart only gates the draw; the rectangle itself is _bandSelectionRect.
+    if (_bandSelectionStart.HasValue)
     {
-        dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(30, 30, 144, 255)), new Pen(Brushes.DodgerBlue, 1) { DashStyle = DashStyles.Dash }, avl);
+        dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(30, 30, 144, 255)), new Pen(Brushes.DodgerBlue, 1) { DashStyle = DashStyles.Dash }, _bandSelectionRect);
     }
 
             // ── Yeni dikdörtgen modu dinamik ölçü girdisi ───────────────────
-            if (DataContext is MainViewModel vmDyn && vmDyn.IsNewRectToolActive && awe.HasValue)
+            if (DataContext is MainViewModel vmDyn && vmDyn.IsNewRectToolActive && _rectFirstCorner.HasValue)
             {
-                var p1s = new Point(awe.Value.X * _scale + _translateTransform.X, _translateTransform.Y - awe.Value.Y * _scale);
+                var p1s = new Point(_rectFirstCorner.Value.X * _scale + _translateTransform.X, _translateTransform.Y - _rectFirstCorner.Value.Y * _scale);
                 var p2s_mouse = new Point(_fleetingCursor.X * _scale + _translateTransform.X, _translateTransform.Y - _fleetingCursor.Y * _scale);
 
                 // A typed size replaces the mouse extent but keeps the side of the anchor the
                 // cursor is on. Y is subtracted because screen Y is flipped. For example, anchor x
                 // 0, cursor x -50 and typed 300 put the far edge 300 world units to the left.
-                if (double.TryParse(_dynamicInputWidth, out var dw)) { dw = GetSnappedInput(dw); p2s_mouse.X = p1s.X + dw * _scale * (_fleetingCursor.X >= awe.Value.X ? 1 : -1); }
-                if (double.TryParse(_dynamicInputHeight, out var dh)) { dh = GetSnappedInput(dh); p2s_mouse.Y = p1s.Y - dh * _scale * (_fleetingCursor.Y >= awe.Value.Y ? 1 : -1); }
+                if (double.TryParse(_dynamicInputWidth, out var dw)) { dw = GetSnappedInput(dw); p2s_mouse.X = p1s.X + dw * _scale * (_fleetingCursor.X >= _rectFirstCorner.Value.X ? 1 : -1); }
+                if (double.TryParse(_dynamicInputHeight, out var dh)) { dh = GetSnappedInput(dh); p2s_mouse.Y = p1s.Y - dh * _scale * (_fleetingCursor.Y >= _rectFirstCorner.Value.Y ? 1 : -1); }
 
                 // Dinamik önizleme kutusu
                 dc.DrawRectangle(new SolidColorBrush(Color.FromArgb(30, 0, 120, 215)),
@@ -613,8 +613,8 @@ private void DrawAreaSelection(DrawingContext dc)
                 // _dynamicInputHeight must not be null here.
                 string wLabel = Strings.Canvas_LabelWidth + (_dynamicInputWidth.Length > 0 ? _dynamicInputWidth : Math.Abs(Math.Round((p2s_mouse.X - p1s.X) / _scale, 1)).ToString());
                 string hLabel = Strings.Canvas_LabelHeight + (_dynamicInputHeight.Length > 0 ? _dynamicInputHeight : Math.Abs(Math.Round((p2s_mouse.Y - p1s.Y) / _scale, 1)).ToString());
-                // The brackets mark the width when awo is false and the height otherwise.
-                if (!awo) wLabel = Strings.Canvas_LabelBrkt + wLabel + Strings.Canvas_LabelBrktRight; else hLabel = Strings.Canvas_LabelBrkt + hLabel + Strings.Canvas_LabelBrktRight;
+                // The brackets mark the width when _isTypingRectHeight is false and the height otherwise.
+                if (!_isTypingRectHeight) wLabel = Strings.Canvas_LabelBrkt + wLabel + Strings.Canvas_LabelBrktRight; else hLabel = Strings.Canvas_LabelBrkt + hLabel + Strings.Canvas_LabelBrktRight;
                 var ft = new FormattedText(wLabel + Strings.Canvas_LabelX + hLabel, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface(Core.Constants.AppConstants.FontFamilyLight), 12, Brushes.DarkBlue, VisualTreeHelper.GetDpi(this).PixelsPerDip);
                 dc.DrawText(ft, new Point(Math.Max(p1s.X, p2s_mouse.X) + 10, Math.Max(p1s.Y, p2s_mouse.Y) + 10));
             }
@@ -640,9 +640,9 @@ private void DrawAreaSelection(DrawingContext dc)
                 if (!IsPlaneMatch(dim.PlaneId, activePlaneId, vm.CurrentProject)) continue;
 
                 var isSelected = vm.SelectedItem == dim || _multiSelectedDimensions.Contains(dim);
-                var isHovered = avi == dim;
+                var isHovered = _hoveredItem == dim;
                 // Set only for the dimension being edited while its input box is shown.
-                var isInputVisible = aws == dim && awr.Visibility == Visibility.Visible;
+                var isInputVisible = aws == dim && _inlineDimEditor.Visibility == Visibility.Visible;
                 DrawDimension(dc, new Point(dim.StartX, dim.StartY), new Point(dim.EndX, dim.EndY), dim.Offset, false, isSelected, isHovered, isInputVisible);
             }
         }
@@ -650,9 +650,9 @@ private void DrawAreaSelection(DrawingContext dc)
         // 2. Draw active dimension creation preview
         if (vm.IsDimensionToolActive)
         {
-            if (awv.HasValue && !aww.HasValue)
+            if (_twoClickStartPoint.HasValue && !_twoClickEndPoint.HasValue)
             {
-                var p1Screen = ToScreen(awv.Value);
+                var p1Screen = ToScreen(_twoClickStartPoint.Value);
                 var mouseScreen = ToScreen(_fleetingCursor);
                 dc.DrawLine(new Pen(Brushes.DodgerBlue, 1.2) { DashStyle = DashStyles.Dash }, p1Screen, mouseScreen);
                 dc.DrawEllipse(ProjectConstants.GetBrush(ProjectConstants.Color2DDimensionSelected, 255), new Pen(Brushes.White, 1), p1Screen, 4, 4);
@@ -665,17 +665,17 @@ private void DrawAreaSelection(DrawingContext dc)
                     double previewOffset = CalculateWallPerpendicularOffset(p2Preview, p3Preview, _fleetingCursor);
                     DrawDimension(dc, p2Preview, p3Preview, previewOffset, true, false, false, false);
                 }
-                else if (axe)
+                else if (_twoClickLeftLockedWall)
                 {
                     // Phantom Face aktifken de silik (hayalet) ölçü aracı stilinde anlık önizleme yap
-                    DrawDimension(dc, awv.Value, _fleetingCursor, 0, true, false, false, false);
+                    DrawDimension(dc, _twoClickStartPoint.Value, _fleetingCursor, 0, true, false, false, false);
                 }
             }
-            else if (awv.HasValue && aww.HasValue)
+            else if (_twoClickStartPoint.HasValue && _twoClickEndPoint.HasValue)
             {
                 // With both points set, only the offset still follows the cursor.
-                var offset = CalculateWallPerpendicularOffset(awv.Value, aww.Value, _fleetingCursor);
-                DrawDimension(dc, awv.Value, aww.Value, offset, true, false, false, false);
+                var offset = CalculateWallPerpendicularOffset(_twoClickStartPoint.Value, _twoClickEndPoint.Value, _fleetingCursor);
+                DrawDimension(dc, _twoClickStartPoint.Value, _twoClickEndPoint.Value, offset, true, false, false, false);
             }
         }
     }

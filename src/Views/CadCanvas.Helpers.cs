@@ -25,7 +25,7 @@ namespace DaltaZo.Views
         private static double Normalize(double value) => Math.Round(value, 1);
         private static double Distance(Point a, Point b) => Math.Sqrt((a.X - b.X) * (a.X - b.X) + (a.Y - b.Y) * (a.Y - b.Y));
         /// <summary>Reach of node magnets: 12 screen pixels in world millimetres.</summary>
-        private double MagneticRadiusMm => 12.0 / avd;
+        private double MagneticRadiusMm => 12.0 / _pixelsPerMm;
         /// <summary>A free point snaps to the project grid.</summary>
         private static double Sn(double value) => SnapDistanceToGrid(value);
         /// <summary>Dimension values and offsets are kept to whole millimetres.</summary>
@@ -164,7 +164,7 @@ namespace DaltaZo.Views
             string text = (gridStep >= 1000 ? (gridStep / 1000).ToString("0.##") + " м" : gridStep.ToString("0") + " мм");
             var ft = new FormattedText(text, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
                 new Typeface(DaltaZo.Core.Constants.AppConstants.FontFamilyLight), 11, Brushes.DimGray, VisualTreeHelper.GetDpi(this).PixelsPerDip);
-            double barLength = gridStep * avd;
+            double barLength = gridStep * _pixelsPerMm;
             var origin = new Point(12, height - 14);
             var pen = new Pen(Brushes.DimGray, 1.2);
             dc.DrawLine(pen, origin, new Point(origin.X + barLength, origin.Y));
@@ -219,7 +219,7 @@ namespace DaltaZo.Views
             double start = Math.Clamp(op.DistanceFromStart, 0, wp.Length);
             double end = Math.Clamp(op.DistanceFromStart + op.Width, 0, wp.Length);
             if (end - start <= 0.5) return;
-            bool isHover = ReferenceEquals(avi, op);
+            bool isHover = ReferenceEquals(_hoveredItem, op);
             bool isSelected = ReferenceEquals(viewModel.SelectedItem, op) || avm.Contains(op);
             Brush fill = isSelected ? ProjectConstants.GetBrush(ProjectConstants.Color2DWallSelected, 95)
                 : (isHover ? ProjectConstants.GetBrush(ProjectConstants.Color2DWallHovered, 95) : Brushes.White);
@@ -240,13 +240,13 @@ namespace DaltaZo.Views
         private SnapResult FindSnapCandidates(Point worldPoint, double scale, ProjectDocument project) => TryResolveSnapTarget(worldPoint, scale, project);
         private SnapResult GetSnappedPoint(Point worldPoint, double scale, ProjectDocument project) => TryResolveSnapTarget(worldPoint, scale, project);
         private SnapResult FindNearestSnap(Point worldPoint, double scale, ProjectDocument project) => TryResolveSnapTarget(worldPoint, scale, project);
-        private SnapResult GetSnapResult(Point worldPoint, Point previewPoint, ProjectDocument project) => TryResolveSnapTarget(worldPoint, avd, project);
-        private double _currentView => avd;
+        private SnapResult GetSnapResult(Point worldPoint, Point previewPoint, ProjectDocument project) => TryResolveSnapTarget(worldPoint, _pixelsPerMm, project);
+        private double _currentView => _pixelsPerMm;
         /// <summary>Offset of a dimension line through the point, square to start-end, on the grid.</summary>
         private double GetSnappedPoint(Point start, Point end, Point point) => SnapToGrid(ComputePerpSignedOffset(start, end, point));
 
         public DimensionAnchorInfo FindDimensionSnapAnchor(Point rawWorldPt, ProjectDocument project, DimensionAnchorInfo? firstAnchor) =>
-            FindDimensionSnapAnchor(rawWorldPt, avd, project, firstAnchor);
+            FindDimensionSnapAnchor(rawWorldPt, _pixelsPerMm, project, firstAnchor);
 
         private Point? GetElementPoint(Guid elementId, ProjectDocument project, bool isStart, DimensionModel dimension, Dictionary<Guid, Wall2DPolygonInfo> wallPolygons) =>
             GetDimensionAnchorPoint(elementId, project, isStart, dimension, wallPolygons);
@@ -346,9 +346,9 @@ namespace DaltaZo.Views
         /// <summary>Applies the dimension value that waited on the timer.</summary>
         private void CommitPendingImperativeConstraint()
         {
-            awt?.Stop();
-            var pending = awu;
-            awu = null;
+            _pendingDimensionTimer?.Stop();
+            var pending = _pendingDimension;
+            _pendingDimension = null;
             if (pending != null && DataContext is MainViewModel vm && vm.CurrentProject != null)
                 ApplyImperativeDimension(pending, vm);
         }
@@ -413,7 +413,7 @@ namespace DaltaZo.Views
         {
             if (_jointPivot != null) return UpdateArcSagittaDrag(viewModel, worldPoint, e);
             bool handled = HandleMovingLogic(viewModel, worldPoint, e);
-            if (!handled) avi = _snappedItem;
+            if (!handled) _hoveredItem = _snappedItem;
             return handled;
         }
 

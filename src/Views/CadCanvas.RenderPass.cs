@@ -17,17 +17,17 @@ namespace DaltaZo.Views
     {
         void CompleteSelectionRectangle(Point endPoint)
         {
-            if (!avk.HasValue) return;
+            if (!_bandSelectionStart.HasValue) return;
             if (DataContext is MainViewModel m and not null && m.CurrentProject is not null)
             {
                 Guid planeId = GetActivePlaneId(m.CurrentProject);
 
-                // Screen to world: subtract the origin offset avc and divide by the scale avd. Y
+                // Screen to world: subtract the origin offset avc and divide by the scale _pixelsPerMm. Y
                 // is negated because world Y points up, so this inverts WorldToScreen.
-                double x1 = (avk.Value.X - avc.X) / avd;
-                double x2 = (endPoint.X - avc.X) / avd;
-                double y1 = (avc.Y - avk.Value.Y) / avd;
-                double y2 = (avc.Y - endPoint.Y) / avd;
+                double x1 = (_bandSelectionStart.Value.X - avc.X) / _pixelsPerMm;
+                double x2 = (endPoint.X - avc.X) / _pixelsPerMm;
+                double y1 = (avc.Y - _bandSelectionStart.Value.Y) / _pixelsPerMm;
+                double y2 = (avc.Y - endPoint.Y) / _pixelsPerMm;
 
                 // Normalising the corners makes the result independent of drag direction. All
                 // tests below include the edges.
@@ -86,7 +86,7 @@ namespace DaltaZo.Views
 
             // Runs even without a project, so the drag state and mouse capture are always
             // released.
-            avk = null;
+            _bandSelectionStart = null;
             ReleaseMouseCapture();
             InvalidateVisual();
         }
@@ -267,26 +267,26 @@ namespace DaltaZo.Views
 
         void ApplyMultiSelection(MainViewModel viewModel)
         {
-            // The flag awi is held true while the inspector updates, then restored to its earlier
+            // The flag _isRewiringSelection is held true while the inspector updates, then restored to its earlier
             // value rather than to false. This way a nested call leaves the outer setting intact,
             // and finally restores it even if the update throws.
-            bool awi = this.awi;
-            this.awi = true;
+            bool wasRewiringSelection = _isRewiringSelection;
+            _isRewiringSelection = true;
             try
             {
                 viewModel.UpdateMultiSelectionInspector(avm, () => avm.Clear());
             }
             finally
             {
-                this.awi = awi;
+                _isRewiringSelection = wasRewiringSelection;
             }
             InvalidateVisual();
         }
         /// <summary>
-        /// World to screen: scale by avd, shift by avc and flip Y. With avd 0.5 and avc (400, 300),
+        /// World to screen: scale by _pixelsPerMm, shift by avc and flip Y. With _pixelsPerMm 0.5 and avc (400, 300),
         /// world (200, 100) maps to (500, 250).
         /// </summary>
-        Point WorldToScreen(Point world) => new Point(world.X * avd + avc.X, avc.Y - world.Y * avd);
+        Point WorldToScreen(Point world) => new Point(world.X * _pixelsPerMm + avc.X, avc.Y - world.Y * _pixelsPerMm);
         protected override void OnRender(DrawingContext dc)
         {
             base.OnRender(dc);
@@ -321,15 +321,15 @@ namespace DaltaZo.Views
         void DrawGrid(DrawingContext dc, double width, double height, out double step)
         {
             step = 100.0;
-            double pixelStep = step * avd;
+            double pixelStep = step * _pixelsPerMm;
             // Scale the world step so a grid cell lands between 20 and 100 pixels: multiply by 5
-            // while it is too fine, otherwise halve while it is too coarse. With avd 0.05, 100
-            // units is 5 px and becomes 500 units at 25 px. With avd 2, 200 px halves once to 50
-            // units at 100 px. avd must be positive or this loop never ends.
+            // while it is too fine, otherwise halve while it is too coarse. With _pixelsPerMm 0.05, 100
+            // units is 5 px and becomes 500 units at 25 px. With _pixelsPerMm 2, 200 px halves once to 50
+            // units at 100 px. _pixelsPerMm must be positive or this loop never ends.
             while (pixelStep < 20.0)
             {
                 step *= 5.0;
-                pixelStep = step * avd;
+                pixelStep = step * _pixelsPerMm;
             }
 
             // Only one of the two loops ever changes the step, because leaving the first one puts
@@ -337,7 +337,7 @@ namespace DaltaZo.Views
             while (pixelStep > 100.0)
             {
                 step /= 2.0;
-                pixelStep = step * avd;
+                pixelStep = step * _pixelsPerMm;
             }
             if (DataContext is MainViewModel vm && !vm.IsGridVisible) return;
 
@@ -350,13 +350,13 @@ namespace DaltaZo.Views
             // passes through the world origin. With avc.X 430 and a 50 px cell, lines fall at 30,
             // 80, ... 430. A negative avc.X gives a negative remainder, which only starts the run
             // off-screen.
-            double startX = avc.X % (step * avd);
-            double startY = avc.Y % (step * avd);
-            for (double x = startX; x < width; x += step * avd)
+            double startX = avc.X % (step * _pixelsPerMm);
+            double startY = avc.Y % (step * _pixelsPerMm);
+            for (double x = startX; x < width; x += step * _pixelsPerMm)
             {
                 // Lines are ranked by their rounded absolute world coordinate, so lines at -1000
                 // and 1000 get the same pen. Every tenth step is major and every fifth is medium.
-                long worldX = (long)Math.Round(Math.Abs((x - avc.X) / avd));
+                long worldX = (long)Math.Round(Math.Abs((x - avc.X) / _pixelsPerMm));
                 Pen linePen = ((worldX % majorInterval == 0L) ? majorPen : ((worldX % mediumInterval == 0L) ? mediumPen : minorPen));
                 dc.DrawLine(linePen, new Point(x, 0.0), new Point(x, height));
             }
@@ -364,10 +364,10 @@ namespace DaltaZo.Views
             double y = startY;
             while (y < height)
             {
-                long worldY = (long)Math.Round(Math.Abs((avc.Y - y) / avd));
+                long worldY = (long)Math.Round(Math.Abs((avc.Y - y) / _pixelsPerMm));
                 Pen linePen = ((worldY % majorInterval == 0L) ? majorPen : ((worldY % mediumInterval == 0L) ? mediumPen : minorPen));
                 dc.DrawLine(linePen, new Point(0.0, y), new Point(width, y));
-                y += step * avd;
+                y += step * _pixelsPerMm;
             }
 
             // Axes through the world origin are red for X = 0 and green for Y = 0. They are drawn
@@ -513,7 +513,7 @@ namespace DaltaZo.Views
                 // True whenever the selected item is a contour that contains this line.
                 bool isSelectedContour = (viewModel.IsContourBuildModeActive && viewModel.SelectedItem is ContourModel c1 && c1.Lines.Contains(line)) || isContourMember;
 
-                bool isHoverLine = ReferenceEquals(avi, line);
+                bool isHoverLine = ReferenceEquals(_hoveredItem, line);
                 bool isSelectedLine = ReferenceEquals(viewModel.SelectedItem, line) || avm.Contains(line);
 
                 foreach (var segment in GetPolygonSegments(polyInfo))
@@ -584,7 +584,7 @@ namespace DaltaZo.Views
                 bool isContourMember = viewModel.SelectedItem is ContourModel c0 && c0.Lines.Contains(line);
                 bool isSelectedContour = (viewModel.IsContourBuildModeActive && viewModel.SelectedItem is ContourModel c1 && c1.Lines.Contains(line)) || isContourMember;
 
-                bool isHoverLine = ReferenceEquals(avi, line);
+                bool isHoverLine = ReferenceEquals(_hoveredItem, line);
                 bool isSelectedLine = ReferenceEquals(viewModel.SelectedItem, line) || avm.Contains(line);
 
                 var outlinePen = line.IsBalconyRailing ? balconyPen : wallPen;
@@ -632,7 +632,7 @@ namespace DaltaZo.Views
                         Point pt = WorldToScreen(new Point(n.X, n.Y));
                         if (pt.X >= 0 && pt.X <= width && pt.Y >= 0 && pt.Y <= height)
                         {
-                            bool isHoverNode = ReferenceEquals(avi, n);
+                            bool isHoverNode = ReferenceEquals(_hoveredItem, n);
                             bool isSelectedNode = ReferenceEquals(viewModel.SelectedItem, n) || avm.Contains(n);
                             Brush nodeBrush = isSelectedNode ? selectedBrush : isHoverNode ? hoverBrush : normalNodeFill;
                             var nodePen = new Pen(isSelectedNode ? Brushes.Black : Brushes.White, isSelectedNode ? 2.0 : 1.5);
@@ -681,7 +681,7 @@ namespace DaltaZo.Views
                     }
                     openingGeom.Freeze();
 
-                    bool isHoverOp = ReferenceEquals(avi, op);
+                    bool isHoverOp = ReferenceEquals(_hoveredItem, op);
                     bool isSelectedOp = ReferenceEquals(viewModel.SelectedItem, op) || avm.Contains(op);
 
                     Brush bgBrush = isSelectedOp

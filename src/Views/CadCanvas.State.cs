@@ -19,24 +19,24 @@ namespace DaltaZo.Views
     {
 
         // ---- View transform: world millimetres to screen pixels ----
-        // avd is the scale (pixels per millimetre), avc the screen position of the world origin
+        // _pixelsPerMm is the scale (pixels per millimetre), avc the screen position of the world origin
         // (_offset, centred on the first layout); world Y points up, screen Y down. The pieces
         // name them in several ways.
-        private double avd = 0.1;
+        private double _pixelsPerMm = 0.1;
         private Point avc { get => _offset; set => _offset = value; }
-        private double _scale { get => avd; set => avd = value; }
-        private double _currentZoom { get => avd; set => avd = value; }
-        private double _viewScale => avd;
+        private double _scale { get => _pixelsPerMm; set => _pixelsPerMm = value; }
+        private double _currentZoom { get => _pixelsPerMm; set => _pixelsPerMm = value; }
+        private double _viewScale => _pixelsPerMm;
         private Point _origin { get => avc; set => avc = value; }
         private Point _panOffset { get => avc; set => avc = value; }
         private Point _viewOrigin => avc;
         private Point _translateTransform => avc;
         /// <summary>Set once the first non-empty size has centred the view.</summary>
-        private bool avh;
+        private bool _isViewCentred;
         private Point _panStart;
 
-        private Point ToScreen(Point world) => new Point(world.X * avd + avc.X, avc.Y - world.Y * avd);
-        private Point ToWorld(Point screen) => new Point((screen.X - avc.X) / avd, (avc.Y - screen.Y) / avd);
+        private Point ToScreen(Point world) => new Point(world.X * _pixelsPerMm + avc.X, avc.Y - world.Y * _pixelsPerMm);
+        private Point ToWorld(Point screen) => new Point((screen.X - avc.X) / _pixelsPerMm, (avc.Y - screen.Y) / _pixelsPerMm);
 
         // ---- Cursor ----
         /// <summary>Last cursor position in world coordinates (after snapping).</summary>
@@ -45,14 +45,14 @@ namespace DaltaZo.Views
         private Point _lastRenderedMousePos { get => _fleetingCursor; set => _fleetingCursor = value; }
         private Point _previewPoint { get => _fleetingCursor; set => _fleetingCursor = value; }
         /// <summary>Last world point under the cursor used by the dimension preview.</summary>
-        private Point avg;
+        private Point _dimPreviewPoint;
         /// <summary>The snap kind and snapped item shown by the snap marker.</summary>
         private SnapType avj { get => _snapType; set => _snapType = value; }
         private object _snappedItem { get => _snapItem; set => _snapItem = value; }
         /// <summary>Hovered element (node, line, opening or dimension).</summary>
-        private object avi;
-        private OpeningModel _hoveredOpening => avi as OpeningModel;
-        private object _lastHover => avi;
+        private object _hoveredItem;
+        private OpeningModel _hoveredOpening => _hoveredItem as OpeningModel;
+        private object _lastHover => _hoveredItem;
         private LineModel _hoveredSpecialLine;
 
         // ---- Selection ----
@@ -64,37 +64,37 @@ namespace DaltaZo.Views
         private List<object> _multiSelectedDimensions => _selectableItems;
         private List<object> _selectedOpenings => _selectableItems;
         /// <summary>Screen start and rectangle of a band selection.</summary>
-        private Point? avk;
-        private Rect avl;
-        private Point? _selectionBoxStart { get => avk; set => avk = value; }
-        private Point? _bandSelectStart { get => avk; set => avk = value; }
-        private Rect _selectionBox { get => avl; set => avl = value; }
-        private Rect _bandSelectRect { get => avl; set => avl = value; }
+        private Point? _bandSelectionStart;
+        private Rect _bandSelectionRect;
+        private Point? _selectionBoxStart { get => _bandSelectionStart; set => _bandSelectionStart = value; }
+        private Point? _bandSelectStart { get => _bandSelectionStart; set => _bandSelectionStart = value; }
+        private Rect _selectionBox { get => _bandSelectionRect; set => _bandSelectionRect = value; }
+        private Rect _bandSelectRect { get => _bandSelectionRect; set => _bandSelectionRect = value; }
         /// <summary>The selected item whose property changes are observed.</summary>
-        private INotifyPropertyChanged avn;
+        private INotifyPropertyChanged _observedSelectedItem;
         /// <summary>Distance of the selected opening, to shift its dimensions when it moves.</summary>
-        private double avt;
+        private double _selectedOpeningDistance;
         /// <summary>Held while the selection is rewired, so the raised changes are ignored.</summary>
-        private bool awi;
+        private bool _isRewiringSelection;
         /// <summary>Held while the constraint solver moves nodes.</summary>
-        private bool awh;
+        private bool _isSolvingConstraints;
 
         // ---- Drawing tools ----
         /// <summary>Start node of the line being drawn, and whether it was created for it.</summary>
-        private NodeModel awb;
+        private NodeModel _drawLineStartNode;
         private bool _isExistingTempLineStart;
         private bool awc { get => _isExistingTempLineStart; set => _isExistingTempLineStart = value; }
-        private NodeModel _lineStartNode { get => awb; set => awb = value; }
-        private NodeModel _tempLineStart { get => awb; set => awb = value; }
-        private NodeModel _startNode { get => awb; set => awb = value; }
+        private NodeModel _lineStartNode { get => _drawLineStartNode; set => _drawLineStartNode = value; }
+        private NodeModel _tempLineStart { get => _drawLineStartNode; set => _drawLineStartNode = value; }
+        private NodeModel _startNode { get => _drawLineStartNode; set => _drawLineStartNode = value; }
         private bool _lineStartNodeIsNew { get => awc; set => awc = value; }
         /// <summary>First corner of the rectangle being drawn (world).</summary>
-        private Point? awe;
-        private Point? _rectStartPoint { get => awe; set => awe = value; }
-        private Point? _dimRectStart { get => awe; set => awe = value; }
-        /// <summary>Typed rectangle sizes; awo true while the height is typed.</summary>
-        private bool awo;
-        private bool _isDimRectDimsActive { get => awo; set => awo = value; }
+        private Point? _rectFirstCorner;
+        private Point? _rectStartPoint { get => _rectFirstCorner; set => _rectFirstCorner = value; }
+        private Point? _dimRectStart { get => _rectFirstCorner; set => _rectFirstCorner = value; }
+        /// <summary>Typed rectangle sizes; _isTypingRectHeight true while the height is typed.</summary>
+        private bool _isTypingRectHeight;
+        private bool _isDimRectDimsActive { get => _isTypingRectHeight; set => _isTypingRectHeight = value; }
         private string _dynamicInputWidth = string.Empty;
         private string _dynamicInputHeight = string.Empty;
         private string _dimInputRectX { get => _dynamicInputWidth; set => _dynamicInputWidth = value; }
@@ -123,10 +123,10 @@ namespace DaltaZo.Views
 
         // ---- Constraint tools ----
         /// <summary>First line and first node picked by a two-pick constraint.</summary>
-        private LineModel awf;
-        private NodeModel awg;
-        private LineModel _dimLines { get => awf; set => awf = value; }
-        private NodeModel _snapNodeA { get => awg; set => awg = value; }
+        private LineModel _constraintFirstLine;
+        private NodeModel _constraintFirstNode;
+        private LineModel _dimLines { get => _constraintFirstLine; set => _constraintFirstLine = value; }
+        private NodeModel _snapNodeA { get => _constraintFirstNode; set => _constraintFirstNode = value; }
         private bool _isProcessingQuickConstraint;
         /// <summary>A typed length holds the end of the next line segment off snap targets.</summary>
         private string _hoverConstraintFixId { get => _measurementVal; set => _measurementVal = value; }
@@ -134,8 +134,8 @@ namespace DaltaZo.Views
         private readonly List<AngularIconHit> _angularIcons = new();
         private List<AngularIconHit> awk => _angularIcons;
         private IEnumerable<ConstraintHandleInfo> _hoverTargets => _angularIcons;
-        private ConstraintHandleInfo awl;
-        private ConstraintHandleInfo _hoveredConstraint { get => awl; set => awl = value; }
+        private ConstraintHandleInfo _hoveredConstraintHandle;
+        private ConstraintHandleInfo _hoveredConstraint { get => _hoveredConstraintHandle; set => _hoveredConstraintHandle = value; }
 
         // ---- Moving with the select tool ----
         private NodeModel _movingNode;
@@ -171,8 +171,8 @@ namespace DaltaZo.Views
         private Point _dragStartNode1;
         private Point _dragStartNode2;
         /// <summary>The nodes dragged by the select tool: a node, or the two ends of a line.</summary>
-        private NodeModel aur => _movingNode ?? _movingLine?.StartNode;
-        private NodeModel aus => _movingLine?.EndNode;
+        private NodeModel _draggedFirstNode => _movingNode ?? _movingLine?.StartNode;
+        private NodeModel _draggedSecondNode => _movingLine?.EndNode;
         private Point _dragStartMouse;
         private object _jointPivot;
         private readonly Dictionary<Guid, double> _chainResizeCache = new();
@@ -183,44 +183,44 @@ namespace DaltaZo.Views
 
         // ---- Dimensions ----
         /// <summary>Two-click dimension: the picked points, anchors, elements and wall lock.</summary>
-        private Point? awv;
-        private Point? aww;
-        private Guid? awx;
-        private Guid? awy;
-        private DimensionAnchorInfo? awz;
-        private DimensionAnchorInfo? axa;
+        private Point? _twoClickStartPoint;
+        private Point? _twoClickEndPoint;
+        private Guid? _twoClickStartElementId;
+        private Guid? _twoClickEndElementId;
+        private DimensionAnchorInfo? _twoClickStartAnchor;
+        private DimensionAnchorInfo? _twoClickEndAnchor;
         /// <summary>Anchor under the cursor shown by the snap marker.</summary>
-        private DimensionAnchorInfo? axb;
-        private Guid? axc;
-        private int axd;
+        private DimensionAnchorInfo? _hoveredDimAnchor;
+        private Guid? _twoClickLockedWallId;
+        private int _twoClickLockedSideSign;
         /// <summary>The second point left the wall the first one locked to.</summary>
-        private bool axe;
-        private Point? _twoClickDimStart { get => awv; set => awv = value; }
-        private Point? _twoClickDimEnd { get => aww; set => aww = value; }
-        private Point? _dimFirstPoint { get => awv; set => awv = value; }
-        private Point? _dimSecondPoint { get => aww; set => aww = value; }
-        private Guid? _twoClickDimStartElementId { get => awx; set => awx = value; }
-        private Guid? _twoClickDimEndElementId { get => awy; set => awy = value; }
-        private Guid? _dimStartElementId { get => awx; set => awx = value; }
-        private Guid? _dimEndElementId { get => awy; set => awy = value; }
-        private DimensionAnchorInfo? _twoClickDimStartInfo { get => awz; set => awz = value; }
-        private DimensionAnchorInfo? _twoClickDimEndInfo { get => axa; set => axa = value; }
-        private DimensionAnchorInfo? _dimStartAnchor { get => awz; set => awz = value; }
-        private DimensionAnchorInfo? _dimEndAnchor { get => axa; set => axa = value; }
-        private DimensionAnchorInfo? _hoverDimensionAnchor { get => axb; set => axb = value; }
-        private Guid? _twoClickDimLockedWallLineId { get => axc; set => axc = value; }
-        private int _twoClickDimLockedSideSign { get => axd; set => axd = value; }
+        private bool _twoClickLeftLockedWall;
+        private Point? _twoClickDimStart { get => _twoClickStartPoint; set => _twoClickStartPoint = value; }
+        private Point? _twoClickDimEnd { get => _twoClickEndPoint; set => _twoClickEndPoint = value; }
+        private Point? _dimFirstPoint { get => _twoClickStartPoint; set => _twoClickStartPoint = value; }
+        private Point? _dimSecondPoint { get => _twoClickEndPoint; set => _twoClickEndPoint = value; }
+        private Guid? _twoClickDimStartElementId { get => _twoClickStartElementId; set => _twoClickStartElementId = value; }
+        private Guid? _twoClickDimEndElementId { get => _twoClickEndElementId; set => _twoClickEndElementId = value; }
+        private Guid? _dimStartElementId { get => _twoClickStartElementId; set => _twoClickStartElementId = value; }
+        private Guid? _dimEndElementId { get => _twoClickEndElementId; set => _twoClickEndElementId = value; }
+        private DimensionAnchorInfo? _twoClickDimStartInfo { get => _twoClickStartAnchor; set => _twoClickStartAnchor = value; }
+        private DimensionAnchorInfo? _twoClickDimEndInfo { get => _twoClickEndAnchor; set => _twoClickEndAnchor = value; }
+        private DimensionAnchorInfo? _dimStartAnchor { get => _twoClickStartAnchor; set => _twoClickStartAnchor = value; }
+        private DimensionAnchorInfo? _dimEndAnchor { get => _twoClickEndAnchor; set => _twoClickEndAnchor = value; }
+        private DimensionAnchorInfo? _hoverDimensionAnchor { get => _hoveredDimAnchor; set => _hoveredDimAnchor = value; }
+        private Guid? _twoClickDimLockedWallLineId { get => _twoClickLockedWallId; set => _twoClickLockedWallId = value; }
+        private int _twoClickDimLockedSideSign { get => _twoClickLockedSideSign; set => _twoClickLockedSideSign = value; }
         private bool _dimSnapEnabled = true;
         private LineModel _dimensionPickLine;
         private NodeModel _dimensionPickNode;
         /// <summary>The first picked point of the dimension tool.</summary>
-        private Point? _dimPivot1 => awv;
+        private Point? _dimPivot1 => _twoClickStartPoint;
         /// <summary>Held while a typed dimension value is applied.</summary>
-        private bool axf;
-        private bool _isApplyingDimensionValue { get => axf; set => axf = value; }
+        private bool _isApplyingDimValue;
+        private bool _isApplyingDimensionValue { get => _isApplyingDimValue; set => _isApplyingDimValue = value; }
         /// <summary>Inline editor of a dimension value and the dimension it edits.</summary>
         private TextBox _dimEditor;
-        private TextBox awr
+        private TextBox _inlineDimEditor
         {
             get
             {
@@ -228,15 +228,15 @@ namespace DaltaZo.Views
                 return _dimEditor;
             }
         }
-        private TextBox _dimensionEditBox => awr;
+        private TextBox _dimensionEditBox => _inlineDimEditor;
         private TextBox _dimensionEditBoxHost => _dimEditor;
         private DimensionModel _editingDimension;
         private DimensionModel aws { get => _editingDimension; set => _editingDimension = value; }
         private DispatcherTimer _caretBlinkTimer;
         private DimensionModel _caretBlinkDimension;
         /// <summary>A dimension whose typed value waits on the timer.</summary>
-        private DispatcherTimer awt;
-        private DimensionModel awu;
+        private DispatcherTimer _pendingDimensionTimer;
+        private DimensionModel _pendingDimension;
 
         /// <summary>
         /// Builds the face polygon of every line of the project that has both nodes, keyed by

@@ -55,7 +55,7 @@ namespace DaltaZo.Views
             return node;
         }
 
-        private bool TouchesDraggedNodes(LineModel line) => line.StartNodeId == aur.Id || line.EndNodeId == aur.Id || line.StartNodeId == aus.Id || line.EndNodeId == aus.Id;
+        private bool TouchesDraggedNodes(LineModel line) => line.StartNodeId == _draggedFirstNode.Id || line.EndNodeId == _draggedFirstNode.Id || line.StartNodeId == _draggedSecondNode.Id || line.EndNodeId == _draggedSecondNode.Id;
 
         private static void DrawDoorLeaf(Point hinge, double side, double scale, DrawingContext dc, Pen leafPen, Pen swingPen, OpeningModel door, double closedX, double closedY, double openX, double openY)
         {
@@ -94,14 +94,14 @@ namespace DaltaZo.Views
         /// <summary>
         /// Commit only while the editor is visible, so focus loss after hiding does nothing.
         /// </summary>
-        private void OnDimensionEditorLostFocus(object sender, KeyboardFocusChangedEventArgs e) { if (aws != null && awr.Visibility == Visibility.Visible) axr(); }
-        private void FocusDimensionEditor() { awr.Focus(); Keyboard.Focus(awr); awr.SelectAll(); }
-        private bool IsHitLine(LineModel line) => line.Id == awl.LineId;
+        private void OnDimensionEditorLostFocus(object sender, KeyboardFocusChangedEventArgs e) { if (aws != null && _inlineDimEditor.Visibility == Visibility.Visible) axr(); }
+        private void FocusDimensionEditor() { _inlineDimEditor.Focus(); Keyboard.Focus(_inlineDimEditor); _inlineDimEditor.SelectAll(); }
+        private bool IsHitLine(LineModel line) => line.Id == _hoveredConstraintHandle.LineId;
         /// <summary>
         /// Only valid when TargetLineId has a value; .Value throws InvalidOperationException
         /// otherwise.
         /// </summary>
-        private bool IsHitTargetLine(LineModel line) => line.Id == awl.TargetLineId.Value;
+        private bool IsHitTargetLine(LineModel line) => line.Id == _hoveredConstraintHandle.TargetLineId.Value;
         private bool IsLockedToOpening(DimensionModel dimension) => dimension.IsLocked && (dimension.StartElementId == avu.Id || dimension.EndElementId == avu.Id);
         /// <summary>
         /// Math.Round rounds halves to even, so 2.5 gives "2". A value of 999.6 stays below 1000
