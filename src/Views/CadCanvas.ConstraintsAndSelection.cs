@@ -540,7 +540,7 @@ namespace DaltaZo.Views
                 // Сбрасываем временные режимы рисования прошлого инструмента
                 if (_drawLineStartNode != null || _rectFirstCorner.HasValue) ReleaseMouseCapture();
                 _drawLineStartNode = null;
-                awc = false;
+                _isExistingTempLineStart = false;
                 _rectFirstCorner = null;
                 ResetArcInput();
                 _hoveredItem = null;
@@ -562,7 +562,7 @@ namespace DaltaZo.Views
                         _isRewiringSelection = true;
                         try
                         {
-                            if (aws != null && vm.SelectedItem != aws)
+                            if (_editingDimension != null && vm.SelectedItem != _editingDimension)
                             {
                                 ClearServiceLineSelection();
                             }
@@ -627,7 +627,7 @@ namespace DaltaZo.Views
             {
                 if (DataContext is MainViewModel vm && vm.CurrentProject != null)
                 {
-                    if (avu == null && avo == null && avs == null && aux == null)
+                    if (_movingOpening == null && _movingNode == null && _movingLine == null && _movingDimension == null)
                     {
                         if (e?.PropertyName == "")
                         {
@@ -645,7 +645,7 @@ namespace DaltaZo.Views
                     }
                     else
                     {
-                        // While any of avu, avo, avs or aux is set the opening is not shifted
+                        // While any of _movingOpening, _movingNode, _movingLine or _movingDimension is set the opening is not shifted
                         // here; only the baseline follows.
                         _selectedOpeningDistance = opening.DistanceFromStart;
                     }

@@ -553,20 +553,20 @@ private void DrawSnapMarker(DrawingContext dc)
     else
     {
         // Legacy core fleeting cursor snap markers
-        if (avj != SnapType.None)
+        if (_snapType != SnapType.None)
         {
 
             // The marker sits at the cursor position, converted to screen coordinates with Y
             // flipped.
             var pSnap = new Point(_fleetingCursor.X * _scale + _translateTransform.X, _translateTransform.Y - _fleetingCursor.Y * _scale);
-            if (avj == SnapType.Midpoint)
+            if (_snapType == SnapType.Midpoint)
             {
                 // Draw triangle
                 dc.DrawLine(pen, new Point(pSnap.X - 6, pSnap.Y + 5), new Point(pSnap.X + 6, pSnap.Y + 5));
                 dc.DrawLine(pen, new Point(pSnap.X + 6, pSnap.Y + 5), new Point(pSnap.X, pSnap.Y - 7));
                 dc.DrawLine(pen, new Point(pSnap.X, pSnap.Y - 7), new Point(pSnap.X - 6, pSnap.Y + 5));
             }
-            else if (avj == SnapType.Line)
+            else if (_snapType == SnapType.Line)
             {
                 // Draw hourglass
                 dc.DrawLine(pen, new Point(pSnap.X - 5, pSnap.Y - 5), new Point(pSnap.X + 5, pSnap.Y - 5));
@@ -574,7 +574,7 @@ private void DrawSnapMarker(DrawingContext dc)
                 dc.DrawLine(pen, new Point(pSnap.X - 5, pSnap.Y + 5), new Point(pSnap.X + 5, pSnap.Y + 5));
                 dc.DrawLine(pen, new Point(pSnap.X + 5, pSnap.Y + 5), new Point(pSnap.X - 5, pSnap.Y - 5));
             }
-            else if (avj == SnapType.Node)
+            else if (_snapType == SnapType.Node)
             {
                 // Draw square
                 dc.DrawRectangle(null, pen, new Rect(pSnap.X - 5, pSnap.Y - 5, 10, 10));
@@ -642,7 +642,7 @@ private void DrawAreaSelection(DrawingContext dc)
                 var isSelected = vm.SelectedItem == dim || _multiSelectedDimensions.Contains(dim);
                 var isHovered = _hoveredItem == dim;
                 // Set only for the dimension being edited while its input box is shown.
-                var isInputVisible = aws == dim && _inlineDimEditor.Visibility == Visibility.Visible;
+                var isInputVisible = _editingDimension == dim && _inlineDimEditor.Visibility == Visibility.Visible;
                 DrawDimension(dc, new Point(dim.StartX, dim.StartY), new Point(dim.EndX, dim.EndY), dim.Offset, false, isSelected, isHovered, isInputVisible);
             }
         }

@@ -220,7 +220,7 @@ namespace DaltaZo.Views
             double end = Math.Clamp(op.DistanceFromStart + op.Width, 0, wp.Length);
             if (end - start <= 0.5) return;
             bool isHover = ReferenceEquals(_hoveredItem, op);
-            bool isSelected = ReferenceEquals(viewModel.SelectedItem, op) || avm.Contains(op);
+            bool isSelected = ReferenceEquals(viewModel.SelectedItem, op) || _selectableItems.Contains(op);
             Brush fill = isSelected ? ProjectConstants.GetBrush(ProjectConstants.Color2DWallSelected, 95)
                 : (isHover ? ProjectConstants.GetBrush(ProjectConstants.Color2DWallHovered, 95) : Brushes.White);
             dc.DrawGeometry(fill, null, BuildArcSegmentGeometry(wp, start, end));

@@ -22,12 +22,12 @@ namespace DaltaZo.Views
             {
                 Guid planeId = GetActivePlaneId(m.CurrentProject);
 
-                // Screen to world: subtract the origin offset avc and divide by the scale _pixelsPerMm. Y
+                // Screen to world: subtract the origin offset _offset and divide by the scale _pixelsPerMm. Y
                 // is negated because world Y points up, so this inverts WorldToScreen.
-                double x1 = (_bandSelectionStart.Value.X - avc.X) / _pixelsPerMm;
-                double x2 = (endPoint.X - avc.X) / _pixelsPerMm;
-                double y1 = (avc.Y - _bandSelectionStart.Value.Y) / _pixelsPerMm;
-                double y2 = (avc.Y - endPoint.Y) / _pixelsPerMm;
+                double x1 = (_bandSelectionStart.Value.X - _offset.X) / _pixelsPerMm;
+                double x2 = (endPoint.X - _offset.X) / _pixelsPerMm;
+                double y1 = (_offset.Y - _bandSelectionStart.Value.Y) / _pixelsPerMm;
+                double y2 = (_offset.Y - endPoint.Y) / _pixelsPerMm;
 
                 // Normalising the corners makes the result independent of drag direction. All
                 // tests below include the edges.
@@ -38,7 +38,7 @@ namespace DaltaZo.Views
 
                 // Each completed drag replaces the previous multi-selection rather than adding to
                 // it.
-                avm.Clear();
+                _selectableItems.Clear();
 
                 foreach (var n in m.CurrentProject.Nodes)
                 {
@@ -46,7 +46,7 @@ namespace DaltaZo.Views
                     {
                         if (n.X >= minX && n.X <= maxX && n.Y >= minY && n.Y <= maxY)
                         {
-                            avm.Add(n);
+                            _selectableItems.Add(n);
                         }
                     }
                 }
@@ -59,9 +59,9 @@ namespace DaltaZo.Views
                 {
                     if (l.StartNode != null && l.EndNode != null)
                     {
-                        if (avm.Contains(l.StartNode) && avm.Contains(l.EndNode))
+                        if (_selectableItems.Contains(l.StartNode) && _selectableItems.Contains(l.EndNode))
                         {
-                            avm.Add(l);
+                            _selectableItems.Add(l);
                         }
                     }
                 }
@@ -76,7 +76,7 @@ namespace DaltaZo.Views
                         if (d.StartX >= minX && d.StartX <= maxX && d.StartY >= minY && d.StartY <= maxY &&
                             d.EndX >= minX && d.EndX <= maxX && d.EndY >= minY && d.EndY <= maxY)
                         {
-                            avm.Add(d);
+                            _selectableItems.Add(d);
                         }
                     }
                 }
@@ -109,9 +109,9 @@ namespace DaltaZo.Views
                         {
                             // The Contains checks keep an item from being added twice when the
                             // enclosed-wall pass already took it.
-                            if (!avm.Contains(line))
+                            if (!_selectableItems.Contains(line))
                             {
-                                avm.Add(line);
+                                _selectableItems.Add(line);
                             }
                         }
 
@@ -132,9 +132,9 @@ namespace DaltaZo.Views
                                 if (IsSegmentIntersectingRect(ptA, ptB, selectionRect) || 
                                     IsSegmentIntersectingRect(ptB, ptC, selectionRect))
                                 {
-                                    if (!avm.Contains(opening))
+                                    if (!_selectableItems.Contains(opening))
                                     {
-                                        avm.Add(opening);
+                                        _selectableItems.Add(opening);
                                     }
                                 }
                             }
@@ -147,9 +147,9 @@ namespace DaltaZo.Views
 
                         if (IsSegmentIntersectingRect(p1, p2, selectionRect))
                         {
-                            if (!avm.Contains(line))
+                            if (!_selectableItems.Contains(line))
                             {
-                                avm.Add(line);
+                                _selectableItems.Add(line);
                             }
                         }
 
@@ -175,9 +175,9 @@ namespace DaltaZo.Views
 
                                     if (IsSegmentIntersectingRect(hp1, hp2, selectionRect))
                                     {
-                                        if (!avm.Contains(op))
+                                        if (!_selectableItems.Contains(op))
                                         {
-                                            avm.Add(op);
+                                            _selectableItems.Add(op);
                                         }
                                     }
                                 }
@@ -274,7 +274,7 @@ namespace DaltaZo.Views
             _isRewiringSelection = true;
             try
             {
-                viewModel.UpdateMultiSelectionInspector(avm, () => avm.Clear());
+                viewModel.UpdateMultiSelectionInspector(_selectableItems, () => _selectableItems.Clear());
             }
             finally
             {
@@ -283,15 +283,15 @@ namespace DaltaZo.Views
             InvalidateVisual();
         }
         /// <summary>
-        /// World to screen: scale by _pixelsPerMm, shift by avc and flip Y. With _pixelsPerMm 0.5 and avc (400, 300),
+        /// World to screen: scale by _pixelsPerMm, shift by _offset and flip Y. With _pixelsPerMm 0.5 and _offset (400, 300),
         /// world (200, 100) maps to (500, 250).
         /// </summary>
-        Point WorldToScreen(Point world) => new Point(world.X * _pixelsPerMm + avc.X, avc.Y - world.Y * _pixelsPerMm);
+        Point WorldToScreen(Point world) => new Point(world.X * _pixelsPerMm + _offset.X, _offset.Y - world.Y * _pixelsPerMm);
         protected override void OnRender(DrawingContext dc)
         {
             base.OnRender(dc);
-            // awk is emptied at the start of every render pass.
-            awk.Clear();
+            // _angularIcons is emptied at the start of every render pass.
+            _angularIcons.Clear();
 
             double width = base.ActualWidth;
             double height = base.ActualHeight;
@@ -347,16 +347,16 @@ namespace DaltaZo.Views
             long majorInterval = (long)Math.Round(step * 10.0);
             long mediumInterval = (long)Math.Round(step * 5.0);
             // The remainder puts the first line at or left of the screen edge, on a line that
-            // passes through the world origin. With avc.X 430 and a 50 px cell, lines fall at 30,
-            // 80, ... 430. A negative avc.X gives a negative remainder, which only starts the run
+            // passes through the world origin. With _offset.X 430 and a 50 px cell, lines fall at 30,
+            // 80, ... 430. A negative _offset.X gives a negative remainder, which only starts the run
             // off-screen.
-            double startX = avc.X % (step * _pixelsPerMm);
-            double startY = avc.Y % (step * _pixelsPerMm);
+            double startX = _offset.X % (step * _pixelsPerMm);
+            double startY = _offset.Y % (step * _pixelsPerMm);
             for (double x = startX; x < width; x += step * _pixelsPerMm)
             {
                 // Lines are ranked by their rounded absolute world coordinate, so lines at -1000
                 // and 1000 get the same pen. Every tenth step is major and every fifth is medium.
-                long worldX = (long)Math.Round(Math.Abs((x - avc.X) / _pixelsPerMm));
+                long worldX = (long)Math.Round(Math.Abs((x - _offset.X) / _pixelsPerMm));
                 Pen linePen = ((worldX % majorInterval == 0L) ? majorPen : ((worldX % mediumInterval == 0L) ? mediumPen : minorPen));
                 dc.DrawLine(linePen, new Point(x, 0.0), new Point(x, height));
             }
@@ -364,7 +364,7 @@ namespace DaltaZo.Views
             double y = startY;
             while (y < height)
             {
-                long worldY = (long)Math.Round(Math.Abs((avc.Y - y) / _pixelsPerMm));
+                long worldY = (long)Math.Round(Math.Abs((_offset.Y - y) / _pixelsPerMm));
                 Pen linePen = ((worldY % majorInterval == 0L) ? majorPen : ((worldY % mediumInterval == 0L) ? mediumPen : minorPen));
                 dc.DrawLine(linePen, new Point(0.0, y), new Point(width, y));
                 y += step * _pixelsPerMm;
@@ -372,8 +372,8 @@ namespace DaltaZo.Views
 
             // Axes through the world origin are red for X = 0 and green for Y = 0. They are drawn
             // after the grid lines so those do not cover them.
-            dc.DrawLine(new Pen(Brushes.IndianRed, 1.0), new Point(avc.X, 0.0), new Point(avc.X, height));
-            dc.DrawLine(new Pen(Brushes.SeaGreen, 1.0), new Point(0.0, avc.Y), new Point(width, avc.Y));
+            dc.DrawLine(new Pen(Brushes.IndianRed, 1.0), new Point(_offset.X, 0.0), new Point(_offset.X, height));
+            dc.DrawLine(new Pen(Brushes.SeaGreen, 1.0), new Point(0.0, _offset.Y), new Point(width, _offset.Y));
         }
 
         void DrawUnderlayLines(DrawingContext dc, List<LineModel> lines, Dictionary<Guid, Wall2DPolygonInfo> polygons, double width, double height)
@@ -514,7 +514,7 @@ namespace DaltaZo.Views
                 bool isSelectedContour = (viewModel.IsContourBuildModeActive && viewModel.SelectedItem is ContourModel c1 && c1.Lines.Contains(line)) || isContourMember;
 
                 bool isHoverLine = ReferenceEquals(_hoveredItem, line);
-                bool isSelectedLine = ReferenceEquals(viewModel.SelectedItem, line) || avm.Contains(line);
+                bool isSelectedLine = ReferenceEquals(viewModel.SelectedItem, line) || _selectableItems.Contains(line);
 
                 foreach (var segment in GetPolygonSegments(polyInfo))
                 {
@@ -585,7 +585,7 @@ namespace DaltaZo.Views
                 bool isSelectedContour = (viewModel.IsContourBuildModeActive && viewModel.SelectedItem is ContourModel c1 && c1.Lines.Contains(line)) || isContourMember;
 
                 bool isHoverLine = ReferenceEquals(_hoveredItem, line);
-                bool isSelectedLine = ReferenceEquals(viewModel.SelectedItem, line) || avm.Contains(line);
+                bool isSelectedLine = ReferenceEquals(viewModel.SelectedItem, line) || _selectableItems.Contains(line);
 
                 var outlinePen = line.IsBalconyRailing ? balconyPen : wallPen;
                 var actualPen = isSelectedLine ? selectedPen : isHoverLine ? hoverPen : isSelectedContour ? contourPen : outlinePen;
@@ -633,7 +633,7 @@ namespace DaltaZo.Views
                         if (pt.X >= 0 && pt.X <= width && pt.Y >= 0 && pt.Y <= height)
                         {
                             bool isHoverNode = ReferenceEquals(_hoveredItem, n);
-                            bool isSelectedNode = ReferenceEquals(viewModel.SelectedItem, n) || avm.Contains(n);
+                            bool isSelectedNode = ReferenceEquals(viewModel.SelectedItem, n) || _selectableItems.Contains(n);
                             Brush nodeBrush = isSelectedNode ? selectedBrush : isHoverNode ? hoverBrush : normalNodeFill;
                             var nodePen = new Pen(isSelectedNode ? Brushes.Black : Brushes.White, isSelectedNode ? 2.0 : 1.5);
                             double size = isSelectedNode ? 10.0 : (isHoverNode ? 9.0 : 8.0);
@@ -682,7 +682,7 @@ namespace DaltaZo.Views
                     openingGeom.Freeze();
 
                     bool isHoverOp = ReferenceEquals(_hoveredItem, op);
-                    bool isSelectedOp = ReferenceEquals(viewModel.SelectedItem, op) || avm.Contains(op);
+                    bool isSelectedOp = ReferenceEquals(viewModel.SelectedItem, op) || _selectableItems.Contains(op);
 
                     Brush bgBrush = isSelectedOp
                         ? ProjectConstants.GetBrush(ProjectConstants.Color2DWallSelected, 95)

@@ -19,24 +19,23 @@ namespace DaltaZo.Views
     {
 
         // ---- View transform: world millimetres to screen pixels ----
-        // _pixelsPerMm is the scale (pixels per millimetre), avc the screen position of the world origin
-        // (_offset, centred on the first layout); world Y points up, screen Y down. The pieces
+        // _pixelsPerMm is the scale (pixels per millimetre), _offset the screen position of the world origin
+        // (centred on the first layout); world Y points up, screen Y down. The pieces
         // name them in several ways.
         private double _pixelsPerMm = 0.1;
-        private Point avc { get => _offset; set => _offset = value; }
         private double _scale { get => _pixelsPerMm; set => _pixelsPerMm = value; }
         private double _currentZoom { get => _pixelsPerMm; set => _pixelsPerMm = value; }
         private double _viewScale => _pixelsPerMm;
-        private Point _origin { get => avc; set => avc = value; }
-        private Point _panOffset { get => avc; set => avc = value; }
-        private Point _viewOrigin => avc;
-        private Point _translateTransform => avc;
+        private Point _origin { get => _offset; set => _offset = value; }
+        private Point _panOffset { get => _offset; set => _offset = value; }
+        private Point _viewOrigin => _offset;
+        private Point _translateTransform => _offset;
         /// <summary>Set once the first non-empty size has centred the view.</summary>
         private bool _isViewCentred;
         private Point _panStart;
 
-        private Point ToScreen(Point world) => new Point(world.X * _pixelsPerMm + avc.X, avc.Y - world.Y * _pixelsPerMm);
-        private Point ToWorld(Point screen) => new Point((screen.X - avc.X) / _pixelsPerMm, (avc.Y - screen.Y) / _pixelsPerMm);
+        private Point ToScreen(Point world) => new Point(world.X * _pixelsPerMm + _offset.X, _offset.Y - world.Y * _pixelsPerMm);
+        private Point ToWorld(Point screen) => new Point((screen.X - _offset.X) / _pixelsPerMm, (_offset.Y - screen.Y) / _pixelsPerMm);
 
         // ---- Cursor ----
         /// <summary>Last cursor position in world coordinates (after snapping).</summary>
@@ -46,8 +45,7 @@ namespace DaltaZo.Views
         private Point _previewPoint { get => _fleetingCursor; set => _fleetingCursor = value; }
         /// <summary>Last world point under the cursor used by the dimension preview.</summary>
         private Point _dimPreviewPoint;
-        /// <summary>The snap kind and snapped item shown by the snap marker.</summary>
-        private SnapType avj { get => _snapType; set => _snapType = value; }
+        /// <summary>The snapped item shown by the snap marker (its kind is _snapType).</summary>
         private object _snappedItem { get => _snapItem; set => _snapItem = value; }
         /// <summary>Hovered element (node, line, opening or dimension).</summary>
         private object _hoveredItem;
@@ -57,7 +55,6 @@ namespace DaltaZo.Views
 
         // ---- Selection ----
         /// <summary>The multi-selection: nodes, lines, openings and dimensions.</summary>
-        private List<object> avm => _selectableItems;
         private List<object> _selectedVisualElements => _selectableItems;
         private List<object> _selectedItems => _selectableItems;
         private List<object> _lassoNodes => _selectableItems;
@@ -83,11 +80,10 @@ namespace DaltaZo.Views
         /// <summary>Start node of the line being drawn, and whether it was created for it.</summary>
         private NodeModel _drawLineStartNode;
         private bool _isExistingTempLineStart;
-        private bool awc { get => _isExistingTempLineStart; set => _isExistingTempLineStart = value; }
         private NodeModel _lineStartNode { get => _drawLineStartNode; set => _drawLineStartNode = value; }
         private NodeModel _tempLineStart { get => _drawLineStartNode; set => _drawLineStartNode = value; }
         private NodeModel _startNode { get => _drawLineStartNode; set => _drawLineStartNode = value; }
-        private bool _lineStartNodeIsNew { get => awc; set => awc = value; }
+        private bool _lineStartNodeIsNew { get => _isExistingTempLineStart; set => _isExistingTempLineStart = value; }
         /// <summary>First corner of the rectangle being drawn (world).</summary>
         private Point? _rectFirstCorner;
         private Point? _rectStartPoint { get => _rectFirstCorner; set => _rectFirstCorner = value; }
@@ -132,7 +128,6 @@ namespace DaltaZo.Views
         private string _hoverConstraintFixId { get => _measurementVal; set => _measurementVal = value; }
         /// <summary>Constraint icons drawn in the last render pass (the hover targets), and the hovered one.</summary>
         private readonly List<AngularIconHit> _angularIcons = new();
-        private List<AngularIconHit> awk => _angularIcons;
         private IEnumerable<ConstraintHandleInfo> _hoverTargets => _angularIcons;
         private ConstraintHandleInfo _hoveredConstraintHandle;
         private ConstraintHandleInfo _hoveredConstraint { get => _hoveredConstraintHandle; set => _hoveredConstraintHandle = value; }
@@ -142,10 +137,6 @@ namespace DaltaZo.Views
         private LineModel _movingLine;
         private OpeningModel _movingOpening;
         private DimensionModel _movingDimension;
-        private NodeModel avo { get => _movingNode; set => _movingNode = value; }
-        private LineModel avs { get => _movingLine; set => _movingLine = value; }
-        private OpeningModel avu { get => _movingOpening; set => _movingOpening = value; }
-        private DimensionModel aux { get => _movingDimension; set => _movingDimension = value; }
         private LineModel _movingOpeningLine;
         private double _movingOpeningDistance;
         private bool _isMoving;
@@ -231,7 +222,6 @@ namespace DaltaZo.Views
         private TextBox _dimensionEditBox => _inlineDimEditor;
         private TextBox _dimensionEditBoxHost => _dimEditor;
         private DimensionModel _editingDimension;
-        private DimensionModel aws { get => _editingDimension; set => _editingDimension = value; }
         private DispatcherTimer _caretBlinkTimer;
         private DimensionModel _caretBlinkDimension;
         /// <summary>A dimension whose typed value waits on the timer.</summary>

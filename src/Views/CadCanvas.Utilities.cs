@@ -86,7 +86,7 @@ namespace DaltaZo.Views
         {
             if (DataContext is MainViewModel viewModel)
             {
-                if (avm.Count > 0) axm(viewModel.SelectedItem);
+                if (_selectableItems.Count > 0) axm(viewModel.SelectedItem);
                 else viewModel.DeleteCommand(null);
                 InvalidateVisual();
             }
@@ -94,7 +94,7 @@ namespace DaltaZo.Views
         /// <summary>
         /// Commit only while the editor is visible, so focus loss after hiding does nothing.
         /// </summary>
-        private void OnDimensionEditorLostFocus(object sender, KeyboardFocusChangedEventArgs e) { if (aws != null && _inlineDimEditor.Visibility == Visibility.Visible) axr(); }
+        private void OnDimensionEditorLostFocus(object sender, KeyboardFocusChangedEventArgs e) { if (_editingDimension != null && _inlineDimEditor.Visibility == Visibility.Visible) axr(); }
         private void FocusDimensionEditor() { _inlineDimEditor.Focus(); Keyboard.Focus(_inlineDimEditor); _inlineDimEditor.SelectAll(); }
         private bool IsHitLine(LineModel line) => line.Id == _hoveredConstraintHandle.LineId;
         /// <summary>
@@ -102,7 +102,7 @@ namespace DaltaZo.Views
         /// otherwise.
         /// </summary>
         private bool IsHitTargetLine(LineModel line) => line.Id == _hoveredConstraintHandle.TargetLineId.Value;
-        private bool IsLockedToOpening(DimensionModel dimension) => dimension.IsLocked && (dimension.StartElementId == avu.Id || dimension.EndElementId == avu.Id);
+        private bool IsLockedToOpening(DimensionModel dimension) => dimension.IsLocked && (dimension.StartElementId == _movingOpening.Id || dimension.EndElementId == _movingOpening.Id);
         /// <summary>
         /// Math.Round rounds halves to even, so 2.5 gives "2". A value of 999.6 stays below 1000
         /// and prints as "1000" rather than switching units.
