@@ -248,9 +248,9 @@ namespace DaltaZo.Views {
             try {
                 // The undo snapshot is taken before any element or dimension is changed.
                 viewModel.SaveStateForUndo();
-                // The stored value is replaced by axn's result, so the target and the shown value
+                // The stored value is replaced by GetSnappedInput's result, so the target and the shown value
                 // agree.
-                double targetValue = axn(dimension.Value);
+                double targetValue = GetSnappedInput(dimension.Value);
                 dimension.Value = targetValue;
                 // The ends are re-read from their anchors so the current length is measured from
                 // live geometry, not from stale coordinates.
@@ -284,12 +284,12 @@ namespace DaltaZo.Views {
                 OpeningModel openingModel = sLine?.Openings.First((OpeningModel o) => o.Id == dimension.StartElementId);
                 LineModel eLine = list.FirstOrDefault((LineModel l) => l.Openings != null && l.Openings.Any((OpeningModel o) => o.Id == dimension.EndElementId));
                 OpeningModel openingModel2 = eLine?.Openings.First((OpeningModel o) => o.Id == dimension.EndElementId);
-                // If either end is an opening, the opening overload of axm is used. Otherwise the
-                // overload that takes the line list is used.
+                // If either end is an opening, ResizeChainBasedOnEditedDim is used. Otherwise
+                // ResizeDimensionChain, which takes the line list, is used.
                 if (openingModel != null || openingModel2 != null) {
-                    axm(dimension, currentProject, openingModel, sLine, openingModel2, eLine, directionX, directionY, delta);
+                    ResizeChainBasedOnEditedDim(dimension, currentProject, openingModel, sLine, openingModel2, eLine, directionX, directionY, delta);
                 } else {
-                    axm(dimension, currentProject, list, directionX, directionY, delta);
+                    ResizeDimensionChain(dimension, currentProject, list, directionX, directionY, delta);
                 }
                 // Refreshing after the move lets every other dimension tied to moved elements
                 // follow. The layout is rebuilt only when auto rebuild is on.
@@ -444,7 +444,7 @@ namespace DaltaZo.Views {
         private DimensionAnchorInfo ResolveDimensionAnchor(Point worldPoint, ProjectDocument project, DimensionAnchorInfo? previousAnchor) {
             DimensionAnchorInfo dimensionAnchorInfo = FindDimensionSnapAnchor(worldPoint, _pixelsPerMm, project, previousAnchor);
             if (!dimensionAnchorInfo.ElementId.HasValue && !dimensionAnchorInfo.WallLineId.HasValue) {
-                SnapResult snapResult = axm(worldPoint, _pixelsPerMm, project);
+                SnapResult snapResult = TryResolveSnapTarget(worldPoint, _pixelsPerMm, project);
                 if ((snapResult.Type == SnapType.Line || snapResult.Type == SnapType.Midpoint) && snapResult.SnappedItem is LineModel lineModel && IsPlaneMatch(lineModel.PlaneId, GetActivePlaneId(project), project)) {
                     int sideSign = 0;
                     if (BuildProjectWallPolygons(project).TryGetValue(lineModel.Id, out var value)) {

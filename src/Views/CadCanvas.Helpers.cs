@@ -32,7 +32,6 @@ namespace DaltaZo.Views
         private static double SnapToGrid(double value) => Math.Round(value);
         /// <summary>Typed and dragged lengths are kept to 0.1 mm and whole millimetres.</summary>
         private static double GetSnappedInput(double value) => Math.Round(value, 1);
-        private static double axn(double value) => Math.Round(value, 1);
         private static double SnapDimension(double value) => Math.Round(value);
         private Point ScreenPoint(Point world) => ToScreen(world);
 
@@ -76,7 +75,6 @@ namespace DaltaZo.Views
         /// <summary>Reuses a node within the magnet reach on the active plane, else creates one.</summary>
         private NodeModel GetOrCreateNode(double x, double y, PlaneModel plane) => GetOrCreateNodeOnPlane(FindOrCreateNode(x, y, plane), plane, out _);
         private NodeModel GetOrCreateCandidateNode(double x, double y, PlaneModel plane) => GetOrCreateNode(x, y, plane);
-        private NodeModel axm(double x, double y, PlaneModel plane) => FindOrCreateNode(x, y, plane);
 
         /// <summary>
         /// A node of another plane cannot be shared: a node at its place on the given plane is
@@ -115,15 +113,14 @@ namespace DaltaZo.Views
         private NodeModel SplitLineAtPoint(LineModel line, Point point, PlaneModel plane) => SplitLineAt(line, point, plane);
         private NodeModel AddNodeToTargetLine(LineModel line, Point point, PlaneModel plane) => SplitLineAt(line, point, plane);
         private NodeModel FindOrCreateNodeOnLine(LineModel line, Point point, PlaneModel plane) => SplitLineAt(line, point, plane);
-        private (LineModel, LineModel) axm(LineModel line, NodeModel node, ProjectDocument project) => SplitLine(line, node, project);
         private void SplitWall(LineModel line, NodeModel node, ProjectDocument project)
         {
             SplitLine(line, node, project);
-            axn(project);
+            ResolveProjectLinks(project);
         }
 
         /// <summary>Links lines to their nodes and planes again after lines were added or split.</summary>
-        private void axn(ProjectDocument project)
+        private void ResolveProjectLinks(ProjectDocument project)
         {
             if (project == null) return;
             project.ResolveLinks();
@@ -131,9 +128,9 @@ namespace DaltaZo.Views
                 line.IsPerimeter = project.Contours.Any(c => c.ContourType == 1 && c.ContainsLine(line));
             InvalidateVisual();
         }
-        private void UpdateProjectGeometry(ProjectDocument project) => axn(project);
-        private void RefreshProjectGeometry(ProjectDocument project) => axn(project);
-        private void UpdateFloorAwareRendering(ProjectDocument project) => axn(project);
+        private void UpdateProjectGeometry(ProjectDocument project) => ResolveProjectLinks(project);
+        private void RefreshProjectGeometry(ProjectDocument project) => ResolveProjectLinks(project);
+        private void UpdateFloorAwareRendering(ProjectDocument project) => ResolveProjectLinks(project);
 
         private static void RefreshContourAreas(ProjectDocument project)
         {
@@ -150,16 +147,10 @@ namespace DaltaZo.Views
         }
 
         // ---- Render passes (OnRender) ----
-        private void axm(DrawingContext dc) => DrawContourAreaLabels(dc);
-        private void axm(DrawingContext dc, MainViewModel viewModel) => RenderArcToolPreview(dc, viewModel);
-        private void axn(DrawingContext dc, double width, double height) => DrawVerticalGuides(dc, width, height);
-        private void axm(DrawingContext dc, double width, double height) => RenderArcPreview(dc, _fleetingCursor.X, _fleetingCursor.Y);
-        private void axn(DrawingContext dc) => HandleDimensionToolInteraction(dc);
-        private void axo(DrawingContext dc) => DrawSnapMarker(dc);
-        private void axp(DrawingContext dc) => DrawAreaSelection(dc);
+        private void DrawArcPreviewAtCursor(DrawingContext dc, double width, double height) => RenderArcPreview(dc, _fleetingCursor.X, _fleetingCursor.Y);
 
         /// <summary>The grid step in use, written in the lower left corner.</summary>
-        private void axm(DrawingContext dc, double width, double height, double gridStep)
+        private void DrawGridScaleLabel(DrawingContext dc, double width, double height, double gridStep)
         {
             string text = (gridStep >= 1000 ? (gridStep / 1000).ToString("0.##") + " м" : gridStep.ToString("0") + " мм");
             var ft = new FormattedText(text, System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
@@ -173,7 +164,6 @@ namespace DaltaZo.Views
             dc.DrawText(ft, new Point(origin.X + barLength + 6, origin.Y - ft.Height / 2));
         }
 
-        private static void axm(DrawingContext dc, Pen pen, List<Point> screenPoints) => DrawArcPolyline(dc, pen, screenPoints);
         private void DrawPolyline(DrawingContext dc, Pen pen, IReadOnlyList<Point> screenPoints) => DrawArcPolyline(dc, pen, screenPoints);
 
         // ---- Wall polygons on screen ----
@@ -235,7 +225,6 @@ namespace DaltaZo.Views
         }
 
         // ---- Snapping ----
-        private SnapResult axm(Point worldPoint, double scale, ProjectDocument project) => TryResolveSnapTarget(worldPoint, scale, project);
         private SnapResult CalculateSnap(Point worldPoint, double scale, ProjectDocument project) => TryResolveSnapTarget(worldPoint, scale, project);
         private SnapResult FindSnapCandidates(Point worldPoint, double scale, ProjectDocument project) => TryResolveSnapTarget(worldPoint, scale, project);
         private SnapResult GetSnappedPoint(Point worldPoint, double scale, ProjectDocument project) => TryResolveSnapTarget(worldPoint, scale, project);
@@ -255,9 +244,7 @@ namespace DaltaZo.Views
             IsPlaneMatch(itemPlaneId, activePlaneId ?? Guid.Empty, project);
 
         // ---- Dimension chains and line removal ----
-        private void axm(DimensionModel dimension, ProjectDocument project, OpeningModel startOpening, LineModel startLine, OpeningModel endOpening, LineModel endLine, double dirX, double dirY, double delta) =>
-            ResizeChainBasedOnEditedDim(dimension, project, startOpening, startLine, endOpening, endLine, dirX, dirY, delta);
-        private void axm(DimensionModel dimension, ProjectDocument project, List<LineModel> lines, double dirX, double dirY, double delta)
+        private void ResizeDimensionChain(DimensionModel dimension, ProjectDocument project, List<LineModel> lines, double dirX, double dirY, double delta)
         {
             _chainDimension = dimension;
             try { ResizeChainBasedOnEditedElement(dimension, project, lines, dirX, dirY, delta); }
@@ -267,8 +254,6 @@ namespace DaltaZo.Views
             RemoveLineFromContent(project, line, updateClosedContours, replacement);
         private void RemoveLineFromProject(ProjectDocument project, LineModel line, bool updateClosedContours, LineModel replacement) =>
             RemoveLineFromContent(project, line, updateClosedContours, replacement);
-
-        private void axm(object item) => OnRequestDelete(item);
 
         // ---- Walls ----
         /// <summary>
@@ -329,7 +314,6 @@ namespace DaltaZo.Views
         private void UpdateDimensionEditBoxPosition() => PositionDimInlineEditor();
         private void ConfirmDimensionEditInline() => CommitDimInlineEditor();
         private void CommitDimensionEdit() => CommitDimInlineEditor();
-        private void axr() => CommitDimInlineEditor();
         private void CancelDimensionEdit()
         {
             if (_dimEditor != null) CancelDimInlineEditor();

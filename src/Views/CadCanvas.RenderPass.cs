@@ -305,16 +305,16 @@ namespace DaltaZo.Views
                 if (base.DataContext is MainViewModel m and not null && m.CurrentProject is not null)
                 {
                     this.DrawWalls(dc, m, width, height);
-                    this.axm(dc);
-                    this.axm(dc, m);
+                    this.DrawContourAreaLabels(dc);
+                    this.RenderArcToolPreview(dc, m);
                 }
 
-                this.axn(dc, width, height);
-                this.axm(dc, width, height);
-                this.axn(dc);
-                this.axo(dc);
-                axp(dc);
-                this.axm(dc, width, height, gridStep);
+                this.DrawVerticalGuides(dc, width, height);
+                this.DrawArcPreviewAtCursor(dc, width, height);
+                this.HandleDimensionToolInteraction(dc);
+                this.DrawSnapMarker(dc);
+                DrawAreaSelection(dc);
+                this.DrawGridScaleLabel(dc, width, height, gridStep);
             }
         }
 

@@ -49,8 +49,8 @@ namespace DaltaZo.Views
             // but no lines are changed.
             if (node != null && IsPlaneMatch(line.PlaneId, plane.Id, viewModel.CurrentProject))
             {
-                axm(line, node, viewModel.CurrentProject);
-                axn(viewModel.CurrentProject);
+                SplitLine(line, node, viewModel.CurrentProject);
+                ResolveProjectLinks(viewModel.CurrentProject);
             }
             return node;
         }
@@ -80,13 +80,13 @@ namespace DaltaZo.Views
                 double angle = openAngle * ((double)i / 8);
                 arcPoints.Add(new Point(hinge.X + (dirX * Math.Cos(angle) + openX * Math.Sin(angle)) * scale, hinge.Y + (dirY * Math.Cos(angle) + openY * Math.Sin(angle)) * scale));
             }
-            axm(dc, swingPen, arcPoints);
+            DrawArcPolyline(dc, swingPen, arcPoints);
         }
         private void OnDeleteMenuClick(object sender, RoutedEventArgs e)
         {
             if (DataContext is MainViewModel viewModel)
             {
-                if (_selectableItems.Count > 0) axm(viewModel.SelectedItem);
+                if (_selectableItems.Count > 0) OnRequestDelete(viewModel.SelectedItem);
                 else viewModel.DeleteCommand(null);
                 InvalidateVisual();
             }
@@ -94,7 +94,7 @@ namespace DaltaZo.Views
         /// <summary>
         /// Commit only while the editor is visible, so focus loss after hiding does nothing.
         /// </summary>
-        private void OnDimensionEditorLostFocus(object sender, KeyboardFocusChangedEventArgs e) { if (_editingDimension != null && _inlineDimEditor.Visibility == Visibility.Visible) axr(); }
+        private void OnDimensionEditorLostFocus(object sender, KeyboardFocusChangedEventArgs e) { if (_editingDimension != null && _inlineDimEditor.Visibility == Visibility.Visible) CommitDimInlineEditor(); }
         private void FocusDimensionEditor() { _inlineDimEditor.Focus(); Keyboard.Focus(_inlineDimEditor); _inlineDimEditor.SelectAll(); }
         private bool IsHitLine(LineModel line) => line.Id == _hoveredConstraintHandle.LineId;
         /// <summary>
