@@ -395,7 +395,7 @@ namespace DaltaZo.Views
         {
             // Returns false when neither insert mode is active or there is no preview visual,
             // leaving the click to other handlers.
-            if (!viewModel.IsNewBlockWallActive && !viewModel.IsNewBlockCornerActive || bnd == null)
+            if (!viewModel.IsNewBlockWallActive && !viewModel.IsNewBlockCornerActive || _phantomBlockModel == null)
             {
                 return false;
             }
@@ -487,7 +487,7 @@ namespace DaltaZo.Views
                 viewModel.CurrentProject.CustomBlocks.Add(block);
             }
 
-            bnr = true;
+            _hasExplicitFocusRequest = true;
             viewModel.MarkAsModified();
             viewModel.Refresh3DScene();
             CornerCutService.SyncWarehouseOffcutsNow(viewModel.CurrentProject, viewModel.WarehouseVM);
@@ -498,20 +498,20 @@ namespace DaltaZo.Views
 
         private bool UpdateNewBlockPreview(MainViewModel viewModel, Point mousePosition)
         {
-            if (!viewModel.IsNewBlockWallActive && !viewModel.IsNewBlockCornerActive || bnd == null)
+            if (!viewModel.IsNewBlockWallActive && !viewModel.IsNewBlockCornerActive || _phantomBlockModel == null)
             {
                 return false;
             }
 
             Point3D? hitPoint = null;
             VisualTreeHelper.HitTest(
-                bnv,
+                MainViewport,
                 null,
                 hitResult =>
                 {
                     // The preview model itself is skipped so the ray lands on scene geometry
                     // behind it.
-                    if (hitResult is RayMeshGeometry3DHitTestResult meshHit && meshHit.ModelHit != bnd)
+                    if (hitResult is RayMeshGeometry3DHitTestResult meshHit && meshHit.ModelHit != _phantomBlockModel)
                     {
                         hitPoint = meshHit.PointHit;
                         return HitTestResultBehavior.Stop;
@@ -524,7 +524,7 @@ namespace DaltaZo.Views
             if (!hitPoint.HasValue)
             {
                 // With no mesh hit, the cursor is projected onto the ground plane z = 0.
-                hitPoint = Viewport3DHelper.UnProject(bnv.Viewport, mousePosition, new Point3D(0, 0, 0), new Vector3D(0, 0, 1));
+                hitPoint = Viewport3DHelper.UnProject(MainViewport.Viewport, mousePosition, new Point3D(0, 0, 0), new Vector3D(0, 0, 1));
             }
 
             if (hitPoint.HasValue)
@@ -547,11 +547,11 @@ namespace DaltaZo.Views
                 // and then moves to the snapped point.
                 transform.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 0, 1), blt)));
                 transform.Children.Add(new TranslateTransform3D(x, y, z));
-                bnd.Transform = transform;
+                _phantomBlockModel.Transform = transform;
 
                 double length = GetInsertBlockLength(viewModel, catalogItem);
                 bool hasCollision = HasBlockCollision(bls, blt, length, viewModel.InsertBlockWidth, height, null, viewModel.InsertIsCorner);
-                bnd.Material = hasCollision
+                _phantomBlockModel.Material = hasCollision
                     ? bmd
                     : new DiffuseMaterial(new SolidColorBrush(Color.FromArgb(160, 50, 255, 50)));
             }

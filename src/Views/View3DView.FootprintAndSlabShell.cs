@@ -577,7 +577,7 @@ namespace DaltaZo.Views
         {
             if (DataContext is MainViewModel vm && vm.CurrentProject != null)
             {
-                vm.CurrentProject.ShowRebar3D = bob.IsChecked == true;
+                vm.CurrentProject.ShowRebar3D = ShowRebarCheckBox.IsChecked == true;
             }
             RefreshRebar3D();
             RefreshStressMap3D();
@@ -599,21 +599,21 @@ namespace DaltaZo.Views
 
         private void StressMapCheckBox_Changed(object sender, RoutedEventArgs e)
         {
-            bool showStress = boe.IsChecked == true;
-            bof.Visibility = showStress ? Visibility.Visible : Visibility.Collapsed;
-            bnx.Visibility = showStress ? Visibility.Visible : Visibility.Collapsed;
+            bool showStress = StressMapCheckBox.IsChecked == true;
+            StressLegendBorder.Visibility = showStress ? Visibility.Visible : Visibility.Collapsed;
+            StressInfoBorder.Visibility = showStress ? Visibility.Visible : Visibility.Collapsed;
             // The analysis is rerun every time the overlay is switched on, so the summary reflects
             // the current project.
             if (showStress && DataContext is MainViewModel vm && vm.CurrentProject != null)
             {
-                bna = StructuralAnalysisEngine.RunFullAnalysis(vm.CurrentProject);
+                _cachedAnalysisReport = StructuralAnalysisEngine.RunFullAnalysis(vm.CurrentProject);
                 // The shown count is half the marker list length. An odd length rounds down.
-                int hazardCount = bna.HazardMarkers3D.Count / 2;
-                bny.Text = d.uc.ihn()
-                    + (bna.MaxBuildingUtilizationRatio * 100.0).ToString(d.uc.hga())
+                int hazardCount = _cachedAnalysisReport.HazardMarkers3D.Count / 2;
+                StressInfoText.Text = d.uc.ihn()
+                    + (_cachedAnalysisReport.MaxBuildingUtilizationRatio * 100.0).ToString(d.uc.hga())
                     + d.uc.iho()
                     + d.uc.ihp()
-                    + bna.OverloadedBlocksCount
+                    + _cachedAnalysisReport.OverloadedBlocksCount
                     + d.uc.ihq()
                     + d.uc.ihr()
                     + hazardCount
@@ -640,7 +640,7 @@ namespace DaltaZo.Views
         {
             // Falls back to MaxOverall when nothing is selected, the tag is not a string, or the
             // tag does not parse as a mode.
-            if (bog?.SelectedItem is ComboBoxItem item
+            if (StressMapModeComboBox?.SelectedItem is ComboBoxItem item
                 && item.Tag is string tag
                 && Enum.TryParse(tag, out StressMapDisplayMode mode))
             {
@@ -655,14 +655,14 @@ namespace DaltaZo.Views
 
             // The analysis is rerun before the report opens, so the report and the overlays use
             // the same result.
-            bna = StructuralAnalysisEngine.RunFullAnalysis(vm.CurrentProject);
+            _cachedAnalysisReport = StructuralAnalysisEngine.RunFullAnalysis(vm.CurrentProject);
             UpdateFloorSlabs3DVisuals();
-            if (boe.IsChecked == true)
+            if (StressMapCheckBox.IsChecked == true)
             {
                 RefreshStressMap3D();
                 RefreshHazardMarkers3D();
             }
-            var reportWindow = new StructuralReportWindow(vm.CurrentProject, bna)
+            var reportWindow = new StructuralReportWindow(vm.CurrentProject, _cachedAnalysisReport)
             {
                 Owner = Window.GetWindow(this)
             };
@@ -673,10 +673,10 @@ namespace DaltaZo.Views
         private void Viewport_MouseMove(object sender, MouseEventArgs e)
         {
             // Hover details need the overlay to be on and both a block map and an analysis result.
-            if (boe.IsChecked != true || bnq == null || bna == null) return;
+            if (StressMapCheckBox.IsChecked != true || _scene == null || _cachedAnalysisReport == null) return;
 
-            Point position = e.GetPosition(bnv);
-            var hits = Viewport3DHelper.FindHits(bnv.Viewport, position, null);
+            Point position = e.GetPosition(MainViewport);
+            var hits = Viewport3DHelper.FindHits(MainViewport.Viewport, position, null);
             // When nothing is hit, the previous text stays.
             if (hits == null || hits.Count == 0) return;
 
@@ -685,11 +685,11 @@ namespace DaltaZo.Views
             foreach (var hit in hits)
             {
                 if (hit.Model is GeometryModel3D model
-                    && bnq.ModelToBlockMap.TryGetValue(model, out BlockModel? block)
-                    && bna.BlockResults.TryGetValue(block.Id, out BlockStressResult? result))
+                    && _scene.ModelToBlockMap.TryGetValue(model, out BlockModel? block)
+                    && _cachedAnalysisReport.BlockResults.TryGetValue(block.Id, out BlockStressResult? result))
                 {
                     string seamNote = result.HasUnbondedSeamRisk ? d.uc.iht() : d.uc.hus();
-                    bny.Text = d.uc.ibg()
+                    StressInfoText.Text = d.uc.ibg()
                         + result.WallMark
                         + d.uc.ihu()
                         + (block.CourseIndex + 1)

@@ -119,7 +119,7 @@ namespace DaltaZo.Views
 
         private void ZoomToFit()
         {
-            bnv.ZoomExtents(500.0);
+            MainViewport.ZoomExtents(500.0);
             UpdateCameraInfo();
         }
 

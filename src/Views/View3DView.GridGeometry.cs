@@ -25,7 +25,7 @@ namespace DaltaZo.Views
 {
     public partial class View3DView
     {
-        // The footprint grid is built as FootprintGrid (View3DView.12.xaml.cs), the fuller copy of
+        // The footprint grid is built as FootprintGrid (View3DView.FootprintGrid.cs), the fuller copy of
         // this class.
         // /// <summary>
         // /// Xs and Ys are the sorted grid lines. Inside[c, r] covers cell c between Xs[c] and Xs[c +
@@ -47,12 +47,12 @@ namespace DaltaZo.Views
 
         private double GetGizmoPixelsPerWorldUnit(Point screenPoint, Point3D worldPoint, Vector3D axisDirection)
         {
-            if (bnv?.Viewport == null || bnv.Camera == null)
+            if (MainViewport?.Viewport == null || MainViewport.Camera == null)
             {
                 return 0;
             }
 
-            Vector3D viewDir = bnv.Camera.LookDirection;
+            Vector3D viewDir = MainViewport.Camera.LookDirection;
             if (viewDir.Length < 0.0001)
             {
                 // A look direction of near-zero length falls back to looking straight down −Z.
@@ -62,10 +62,10 @@ namespace DaltaZo.Views
             viewDir.Normalize();
             Vector3D rayDirection = -viewDir;
 
-            Point3D? worldStart = Viewport3DHelper.UnProject(bnv.Viewport, screenPoint, worldPoint, rayDirection);
+            Point3D? worldStart = Viewport3DHelper.UnProject(MainViewport.Viewport, screenPoint, worldPoint, rayDirection);
             // A second point 1000 units further along the view direction is unprojected. Together
             // with worldStart it gives the direction of the pick ray through the screen point.
-            Point3D? worldEnd = Viewport3DHelper.UnProject(bnv.Viewport, screenPoint, worldPoint + viewDir * 1000.0, rayDirection);
+            Point3D? worldEnd = Viewport3DHelper.UnProject(MainViewport.Viewport, screenPoint, worldPoint + viewDir * 1000.0, rayDirection);
             if (!worldStart.HasValue || !worldEnd.HasValue)
             {
                 return 0;
@@ -309,13 +309,13 @@ namespace DaltaZo.Views
             var xCoords = new List<double>();
             var yCoords = new List<double>();
 
-            if (footprintLines.Count > 0 && bnq != null)
+            if (footprintLines.Count > 0 && _scene != null)
             {
                 GetPaddedLineBounds(footprintLines, out double minX, out double maxX, out double minY, out double maxY);
                 var blockBoundsByLine = new Dictionary<Guid, Rect>();
                 var footprintLineIds = footprintLines.Select(l => l.Id).ToHashSet();
 
-                foreach (var pair in bnq.ModelToBlockMap)
+                foreach (var pair in _scene.ModelToBlockMap)
                 {
                     BlockModel block = pair.Value;
                     if (!footprintLineIds.Contains(block.ParentLineId)) continue;

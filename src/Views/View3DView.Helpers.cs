@@ -28,20 +28,13 @@ namespace DaltaZo.Views
     {
         #region Other names of the viewport, the scene and the side panel controls
 
-        private HelixViewport3D bnv => MainViewport;
         private HelixViewport3D HelixViewport => MainViewport;
         private HelixViewport3D _viewport => MainViewport;
         private ModelVisual3D _rootModel => SceneModelsRoot;
 
-        private CheckBox bob => ShowRebarCheckBox;
         private ToggleButton BtnToggleRebarVisualization => ShowRebarCheckBox;
-        private CheckBox boe => StressMapCheckBox;
         private ToggleButton BtnToggleStructuralHeatmap => StressMapCheckBox;
         private ToggleButton BtnToggleHazardMarkers => HazardMarkersCheckBox;
-        private ComboBox bog => StressMapModeComboBox;
-        private TextBlock bny => StressInfoText;
-        private Border bof => StressLegendBorder;
-        private Border bnx => StressInfoBorder;
 
         // The scene built by Scene3DBuilder for the current project; every part reads the same one.
         private Scene3DResult _scene;
@@ -49,15 +42,10 @@ namespace DaltaZo.Views
         private Scene3DResult _sceneResult => _scene;
         private Scene3DResult _sceneBuildResult => _scene;
         private Scene3DResult _current3DResult => _scene;
-        private Scene3DResult bnq => _scene;
 
         // The last structural analysis of the project; cleared when the project is loaded again.
         private BuildingStructuralReport _cachedAnalysisReport;
-        private BuildingStructuralReport bna { get => _cachedAnalysisReport; set => _cachedAnalysisReport = value; }
         private BuildingStructuralReport _latestReport { get => _cachedAnalysisReport; set => _cachedAnalysisReport = value; }
-
-        // The preview of a block being inserted is the phantom block.
-        private GeometryModel3D bnd => _phantomBlockModel;
 
         // The move and rotate helpers are the interaction gizmo.
         private ModelVisual3D _helperModels => _gizmoVisual;
@@ -88,7 +76,6 @@ namespace DaltaZo.Views
         private bool _hasExplicitFocusRequest;
         // An edit made in this view (a block placed or moved) asks the next load to keep the
         // camera where it is; OnProjectLoaded reads and clears the request.
-        private bool bnr { get => _hasExplicitFocusRequest; set => _hasExplicitFocusRequest = value; }
         private bool _keepSelectionOnRebuild { get => _hasExplicitFocusRequest; set => _hasExplicitFocusRequest = value; }
 
         #endregion

@@ -699,7 +699,7 @@ namespace DaltaZo.Views
       // Only the main camera's directions are copied. The cube camera always sits 5 units from the
       // origin, opposite the look direction, so the cube stays centred whatever the main view's
       // position.
-      ProjectionCamera camera = bnv?.Camera;
+      ProjectionCamera camera = MainViewport?.Camera;
 
       if (camera == null || bol == null)
         return;
