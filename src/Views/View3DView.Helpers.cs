@@ -82,10 +82,10 @@ namespace DaltaZo.Views
 
         #region Navigation cube state
 
-        private readonly Dictionary<GeometryModel3D, SurfaceInfo> bnf = new();
-        private SurfaceInfo bng;
-        private Point bnh;
-        private bool bni;
+        private readonly Dictionary<GeometryModel3D, SurfaceInfo> _cubeParts = new();
+        private SurfaceInfo _hoveredCubePart;
+        private Point _cubeDragAnchor;
+        private bool _isCubeDragging;
 
         #endregion
 

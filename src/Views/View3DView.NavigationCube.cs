@@ -15,8 +15,8 @@ namespace DaltaZo.Views
     {
       // The model group and the model-to-part map are cleared together so a rebuild leaves no
       // stale entries.
-      bom.Children.Clear();
-      bnf.Clear();
+      CubeModelGroup.Children.Clear();
+      _cubeParts.Clear();
 
       // Each face quad lies on a ±0.700 plane but spans only ±0.555. That leaves a 0.145 band
       // along every rim for the edge strips and corner triangles. preferredUp is +Z for the four
@@ -259,8 +259,8 @@ namespace DaltaZo.Views
       };
 
       // Links each model back to its part data.
-      bnf[model] = part;
-      bom.Children.Add(model);
+      _cubeParts[model] = part;
+      CubeModelGroup.Children.Add(model);
     }
 
     private void AddEdge(
@@ -330,8 +330,8 @@ namespace DaltaZo.Views
         DisplayName = displayName
       };
 
-      bnf[model] = part;
-      bom.Children.Add(model);
+      _cubeParts[model] = part;
+      CubeModelGroup.Children.Add(model);
     }
 
     private void AddCorner(
@@ -393,8 +393,8 @@ namespace DaltaZo.Views
         DisplayName = displayName
       };
 
-      bnf[model] = part;
-      bom.Children.Add(model);
+      _cubeParts[model] = part;
+      CubeModelGroup.Children.Add(model);
     }
 
     private void AddCompass(double halfSize)
@@ -499,7 +499,7 @@ namespace DaltaZo.Views
       material.Children.Add(new EmissiveMaterial(brush));
       material.Freeze();
 
-      bom.Children.Add(new GeometryModel3D
+      CubeModelGroup.Children.Add(new GeometryModel3D
       {
         Geometry = mesh,
         Material = material,
@@ -701,7 +701,7 @@ namespace DaltaZo.Views
       // position.
       ProjectionCamera camera = MainViewport?.Camera;
 
-      if (camera == null || bol == null)
+      if (camera == null || CubeCamera == null)
         return;
 
       Vector3D look = camera.LookDirection;
@@ -723,29 +723,29 @@ namespace DaltaZo.Views
 
       const double distance = 5.0;
 
-      bol.Position = new Point3D(
+      CubeCamera.Position = new Point3D(
   -(look.X * distance),
   -(look.Y * distance),
   -(look.Z * distance));
 
       // A look vector of length 5 from that position ends exactly at the origin; for example, look
       // (0, 1, 0) puts the camera at (0, -5, 0).
-      bol.LookDirection = new Vector3D(
+      CubeCamera.LookDirection = new Vector3D(
   look.X * distance,
   look.Y * distance,
   look.Z * distance);
 
-      bol.UpDirection = up;
+      CubeCamera.UpDirection = up;
     }
 
     private void OnCubeMouseMove(object sender, MouseEventArgs e)
     {
       if (
   e.LeftButton == MouseButtonState.Pressed &&
-  bni)
+  _isCubeDragging)
       {
-        Point current = e.GetPosition(bok);
-        Vector delta = current - bnh;
+        Point current = e.GetPosition(CubeViewport);
+        Vector delta = current - _cubeDragAnchor;
 
         // Moves of 2 px or less neither rotate nor reset the anchor, so slow drags accumulate
         // until they pass the threshold; hover is still updated below.
@@ -757,12 +757,12 @@ namespace DaltaZo.Views
 
           // The anchor moves only after a rotation, so each step applies only the movement since
           // the previous one.
-          bnh = current;
+          _cubeDragAnchor = current;
           return;
         }
       }
 
-      Point pos = e.GetPosition(bok);
+      Point pos = e.GetPosition(CubeViewport);
       SurfaceInfo hovered = FindPartAt(pos);
       SetHoveredPart(hovered);
     }
@@ -771,7 +771,7 @@ namespace DaltaZo.Views
     {
       // Clearing the drag flag means re-entering with the button still held does not resume
       // rotating.
-      bni = false;
+      _isCubeDragging = false;
       SetHoveredPart(null);
     }
 
@@ -779,8 +779,8 @@ namespace DaltaZo.Views
       object sender,
       MouseButtonEventArgs e)
     {
-      bnh = e.GetPosition(bok);
-      bni = true;
+      _cubeDragAnchor = e.GetPosition(CubeViewport);
+      _isCubeDragging = true;
       // Handled stops the press from routing further up the tree.
       e.Handled = true;
     }
@@ -789,12 +789,12 @@ namespace DaltaZo.Views
       object sender,
       MouseButtonEventArgs e)
     {
-      Point position = e.GetPosition(bok);
-      // Distance is measured from bnh; 5 px or less counts as a pick.
+      Point position = e.GetPosition(CubeViewport);
+      // Distance is measured from _cubeDragAnchor; 5 px or less counts as a pick.
       bool isClick =
-        (position - bnh).Length <= 5.0;
+        (position - _cubeDragAnchor).Length <= 5.0;
 
-      bni = false;
+      _isCubeDragging = false;
 
       if (isClick)
       {
@@ -809,46 +809,46 @@ namespace DaltaZo.Views
 
   private SurfaceInfo FindPartAt(Point pos)
 {
-  et hitState = new et();
-  hitState.bvg = this;
-  hitState.bvi = null;
-  // bvi starts null; it is what the method returns if the hit test sets nothing.
-  hitState.bvh = double.MaxValue;
+  CubeHitTestState hitState = new CubeHitTestState();
+  hitState.View = this;
+  hitState.NearestPart = null;
+  // NearestPart starts null; it is what the method returns if the hit test sets nothing.
+  hitState.NearestDistance = double.MaxValue;
 
   VisualTreeHelper.HitTest(
-    bok,
+    CubeViewport,
     null,
-    hitState.bvj,
+    hitState.KeepNearestHit,
     new PointHitTestParameters(pos));
 
-    return hitState.bvi;
+    return hitState.NearestPart;
   }
 
     private void SetHoveredPart(SurfaceInfo part)
     {
       // The early return keeps repeated moves over the same part from reassigning the material and
       // text on every event.
-      if (ReferenceEquals(bng, part))
+      if (ReferenceEquals(_hoveredCubePart, part))
         return;
 
       // The previous part gets its default material back first, so at most one part is
       // highlighted.
-      if (bng != null)
-        bng.Model.Material =
-    bng.DefaultMaterial;
+      if (_hoveredCubePart != null)
+        _hoveredCubePart.Model.Material =
+    _hoveredCubePart.DefaultMaterial;
 
-      bng = part;
+      _hoveredCubePart = part;
 
-      if (bng != null)
+      if (_hoveredCubePart != null)
       {
-        bng.Model.Material =
-    bng.HoverMaterial;
+        _hoveredCubePart.Model.Material =
+    _hoveredCubePart.HoverMaterial;
 
-        boj.Text = bng.DisplayName;
+        CubeHoverText.Text = _hoveredCubePart.DisplayName;
       }
       else
       {
-        boj.Text = string.Empty;
+        CubeHoverText.Text = string.Empty;
       }
     }
   }

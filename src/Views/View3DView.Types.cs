@@ -21,25 +21,25 @@ namespace DaltaZo.Views
         }
 
         /// <summary>
-        /// State of one navigation-cube hit test: the view (bvg), the distance of the nearest cube
-        /// part found so far (bvh) and that part (bvi); bvj is the hit-test callback that keeps the
+        /// State of one navigation-cube hit test: the view, the distance of the nearest cube part
+        /// found so far and that part; KeepNearestHit is the hit-test callback that keeps the
         /// nearest part.
         /// </summary>
-        private sealed class et
+        private sealed class CubeHitTestState
         {
-            public View3DView bvg;
-            public double bvh;
-            public SurfaceInfo bvi;
+            public View3DView View;
+            public double NearestDistance;
+            public SurfaceInfo NearestPart;
 
-            public HitTestResultBehavior bvj(HitTestResult result)
+            public HitTestResultBehavior KeepNearestHit(HitTestResult result)
             {
                 if (result is RayMeshGeometry3DHitTestResult meshHit
                     && meshHit.ModelHit is GeometryModel3D model
-                    && bvg.bnf.TryGetValue(model, out SurfaceInfo part)
-                    && meshHit.DistanceToRayOrigin < bvh)
+                    && View._cubeParts.TryGetValue(model, out SurfaceInfo part)
+                    && meshHit.DistanceToRayOrigin < NearestDistance)
                 {
-                    bvh = meshHit.DistanceToRayOrigin;
-                    bvi = part;
+                    NearestDistance = meshHit.DistanceToRayOrigin;
+                    NearestPart = part;
                 }
 
                 return HitTestResultBehavior.Continue;
