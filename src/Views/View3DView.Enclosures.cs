@@ -409,7 +409,7 @@ namespace DaltaZo.Views
             // A collision returns true, so the click counts as handled even though nothing is
             // placed. The undo state is saved only after this check, so a rejected click leaves no
             // undo entry.
-            if (HasBlockCollision(bls, blt, length, viewModel.InsertBlockWidth, height, null, viewModel.InsertIsCorner))
+            if (HasBlockCollision(_snappedBlockPosition, _snappedBlockRotation, length, viewModel.InsertBlockWidth, height, null, viewModel.InsertIsCorner))
             {
                 MessageBox.Show("", "", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return true;
@@ -431,15 +431,15 @@ namespace DaltaZo.Views
                     viewModel.InsertCornerCutLength,
                     viewModel.InsertIsCornerCut,
                     viewModel.InsertBlockComment,
-                    bls,
-                    blt);
+                    _snappedBlockPosition,
+                    _snappedBlockRotation);
             }
             else
             {
                 // Z is already snapped to whole courses by the preview, so this division is near
                 // an integer. At Z 500 with height 250 it gives course 2. A negative Z clamps to
                 // 0.
-                int courseIndex = height > 0 ? Math.Max(0, (int)Math.Round(bls.Z / height)) : 0;
+                int courseIndex = height > 0 ? Math.Max(0, (int)Math.Round(_snappedBlockPosition.Z / height)) : 0;
                 EdgeTopology leftEdge = catalogItem?.LeftEdge ?? (isRalmebex ? EdgeTopology.FlatCut : EdgeTopology.Tenon);
                 EdgeTopology rightEdge = catalogItem?.RightEdge ?? (isRalmebex ? EdgeTopology.FlatCut : EdgeTopology.Groove);
                 double factoryLength = catalogItem != null
@@ -459,7 +459,7 @@ namespace DaltaZo.Views
                 {
                     CatalogItemId = catalogItem?.Id,
                     CustomMarkPrefix = markPrefix,
-                    Position = bls,
+                    Position = _snappedBlockPosition,
                     BlockSystem = catalogItem?.BlockSystem ?? (isRalmebex ? WallBlockSystem.Ralmebex : WallBlockSystem.MegaBlock),
                     Width = viewModel.InsertBlockWidth,
                     Length = length,
@@ -471,7 +471,7 @@ namespace DaltaZo.Views
                     Shape = shape,
                     LeftEdge = leftEdge,
                     RightEdge = rightEdge,
-                    RotationZ = blt,
+                    RotationZ = _snappedBlockRotation,
                     IsTenonCutOff = isTenonCutOff,
                     IsLocked = true,
                     Note = note
@@ -540,19 +540,19 @@ namespace DaltaZo.Views
                 double z = Math.Max(0, Math.Round(hitPoint.Value.Z / height) * height);
                 // The last previewed position is what TryPlaceNewBlock uses for its collision
                 // check and placement.
-                bls = new Point3D(x, y, z);
+                _snappedBlockPosition = new Point3D(x, y, z);
 
                 var transform = new Transform3DGroup();
                 // Rotation is added before translation, so the block turns about its own origin
                 // and then moves to the snapped point.
-                transform.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 0, 1), blt)));
+                transform.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 0, 1), _snappedBlockRotation)));
                 transform.Children.Add(new TranslateTransform3D(x, y, z));
                 _phantomBlockModel.Transform = transform;
 
                 double length = GetInsertBlockLength(viewModel, catalogItem);
-                bool hasCollision = HasBlockCollision(bls, blt, length, viewModel.InsertBlockWidth, height, null, viewModel.InsertIsCorner);
+                bool hasCollision = HasBlockCollision(_snappedBlockPosition, _snappedBlockRotation, length, viewModel.InsertBlockWidth, height, null, viewModel.InsertIsCorner);
                 _phantomBlockModel.Material = hasCollision
-                    ? bmd
+                    ? _collisionMaterial
                     : new DiffuseMaterial(new SolidColorBrush(Color.FromArgb(160, 50, 255, 50)));
             }
 

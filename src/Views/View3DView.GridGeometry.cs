@@ -102,18 +102,18 @@ namespace DaltaZo.Views
 
         private void RefreshGridHighlight(BlockModel block, Point3D integerPosition)
         {
-            bmb.OffsetX = 0;
-            bmb.OffsetY = 0;
-            bmb.OffsetZ = 0;
+            _gridLinesTranslation.OffsetX = 0;
+            _gridLinesTranslation.OffsetY = 0;
+            _gridLinesTranslation.OffsetZ = 0;
 
-            if (bnn.Points == null || bnn.Points.Count < 2)
+            if (_gridLines.Points == null || _gridLines.Points.Count < 2)
             {
                 return;
             }
 
-            // bmc keeps the full point list as it was read before filtering. bnn is then left with
-            // only the segments that are not highlighted.
-            bmc = bnn.Points;
+            // _fullGridPoints keeps the full point list as it was read before filtering. _gridLines
+            // is then left with only the segments that are not highlighted.
+            _fullGridPoints = _gridLines.Points;
             Rect3D projHull = GetBlockLocalBounds(block);
 
             Transform3DGroup transform = new();
@@ -136,7 +136,7 @@ namespace DaltaZo.Views
             double y2 = projHull.Y + projHull.SizeY + 2.0;
             double z1 = projHull.Z - 2.0;
             double z2 = projHull.Z + projHull.SizeZ + 2.0;
-            int count = bmc.Count;
+            int count = _fullGridPoints.Count;
 
             Point3DCollection remaining = new(count);
             Point3DCollection highlighted = new(64);
@@ -145,8 +145,8 @@ namespace DaltaZo.Views
             // unpaired point is dropped.
             for (int i = 0; i + 1 < count; i += 2)
             {
-                Point3D p1 = bmc[i];
-                Point3D p2 = bmc[i + 1];
+                Point3D p1 = _fullGridPoints[i];
+                Point3D p2 = _fullGridPoints[i + 1];
 
                 Point3D local1 = inverse.Transform(p1);
                 Point3D local2 = inverse.Transform(p2);
@@ -168,13 +168,13 @@ namespace DaltaZo.Views
                 }
             }
 
-            bnn.Points = remaining;
-            bma.Points = highlighted;
+            _gridLines.Points = remaining;
+            _gridHighlightLines.Points = highlighted;
         }
 
         private bool TryFinishBlockDrag(MainViewModel? viewModel)
         {
-            if (blq == null || blr == null || (!blo && !blm && !blp))
+            if (_gridDragBlock == null || _gridDragModel == null || (!_isGridAxisDrag && !blm && !blp))
             {
                 return false;
             }
@@ -183,64 +183,64 @@ namespace DaltaZo.Views
             if (blm && !bln && !blp)
             {
                 blm = false;
-                blq = null;
-                blr = null;
+                _gridDragBlock = null;
+                _gridDragModel = null;
                 EndGizmoDrag(true);
                 return true;
             }
 
             // Sizes that are zero or negative are replaced with project defaults so the collision
             // test still gets a real box.
-            double length = blq.Length > 0 ? blq.Length : ProjectConstants.RegularBlockLength / 2.0;
-            double width = blq.Width > 0 ? blq.Width : ProjectConstants.DefaultWallThickness;
-            double height = blq.Height > 0 ? blq.Height : ProjectConstants.CourseHeight;
+            double length = _gridDragBlock.Length > 0 ? _gridDragBlock.Length : ProjectConstants.RegularBlockLength / 2.0;
+            double width = _gridDragBlock.Width > 0 ? _gridDragBlock.Width : ProjectConstants.DefaultWallThickness;
+            double height = _gridDragBlock.Height > 0 ? _gridDragBlock.Height : ProjectConstants.CourseHeight;
 
-            // A single step moves exactly one GridStep from the drag start along blh. Z is clamped
-            // at zero. If the target is blocked, the block stays at blw.
-            if (blo && !blj)
+            // A single step moves exactly one GridStep from the drag start along _gridDragAxis. Z is
+            // clamped at zero. If the target is blocked, the block stays at _gridDragStartPosition.
+            if (_isGridAxisDrag && !_isGridDragMoved)
             {
-                Point3D stepped = blw + blh * ProjectConstants.GridStep;
+                Point3D stepped = _gridDragStartPosition + _gridDragAxis * ProjectConstants.GridStep;
                 if (stepped.Z < 0)
                 {
                     stepped.Z = 0;
                 }
 
-                blq.Position = !IsPlacementBlocked(stepped, blq.RotationZ, length, width, height, blq, null) ? stepped : blw;
+                _gridDragBlock.Position = !IsPlacementBlocked(stepped, _gridDragBlock.RotationZ, length, width, height, _gridDragBlock, null) ? stepped : _gridDragStartPosition;
             }
             else
             {
                 Point3D snapped;
-                if (blo)
+                if (_isGridAxisDrag)
                 {
-                    // The drag along blh is rounded to whole grid steps; for example, 2.6 steps
-                    // becomes 3. X and Y snap relative to the drag start. Z snaps to absolute
+                    // The drag along _gridDragAxis is rounded to whole grid steps; for example, 2.6
+                    // steps becomes 3. X and Y snap relative to the drag start. Z snaps to absolute
                     // multiples of the course height, so 1.4 heights becomes 1.
-                    double distance = Math.Round(Vector3D.DotProduct(bls - blw, blh) / ProjectConstants.GridStep) * ProjectConstants.GridStep;
-                    snapped = blw + blh * distance;
-                    snapped.Z = Math.Round(bls.Z / height) * height;
+                    double distance = Math.Round(Vector3D.DotProduct(_snappedBlockPosition - _gridDragStartPosition, _gridDragAxis) / ProjectConstants.GridStep) * ProjectConstants.GridStep;
+                    snapped = _gridDragStartPosition + _gridDragAxis * distance;
+                    snapped.Z = Math.Round(_snappedBlockPosition.Z / height) * height;
                 }
                 else
                 {
-                    double dx = bls.X - blw.X;
-                    double dy = bls.Y - blw.Y;
-                    double x = blw.X + Math.Round(dx / ProjectConstants.GridStep) * ProjectConstants.GridStep;
-                    double y = blw.Y + Math.Round(dy / ProjectConstants.GridStep) * ProjectConstants.GridStep;
-                    double z = Math.Round(bls.Z / height) * height;
+                    double dx = _snappedBlockPosition.X - _gridDragStartPosition.X;
+                    double dy = _snappedBlockPosition.Y - _gridDragStartPosition.Y;
+                    double x = _gridDragStartPosition.X + Math.Round(dx / ProjectConstants.GridStep) * ProjectConstants.GridStep;
+                    double y = _gridDragStartPosition.Y + Math.Round(dy / ProjectConstants.GridStep) * ProjectConstants.GridStep;
+                    double z = Math.Round(_snappedBlockPosition.Z / height) * height;
                     snapped = new Point3D(x, y, z);
                 }
 
                 // If the snapped spot is blocked, the block returns to where the drag started.
-                blq.Position = !IsPlacementBlocked(snapped, blq.RotationZ, length, width, height, blq, null) ? snapped : blw;
+                _gridDragBlock.Position = !IsPlacementBlocked(snapped, _gridDragBlock.RotationZ, length, width, height, _gridDragBlock, null) ? snapped : _gridDragStartPosition;
             }
 
-            if (bly != null)
+            if (_gridDragOriginalMaterial != null)
             {
-                blr.Material = bly;
+                _gridDragModel.Material = _gridDragOriginalMaterial;
             }
 
-            ApplyBlockGeometry(blq, blr);
-            UpdateGizmoForBlock(blq);
-            CornerCutService.AttachBlockToNearestWallAndPlane(blq, viewModel?.CurrentProject);
+            ApplyBlockGeometry(_gridDragBlock, _gridDragModel);
+            UpdateGizmoForBlock(_gridDragBlock);
+            CornerCutService.AttachBlockToNearestWallAndPlane(_gridDragBlock, viewModel?.CurrentProject);
             // Notification comes last, after the transform, the gizmo and wall attachment have all
             // been updated.
             NotifyBlockMoved(viewModel);

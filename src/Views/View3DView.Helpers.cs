@@ -92,20 +92,20 @@ namespace DaltaZo.Views
         #region Block insert and grid drag state
 
         // Snapped position and rotation of the block under the insert preview or the grid drag.
-        private Point3D bls;
-        private double blt;
-        private readonly Material bmd = new DiffuseMaterial(new SolidColorBrush(Color.FromArgb(160, 255, 60, 60)));
+        private Point3D _snappedBlockPosition;
+        private double _snappedBlockRotation;
+        private readonly Material _collisionMaterial = new DiffuseMaterial(new SolidColorBrush(Color.FromArgb(160, 255, 60, 60)));
 
-        private BlockModel blq;
-        private GeometryModel3D blr;
-        private Point3D blw;
-        private Vector3D blh;
-        private bool blj, blm, bln, blo, blp;
-        private Material bly;
-        private readonly LinesVisual3D bnn = new() { Color = Color.FromRgb(176, 190, 197), Thickness = 0.5 };
-        private readonly LinesVisual3D bma = new() { Color = Color.FromRgb(0, 229, 255), Thickness = 1 };
-        private readonly TranslateTransform3D bmb = new();
-        private Point3DCollection bmc;
+        private BlockModel _gridDragBlock;
+        private GeometryModel3D _gridDragModel;
+        private Point3D _gridDragStartPosition;
+        private Vector3D _gridDragAxis;
+        private bool _isGridDragMoved, blm, bln, _isGridAxisDrag, blp;
+        private Material _gridDragOriginalMaterial;
+        private readonly LinesVisual3D _gridLines = new() { Color = Color.FromRgb(176, 190, 197), Thickness = 0.5 };
+        private readonly LinesVisual3D _gridHighlightLines = new() { Color = Color.FromRgb(0, 229, 255), Thickness = 1 };
+        private readonly TranslateTransform3D _gridLinesTranslation = new();
+        private Point3DCollection _fullGridPoints;
 
         #endregion
 
@@ -219,7 +219,7 @@ namespace DaltaZo.Views
             _previewFaceVisual.Content = _previewFaceRect;
             _lastSelectedFaceVisual.Content = _lastSelectedFaceHighlight;
             _blockBoundsVisual.Transform = _blockBoundsTranslation;
-            bnn.Transform = bmb;
+            _gridLines.Transform = _gridLinesTranslation;
 
             MainViewport.Children.Add(_previewFaceVisual);
             MainViewport.Children.Add(_lastSelectedFaceVisual);
@@ -229,8 +229,8 @@ namespace DaltaZo.Views
             MainViewport.Children.Add(_rulerSnapPoint);
             MainViewport.Children.Add(_blockBoundsVisual);
             MainViewport.Children.Add(_selectedBlockBoundsVisual);
-            MainViewport.Children.Add(bnn);
-            MainViewport.Children.Add(bma);
+            MainViewport.Children.Add(_gridLines);
+            MainViewport.Children.Add(_gridHighlightLines);
         }
 
         /// <summary>
@@ -786,7 +786,7 @@ namespace DaltaZo.Views
             double width = _draggedBlock.Width > 0 ? _draggedBlock.Width : ProjectConstants.DefaultWallThickness;
             double height = _draggedBlock.Height > 0 ? _draggedBlock.Height : ProjectConstants.CourseHeight;
             bool free = IsPlacementAllowed(_dragCurrentPosition, _draggedBlock.RotationZ, length, width, height, _draggedBlock, null);
-            _draggedModel.Material = free ? (_draggedOriginalMaterial ?? _okMaterial) : bmd;
+            _draggedModel.Material = free ? (_draggedOriginalMaterial ?? _okMaterial) : _collisionMaterial;
             _gizmoVisual.Transform = transform;
         }
 
@@ -837,16 +837,16 @@ namespace DaltaZo.Views
         /// <summary>Ends the grid drag: the hidden grid lines come back and the highlight is cleared.</summary>
         private void EndGizmoDrag(bool restoreGrid)
         {
-            blj = blm = bln = blo = blp = false;
-            bly = null;
-            bmb.OffsetX = bmb.OffsetY = bmb.OffsetZ = 0;
-            bma.Points = new Point3DCollection();
-            if (restoreGrid && bmc != null)
+            _isGridDragMoved = blm = bln = _isGridAxisDrag = blp = false;
+            _gridDragOriginalMaterial = null;
+            _gridLinesTranslation.OffsetX = _gridLinesTranslation.OffsetY = _gridLinesTranslation.OffsetZ = 0;
+            _gridHighlightLines.Points = new Point3DCollection();
+            if (restoreGrid && _fullGridPoints != null)
             {
-                bnn.Points = bmc;
+                _gridLines.Points = _fullGridPoints;
             }
 
-            bmc = null;
+            _fullGridPoints = null;
         }
 
         private void UpdateGizmoForBlock(BlockModel block) => _UpdateInteractionGizmo();
@@ -854,8 +854,8 @@ namespace DaltaZo.Views
         private void NotifyBlockMoved(MainViewModel vm)
         {
             EndGizmoDrag(true);
-            blq = null;
-            blr = null;
+            _gridDragBlock = null;
+            _gridDragModel = null;
             if (vm == null)
             {
                 return;
