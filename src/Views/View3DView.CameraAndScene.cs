@@ -42,8 +42,8 @@ namespace DaltaZo.Views
             SceneModelsRoot.Children.Add(new ModelVisual3D { Content = _concreteModelsGroup });
 
             // Çizgiler (Dış katman - Sadece bilgi/rehber amaçlı)
-            MainViewport.Children.Add(_blueprintPoints);
-            MainViewport.Children.Add(_qrWantedLines);
+            MainViewport.Children.Add(_wireframeLines);
+            MainViewport.Children.Add(_blueprintLines);
 
             MainViewport.MouseMove += View3DView_MouseMove;
             InitializeViewport();
@@ -511,8 +511,8 @@ namespace DaltaZo.Views
                 }
             }
 
-            _blueprintPoints.Points = wireframePoints;
-            _qrWantedLines.Points = blueprintPoints;
+            _wireframeLines.Points = wireframePoints;
+            _blueprintLines.Points = blueprintPoints;
             RefreshDependentVisuals();
         }
 

@@ -68,8 +68,8 @@ namespace DaltaZo.Views
         private Model3DGroup _steelModifierModelsGroup => field ??= new Model3DGroup { Children = { _rebarModelGroup, _hazardModelGroup } };
         private Model3DGroup _bim3dModels => _floorSlabsGroup;
 
-        private readonly LinesVisual3D _blueprintPoints = new() { Color = Color.FromRgb(120, 130, 140), Thickness = 0.5 };
-        private readonly LinesVisual3D _qrWantedLines = new() { Color = Color.FromRgb(30, 136, 229), Thickness = 1 };
+        private readonly LinesVisual3D _wireframeLines = new() { Color = Color.FromRgb(120, 130, 140), Thickness = 0.5 };
+        private readonly LinesVisual3D _blueprintLines = new() { Color = Color.FromRgb(30, 136, 229), Thickness = 1 };
 
         private readonly Dictionary<GeometryModel3D, Material> _originalMaterials = new();
         private bool _isUpdatingFromVM;
