@@ -180,7 +180,7 @@ namespace DaltaZo.Views
                 new[] { worldTri2, worldTri0 }
             };
 
-            var point3D = meshHitResult.PointHit;
+            var hitPoint = meshHitResult.PointHit;
 
             int eIndex = -1;
             double minD = double.MaxValue;
@@ -202,7 +202,7 @@ namespace DaltaZo.Views
                 if (worldVec.Length < 1e-3) continue;
                 // This is the distance from the hit point to the infinite line through the edge:
                 // |(P - p1) x edge| / |edge|.
-                var d = Vector3D.CrossProduct(point3D - p1, worldVec).Length / worldVec.Length;
+                var d = Vector3D.CrossProduct(hitPoint - p1, worldVec).Length / worldVec.Length;
 
                 if (d < minD)
                 {
@@ -217,7 +217,7 @@ namespace DaltaZo.Views
                 var e = worldEdges[eIndex][1];
                 var v = e - s;
                 v.Normalize();
-                var dist = Vector3D.DotProduct(point3D - s, v);
+                var dist = Vector3D.DotProduct(hitPoint - s, v);
                 // The projection is not clamped to the segment, so a point near a corner can land
                 // on the edge's extension.
                 _rulerFaceNormal = s + (v * dist);
@@ -554,24 +554,24 @@ namespace DaltaZo.Views
 
         private static List<LineModel> CollectPlaneLineModels(ProjectDocument doc, HashSet<Guid> planeIds)
         {
-            var fis = doc.Planes;
+            var planes = doc.Planes;
             // Lines without a plane are counted as belonging to the first plane in the document.
-            Guid lid = fis == null ? Guid.Empty : fis.FirstOrDefault()?.Id ?? Guid.Empty;
-            var ldb = new Dictionary<Guid, LineModel>();
+            Guid defaultPlaneId = planes == null ? Guid.Empty : planes.FirstOrDefault()?.Id ?? Guid.Empty;
+            var linesById = new Dictionary<Guid, LineModel>();
 
             if (doc.Lines != null)
-                foreach (var l in doc.Lines) if (l != null) ldb[l.Id] = l;
+                foreach (var l in doc.Lines) if (l != null) linesById[l.Id] = l;
 
             if (doc.Contours != null)
                 foreach (var c in doc.Contours)
                 {
                     if (c?.Lines == null) continue;
                     // A line in doc.Lines wins over a contour line with the same Id.
-                    foreach (var l in c.Lines) if (l != null && !ldb.ContainsKey(l.Id)) ldb[l.Id] = l;
+                    foreach (var l in c.Lines) if (l != null && !linesById.ContainsKey(l.Id)) linesById[l.Id] = l;
                 }
 
-            return ldb.Values.Where(l =>
-                planeIds.Contains(l.PlaneId == Guid.Empty ? lid : l.PlaneId)).ToList();
+            return linesById.Values.Where(l =>
+                planeIds.Contains(l.PlaneId == Guid.Empty ? defaultPlaneId : l.PlaneId)).ToList();
         }
     }
 }

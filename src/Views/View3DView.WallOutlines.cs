@@ -371,98 +371,98 @@ namespace DaltaZo.Views
 
         private void UpdateHelperTransform(BlockModel block)
         {
-            Transform3DGroup transform3DGroup = new Transform3DGroup();
+            Transform3DGroup transform = new Transform3DGroup();
             // The rotation is applied before the translation, so the handles turn around the
             // block's own origin. Helper meshes are placed from bbox, so bbox is expected in the
             // block's unrotated frame.
-            transform3DGroup.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0.0, 0.0, 1.0), block.RotationZ)));
-            transform3DGroup.Children.Add(new TranslateTransform3D(block.Position.X, block.Position.Y, block.Position.Z));
-            _helperModels.Transform = transform3DGroup;
+            transform.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0.0, 0.0, 1.0), block.RotationZ)));
+            transform.Children.Add(new TranslateTransform3D(block.Position.X, block.Position.Y, block.Position.Z));
+            _helperModels.Transform = transform;
         }
 
         private void CreateMoveHelpers(BlockModel block, Rect3D bbox)
         {
-            double num = ((block.Width > 0.0) ? block.Width : Math.Min(bbox.SizeX, bbox.SizeY));
-            double num2 = bbox.X + bbox.SizeX * 0.5;
-            double num3 = bbox.Y + bbox.SizeY * 0.5;
+            double blockWidth = ((block.Width > 0.0) ? block.Width : Math.Min(bbox.SizeX, bbox.SizeY));
+            double centerX = bbox.X + bbox.SizeX * 0.5;
+            double centerY = bbox.Y + bbox.SizeY * 0.5;
             double z = bbox.Z + bbox.SizeZ * 0.5;
             // Sizes scale with block width and are clamped. For width 250 the values are 83.3, 6
             // (from 5.5) and 220 (from 212.5).
-            double num4 = Math.Max(45.0, num / 3.0);
-            double num5 = Math.Clamp(num * 0.022, 6.0, 9.0);
-            double num6 = Math.Clamp(num * 0.85, 220.0, 320.0);
+            double arrowWidth = Math.Max(45.0, blockWidth / 3.0);
+            double arrowThickness = Math.Clamp(blockWidth * 0.022, 6.0, 9.0);
+            double arrowLength = Math.Clamp(blockWidth * 0.85, 220.0, 320.0);
             // The 5% tolerance makes near-square blocks use the X direction for the vertical
             // arrows.
             Vector3D direction = ((bbox.SizeY > bbox.SizeX * 1.05) ? new Vector3D(0.0, 1.0, 0.0) : new Vector3D(1.0, 0.0, 0.0));
-            Color baseColor = Color.FromArgb(115, byte.MaxValue, 82, 82);
-            Color hoverColor = Color.FromArgb(185, byte.MaxValue, 138, 128);
+            Color xBaseColor = Color.FromArgb(115, byte.MaxValue, 82, 82);
+            Color xHoverColor = Color.FromArgb(185, byte.MaxValue, 138, 128);
             // Arrows start 18 mm outside each bbox face so they don't overlap the block. Colours
             // are red for X, green for Y and blue for Z, with alpha 115 normally and 185 on hover.
-            AddHelper(_CreateRulerArrowMesh(new Point3D(bbox.X + bbox.SizeX + 18.0, num3, z), new Vector3D(1.0, 0.0, 0.0), new Vector3D(0.0, 1.0, 0.0), num6, num4, num5), new Vector3D(1.0, 0.0, 0.0), baseColor, hoverColor, UiStrings.HelperMoveXPos);
-            AddHelper(_CreateRulerArrowMesh(new Point3D(bbox.X - 18.0, num3, z), new Vector3D(-1.0, 0.0, 0.0), new Vector3D(0.0, -1.0, 0.0), num6, num4, num5), new Vector3D(-1.0, 0.0, 0.0), baseColor, hoverColor, UiStrings.HelperMoveXNeg);
-            Color baseColor2 = Color.FromArgb(115, 0, 220, 115);
-            Color hoverColor2 = Color.FromArgb(185, 105, 245, 160);
-            AddHelper(_CreateRulerArrowMesh(new Point3D(num2, bbox.Y + bbox.SizeY + 18.0, z), new Vector3D(0.0, 1.0, 0.0), new Vector3D(-1.0, 0.0, 0.0), num6, num4, num5), new Vector3D(0.0, 1.0, 0.0), baseColor2, hoverColor2, UiStrings.HelperMoveYPos);
-            AddHelper(_CreateRulerArrowMesh(new Point3D(num2, bbox.Y - 18.0, z), new Vector3D(0.0, -1.0, 0.0), new Vector3D(1.0, 0.0, 0.0), num6, num4, num5), new Vector3D(0.0, -1.0, 0.0), baseColor2, hoverColor2, UiStrings.HelperMoveYNeg);
-            Color baseColor3 = Color.FromArgb(115, 0, 176, byte.MaxValue);
-            Color hoverColor3 = Color.FromArgb(185, 80, 205, byte.MaxValue);
-            AddHelper(_CreateRulerArrowMesh(new Point3D(num2, num3, bbox.Z + bbox.SizeZ + 18.0), new Vector3D(0.0, 0.0, 1.0), direction, num6 * 0.9, num4, num5), new Vector3D(0.0, 0.0, 1.0), baseColor3, hoverColor3, UiStrings.HelperMoveZPos);
-            AddHelper(_CreateRulerArrowMesh(new Point3D(num2, num3, bbox.Z - 18.0), new Vector3D(0.0, 0.0, -1.0), -direction, num6 * 0.9, num4, num5), new Vector3D(0.0, 0.0, -1.0), baseColor3, hoverColor3, UiStrings.HelperMoveZNeg);
+            AddHelper(_CreateRulerArrowMesh(new Point3D(bbox.X + bbox.SizeX + 18.0, centerY, z), new Vector3D(1.0, 0.0, 0.0), new Vector3D(0.0, 1.0, 0.0), arrowLength, arrowWidth, arrowThickness), new Vector3D(1.0, 0.0, 0.0), xBaseColor, xHoverColor, UiStrings.HelperMoveXPos);
+            AddHelper(_CreateRulerArrowMesh(new Point3D(bbox.X - 18.0, centerY, z), new Vector3D(-1.0, 0.0, 0.0), new Vector3D(0.0, -1.0, 0.0), arrowLength, arrowWidth, arrowThickness), new Vector3D(-1.0, 0.0, 0.0), xBaseColor, xHoverColor, UiStrings.HelperMoveXNeg);
+            Color yBaseColor = Color.FromArgb(115, 0, 220, 115);
+            Color yHoverColor = Color.FromArgb(185, 105, 245, 160);
+            AddHelper(_CreateRulerArrowMesh(new Point3D(centerX, bbox.Y + bbox.SizeY + 18.0, z), new Vector3D(0.0, 1.0, 0.0), new Vector3D(-1.0, 0.0, 0.0), arrowLength, arrowWidth, arrowThickness), new Vector3D(0.0, 1.0, 0.0), yBaseColor, yHoverColor, UiStrings.HelperMoveYPos);
+            AddHelper(_CreateRulerArrowMesh(new Point3D(centerX, bbox.Y - 18.0, z), new Vector3D(0.0, -1.0, 0.0), new Vector3D(1.0, 0.0, 0.0), arrowLength, arrowWidth, arrowThickness), new Vector3D(0.0, -1.0, 0.0), yBaseColor, yHoverColor, UiStrings.HelperMoveYNeg);
+            Color zBaseColor = Color.FromArgb(115, 0, 176, byte.MaxValue);
+            Color zHoverColor = Color.FromArgb(185, 80, 205, byte.MaxValue);
+            AddHelper(_CreateRulerArrowMesh(new Point3D(centerX, centerY, bbox.Z + bbox.SizeZ + 18.0), new Vector3D(0.0, 0.0, 1.0), direction, arrowLength * 0.9, arrowWidth, arrowThickness), new Vector3D(0.0, 0.0, 1.0), zBaseColor, zHoverColor, UiStrings.HelperMoveZPos);
+            AddHelper(_CreateRulerArrowMesh(new Point3D(centerX, centerY, bbox.Z - 18.0), new Vector3D(0.0, 0.0, -1.0), -direction, arrowLength * 0.9, arrowWidth, arrowThickness), new Vector3D(0.0, 0.0, -1.0), zBaseColor, zHoverColor, UiStrings.HelperMoveZNeg);
         }
 
         private void CreateRotateHelpers(BlockModel block, Rect3D bbox)
         {
-            double num = ((block.Width > 0.0) ? block.Width : Math.Min(bbox.SizeX, bbox.SizeY));
-            double num2 = bbox.X + bbox.SizeX * 0.5;
-            double num3 = bbox.Y + bbox.SizeY * 0.5;
-            double num4 = bbox.Z + bbox.SizeZ;
-            double num5 = Math.Max(45.0, num / 3.0);
-            double num6 = Math.Clamp(num * 0.022, 6.0, 9.0);
+            double blockWidth = ((block.Width > 0.0) ? block.Width : Math.Min(bbox.SizeX, bbox.SizeY));
+            double centerX = bbox.X + bbox.SizeX * 0.5;
+            double centerY = bbox.Y + bbox.SizeY * 0.5;
+            double topZ = bbox.Z + bbox.SizeZ;
+            double ringWidth = Math.Max(45.0, blockWidth / 3.0);
+            double ringThickness = Math.Clamp(blockWidth * 0.022, 6.0, 9.0);
             // For width 300 the ring radius is max(165, 165) * 1.5 = 247.5.
-            double num7 = Math.Max(num5 * 1.65, num * 0.55) * 1.5;
-            bool flag = bbox.SizeY > bbox.SizeX * 1.05;
-            Vector3D vector3D = (flag ? new Vector3D(0.0, 1.0, 0.0) : new Vector3D(1.0, 0.0, 0.0));
-            Vector3D normal = (flag ? new Vector3D(-1.0, 0.0, 0.0) : new Vector3D(0.0, 1.0, 0.0));
-            Point3D center = new Point3D(num2, num3, num4 + 22.0);
-            MeshGeometry3D meshGeometry3D = new MeshGeometry3D();
+            double ringRadius = Math.Max(ringWidth * 1.65, blockWidth * 0.55) * 1.5;
+            bool isLongerAlongY = bbox.SizeY > bbox.SizeX * 1.05;
+            Vector3D longAxis = (isLongerAlongY ? new Vector3D(0.0, 1.0, 0.0) : new Vector3D(1.0, 0.0, 0.0));
+            Vector3D normal = (isLongerAlongY ? new Vector3D(-1.0, 0.0, 0.0) : new Vector3D(0.0, 1.0, 0.0));
+            Point3D center = new Point3D(centerX, centerY, topZ + 22.0);
+            MeshGeometry3D zRingMesh = new MeshGeometry3D();
             // Two half rings leave 2.4° gaps at 0° and 180°.
-            _AppendRingArc(meshGeometry3D, center, vector3D, normal, num7, num5, num6, 1.2, 178.8, 36);
-            _AppendRingArc(meshGeometry3D, center, vector3D, normal, num7, num5, num6, 181.2, 358.8, 36);
-            Color baseColor = Color.FromArgb(115, 0, 176, byte.MaxValue);
-            Color hoverColor = Color.FromArgb(180, 64, 196, byte.MaxValue);
-            AddHelper(meshGeometry3D, new Vector3D(0.0, 0.0, 1.0), baseColor, hoverColor, UiStrings.HelperRotateZ);
+            _AppendRingArc(zRingMesh, center, longAxis, normal, ringRadius, ringWidth, ringThickness, 1.2, 178.8, 36);
+            _AppendRingArc(zRingMesh, center, longAxis, normal, ringRadius, ringWidth, ringThickness, 181.2, 358.8, 36);
+            Color zBaseColor = Color.FromArgb(115, 0, 176, byte.MaxValue);
+            Color zHoverColor = Color.FromArgb(180, 64, 196, byte.MaxValue);
+            AddHelper(zRingMesh, new Vector3D(0.0, 0.0, 1.0), zBaseColor, zHoverColor, UiStrings.HelperRotateZ);
             // The X-rotation half ring appears only for RALMEBEX blocks of shape S4. It sits 6 mm
             // higher and at 85% of the radius, so it stays separate from the Z ring.
             if ((block.IsRalmebex || block.BlockSystem == WallBlockSystem.Ralmebex) && block.Shape == BlockShape.S4)
             {
-                Point3D center2 = new Point3D(num2, num3, num4 + 28.0);
-                double outerRadius = num7 * 0.85;
-                MeshGeometry3D meshGeometry3D2 = new MeshGeometry3D();
-                _AppendRingArc(meshGeometry3D2, center2, normal, new Vector3D(0.0, 0.0, 1.0), outerRadius, num5 * 0.88, num6, 5.0, 175.0, 32);
-                Color baseColor2 = Color.FromArgb(115, 0, 220, 115);
-                Color hoverColor2 = Color.FromArgb(180, 80, 240, 155);
-                AddHelper(meshGeometry3D2, new Vector3D(1.0, 0.0, 0.0), baseColor2, hoverColor2, UiStrings.HelperRotateX);
+                Point3D xRingCenter = new Point3D(centerX, centerY, topZ + 28.0);
+                double outerRadius = ringRadius * 0.85;
+                MeshGeometry3D xRingMesh = new MeshGeometry3D();
+                _AppendRingArc(xRingMesh, xRingCenter, normal, new Vector3D(0.0, 0.0, 1.0), outerRadius, ringWidth * 0.88, ringThickness, 5.0, 175.0, 32);
+                Color xBaseColor = Color.FromArgb(115, 0, 220, 115);
+                Color xHoverColor = Color.FromArgb(180, 80, 240, 155);
+                AddHelper(xRingMesh, new Vector3D(1.0, 0.0, 0.0), xBaseColor, xHoverColor, UiStrings.HelperRotateX);
             }
         }
 
         private void AddHelper(MeshGeometry3D mesh, Vector3D constraintAxis, Color baseColor, Color hoverColor, string text)
         {
             MaterialGroup material = CreateInteractionHoverMaterial(baseColor);
-            GeometryModel3D geometryModel3D = new GeometryModel3D
+            GeometryModel3D model = new GeometryModel3D
             {
                 Geometry = mesh,
                 Material = material,
                 BackMaterial = null!
             };
-            ModelVisual3D modelVisual3D = new ModelVisual3D
+            ModelVisual3D visual = new ModelVisual3D
             {
-                Content = geometryModel3D
+                Content = model
             };
-            _helperModels.Children.Add(modelVisual3D);
+            _helperModels.Children.Add(visual);
             // The axis and the hover details are stored per visual, so a hit visual can be mapped
             // to its constraint axis and recoloured.
-            _constraintAxes[modelVisual3D] = constraintAxis;
-            _helperHitDetails[modelVisual3D] = (geometryModel3D, baseColor, hoverColor, text);
+            _constraintAxes[visual] = constraintAxis;
+            _helperHitDetails[visual] = (model, baseColor, hoverColor, text);
         }
     }
 }
