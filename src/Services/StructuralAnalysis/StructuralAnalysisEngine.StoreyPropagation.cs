@@ -61,7 +61,7 @@ public static partial class StructuralAnalysisEngine
             r.CompressiveStressMPa, r.AllowableCompressionMPa, AppLanguageManager.Instance.GetString(AppStringKeys.MU65), r.BucklingPhi);
     }
 
-    internal static List<(double CenterlineX, List<LineModel> Lines)> GroupWallsByStorevey(
+    internal static List<(double CenterlineX, List<LineModel> Lines)> GroupWallsByStorey(
         List<LineModel> rearDeckLines,
         Dictionary<Guid, List<BlockModel>> lineBlockMap)
     {

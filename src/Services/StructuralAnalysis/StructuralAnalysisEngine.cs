@@ -31,13 +31,13 @@ namespace DaltaZo.Services.StructuralAnalysis
                 return report;
 
             var blocksByLineId = GroupBlocksByLine(walls, blocks);
-            var wallStorevieyGroups = GroupWallsByStorevey(walls, blocksByLineId);
-            if (wallStorevieyGroups.Count == 0)
+            var wallStoreyGroups = GroupWallsByStorey(walls, blocksByLineId);
+            if (wallStoreyGroups.Count == 0)
                 return report;
 
             // The footprint comes from the ground storey's walls. It is used only for the total
             // snow figure.
-            report.FootprintAreaM2 = CalculateFootprintAreaM2(wallStorevieyGroups[0].Item2);
+            report.FootprintAreaM2 = CalculateFootprintAreaM2(wallStoreyGroups[0].Lines);
 
             // The value is in degrees, read from RoofSlopeDegrees, and a flat roof counts as 0.
             // The 30 and 60 thresholds below are degrees.
@@ -87,17 +87,17 @@ namespace DaltaZo.Services.StructuralAnalysis
             // Auto numbers therefore follow storey order and never repeat, because the counter is
             // shared across storeys. For example, the third unmarked wall, on storey 2 of several,
             // gets "2", the infix, the fallback prefix, then "3".
-            for (int gi = 0; gi < wallStorevieyGroups.Count; gi++)
+            for (int gi = 0; gi < wallStoreyGroups.Count; gi++)
             {
-                string storeveyPrefix = wallStorevieyGroups.Count > 1
+                string storeyPrefix = wallStoreyGroups.Count > 1
                     ? $"{gi + 1}{StructuralAnalysisUiText.FloorWallMarkInfix}"
                     : string.Empty;
-                foreach (var seqLine in wallStorevieyGroups[gi].Item2)
+                foreach (var seqLine in wallStoreyGroups[gi].Lines)
                 {
                     string suffix = string.IsNullOrWhiteSpace(seqLine.Mark)
                         ? $"{StructuralAnalysisUiText.FallbackWallMarkPrefix}{nextAutoMarkNumber++}"
                         : seqLine.Mark;
-                    blockSystemMarkBySequence[seqLine.Id] = storeveyPrefix + suffix;
+                    blockSystemMarkBySequence[seqLine.Id] = storeyPrefix + suffix;
                 }
             }
             try
@@ -105,12 +105,12 @@ namespace DaltaZo.Services.StructuralAnalysis
                 // Storeys are processed top-down because index 0 is the ground storey. Each
                 // storey's wall load and shear must be in the upper-level dictionaries before the
                 // storey below reads them.
-                for (int gi = wallStorevieyGroups.Count - 1; gi >= 0; gi--)
+                for (int gi = wallStoreyGroups.Count - 1; gi >= 0; gi--)
                 {
-                    bool isTopmostGroup = gi == wallStorevieyGroups.Count - 1;
+                    bool isTopmostGroup = gi == wallStoreyGroups.Count - 1;
                     bool isGroundGroup = gi == 0;
 
-                    var sequence = wallStorevieyGroups[gi].Item2;
+                    var sequence = wallStoreyGroups[gi].Lines;
                     // The first line with a plane decides the slab for the whole storey. With
                     // none, Guid.Empty is passed to the catalog.
                     Guid planeId = sequence.FirstOrDefault(l => l.PlaneId != Guid.Empty)?.PlaneId ?? Guid.Empty;
@@ -702,7 +702,7 @@ namespace DaltaZo.Services.StructuralAnalysis
                     // The ground storey has nothing below it. For the others, this storey's totals
                     // become the upper loads that the next iteration reads.
                     if (gi > 0)
-                        PropagateWallDemandsDownward(sequence, wallStorevieyGroups[gi - 1].Item2, wallRolesByLineId,
+                        PropagateWallDemandsDownward(sequence, wallStoreyGroups[gi - 1].Lines, wallRolesByLineId,
                             sequenceWallLoadKn, sequenceSeismicShearKn, upperWallLoadKnPerMByLineId, upperSeismicShearKnByLineId);
                 }
             }
