@@ -1498,12 +1498,12 @@ namespace DaltaZo.Services.Export
 
                     // Each column caps its own line count, which caps the row height.
                     List<string> labelLines = WrapTextByMaxWidth(g, sRow.NumbersRangeText, rowFont, Math.Max(20, colWidth1 - 10), 8);
-                    List<string> catalLines = WrapTextByMaxWidth(g, sRow.CatalogMark, rowFont, Math.Max(20, colWidth2 - 10), 4);
+                    List<string> catalogLines = WrapTextByMaxWidth(g, sRow.CatalogMark, rowFont, Math.Max(20, colWidth2 - 10), 4);
                     List<string> lenLines = WrapTextByMaxWidth(g, sRow.ActualLengthText, rowFont, Math.Max(20, colWidth3 - 8), 3);
                     List<string> countLines = WrapTextByMaxWidth(g, $"{sRow.Count}件", rowFont, Math.Max(15, colWidth4 - 6), 2);
                     List<string> remarkLines = WrapTextByMaxWidth(g, cleanupTips, rowFont, Math.Max(20, colWidth5 - 10), 6);
 
-                    int rowMaxLines = Math.Max(1, Math.Max(labelLines.Count, Math.Max(catalLines.Count, Math.Max(lenLines.Count, Math.Max(countLines.Count, remarkLines.Count)))));
+                    int rowMaxLines = Math.Max(1, Math.Max(labelLines.Count, Math.Max(catalogLines.Count, Math.Max(lenLines.Count, Math.Max(countLines.Count, remarkLines.Count)))));
                     // 11 pt per line plus 7, with a minimum of 19. Example: three lines give 40.
                     double currentRowHeight = Math.Max(19, rowMaxLines * rowTextYPadding + 7);
 
@@ -1525,7 +1525,7 @@ namespace DaltaZo.Services.Export
                     XBrush rowTextBrushed = sRow.IsCut ? cutNumberBrush : XBrushes.Black;
 
                     DrawWrappedCellText(g, labelLines, rowFont, rowTextBrushed, nextX + 5, currY, colWidth1 - 10, currentRowHeight, rowTextYPadding, false);
-                    DrawWrappedCellText(g, catalLines, rowFont, XBrushes.Black, textOffsetX + 5, currY, colWidth2 - 10, currentRowHeight, rowTextYPadding, false);
+                    DrawWrappedCellText(g, catalogLines, rowFont, XBrushes.Black, textOffsetX + 5, currY, colWidth2 - 10, currentRowHeight, rowTextYPadding, false);
                     DrawWrappedCellText(g, lenLines, rowFont, rowTextBrushed, textOffsetX + colWidth2 + 4, currY, colWidth3 - 8, currentRowHeight, rowTextYPadding, true);
                     DrawWrappedCellText(g, countLines, rowFont, XBrushes.DarkSlateBlue, textOffsetX + colWidth2 + colWidth3 + 4, currY, colWidth4 - 8, currentRowHeight, rowTextYPadding, true);
                     DrawWrappedCellText(g, remarkLines, rowFont, rowTextBrushed, textOffsetX + colWidth2 + colWidth3 + colWidth4 + 5, currY, colWidth5 - 10, currentRowHeight, rowTextYPadding, false);

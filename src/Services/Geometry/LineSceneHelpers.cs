@@ -363,10 +363,10 @@ internal static class LineSceneHelpers
         bool isOwnBlock,
         bool isGoldenEdge)
     {
-        var tollerance = 2;
+        var tolerance = 2;
         // Seams within 2 of each other merge into the first key found, using int.MinValue as the
         // no-match sentinel. The merged seam keeps the first seam's position.
-        var existingPosition = courseSeams.Keys.FirstOrDefault(p => Math.Abs(p - pos) <= tollerance, int.MinValue);
+        var existingPosition = courseSeams.Keys.FirstOrDefault(p => Math.Abs(p - pos) <= tolerance, int.MinValue);
 
         var newDescription = b.IsLocked ? UiText.Get("LockedFragmentFallback") :
                              !isOwnBlock ? UiText.Get("ReserveBlockFallback") :

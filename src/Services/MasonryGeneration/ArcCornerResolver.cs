@@ -368,7 +368,7 @@ public static class ArcCornerResolver
     private static bool TryIntersectFacesAtAnchor(
         in PolyTrimQuery a,
         in PolyTrimQuery b,
-        Point anchorNearmidpoint,
+        Point anchorNearMidpoint,
         double maxAcceptableGap,
         out Point cut)
     {
@@ -389,7 +389,7 @@ public static class ArcCornerResolver
                 a.LineOrigin.X + t * a.LineDir.X,
                 a.LineOrigin.Y + t * a.LineDir.Y);
 
-            if ((rawCut - anchorNearmidpoint).Length > maxAcceptableGap)
+            if ((rawCut - anchorNearMidpoint).Length > maxAcceptableGap)
                 return false;
 
             cut = rawCut;
@@ -401,18 +401,18 @@ public static class ArcCornerResolver
             return ArcGeometryHelper.TryIntersectLineAndCircle(
                 a.LineOrigin, a.LineDir.X, a.LineDir.Y,
                 b.CircleCenter, b.CircleRadius,
-                anchorNearmidpoint, maxAcceptableGap, out cut);
+                anchorNearMidpoint, maxAcceptableGap, out cut);
 
         if (a.IsArc && !b.IsArc)
             return ArcGeometryHelper.TryIntersectLineAndCircle(
                 b.LineOrigin, b.LineDir.X, b.LineDir.Y,
                 a.CircleCenter, a.CircleRadius,
-                anchorNearmidpoint, maxAcceptableGap, out cut);
+                anchorNearMidpoint, maxAcceptableGap, out cut);
 
         return ArcGeometryHelper.TryIntersectCircles(
             a.CircleCenter, a.CircleRadius,
             b.CircleCenter, b.CircleRadius,
-            anchorNearmidpoint, maxAcceptableGap, out cut);
+            anchorNearMidpoint, maxAcceptableGap, out cut);
     }
 
     private static AngledWallCut BuildWallCutFromFaceIntersection(

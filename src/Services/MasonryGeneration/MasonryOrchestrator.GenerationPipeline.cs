@@ -105,29 +105,29 @@ namespace DaltaZo.Services.MasonryGeneration
                 {
                     // Merges this course's corners with the cross-contour nodes into a scratch set
                     // that the pre-resolver may extend.
-                    HashSet<Guid> milterProtectedNodes = new HashSet<Guid>();
+                    HashSet<Guid> miterProtectedNodes = new HashSet<Guid>();
                     foreach (Guid id in topCornerNodes)
                     {
-                        milterProtectedNodes.Add(id);
+                        miterProtectedNodes.Add(id);
                     }
 
                     foreach (Guid id in crossContourTopRowCornerNodes)
                     {
-                        milterProtectedNodes.Add(id);
+                        miterProtectedNodes.Add(id);
                     }
 
                     TopRowUBlockMiterResolver.PreResolveCrossContourTopRowNodes(
                         project,
                         topologyMap,
                         courseIndex,
-                        milterProtectedNodes,
+                        miterProtectedNodes,
                         lockedBlocks,
                         layoutController);
 
                     // Only nodes that are not cross-contour nodes are carried back into
                     // topCornerNodes. Cross-contour nodes stay out so the corner phases can still
                     // reach them.
-                    foreach (Guid nodeId in milterProtectedNodes)
+                    foreach (Guid nodeId in miterProtectedNodes)
                     {
                         if (!crossContourTopRowCornerNodes.Contains(nodeId))
                         {

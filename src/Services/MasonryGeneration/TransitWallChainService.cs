@@ -634,7 +634,7 @@ public static class TransitWallChainService
         if (chains.Count == 0)
             return;
 
-        var chainLooup = chains.ToDictionary(static ch => ch.VirtualLine.Id);
+        var chainLookup = chains.ToDictionary(static ch => ch.VirtualLine.Id);
         var blockLookup = new Dictionary<Guid, BlockModel>();
         var virtualStructuralByPair = new Dictionary<Guid, List<BlockModel>>();
 
@@ -643,7 +643,7 @@ public static class TransitWallChainService
         // that were on it before remapping.
         foreach (var block in blocks)
         {
-            if (chainLooup.TryGetValue(block.ParentLineId, out var chain))
+            if (chainLookup.TryGetValue(block.ParentLineId, out var chain))
             {
                 if (!virtualStructuralByPair.TryGetValue(chain.VirtualLine.Id, out var nstructural))
                     virtualStructuralByPair[chain.VirtualLine.Id] = nstructural = [];
@@ -661,7 +661,7 @@ public static class TransitWallChainService
 
         foreach (var item in warehouse.GetAllItems())
         {
-            if (item.UsedInLineId.HasValue && chainLooup.TryGetValue(item.UsedInLineId.Value, out var chain))
+            if (item.UsedInLineId.HasValue && chainLookup.TryGetValue(item.UsedInLineId.Value, out var chain))
             {
                 // The item's block's new parent is preferred. Without a known block, the item
                 // falls back to the chain's first segment.
@@ -672,7 +672,7 @@ public static class TransitWallChainService
             }
 
             if (item.SourceInfo is not { } si
-                || !chainLooup.TryGetValue(si.SourceLineId, out var sourceChain))
+                || !chainLookup.TryGetValue(si.SourceLineId, out var sourceChain))
                 continue;
 
             if (si.SourceBlockId is { } sbBlockId

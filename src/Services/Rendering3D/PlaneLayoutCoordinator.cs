@@ -399,10 +399,10 @@ namespace DaltaZo.Services.Rendering3D
             var firstLine = contour?.Lines.FirstOrDefault(l => l != null && l.IsMasonryWall) 
                          ?? contour?.Lines.FirstOrDefault();
             
-            int stepedAbsoluteIndex = GetSteppedAbsoluteCourseIndex(firstLine, courseIndex);
+            int steppedAbsoluteIndex = GetSteppedAbsoluteCourseIndex(firstLine, courseIndex);
             
             // Shifting by one flips the parity of the course.
-            return reverseParity ? stepedAbsoluteIndex + 1 : stepedAbsoluteIndex;
+            return reverseParity ? steppedAbsoluteIndex + 1 : steppedAbsoluteIndex;
         }
 
         private static int GetSteppedAbsoluteCourseIndex(LineModel? line, int courseIndex)
