@@ -119,8 +119,8 @@ public partial class ContourModel : ObservableObject
             // direction. For example, l1 = 3 and a reversed l2 = 3 gives 3 − (−3) = 6, which is
             // closed; a reversed l2 = −3 gives 0, so the arcs coincide and the contour is not
             // closed.
-            double mut2 = (l2.StartNodeId == l1.StartNodeId) ? l2.ArcSagitta : -l2.ArcSagitta;
-            IsClosed = Math.Abs(l1.ArcSagitta - mut2) >= 1.0;
+            double alignedSagitta2 = (l2.StartNodeId == l1.StartNodeId) ? l2.ArcSagitta : -l2.ArcSagitta;
+            IsClosed = Math.Abs(l1.ArcSagitta - alignedSagitta2) >= 1.0;
             return;
         }
 

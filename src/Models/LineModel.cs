@@ -485,14 +485,14 @@ public class LineModel : INotifyPropertyChanged
 
             if (HasRalmebexHeightLevelingCourse)
             {
-                var doborniy = RalmebexHeightLevelingCourseHeight;
+                var levelingHeight = RalmebexHeightLevelingCourseHeight;
                 // Example: 10 courses, unit 200, leveling 50, top T gives 8*200 + 50 + T.
                 if (Thickness >= 250.0)
                 {
-                    return (CourseCount - 2) * UnitCourseHeight + doborniy + TopCourseHeight;
+                    return (CourseCount - 2) * UnitCourseHeight + levelingHeight + TopCourseHeight;
                 }
 
-                return (CourseCount - 1) * UnitCourseHeight + doborniy;
+                return (CourseCount - 1) * UnitCourseHeight + levelingHeight;
             }
 
             if (BlockSystem == WallBlockSystem.Ralmebex && CourseCount >= 2)

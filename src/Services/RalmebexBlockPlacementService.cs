@@ -431,14 +431,14 @@ internal static class RalmebexBlockPlacementService
 
         // The new span meets an opening face within 10 in this course.
         bool isStationed = IsAtOpeningEdge(line, ralmebexCur.CourseIndex, newTrueStart, newTrueEnd);
-        int steamLength = Math.Max(50, (int)Math.Round(ralmebexCur.Length) + correctCut);
+        int resizedLength = Math.Max(50, (int)Math.Round(ralmebexCur.Length) + correctCut);
         // Offcuts are tried for non-reinforced blocks shorter than the local wall length, and for
         // blocks already taken from stock.
-        if ((!ralmebexCur.IsReinforced && steamLength < WallGeometryHelpers.GetLocalWallLength(line) - 0.5) || ralmebexCur.IsOffcut || ralmebexCur.WarehouseItemId.HasValue)
+        if ((!ralmebexCur.IsReinforced && resizedLength < WallGeometryHelpers.GetLocalWallLength(line) - 0.5) || ralmebexCur.IsOffcut || ralmebexCur.WarehouseItemId.HasValue)
         {
             // A successful offcut placement returns before Length, catalog, edges and Note are set
-            // here. The new length reaches the offcut service only through steamLength.
-            if (WarehouseOffcutService.TryPlaceOffcut(ralmebexCur, line, wxPerp, wyPerp, newTrueStart, newTrueEnd, isStationed, isCutAtLocalStart, prefix, warehouse, allBlocks, forbiddenNeighborSeams, angleTolerance, steamLength)) return;
+            // here. The new length reaches the offcut service only through resizedLength.
+            if (WarehouseOffcutService.TryPlaceOffcut(ralmebexCur, line, wxPerp, wyPerp, newTrueStart, newTrueEnd, isStationed, isCutAtLocalStart, prefix, warehouse, allBlocks, forbiddenNeighborSeams, angleTolerance, resizedLength)) return;
         }
 
         string edit = ralmebexCur.Note ?? string.Empty;
@@ -460,7 +460,7 @@ internal static class RalmebexBlockPlacementService
                               .FirstOrDefault(p => p.StartsWith(ProjectConstants.CornerEastWestTeevent, StringComparison.OrdinalIgnoreCase));
         }
 
-        ralmebexCur.Length = steamLength;
+        ralmebexCur.Length = resizedLength;
 
         BlockCatalogItem ralmebexMatchItem;
         if (ralmebexCur.IsReinforced)
@@ -502,7 +502,7 @@ internal static class RalmebexBlockPlacementService
         bool hasOpeningCutout = WarehouseOffcutService.HasOpeningCutout(line, ralmebexCur.CourseIndex, (double)newTrueStart, (double)newTrueEnd);
         ralmebexCur.HasOpeningCutout = hasOpeningCutout;
 
-        int steamLengthEnd = Math.Max(0, (int)Math.Round(ralmebexCur.FactoryLength - ralmebexCur.Length));
+        int trimmedOffLength = Math.Max(0, (int)Math.Round(ralmebexCur.FactoryLength - ralmebexCur.Length));
 
         List<string> editedPrefixes = new List<string>();
         if (!string.IsNullOrEmpty(prefix2Part)) editedPrefixes.Add(prefix2Part);
@@ -511,35 +511,35 @@ internal static class RalmebexBlockPlacementService
         // Cut notes are chosen in order: reinforced blocks get both ends flat; blocks meeting an
         // opening face get an opening-side trim; blocks cut at the local start or forced get a
         // start cut. Everything else gets an end cut.
-        if (steamLengthEnd >= 1)
+        if (trimmedOffLength >= 1)
         {
             if (ralmebexCur.IsReinforced)
             {
                 ralmebexCur.IsTenonCutOff = true;
                 ralmebexCur.LeftEdge = EdgeTopology.FlatCut;
                 ralmebexCur.RightEdge = EdgeTopology.FlatCut;
-                editedPrefixes.Add($"{ProjectConstants.CornerAtLeast300}{steamLengthEnd}{ProjectConstants.RalmebexTrimSuffix}");
+                editedPrefixes.Add($"{ProjectConstants.CornerAtLeast300}{trimmedOffLength}{ProjectConstants.RalmebexTrimSuffix}");
             }
             else if (isStationed && !isAngled)
             {
                 ralmebexCur.IsTenonCutOff = true;
                 ralmebexCur.LeftEdge = EdgeTopology.FlatCut;
                 ralmebexCur.RightEdge = rightEdge;
-                editedPrefixes.Add($"{ProjectConstants.LintelSideTrimPrefix}{ralmebexCur.FactoryLength:F0}{ProjectConstants.LintelSideTrimSeparator}{steamLengthEnd}{ProjectConstants.LintelSideTrimSuffix}");
+                editedPrefixes.Add($"{ProjectConstants.LintelSideTrimPrefix}{ralmebexCur.FactoryLength:F0}{ProjectConstants.LintelSideTrimSeparator}{trimmedOffLength}{ProjectConstants.LintelSideTrimSuffix}");
             }
             else if (isCutAtLocalStart || (!isCutAtLocalEnd && forceTenonCut))
             {
                 ralmebexCur.IsTenonCutOff = true;
                 ralmebexCur.LeftEdge = EdgeTopology.FlatCut;
                 ralmebexCur.RightEdge = rightEdge;
-                editedPrefixes.Add($"{ProjectConstants.CutTrimPrefix}{ralmebexCur.FactoryLength:F0}{ProjectConstants.CutTrimSeparator}{steamLengthEnd}{ProjectConstants.StartCutTrimSuffix}");
+                editedPrefixes.Add($"{ProjectConstants.CutTrimPrefix}{ralmebexCur.FactoryLength:F0}{ProjectConstants.CutTrimSeparator}{trimmedOffLength}{ProjectConstants.StartCutTrimSuffix}");
             }
             else
             {
                 ralmebexCur.IsTenonCutOff = isStartCutRequested;
                 ralmebexCur.LeftEdge = isStartCutRequested ? EdgeTopology.FlatCut : leftEdge;
                 ralmebexCur.RightEdge = EdgeTopology.FlatCut;
-                editedPrefixes.Add($"{ProjectConstants.CutTrimPrefix}{ralmebexCur.FactoryLength:F0}{ProjectConstants.CutTrimSeparator}{steamLengthEnd}{ProjectConstants.EndCutTrimSuffix}");
+                editedPrefixes.Add($"{ProjectConstants.CutTrimPrefix}{ralmebexCur.FactoryLength:F0}{ProjectConstants.CutTrimSeparator}{trimmedOffLength}{ProjectConstants.EndCutTrimSuffix}");
             }
         }
         else

@@ -759,15 +759,15 @@ public class WallLayoutViewModel : ObservableObject
         var totalSpan = 0.0;
         {
             var rev = false;
-            if (segs.Count > 1 && segs[1].TryGetArcMetrics(out var am1))
+            if (segs.Count > 1 && segs[1].TryGetArcMetrics(out var secondMetrics))
             {
-                var dss = (prefM.Start - am1.Start).Length <= 5 ||
-                          (prefM.Start - am1.End).Length <= 5;
-                var dse = (prefM.End - am1.Start).Length <= 5 ||
-                          (prefM.End - am1.End).Length <= 5;
+                var startTouchesSecond = (prefM.Start - secondMetrics.Start).Length <= 5 ||
+                          (prefM.Start - secondMetrics.End).Length <= 5;
+                var endTouchesSecond = (prefM.End - secondMetrics.Start).Length <= 5 ||
+                          (prefM.End - secondMetrics.End).Length <= 5;
                 // The principal runs backwards when only its start touches the second segment
                 // (within 5 mm), so the chain starts from its end.
-                if (dss && !dse) rev = true;
+                if (startTouchesSecond && !endTouchesSecond) rev = true;
             }
 
             // Каждый следующий сегмент присоединяется к текущему концу цепочки ближайшей стороной.

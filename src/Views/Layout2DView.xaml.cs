@@ -469,7 +469,7 @@ public partial class Layout2DView : UserControl
 
             if (line.TryGetArcMetrics(out var metrics))
             {
-                var railingPolub = new Polyline
+                var arcPolyline = new Polyline
                 {
                     Points = new PointCollection(ArcGeometryHelper.SampleArcPoints(in metrics, 0.0, 3.0, true, true)),
                     Stroke = strokeBrush,
@@ -478,8 +478,8 @@ public partial class Layout2DView : UserControl
                 };
                 // Z-index −1 keeps walls and railings under every block, whose Z-index is its
                 // course index of 0 or more. Marks sit at 50, above both.
-                Panel.SetZIndex(railingPolub, -1);
-                ChartCanvas.Children.Add(railingPolub);
+                Panel.SetZIndex(arcPolyline, -1);
+                ChartCanvas.Children.Add(arcPolyline);
             }
             else
             {

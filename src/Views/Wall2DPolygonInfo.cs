@@ -86,13 +86,13 @@ namespace DaltaZo.Views
 
             if (!IsArc)
             {
-                double faceLen = pB.X - pA.X;
-                double faceLeng = pB.Y - pA.Y;
-                double mag = System.Math.Sqrt(faceLen * faceLen + faceLeng * faceLeng);
+                double faceDx = pB.X - pA.X;
+                double faceDy = pB.Y - pA.Y;
+                double mag = System.Math.Sqrt(faceDx * faceDx + faceDy * faceDy);
                 // Faces shorter than 1 unit return the start corner, which avoids dividing by a
                 // near-zero length.
                 if (mag < 1.0) return pA;
-                double fux = faceLen / mag, fuy = faceLeng / mag;
+                double fux = faceDx / mag, fuy = faceDy / mag;
                 // Clamping to [0, mag] keeps the result between the two face corners.
                 double ft = System.Math.Clamp((pt.X - pA.X) * fux + (pt.Y - pA.Y) * fuy, 0, mag);
                 return new Point(System.Math.Round(pA.X + fux * ft, 1), System.Math.Round(pA.Y + fuy * ft, 1));

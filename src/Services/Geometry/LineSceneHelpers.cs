@@ -159,12 +159,12 @@ internal static class LineSceneHelpers
                     }
 
                     var blockHeight = b.Height > 0 ? b.Height : height;
-                    var bbottom = b.Position.Z;
-                    var btop = bbottom + blockHeight;
+                    var blockBottom = b.Position.Z;
+                    var blockTop = blockBottom + blockHeight;
                     // A foreign block must reach more than 5 into this course's height band.
                     // Merely touching the course boundary does not count.
-                    if (bbottom >= absoluteCourseTopZ - 5.0 ||
-                        btop <= absoluteCourseBottomZ + 5.0)
+                    if (blockBottom >= absoluteCourseTopZ - 5.0 ||
+                        blockTop <= absoluteCourseBottomZ + 5.0)
                         continue;
                 }
                 else

@@ -34,10 +34,10 @@ namespace DaltaZo.Services.MasonryGeneration
             {
                 ContourStep prevStep = traversalPath[i];
                 ContourStep nextStep = traversalPath[(i + 1) % traversalPath.Count];
-                NodeModel javNode = prevStep.To;
+                NodeModel junctionNode = prevStep.To;
 
                 // Skips breaks in the path and nodes already resolved.
-                if (nextStep.From.Id != javNode.Id || topCornerNodes.Contains(javNode.Id))
+                if (nextStep.From.Id != junctionNode.Id || topCornerNodes.Contains(junctionNode.Id))
                 {
                     continue;
                 }
@@ -51,7 +51,7 @@ namespace DaltaZo.Services.MasonryGeneration
                 // exists, the node is skipped.
                 if (prevStep.Line.IsBalconyRailing || nextStep.Line.IsBalconyRailing)
                 {
-                    if (!TryResolveTopologyTurningPair(javNode, prevStep, nextStep, topologyMap, project, out prevStep, out nextStep))
+                    if (!TryResolveTopologyTurningPair(junctionNode, prevStep, nextStep, topologyMap, project, out prevStep, out nextStep))
                     {
                         continue;
                     }
@@ -64,13 +64,13 @@ namespace DaltaZo.Services.MasonryGeneration
                     continue;
                 }
 
-                if (beforeLintels && !ShouldProcessLintelAtNode(prevStep, nextStep, javNode, courseIndex, project, layoutController))
+                if (beforeLintels && !ShouldProcessLintelAtNode(prevStep, nextStep, junctionNode, courseIndex, project, layoutController))
                 {
                     continue;
                 }
 
-                bool hasLockedAtNode = BlockAtNodeIsLocked(javNode, prevStep.Line, courseIndex, newBlocks);
-                topologyMap.NodeTopologies.TryGetValue(javNode.Id, out NodeTopologyInfo? info);
+                bool hasLockedAtNode = BlockAtNodeIsLocked(junctionNode, prevStep.Line, courseIndex, newBlocks);
+                topologyMap.NodeTopologies.TryGetValue(junctionNode.Id, out NodeTopologyInfo? info);
                 bool isRalmebexNode = PlaneLayoutCoordinator.IsRalmebexCourse(prevStep.Line, courseIndex) ||
                                  PlaneLayoutCoordinator.IsRalmebexCourse(nextStep.Line, courseIndex) ||
                                  (info != null &&
@@ -81,26 +81,26 @@ namespace DaltaZo.Services.MasonryGeneration
                 // node open for the second pass.
                 if (beforeLintels && !hasLockedAtNode && !isRalmebexNode && info != null &&
                     TopRowUBlockMiterResolver.TryPreResolveTopRowNodeBeforeLintels(
-                        javNode, prevStep, nextStep, info, extensionLineIds, courseIndex, project, layoutController,
+                        junctionNode, prevStep, nextStep, info, extensionLineIds, courseIndex, project, layoutController,
                         out bool deferCorner, out _, out _))
                 {
                     if (!deferCorner)
                     {
-                        topCornerNodes.Add(javNode.Id);
+                        topCornerNodes.Add(junctionNode.Id);
                     }
                     continue;
                 }
 
                 // Marked before resolving, so the node counts as handled even when neither branch
                 // below places a block.
-                topCornerNodes.Add(javNode.Id);
+                topCornerNodes.Add(junctionNode.Id);
                 if (isRalmebexNode &&
                     (PlaneLayoutCoordinator.IsRalmebexCourse(prevStep.Line, courseIndex) ||
                      PlaneLayoutCoordinator.IsRalmebexCourse(nextStep.Line, courseIndex)))
                 {
                     // Topology is withheld when a locked block sits on the node.
                     RalmebexCornerResolver.ResolveNodeWithTopology(
-                        javNode, prevStep, nextStep,
+                        junctionNode, prevStep, nextStep,
                         hasLockedAtNode ? null : info,
                         courseIndex,
                         reverse, project, layoutController, resultWarehouse, newBlocks);
@@ -111,8 +111,8 @@ namespace DaltaZo.Services.MasonryGeneration
                 // through another connected line also ends up here.
                 if (!hasLockedAtNode && info != null)
                 {
-                    Vector prevRay = ArcCornerResolver.GetRayFromNodeIntoWall(prevStep.Line, javNode);
-                    Vector nextRay = ArcCornerResolver.GetRayFromNodeIntoWall(nextStep.Line, javNode);
+                    Vector prevRay = ArcCornerResolver.GetRayFromNodeIntoWall(prevStep.Line, junctionNode);
+                    Vector nextRay = ArcCornerResolver.GetRayFromNodeIntoWall(nextStep.Line, junctionNode);
                     // The sign of the 2D cross product gives the turn direction. A turn against
                     // the loop's dominant direction is type A, and a nearly straight joint
                     // (|cross| ≤ 0.1) never is.
@@ -129,7 +129,7 @@ namespace DaltaZo.Services.MasonryGeneration
                     }
 
                     List<BlockModel> resolvedCorners = DaltaZo.Services.Rendering3D.CornerBlockGenerator.ProcessNode(
-                        javNode, prevStep, nextStep, info, courseIndex, layoutController, resultWarehouse,
+                        junctionNode, prevStep, nextStep, info, courseIndex, layoutController, resultWarehouse,
                         typeAAtNode, extensionLineIds, newBlocks);
                     newBlocks.AddRange(resolvedCorners);
                 }

@@ -705,8 +705,8 @@ namespace DaltaZo.Services.MasonryGeneration
             out bool layFromLocalStart,
             out List<double> plannedLengths)
         {
-            const double beingAtLeftEpsilon = 2.0;
-            const double beingAtRightEpsilon = 2.0;
+            const double leftEndToleranceMm = 2.0;
+            const double rightEndToleranceMm = 2.0;
             const double seamLift = 1.0;
             const double seamStepFloorMm = 50.0;
             const double lengthTolerance = 0.5;
@@ -716,27 +716,27 @@ namespace DaltaZo.Services.MasonryGeneration
             layFromLocalStart = isForward;
             plannedLengths = new List<double>();
 
-            AngledNodeCutInfo? beingAtLeft = null;
+            AngledNodeCutInfo? leftBevelCut = null;
             // An end counts only when the effective bound sits within 2 mm of the real line end
             // and that end carries a beveled U-belt cut.
-            if (Math.Abs(effectiveStart - actualLineStart) <= beingAtLeftEpsilon &&
+            if (Math.Abs(effectiveStart - actualLineStart) <= leftEndToleranceMm &&
                 layoutController.TryGetAngledNodeCut(lineId, courseIndex, isStartNode: true, out var leftInfo) &&
                 leftInfo.NeedsRowBlockBevel && leftInfo.IsUShapeBelt)
             {
-                beingAtLeft = leftInfo;
+                leftBevelCut = leftInfo;
             }
 
-            AngledNodeCutInfo? beingAtRight = null;
-            if (Math.Abs(effectiveEnd - actualLineEnd) <= beingAtRightEpsilon &&
+            AngledNodeCutInfo? rightBevelCut = null;
+            if (Math.Abs(effectiveEnd - actualLineEnd) <= rightEndToleranceMm &&
                 layoutController.TryGetAngledNodeCut(lineId, courseIndex, isStartNode: false, out var rightInfo) &&
                 rightInfo.NeedsRowBlockBevel && rightInfo.IsUShapeBelt)
             {
-                beingAtRight = rightInfo;
+                rightBevelCut = rightInfo;
             }
 
-            bool leftBeings = beingAtLeft != null;
-            bool rightBeings = beingAtRight != null;
-            if (!leftBeings && !rightBeings)
+            bool hasLeftBevelCut = leftBevelCut != null;
+            bool hasRightBevelCut = rightBevelCut != null;
+            if (!hasLeftBevelCut && !hasRightBevelCut)
                 return false;
 
             // The span is rounded to 0.01 mm. A span that fits one block within 0.5 mm is returned
@@ -755,16 +755,16 @@ namespace DaltaZo.Services.MasonryGeneration
             // This is the shortest end block that still leaves the 200 mm shelf behind the bevel,
             // clamped to [minCutLen, maxRegularLength]. For example, an inset of 120, minCutLen
             // 100 and max 500 give 320.
-            double lengthY = leftBeings
-                ? Math.Min(maxRegularLength, Math.Max(minCutLen, beingAtLeft!.Cut.BevelInsetMm + MinInnerShelfAfterMiterMm))
+            double lengthY = hasLeftBevelCut
+                ? Math.Min(maxRegularLength, Math.Max(minCutLen, leftBevelCut!.Cut.BevelInsetMm + MinInnerShelfAfterMiterMm))
                 : minCutLen;
 
-            double lengthZ = rightBeings
-                ? Math.Min(maxRegularLength, Math.Max(minCutLen, beingAtRight!.Cut.BevelInsetMm + MinInnerShelfAfterMiterMm))
+            double lengthZ = hasRightBevelCut
+                ? Math.Min(maxRegularLength, Math.Max(minCutLen, rightBevelCut!.Cut.BevelInsetMm + MinInnerShelfAfterMiterMm))
                 : minCutLen;
 
             // Срез только на левом торце.
-            if (leftBeings && !rightBeings)
+            if (hasLeftBevelCut && !hasRightBevelCut)
             {
                 double lLength = maxRegularLength;
                 double remain = totalSpan - lLength;
@@ -797,7 +797,7 @@ namespace DaltaZo.Services.MasonryGeneration
             }
 
             // Срез только на правом торце.
-            if (!leftBeings && rightBeings)
+            if (!hasLeftBevelCut && hasRightBevelCut)
             {
                 double rLength = maxRegularLength;
                 if (totalSpan - rLength < minCutLen - lengthTolerance)

@@ -645,9 +645,9 @@ public static class TransitWallChainService
         {
             if (chainLookup.TryGetValue(block.ParentLineId, out var chain))
             {
-                if (!virtualStructuralByPair.TryGetValue(chain.VirtualLine.Id, out var nstructural))
-                    virtualStructuralByPair[chain.VirtualLine.Id] = nstructural = [];
-                nstructural.Add(block);
+                if (!virtualStructuralByPair.TryGetValue(chain.VirtualLine.Id, out var virtualLineBlocks))
+                    virtualStructuralByPair[chain.VirtualLine.Id] = virtualLineBlocks = [];
+                virtualLineBlocks.Add(block);
 
                 var owner = ChainSegmentForBlock(chain, block);
                 block.ParentLineId = owner.Id;

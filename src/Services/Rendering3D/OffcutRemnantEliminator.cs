@@ -129,7 +129,7 @@ public static class OffcutRemnantEliminator
                         double achievedOverlapMm = EvaluateSourceTransitionMargin(target, sequence, neighborSeams);
                         if (achievedOverlapMm < minAcceptableOverlap) continue;
 
-                        bool isGluingToastJoint = achievedOverlapMm >= normOverlap - 0.5;
+                        bool meetsNormOverlap = achievedOverlapMm >= normOverlap - 0.5;
                         
                         // Overlap above norm + 200 earns nothing more, so a very large margin
                         // cannot outweigh fewer pieces or less waste.
@@ -140,7 +140,7 @@ public static class OffcutRemnantEliminator
                         // 5000, each piece costs 800 and each mm of overlap earns 10, so one more
                         // piece is worth about 80 mm of overlap. Example: two pieces, no pull, 150
                         // mm overlap with norm met gives 1,000,000 - 1600 + 1500.
-                        double score = (isGluingToastJoint ? 1000000.0 : 0.0)
+                        double score = (meetsNormOverlap ? 1000000.0 : 0.0)
                                      - (extraPull * 50.0)
                                      - (sequence.Count * 800.0)
                                      + (clampedOverlapMm * 10.0);
@@ -327,13 +327,13 @@ public static class OffcutRemnantEliminator
             double ocLeft = opening.DistanceFromStart - tol;
             double ocRight = opening.DistanceFromStart + opening.Width + tol;
             
-            double ocRealLeftLesum = opening.DistanceFromStart;
-            double ocRealRightLesum = opening.DistanceFromStart + opening.Width;
+            double openingLeft = opening.DistanceFromStart;
+            double openingRight = opening.DistanceFromStart + opening.Width;
 
             // The bearing zone reaches LintelSupportOverlap past each side of the opening. A span
             // that enters that zone by more than 10 mm is excluded.
-            bool overlapsLeft = endPos > ocLeft + 10.0 && startPos < ocRealLeftLesum - 10.0;
-            bool overlapsRight = endPos > ocRealRightLesum + 10.0 && startPos < ocRight - 10.0;
+            bool overlapsLeft = endPos > ocLeft + 10.0 && startPos < openingLeft - 10.0;
+            bool overlapsRight = endPos > openingRight + 10.0 && startPos < ocRight - 10.0;
 
             if (overlapsLeft || overlapsRight) return true;
         }
