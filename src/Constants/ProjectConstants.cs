@@ -55,8 +55,8 @@ namespace DaltaZo.Constants
         public const string OpeningCutoutNote = "вырез под проём";
         public const string BlockPlanAlgorithmOpenCutout = "вырез под проём";
         public const string Thickness300Note = "стена 300";
-        public const string CornerEastWestTeevent = "Т-узел";
-        public const string CornerEastWestConvexTeevent = "Выпуклый Т-узел";
+        public const string TeeJointNote = "Т-узел";
+        public const string ConvexTeeJointNote = "Выпуклый Т-узел";
         public const string CornerEastWestRegularBlock = "Угол";
         public const string CornerAtLeast300 = "Перемычка: подрезка ";
         public const string RalmebexTrimPrefix = "подрезка ";

@@ -390,9 +390,9 @@ internal static class RalmebexBlockPlacementService
         foreach (string part in note.Split(',', StringSplitOptions.RemoveEmptyEntries))
         {
             string trimmed = part.Trim();
-            if (trimmed.StartsWith(ProjectConstants.CornerEastWestTeevent, StringComparison.OrdinalIgnoreCase) ||
+            if (trimmed.StartsWith(ProjectConstants.TeeJointNote, StringComparison.OrdinalIgnoreCase) ||
                 trimmed.StartsWith(ProjectConstants.CornerEastWestRegularBlock, StringComparison.OrdinalIgnoreCase) ||
-                trimmed.StartsWith(ProjectConstants.CornerEastWestConvexTeevent, StringComparison.OrdinalIgnoreCase))
+                trimmed.StartsWith(ProjectConstants.ConvexTeeJointNote, StringComparison.OrdinalIgnoreCase))
             {
                 editedPrefixes.Add(trimmed);
             }
@@ -453,11 +453,11 @@ internal static class RalmebexBlockPlacementService
         bool hasOpeningNote = edit.Contains(ProjectConstants.BlockPlanAlgorithmOpeningNote, StringComparison.OrdinalIgnoreCase);
         string prefix2Part = null;
 
-        if (ralmebexCur.IsReinforced && edit.Contains(ProjectConstants.CornerEastWestTeevent, StringComparison.OrdinalIgnoreCase))
+        if (ralmebexCur.IsReinforced && edit.Contains(ProjectConstants.TeeJointNote, StringComparison.OrdinalIgnoreCase))
         {
             prefix2Part = edit.Split(new[] { ',', '+' }, StringSplitOptions.RemoveEmptyEntries)
                               .Select(p => p.Trim())
-                              .FirstOrDefault(p => p.StartsWith(ProjectConstants.CornerEastWestTeevent, StringComparison.OrdinalIgnoreCase));
+                              .FirstOrDefault(p => p.StartsWith(ProjectConstants.TeeJointNote, StringComparison.OrdinalIgnoreCase));
         }
 
         ralmebexCur.Length = resizedLength;
