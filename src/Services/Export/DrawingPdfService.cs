@@ -28,12 +28,12 @@ namespace DaltaZo.Services.Export
         /// Full turn in radians. Used to normalize Atan2 differences into [0, 2π) before comparing
         /// sweeps.
         /// </summary>
-        private const double TwoPi = 6.283185307179586;
+        private const double TwoPi = 2.0 * Math.PI;
         /// <summary>
         /// Opening angle of a door leaf. The leaf line and the last point of its dashed swing arc
         /// both use this value, so the arc always ends exactly on the leaf tip.
         /// </summary>
-        private const double DoorSwingAngleRad = 0.6632251157578452;
+        private const double DoorSwingAngleRad = 38.0 * Math.PI / 180.0;
 
         /// <summary>
         /// PDFsharp's Core build finds no fonts by itself: the sheets' fonts come from the fonts
