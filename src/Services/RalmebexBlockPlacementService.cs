@@ -223,8 +223,8 @@ internal static class RalmebexBlockPlacementService
         {
             // A corner block must run along the line and actually change length.
             if (!IsCornerAlignedWithLine(block.Block, wxPerp, wyPerp) || Math.Abs(cutLength - (block.EndPos - block.StartPos)) < 0.1) return false;
-            double fnvPattern = GetCornerFactoryLength(block.Block);
-            if (cutLength < block.Block.Width - 0.1 || cutLength > fnvPattern + 0.1) return false;
+            double cornerFactoryLength = GetCornerFactoryLength(block.Block);
+            if (cutLength < block.Block.Width - 0.1 || cutLength > cornerFactoryLength + 0.1) return false;
 
             // A corner end lying within 5 of a line end stays in place.
             if (block.StartPos <= 5 && newStart != block.StartPos) return false;
@@ -391,7 +391,7 @@ internal static class RalmebexBlockPlacementService
         {
             string trimmed = part.Trim();
             if (trimmed.StartsWith(ProjectConstants.TeeJointNote, StringComparison.OrdinalIgnoreCase) ||
-                trimmed.StartsWith(ProjectConstants.CornerEastWestRegularBlock, StringComparison.OrdinalIgnoreCase) ||
+                trimmed.StartsWith(ProjectConstants.CornerNote, StringComparison.OrdinalIgnoreCase) ||
                 trimmed.StartsWith(ProjectConstants.ConvexTeeJointNote, StringComparison.OrdinalIgnoreCase))
             {
                 editedPrefixes.Add(trimmed);
@@ -403,12 +403,12 @@ internal static class RalmebexBlockPlacementService
         if (trimValue >= 1)
         {
             editedPrefixes.Add(ralmebexCur.IsReinforced
-                ? $"{ProjectConstants.CornerAtLeast300}{trimValue}{ProjectConstants.RalmebexTrimSuffix}"
+                ? $"{ProjectConstants.LintelTrimNotePrefix}{trimValue}{ProjectConstants.RalmebexTrimSuffix}"
                 : $"{ProjectConstants.RalmebexTrimPrefix}{trimValue}{ProjectConstants.RalmebexTrimSuffix}");
         }
 
         if (hasOpeningCutout) editedPrefixes.Add(ProjectConstants.BlockPlanAlgorithmOpenCutout);
-        if (hasOpeningNote) editedPrefixes.Add(ProjectConstants.CornerEastConvexIntersection);
+        if (hasOpeningNote) editedPrefixes.Add(ProjectConstants.OpeningEndFaceNote);
         ralmebexCur.Note = editedPrefixes.Count > 0 ? string.Join(ProjectConstants.RalmebexNoteSeparator, editedPrefixes) : null;
     }
 
@@ -506,7 +506,7 @@ internal static class RalmebexBlockPlacementService
 
         List<string> editedPrefixes = new List<string>();
         if (!string.IsNullOrEmpty(prefix2Part)) editedPrefixes.Add(prefix2Part);
-        if (isAngled) editedPrefixes.Add(ProjectConstants.CornerEastWestFlexibleBlock);
+        if (isAngled) editedPrefixes.Add(ProjectConstants.AngledCornerCutNote);
 
         // Cut notes are chosen in order: reinforced blocks get both ends flat; blocks meeting an
         // opening face get an opening-side trim; blocks cut at the local start or forced get a
@@ -518,7 +518,7 @@ internal static class RalmebexBlockPlacementService
                 ralmebexCur.IsTenonCutOff = true;
                 ralmebexCur.LeftEdge = EdgeTopology.FlatCut;
                 ralmebexCur.RightEdge = EdgeTopology.FlatCut;
-                editedPrefixes.Add($"{ProjectConstants.CornerAtLeast300}{trimmedOffLength}{ProjectConstants.RalmebexTrimSuffix}");
+                editedPrefixes.Add($"{ProjectConstants.LintelTrimNotePrefix}{trimmedOffLength}{ProjectConstants.RalmebexTrimSuffix}");
             }
             else if (isStationed && !isAngled)
             {
@@ -551,14 +551,14 @@ internal static class RalmebexBlockPlacementService
 
         if (isStartCutRequested)
         {
-            // TrimStart is skipped when a kept part already contains CornerEastWestAtLeast, so the
+            // TrimStart is skipped when a kept part already contains AtStartKeyword, so the
             // start cut is not noted twice.
-            if (!editedPrefixes.Any(p => p.Contains(ProjectConstants.CornerEastWestAtLeast, StringComparison.OrdinalIgnoreCase))) editedPrefixes.Add(ProjectConstants.TrimStart);
+            if (!editedPrefixes.Any(p => p.Contains(ProjectConstants.AtStartKeyword, StringComparison.OrdinalIgnoreCase))) editedPrefixes.Add(ProjectConstants.TrimStart);
         }
 
         if (isEndCutRequested) editedPrefixes.Add(ProjectConstants.TrimEnd);
         if (hasOpeningCutout) editedPrefixes.Add(ProjectConstants.BlockPlanAlgorithmOpenCutout);
-        if (hasOpeningNote) editedPrefixes.Add(ProjectConstants.CornerEastConvexIntersection);
+        if (hasOpeningNote) editedPrefixes.Add(ProjectConstants.OpeningEndFaceNote);
         if (!string.IsNullOrWhiteSpace(prefix)) editedPrefixes.Add(prefix);
         ralmebexCur.Note = editedPrefixes.Count > 0 ? string.Join(ProjectConstants.SimpleStringSep, editedPrefixes) : null;
     }
@@ -619,7 +619,7 @@ internal static class RalmebexBlockPlacementService
             } else {
                 ralmebexCur.LeftEdge = EdgeTopology.FlatCut;
             }
-            SetCorrectionNote(ralmebexCur, $"{ProjectConstants.CornerProductFnvAtLeastCorrection}{outBlock:F0} ({ProjectConstants.BlockPlanAlgorithmCornerMaster})");
+            SetCorrectionNote(ralmebexCur, $"{ProjectConstants.CornerCorrectionTrimPrefix}{outBlock:F0} ({ProjectConstants.BlockPlanAlgorithmCornerMaster})");
             return;
         }
 
