@@ -752,7 +752,7 @@ public class WallLayoutViewModel : ObservableObject
     {
         var principal = segs[0];
         // If the principal has no arc metrics, nothing is drawn.
-        if (!principal.TryGetArcMetrics(out var prefM))
+        if (!principal.TryGetArcMetrics(out var principalMetrics))
             return;
 
         var parts = new List<(LineModel seg, ArcCircleMetrics m, bool rev, double s, double e)>(segs.Count);
@@ -761,19 +761,19 @@ public class WallLayoutViewModel : ObservableObject
             var rev = false;
             if (segs.Count > 1 && segs[1].TryGetArcMetrics(out var secondMetrics))
             {
-                var startTouchesSecond = (prefM.Start - secondMetrics.Start).Length <= 5 ||
-                          (prefM.Start - secondMetrics.End).Length <= 5;
-                var endTouchesSecond = (prefM.End - secondMetrics.Start).Length <= 5 ||
-                          (prefM.End - secondMetrics.End).Length <= 5;
+                var startTouchesSecond = (principalMetrics.Start - secondMetrics.Start).Length <= 5 ||
+                          (principalMetrics.Start - secondMetrics.End).Length <= 5;
+                var endTouchesSecond = (principalMetrics.End - secondMetrics.Start).Length <= 5 ||
+                          (principalMetrics.End - secondMetrics.End).Length <= 5;
                 // The principal runs backwards when only its start touches the second segment
                 // (within 5 mm), so the chain starts from its end.
                 if (startTouchesSecond && !endTouchesSecond) rev = true;
             }
 
             // Каждый следующий сегмент присоединяется к текущему концу цепочки ближайшей стороной.
-            var junction = rev ? prefM.Start : prefM.End;
-            parts.Add((principal, prefM, rev, 0, prefM.ArcLength));
-            totalSpan += prefM.ArcLength;
+            var junction = rev ? principalMetrics.Start : principalMetrics.End;
+            parts.Add((principal, principalMetrics, rev, 0, principalMetrics.ArcLength));
+            totalSpan += principalMetrics.ArcLength;
             for (var i = 1; i < segs.Count; i++)
             {
                 // Segments without arc metrics are skipped and add nothing to totalSpan.
@@ -810,7 +810,7 @@ public class WallLayoutViewModel : ObservableObject
         var sweep = parts.Sum(t => t.rev ? -t.m.SweepAngleRad : t.m.SweepAngleRad);
         var sign = sweep >= 0 ? 1.0 : -1.0;
         var uMid = firstU + 0.5 * sweep;
-        var (nx, ny) = prefM.GetRightNormalAtAngle(uMid);
+        var (nx, ny) = principalMetrics.GetRightNormalAtAngle(uMid);
 
         // CachedInwardSign >= 0 turns the right normal around. The plane-centre check below can
         // turn it back.
@@ -900,7 +900,7 @@ public class WallLayoutViewModel : ObservableObject
 
         // Радиальные границы тела главной стены.
         var (_, _, radialMin, radialMax) = LineModel.GetWallRadialOffsets(
-            in prefM,
+            in principalMetrics,
             principal.Thickness,
             principal.Alignment,
             principal.CachedInwardSign);
