@@ -688,13 +688,12 @@ public static class TransitWallChainService
                 continue;
             }
 
-            var si2 = si;
             // With no recorded source block, the offcut is matched by course and length. The stock
             // length is taken as factory length minus cut length. Example: factory 600, cut 390
             // gives 210, which matches items of 207.5..212.5. The first match wins.
             var mostLikely = structuralBlocks.FirstOrDefault(b =>
                 !b.IsOffcut
-                && b.CourseIndex == si2.SourceCourseIndex
+                && b.CourseIndex == si.SourceCourseIndex
                 && Math.Abs(Math.Round(b.FactoryLength - b.Length) - item.Length) <= 2.5);
             if (mostLikely != null)
             {

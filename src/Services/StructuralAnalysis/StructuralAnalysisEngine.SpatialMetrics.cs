@@ -151,13 +151,13 @@ namespace DaltaZo.Services.StructuralAnalysis;
                 {
                     // For example, openings of 900 and 1200 mm on a 6000 mm wall give 35%. The
                     // value is capped at 95.
-                    perforationPercent = Math.Clamp(wall.Openings.Sum((OpeningModel opening3) => opening3.Width) / wallLen_mm * 100.0, 0.0, 95.0);
-                    foreach (OpeningModel opening2 in wall.Openings)
+                    perforationPercent = Math.Clamp(wall.Openings.Sum(opening => opening.Width) / wallLen_mm * 100.0, 0.0, 95.0);
+                    foreach (OpeningModel opening in wall.Openings)
                     {
                         // The pier is the distance from an opening edge to the nearer wall end,
                         // floored at 0.
-                        minCornerPier = Math.Min(minCornerPier, Math.Min(Math.Max(0.0, opening2.DistanceFromStart), Math.Max(0.0, wallLen_mm - (opening2.DistanceFromStart + opening2.Width))));
-                        minLintelHeadroom = Math.Min(minLintelHeadroom, Math.Max(0.0, wallHeightMm - (opening2.Elevation + opening2.Height)));
+                        minCornerPier = Math.Min(minCornerPier, Math.Min(Math.Max(0.0, opening.DistanceFromStart), Math.Max(0.0, wallLen_mm - (opening.DistanceFromStart + opening.Width))));
+                        minLintelHeadroom = Math.Min(minLintelHeadroom, Math.Max(0.0, wallHeightMm - (opening.Elevation + opening.Height)));
                     }
                 }
 
@@ -528,7 +528,7 @@ namespace DaltaZo.Services.StructuralAnalysis;
             }
             else
             {
-                averageSpan = line.Openings.Average((OpeningModel opening3) => opening3.Width);
+                averageSpan = line.Openings.Average(opening => opening.Width);
             }
 
             // For example, load factor 1.2, span 1200 and depth 300 give a ratio of 4, clamped to
