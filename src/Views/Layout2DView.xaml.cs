@@ -73,25 +73,25 @@ public partial class Layout2DView : UserControl
         // harmlessly.
         if (RootChartGrid?.ColumnDefinitions == null || RootChartGrid.ColumnDefinitions.Count < 3 || Parameters2DEditorPanel == null || MainGridSplitter == null) return;
 
-        var col3 = RootChartGrid.ColumnDefinitions[2];
+        var rightColumn = RootChartGrid.ColumnDefinitions[2];
 
         if (LayerDataToggleButton.IsChecked == true)
         {
             // Показываем слои: возвращаем ширину панели параметров
-            col3.MinWidth = 340;
+            rightColumn.MinWidth = 340;
             // A saved width of 100 or less, or a star width whose Value is 1, falls back to 480.
-            col3.Width = _lastRightColumnWidth.Value > 100 ? _lastRightColumnWidth : new GridLength(480);
+            rightColumn.Width = _lastRightColumnWidth.Value > 100 ? _lastRightColumnWidth : new GridLength(480);
             Parameters2DEditorPanel.Visibility = Visibility.Visible;
             MainGridSplitter.Visibility = Visibility.Visible;
         }
         else
         {
             // Скрываем слои: запоминаем текущую ширину и сворачиваем панель параметров (разворачивая график на весь экран)
-            _lastRightColumnWidth = col3.Width;
+            _lastRightColumnWidth = rightColumn.Width;
             // MinWidth is dropped before the width is set, or the 340 minimum would keep the
             // column from collapsing to zero.
-            col3.MinWidth = 0;
-            col3.Width = new GridLength(0);
+            rightColumn.MinWidth = 0;
+            rightColumn.Width = new GridLength(0);
             Parameters2DEditorPanel.Visibility = Visibility.Collapsed;
             MainGridSplitter.Visibility = Visibility.Collapsed;
         }

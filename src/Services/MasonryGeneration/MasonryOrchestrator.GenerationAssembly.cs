@@ -86,17 +86,17 @@ namespace DaltaZo.Services.MasonryGeneration
             else
             {
                 // Create independent warehouse instances for each parity candidate
-                ProjectWarehouse parityCoreWarehouse2 = new ProjectWarehouse();
+                ProjectWarehouse originalCandidateWarehouse = new ProjectWarehouse();
                 // Each candidate gets its own warehouse exported from the view model, so items and
                 // offcuts consumed by candidate A never reduce candidate B's stock.
-                ProjectWarehouse parityCoreWarehouseAlt2 = new ProjectWarehouse();
+                ProjectWarehouse alternativeCandidateWarehouse = new ProjectWarehouse();
                 if (warehouseVM is not null)
                 {
-                    warehouseVM.ExportToCoreWarehouse(parityCoreWarehouse2);
-                    warehouseVM.ExportToCoreWarehouse(parityCoreWarehouseAlt2);
+                    warehouseVM.ExportToCoreWarehouse(originalCandidateWarehouse);
+                    warehouseVM.ExportToCoreWarehouse(alternativeCandidateWarehouse);
                 }
 
-                List<BlockModel> originalBlocks = GenerateCandidateBlocks(project, false, parityCoreWarehouse2);
+                List<BlockModel> originalBlocks = GenerateCandidateBlocks(project, false, originalCandidateWarehouse);
                 // Captured right after candidate A and before the reset below, so A's picks can be
                 // put back if A wins.
                 Dictionary<Guid, Guid?> candidateAAssignments = project.CustomBlocks?
@@ -117,7 +117,7 @@ namespace DaltaZo.Services.MasonryGeneration
                     }
                 }
 
-                List<BlockModel> alternativeBlocks = GenerateCandidateBlocks(project, true, parityCoreWarehouseAlt2);
+                List<BlockModel> alternativeBlocks = GenerateCandidateBlocks(project, true, alternativeCandidateWarehouse);
 
                 int origCount = CountGeometryFlaws(originalBlocks);
                 int altCount = CountGeometryFlaws(alternativeBlocks);
@@ -131,14 +131,14 @@ namespace DaltaZo.Services.MasonryGeneration
                     LastOptimizationReport = WallGenerationRu.MiterRunAAlternativeSelected(altCount, origCount);
                     project.LockedLayoutParity = true;
                     buildingBlocks = alternativeBlocks;
-                    parityCoreWarehouse = parityCoreWarehouseAlt2;
+                    parityCoreWarehouse = alternativeCandidateWarehouse;
                 }
                 else
                 {
                     LastOptimizationReport = WallGenerationRu.MiterRunBSelected(origCount, altCount);
                     project.LockedLayoutParity = false;
                     buildingBlocks = originalBlocks;
-                    parityCoreWarehouse = parityCoreWarehouse2;
+                    parityCoreWarehouse = originalCandidateWarehouse;
 
                     // Restore candidate A's item picks on locked blocks.
                     if (project.CustomBlocks is not null)
