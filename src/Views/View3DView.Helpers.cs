@@ -85,6 +85,7 @@ namespace DaltaZo.Views
         private readonly Dictionary<GeometryModel3D, SurfaceInfo> _cubeParts = new();
         private SurfaceInfo _hoveredCubePart;
         private Point _cubeDragAnchor;
+        private Point _cubePressPoint;
         private bool _isCubeDragging;
 
         #endregion

@@ -780,6 +780,7 @@ namespace DaltaZo.Views
       MouseButtonEventArgs e)
     {
       _cubeDragAnchor = e.GetPosition(CubeViewport);
+      _cubePressPoint = _cubeDragAnchor;
       _isCubeDragging = true;
       // Handled stops the press from routing further up the tree.
       e.Handled = true;
@@ -790,9 +791,9 @@ namespace DaltaZo.Views
       MouseButtonEventArgs e)
     {
       Point position = e.GetPosition(CubeViewport);
-      // Distance is measured from _cubeDragAnchor; 5 px or less counts as a pick.
+      // Distance is measured from the press point; 5 px or less counts as a pick.
       bool isClick =
-        (position - _cubeDragAnchor).Length <= 5.0;
+        (position - _cubePressPoint).Length <= 5.0;
 
       _isCubeDragging = false;
 

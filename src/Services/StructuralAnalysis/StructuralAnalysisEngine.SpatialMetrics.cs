@@ -125,7 +125,7 @@ namespace DaltaZo.Services.StructuralAnalysis;
                 // The end zone is 350 mm or 1.2 × thickness, whichever is larger. For example, a
                 // 400 mm wall gives 480 mm.
                 double endZone_mm = Math.Max(350.0, wall.Thickness * 1.2);
-                bool startBraced = transverseOffsets.Any((double startOffset_mm) => startOffset_mm <= endZone_mm) || collinearOffsets.Any((double endOffset_mm) => Math.Abs(wallLen_mm - endOffset_mm) <= endZone_mm);
+                bool startBraced = transverseOffsets.Any((double startOffset_mm) => startOffset_mm <= endZone_mm) || collinearOffsets.Any((double endOffset_mm) => endOffset_mm <= endZone_mm);
                 bool endBraced = transverseOffsets.Any((double startOffset_mm) => startOffset_mm >= wallLen_mm - endZone_mm) || collinearOffsets.Any((double endOffset_mm) => endOffset_mm >= wallLen_mm - endZone_mm);
                 int freeEnds = (startBraced ? 0 : 1) + (endBraced ? 0 : 1);
                 List<double> breakpoints = new List<double> { 0.0 };
